@@ -1,0 +1,11 @@
+namespace IxveTix
+{
+    /// <summary>
+    /// Whether the alarm plays a sound.
+    /// </summary>
+    public enum AlarmSoundVolume
+    {
+        On,
+        Off,
+    }
+}

@@ -1,0 +1,10 @@
+namespace IxveTix
+{
+    /// <summary>
+    /// Plays the alert for a nearby point.
+    /// </summary>
+    public interface INearPoiAlarm
+    {
+        void NearPoiMedia();
+    }
+}

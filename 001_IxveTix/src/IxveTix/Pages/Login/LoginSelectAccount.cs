@@ -1,0 +1,12 @@
+namespace IxveTix.Pages.Login
+{
+    /// <summary>
+    /// Account type chosen at login.
+    /// </summary>
+    public enum LoginSelectAccount
+    {
+        Free,
+        Company,
+        Single,
+    }
+}

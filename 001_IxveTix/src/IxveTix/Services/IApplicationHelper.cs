@@ -1,0 +1,10 @@
+namespace IxveTix.Services
+{
+    /// <summary>
+    /// Closes the application.
+    /// </summary>
+    public interface IApplicationHelper
+    {
+        void CloseApp();
+    }
+}
