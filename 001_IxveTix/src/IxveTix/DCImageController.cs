@@ -14,7 +14,6 @@ using Microsoft.Maui.Layouts;
 using Microsoft.Maui.Media;
 using Microsoft.Maui.Storage;
 
-using IxveTix.Services.Media;
 using IxveTix;
 using IxveTix.Controls;
 using IxveTix.Helpers;

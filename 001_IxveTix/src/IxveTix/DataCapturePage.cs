@@ -2,7 +2,6 @@ using Microsoft.Maui;
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Graphics;
 using OsmSharp.Math.Geo;
-using OsmSharp.Tags;
 using OsmSharp.Units;
 using SQLite;
 using System;

@@ -1,4 +1,3 @@
-using CommunityToolkit.Maui.Converters;
 using IxveTix.Controls;
 using DaldaDex.Localization;
 using OsmSharp.UI.Map.Layers;

@@ -4,11 +4,9 @@ using SkiaSharp.Views.Maui.Controls;
 using OsmSharp.Math.Geo;
 
 using OsmSharp.UI;
-using OsmSharp.UI.Map.Tiles;
 using OsmSharp.UI.Map;
 
 using IxveTix.Controls;
-using OsmSharp.UI.Renderer;
 using OsmSharp.UI.Map.Styles;
 
 namespace IxveTix

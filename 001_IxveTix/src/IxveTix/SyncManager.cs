@@ -15,7 +15,6 @@ using System.Xml.Linq;
 using System.Xml.Serialization;
 using XLabs.Platform.Device;
 using XLabs.Platform.Services.Geolocation;
-using XLabs.Ioc;
 using IxveTix.Services.GeoLocation;
 using DaldaDex.Localization;
 

@@ -12,7 +12,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using SkiaSharp;
 using Microsoft.Maui.Media;
-using Microsoft.Maui.Embedding;
 using Microsoft.Maui;
 using Microsoft.Maui.ApplicationModel;
 using Microsoft.Maui.Graphics.Skia;

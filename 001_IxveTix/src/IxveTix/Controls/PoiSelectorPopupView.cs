@@ -1,5 +1,4 @@
 using System;
-using IxveTix.Domen;
 using OsmSharp.Math.Primitives;
 
 namespace IxveTix.Controls

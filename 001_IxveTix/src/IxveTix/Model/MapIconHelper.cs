@@ -1,6 +1,4 @@
 using IxveTix.Helpers;
-using IxveTix.Helpers.SaveLoad;
-using IxveTix.Store;
 using Microsoft.Maui.Controls;
 using System.Xml.Linq;
 using System;

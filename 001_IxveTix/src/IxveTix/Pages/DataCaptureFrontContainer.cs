@@ -1,5 +1,4 @@
 using IxveTix.Helpers;
-using IxveTix.Models;
 using Microsoft.Maui;
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Devices;

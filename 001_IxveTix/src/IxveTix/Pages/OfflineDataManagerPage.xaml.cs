@@ -1,9 +1,7 @@
 using IxveTix.Controls;
-using IxveTix.Data;
 using IxveTix.Helpers;
 using IxveTix.Services;
 using DaldaDex.Controls;
-using DaldaDex.Helpers;
 using DaldaDex.Localization;
 using OsmSharp.Math.Geo;
 using OsmSharp.Osm.Tiles;

@@ -1,5 +1,4 @@
 using IxveTix.Helpers;
-using DaldaDex.Api;
 
 namespace IxveTix.Pages
 {

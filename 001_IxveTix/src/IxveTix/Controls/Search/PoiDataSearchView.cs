@@ -5,7 +5,6 @@ using IxveTix.Pages;
 using DaldaDex;
 using DaldaDex.Localization;
 using OsmSharp.Math.Geo;
-using OsmSharp.UI.Layers;
 using XLabs.Forms.Controls;
 using Color = Microsoft.Maui.Graphics.Color;
 using Colors = Microsoft.Maui.Graphics.Colors;

@@ -1,6 +1,5 @@
 using IxveTix.Controls;
 using IxveTix.Helpers;
-using DaldaDex.Api;
 using DaldaDex.Localization;
 using Microsoft.Maui.Devices;
 using Plugin.InAppBilling;

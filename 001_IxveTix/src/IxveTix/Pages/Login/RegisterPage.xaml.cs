@@ -6,7 +6,6 @@ using DaldaDex.Localization;
 using System.Reflection;
 using System.Xml.Linq;
 using XLabs.Platform.Device;
-using XLabs.Platform.Services.Media;
 
 namespace IxveTix.Pages.Login
 {

@@ -1,4 +1,3 @@
-using GisCore;
 using IxveTix;
 
 namespace IxveTix.Services.GeoLocation

@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
-using NmeaParser;
-using NmeaParser.Messages;
 using IxveTix.Services.GeoLocation;
 
 using XLabs.Platform.Services.Geolocation;
