@@ -1,0 +1,8 @@
+namespace DaldaDex.Headless;
+
+public static class Program
+{
+    public static void Main(string[] args)
+    {
+    }
+}
