@@ -249,7 +249,7 @@ namespace IxveTix
         {
           // A failed or empty response leaves the label showing the "downloading" text, but still
           // releases the loop.
-          if (args.Code == ResponseData.ResponseCode.Success && args.ContentStream != null)
+          if (args.Code == ResponseCode.OK && args.ContentStream != null)
           {
             int count = Feature.ParseCsvAndSaveList(args, themeLocalName);
 

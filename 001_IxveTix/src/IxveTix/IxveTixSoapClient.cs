@@ -150,12 +150,12 @@ namespace IxveTix
 
         protected override string GetActionUrl()
         {
-            return G4M_ACTION_URL;
+            return GARTATRO_ACTION_URL;
         }
 
         protected override string GetRequestUrl()
         {
-            return G4M_REQUEST_URL;
+            return GARTATRO_REQUEST_URL;
         }
     }
 }

@@ -758,7 +758,7 @@ namespace IxveTix
             {
                 // On any failure code the local data is left untouched and the list is not
                 // refreshed.
-                if (args.Code != ResponseCode.Success)
+                if (args.Code != ResponseCode.OK)
                     return;
                 List<Feature> featureList = Feature.ParseCsvList(args, theme);
                 // The sort happens before saveOrder, so the configured sort field decides the
@@ -833,7 +833,7 @@ namespace IxveTix
             // response arrives, which relies on the sequential wait below.
             geodl.GetFeaturesSinceDateStringMaxRecCompleted += (o, args) =>
             {
-                if (args.Code == ResponseCode.Success && args.ContentStream != null)
+                if (args.Code == ResponseCode.OK && args.ContentStream != null)
                 {
                     Feature.ParseCsvAndSaveList(args, themeLocalName);
                 }

@@ -188,7 +188,7 @@ namespace IxveTix {
             try {
                 if (this.menuLayout.State.IsGetInfo) {
                     string bgShowName = GlobalStorage.Config.GetBgMapThemeSelected().Attribute("Lyrs").Value;
-                    string gis4GetInfoUrl = "http://wms1.mapinfo.example/info.aspx?uid=" + GlobalStorage.Settings.GARTATROLogin + "&x=" + e.Postion.Longitude.ToString(Utils.EnCulture) + "&y=" + e.Postion.Latitude.ToString(Utils.EnCulture) + "&lyrs=" + bgShowName + "&z=" + mapControl.MapZoom.ToString(Utils.EnCulture);
+                    string gis4GetInfoUrl = "http://wms1.mapinfo.example/info.aspx?uid=" + GlobalStorage.Settings.G4MLogin + "&x=" + e.Postion.Longitude.ToString(Utils.EnCulture) + "&y=" + e.Postion.Latitude.ToString(Utils.EnCulture) + "&lyrs=" + bgShowName + "&z=" + mapControl.MapZoom.ToString(Utils.EnCulture);
                     DependencyService.Get<IURILauncher>().OpenUrl(gis4GetInfoUrl);
                     this.menuLayout.State.IsGetInfo = false;
                     return;
@@ -1758,7 +1758,7 @@ namespace IxveTix {
         void LoadConfig() {
             string lang = GlobalStorage.Settings.GetLanguageString();
 
-            LoginPage.LoadConfig( GlobalStorage.Settings.GARTATROLogin, GlobalStorage.Settings.GARTATROPassword, lang , (LoginResult isSuccess, Configuration configNew) => {
+            LoginPage.LoadConfig( GlobalStorage.Settings.G4MLogin, GlobalStorage.Settings.G4MPassword, lang , (LoginResult isSuccess, Configuration configNew) => {
                 Device.BeginInvokeOnMainThread(() => {
                     this.OnConfigChange(true);
                     if (GlobalStorage.Config.IsInAppLicence) InAppPurchasePage.CheckForPayment();

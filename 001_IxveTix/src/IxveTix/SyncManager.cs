@@ -206,7 +206,7 @@ namespace IxveTix{
         private int ProcessDownloadResponse(string themeTitle, string themeLocalName, ResponseData response)
         {
             int count = 0;
-            if (response.Code == ResultCode.Ok && response.ContentStream != null){
+            if (response.Code == ResponseCode.OK && response.ContentStream != null){
                 count = Feature.ParseCsvAndSaveList(response, themeLocalName);
             }
             return count;
@@ -223,7 +223,7 @@ namespace IxveTix{
             // One handler serves every feature; with the AutoResetEvent it turns each async call
             // into a blocking one, so this method has to run off the UI thread.
             wsClient.SaveOrUpdateFeatureStrCompleted += delegate(object o, ResponseData arg) {
-				if (arg.Code == ResultCode.Ok){
+				if (arg.Code == ResponseCode.OK){
 					isUploadOk = true;
 					// Отображение статуса сохранения с сервера
 					XDocument doc = XDocument.Parse(arg.Result);
@@ -323,7 +323,7 @@ namespace IxveTix{
             EventHandler<ResponseData>  handler = delegate(object o, ResponseData args){
                 // An image counts as saved only when the code is Ok and the result contains
                 // "true", in any case.
-                if (args.Code != ResultCode.Ok || !args.Result.ToLower().Contains("true")){
+                if (args.Code != ResponseCode.OK || !args.Result.ToLower().Contains("true")){
                     result = false;
                     if (!Debugger.IsAttached){
                         try{
@@ -430,7 +430,7 @@ namespace IxveTix{
             // The handler reads the shared themeName variable; this works because each request is
             // awaited with WaitOne before the loop assigns the next theme.
             wsClient.GetDeletedFeaturesSinceDateCompleted += delegate(object o, ResponseData args) {
-                if (args.Code == ResultCode.Ok && args.Result != null){
+                if (args.Code == ResponseCode.OK && args.Result != null){
                     // A result without ';' yields a single id, and an empty result yields one
                     // empty id.
                     foreach (string serverId in args.Result.Split(';')){
@@ -492,7 +492,7 @@ namespace IxveTix{
             {
                 GeoDropBoxSoapLient wsClient = new GeoDropBoxSoapLient();
             	wsClient.GetServerTimeCompleted += delegate(object o, ResponseData args) {
-                    if (args.Code == ResultCode.Ok)
+                    if (args.Code == ResponseCode.OK)
                         serverOffset = DateTime.Parse(args.Result, CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal) - DateTime.Now;
                 };
 
@@ -507,7 +507,7 @@ namespace IxveTix{
         {
 			GeoDropBoxSoapLient wsClient = new GeoDropBoxSoapLient();
 			wsClient.GetPosStatusXMLCompleted += delegate(object s, ResponseData args) {
-				if (args.Code == ResultCode.Ok){
+				if (args.Code == ResponseCode.OK){
 					XDocument doc = XDocument.Parse(args.Result);
 					var statusNode = doc.Descendants("status").FirstOrDefault();
 					if (statusNode != null){

@@ -32,7 +32,7 @@ public class UserSavedValuesFiles
     public bool Contains(string themeName)
     {
         for (var i = 0; i < savedFiles.Length; i++)
-            if (savedFiles[i].Contains(themeName))
+            if (this[i].Contains(themeName))
                 return true;
 
         return false;

@@ -91,15 +91,12 @@ namespace IxveTix.Controls.Search
 
 
         /// <summary>
-        /// Both language branches create the same GoogleSearcher; the instance is kept alive only
-        /// through whatever it subscribes to on _searchText.
+        /// The GoogleSearcher instance is kept alive only through whatever it subscribes to on
+        /// _searchText.
         /// </summary>
         void InitSearchHelper()
         {
-            if (GlobalStorage.Settings.Language == Language.RU)
-                new IxveTix.Model.Searchers.GoogleSearcher(_searchText, _map, _parrentPage);
-            else
-                new IxveTix.Model.Searchers.GoogleSearcher(_searchText, _map, _parrentPage);
+            new IxveTix.Model.Searchers.GoogleSearcher(_searchText, _map, _parrentPage);
         }
     }
 }

@@ -410,7 +410,7 @@ namespace IxveTix.Pages.Login
             dataSource.GetGIS4MConfigCompleted += (g4mSender, g4mArgs) =>
             {
                 // A reply that reports OK but has an empty body also counts as a server problem.
-                if (g4mArgs.Code == ResponseCode.RCOk && !string.IsNullOrEmpty(g4mArgs.Result))
+                if (g4mArgs.Code == ResponseCode.OK && !string.IsNullOrEmpty(g4mArgs.Result))
                 {
                     Configuration cfg = new Configuration(g4mArgs.Result);
                     if (cfg.IsLoginCodeOk)
