@@ -1,5 +1,3 @@
-global using IxveTix.Helpers;
-
 #region
 
 using System.IO;
