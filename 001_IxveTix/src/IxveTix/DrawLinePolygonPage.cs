@@ -82,7 +82,7 @@ namespace IxveTix
 
         public void Show(DrawLinePolygonMode mode)
         {
-            mapLayer = new LayerPrimitives(new WebMercator());
+            mapLayer = new LayerPrimitives(new OsmSharp.Math.Geo.Projections.WebMercator());
             this.mode = mode;
             helper.IsVisibleNotMapControls = false;
             helper.MapControlExtention.OnMapClick += OnMapClick;

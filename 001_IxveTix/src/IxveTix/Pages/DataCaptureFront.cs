@@ -475,7 +475,7 @@ namespace IxveTix.Pages
                 this._regThemeLineTitle = _lineThemeDCAttrs.Attribute("Title")?.Value;
 
                 //Layer line
-                _lineLayer = new LayerPrimitives(new WebMercator());
+                _lineLayer = new LayerPrimitives(new OsmSharp.Math.Geo.Projections.WebMercator());
                 mainPageHelper.MapControlExtention.Map.AddLayer(_lineLayer);
             }
         }
