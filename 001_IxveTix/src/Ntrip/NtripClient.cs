@@ -231,15 +231,17 @@ namespace Ntrip
             Task.Run(async () =>
             {
                 byte[] Buffer = new byte[BufferSize];
+                // A restart replaces the socket; the threads of the old one then end.
+                var socket = this.currentSocket;
 
-                while (this.isActive)
+                while (this.isActive && socket == this.currentSocket)
                 {
                     try
                     {
                         while (this.isActive && this.currentSocket != null && this.currentSocket.Available == 0)
                             System.Threading.Thread.Sleep(100);
 
-                        if (this.isActive)
+                        if (this.isActive && socket == this.currentSocket)
                         {
 
                             int bytesAvilable = this.currentSocket.Available;
@@ -265,7 +267,8 @@ namespace Ntrip
         {
             Task.Run(async () =>
             {
-                while (this.isActive)
+                var socket = this.currentSocket;
+                while (this.isActive && socket == this.currentSocket)
                 {
                     string data = "";
 

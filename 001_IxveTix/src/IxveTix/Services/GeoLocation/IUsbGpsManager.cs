@@ -1,0 +1,9 @@
+namespace IxveTix.Services.GeoLocation
+{
+    /// <summary>
+    /// External GPS receiver on USB, given by the platform.
+    /// </summary>
+    public interface IUsbGpsManager : IExternalGpsManager
+    {
+    }
+}
