@@ -17,10 +17,10 @@ namespace Plugin.BLE
     }
 
     /// <summary>
-    /// The simulated receiver. It is found by a scan only while the environment variable
-    /// HEADLESS_BLE_NMEA names an NMEA file; once updates are started it sends the file line by
-    /// line, repeating, one line every HEADLESS_BLE_NMEA_INTERVAL ms (default 250). The bytes the
-    /// app writes to it (RTCM corrections, commands) are kept in Received.
+    /// The simulated receiver. It is found by a scan only while NmeaFile names an NMEA file; once
+    /// updates are started it sends the file line by line (one line per notification), over and
+    /// over, pausing GgaPause after each GGA sentence. The bytes the app writes to it (RTCM
+    /// corrections, commands) are kept in Received.
     /// </summary>
     public class SimulatedReceiver : IDevice
     {
@@ -42,7 +42,15 @@ namespace Plugin.BLE
         /// </summary>
         public List<byte> Received => write.Written;
 
-        internal static string NmeaFile => Environment.GetEnvironmentVariable("HEADLESS_BLE_NMEA");
+        /// <summary>
+        /// The NMEA file the receiver plays; null: no receiver is found.
+        /// </summary>
+        public static string NmeaFile { get; set; }
+
+        /// <summary>
+        /// Pause after each GGA sentence, i.e. one fix per GgaPause.
+        /// </summary>
+        public static TimeSpan GgaPause { get; set; } = TimeSpan.FromSeconds(1);
 
         SimulatedReceiver()
         {
@@ -63,16 +71,14 @@ namespace Plugin.BLE
         void StartPlaying()
         {
             Stop();
-            var lines = File.ReadAllLines(NmeaFile).Where(l => l.Trim().Length > 0).ToArray();
-            if (!int.TryParse(Environment.GetEnvironmentVariable("HEADLESS_BLE_NMEA_INTERVAL"), out var interval))
-                interval = 250;
+            var lines = File.ReadAllLines(NmeaFile).Select(l => l.Trim()).Where(l => l.Length > 0).ToArray();
             var cts = playing = new CancellationTokenSource();
             Task.Run(async () =>
             {
                 for (int i = 0; !cts.IsCancellationRequested; i = (i + 1) % lines.Length)
                 {
-                    notify.Notify(System.Text.Encoding.ASCII.GetBytes(lines[i].Trim() + "\r\n"));
-                    await Task.Delay(interval);
+                    notify.Notify(System.Text.Encoding.ASCII.GetBytes(lines[i] + "\r\n"));
+                    await Task.Delay(lines[i].Length > 6 && lines[i].Substring(3, 3) == "GGA" ? GgaPause : TimeSpan.FromMilliseconds(10));
                 }
             });
         }
