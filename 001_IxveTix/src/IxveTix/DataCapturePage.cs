@@ -89,7 +89,6 @@ namespace IxveTix
 
 		void DataCapturePage_Disappearing (object sender, EventArgs e)
 		{
-			MessagingCenter.Unsubscribe<string[]>(this, "Select");
 		}
 
 		List<string> poiIds;
@@ -1618,7 +1617,7 @@ namespace IxveTix
 				if (isMultiEdit && !e.HasChangedValue) {
 					return string.Empty;
 				}
-				return e.Date.ToString ("yyyy-MM-dd");
+				return e.Date?.ToString ("yyyy-MM-dd");
 			}
 
 			if (pair.Value is CustomListPicker) {

@@ -8,7 +8,7 @@ using System.Linq;
 using System.Text;
 using System.Xml.Linq;
 using Microsoft.Maui.Controls;
-using Microsoft.Maui.Controls.Compatibility;
+using Constraint = Microsoft.Maui.Controls.Compatibility.Constraint;
 using Microsoft.Maui.Devices;
 using Microsoft.Maui.Graphics;
 using Application = Microsoft.Maui.Controls.Application;

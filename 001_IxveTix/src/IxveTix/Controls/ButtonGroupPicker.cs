@@ -137,7 +137,7 @@ namespace IxveTix.Controls
 
                 // The icon sits 8 from the left and is vertically centred (Y proportional 0.5), so
                 // the button's left padding grows to 30 to keep text clear of it.
-                AbsoluteLayout.SetLayoutBounds(image, new Rect(new Point(8, 0.5), new Size(16, 16)));
+                AbsoluteLayout.SetLayoutBounds(image, new Rect(new Microsoft.Maui.Graphics.Point(8, 0.5), new Size(16, 16)));
                 AbsoluteLayout.SetLayoutFlags(image, AbsoluteLayoutFlags.YProportional);
                 layout.Children.Add(image);
                 button.Padding = new Thickness(30, 6, 8, 6);

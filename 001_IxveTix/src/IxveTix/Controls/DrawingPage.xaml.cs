@@ -15,6 +15,7 @@ using Microsoft.Maui.Media;
 using Microsoft.Maui;
 using Microsoft.Maui.ApplicationModel;
 using Microsoft.Maui.Graphics.Skia;
+using IImage = Microsoft.Maui.Graphics.IImage;
 
 namespace IxveTix.Controls;
 

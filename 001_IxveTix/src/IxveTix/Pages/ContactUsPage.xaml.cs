@@ -2,6 +2,7 @@ using CommunityToolkit.Maui.Extensions;
 using CommunityToolkit.Maui.Views;
 using Microsoft.Maui.Controls.Xaml;
 using IxveTix;
+using DaldaDex;
 using IxveTix.Controls;
 using IxveTix.Helpers;
 using DaldaDex.Localization;

@@ -411,7 +411,7 @@ namespace IxveTix.Pages
             }
             else
             {
-                return DataCapturePage.GetValueOfControl(pair);
+                return DataCapturePage.GetValueOfControl(pair, false);
             }
         }
 
@@ -536,7 +536,7 @@ namespace IxveTix.Pages
                 Theme = _pathRegThemeLine,
                 Updated = 3,
                 Id = id,
-                Position = DrawLinePolygonPage.GetGmlLinearRing(points),
+                Position = DrawLinePolygonPage.GetGmlLinearRing(points, true),
                 LatMax = box.MaxLat,
                 LatMin = box.MinLat,
                 LonMax = box.MaxLon,

@@ -121,7 +121,7 @@ namespace IxveTix.Pages
         {
             try
             {
-                var folder = Path.Combine(DependencyService.Get<IFileSaveLoad>().GetExternalFolder(), "g4m", "gps-log.txt");
+                var folder = System.IO.Path.Combine(DependencyService.Get<IFileSaveLoad>().GetExternalFolder(), "g4m", "gps-log.txt");
                 if (File.Exists(folder))
                 {
                     var logText = File.ReadAllText(folder);
