@@ -1,4 +1,5 @@
 using CommunityToolkit.Maui.Views;
+using IxveTix.Helpers;
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Devices;
 using Microsoft.Maui.Layouts;
@@ -382,7 +383,7 @@ namespace IxveTix
           {
             string url = urlTemplate.Replace("{x}", tile.X.ToString()).Replace("{y}", tile.Y.ToString()).Replace("{z}", tile.Zoom.ToString());
 
-            string fileName = Path.Combine("cache", directory) + "\\" + url.GetHashCode() + ".cache";
+            string fileName = Path.Combine("cache", directory) + "\\" + url.GetStableHashCode() + ".cache";
             Stream fileStream = fileSaveLoad.OpenFile(fileName);
             // A tile whose cache file already has data is skipped. A rerun therefore only fetches
             // missing tiles, and a tile that failed earlier (left empty) is tried again.

@@ -241,7 +241,7 @@ namespace IxveTix
 					try
 					{
 						//check local cach
-						var tKey = item.Url.GetHashCode().ToString() + "_" + maxSize.ToString();
+						var tKey = item.Url.GetStableHashCode().ToString() + "_" + maxSize.ToString();
 						var tStream = fileManager.OpenFile("thumb/" + tKey);
 
 						if (tStream != null && tStream.Length != 0)

@@ -630,7 +630,7 @@ namespace IxveTix
         public void OnPoiChanged(PoiChangedArgs args)
         {
             Refresh(true);
-            if (args.Type == PoiChangedType.Updated)
+            if (args.Type == PoiChangedType.Changed)
             {
                 this.UpdateStatusTimestamp(args.NewData, args.OldData);
             }

@@ -93,7 +93,7 @@ public partial class DrawingPage : ContentPage
         {
             IImage image = null;
 
-            if (backgroundImage.Type == ImageType.HttpResource)
+            if (backgroundImage.Type == ImageItem.TYPE_SERVER)
             {
                 var client = new System.Net.Http.HttpClient();
                 // The download is kept in a file so that saving can decode the image again at full

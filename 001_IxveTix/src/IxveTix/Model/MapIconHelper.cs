@@ -77,7 +77,7 @@ namespace IxveTix.Model
                     var picUrlMap = _pictureMap[i];
                     // GetIcon, GetIconV2 and GetIconStream must build this file name the same way
                     // to find the cached file.
-                    var url = "piccache/" + picUrlMap.Url.GetHashCode().ToString();
+                    var url = "piccache/" + picUrlMap.Url.GetStableHashCode().ToString();
                     var fstream = _fileManager.OpenFile(url);
                     // A file that already has content counts as cached and is not downloaded
                     // again.
@@ -145,7 +145,7 @@ namespace IxveTix.Model
                 {
                     return picRes.IconData;
                 }
-                var url = "piccache/" + picRes.Url.GetHashCode().ToString();
+                var url = "piccache/" + picRes.Url.GetStableHashCode().ToString();
                 if (!_fileManager.IsFileExists(url))
                 {
                     return null;
@@ -182,7 +182,7 @@ namespace IxveTix.Model
                     {
                         return picRes.IconData;
                     }
-                    var url = "piccache/" + picRes.Url.GetHashCode().ToString();
+                    var url = "piccache/" + picRes.Url.GetStableHashCode().ToString();
                     if (!_fileManager.IsFileExists(url))
                     {
                         return null;
@@ -207,7 +207,7 @@ namespace IxveTix.Model
         public Stream GetIconStream(string name)
         {
             var picRes = _pictureMap.Where(p => p.Name == name).FirstOrDefault();
-            var url = "piccache/" + picRes.Url.GetHashCode().ToString();
+            var url = "piccache/" + picRes.Url.GetStableHashCode().ToString();
             if (!_fileManager.IsFileExists(url))
             {
                 return null;

@@ -393,7 +393,7 @@ public partial class OfflineDataManagerPage : ContentPage
                 {
                     var tile = tiles.Current;
                     string url = urlTemplate.Replace("{x}", tile.X.ToString()).Replace("{y}", tile.Y.ToString()).Replace("{z}", tile.Zoom.ToString());
-                    string fileName = System.IO.Path.Combine("cache", directory) + "\\" + url.GetHashCode().ToString() + ".cache";
+                    string fileName = System.IO.Path.Combine("cache", directory) + "\\" + url.GetStableHashCode().ToString() + ".cache";
                     var fileStream = fileSaveLoad.OpenFile(fileName);
 
                     // A file that already has content is skipped without a request. It still

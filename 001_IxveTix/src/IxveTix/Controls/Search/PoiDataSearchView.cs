@@ -147,7 +147,7 @@ namespace IxveTix.Controls.Search
                 {
                     // Lines use the first coordinate of their last segment; other shapes use the
                     // bounding-box centre.
-                    if (Feature.GeoType == (int)OsmGeoType.Line)
+                    if (Feature.GeoType == (int)GeometryType.Line)
                     {
                         var l = new Line(XElement.Parse(Feature.Position));
                         return l.Coordinate.Last().FirstOrDefault();
