@@ -20,6 +20,13 @@ namespace IxveTix.Controls
             this.WidthRequest = 50;
             this.HeightRequest = 50;
             this.Drawable = this;
+            // The sensor runs only while the view is on screen.
+            this.Loaded += CompassView_Loaded;
+            this.Unloaded += CompassView_Unloaded;
+        }
+
+        private void CompassView_Loaded(object sender, EventArgs e)
+        {
             if (Compass.Default.IsSupported)
             {
                 Compass.Default.ReadingChanged += Compass_ReadingChanged;
@@ -27,6 +34,15 @@ namespace IxveTix.Controls
                 {
                     Compass.Default.Start(SensorSpeed.UI);
                 }
+            }
+        }
+
+        private void CompassView_Unloaded(object sender, EventArgs e)
+        {
+            if (Compass.Default.IsSupported)
+            {
+                Compass.Default.ReadingChanged -= Compass_ReadingChanged;
+                Compass.Default.Stop();
             }
         }
 

@@ -1,3 +1,5 @@
+using Microsoft.Maui.Layouts;
+
 namespace IxveTix.Controls;
 
 /// <summary>
