@@ -21,7 +21,7 @@ namespace IxveTix
         /// </summary>
         public static async Task<BaseResponse<string>> SendCrashReport(SaveCrash crash)
         {
-            return await MakeRequest<string>(@"https://api.example/api/errorHandle/saveCrash",
+            return await MakeRequest<string>(ServiceUrls.Resolve(@"https://api.example/api/errorHandle/saveCrash"),
             JObject.FromObject(crash));
         }
         static async Task<BaseResponse<T>> MakeRequest<T>(string url, JToken body, Method method = Method.POST)

@@ -61,7 +61,7 @@ namespace IxveTix
 
             try
             {
-                var response = await client.PostAsync(GetRequestUrl(), httpContent);
+                var response = await client.PostAsync(ServiceUrls.Resolve(GetRequestUrl()), httpContent);
 
                 if (response.IsSuccessStatusCode)
                 {
@@ -118,7 +118,7 @@ namespace IxveTix
         {
             var isRunning = true;
 
-            HttpWebRequest request = WebRequest.CreateHttp(this.GetRequestUrl());
+            HttpWebRequest request = WebRequest.CreateHttp(ServiceUrls.Resolve(this.GetRequestUrl()));
             request.ContentType = "text/xml; charset=utf-8";
 
             string strSoapAction = this.GetActionUrl();

@@ -113,7 +113,7 @@ namespace IxveTix
 				//import from server
 				var gdropbox = GlobalStorage.Config.GetGDropBoxThemeByName(this.ThemeName);
 
-                string url = "https://ws.fieldgis.example/geodropbox/getimg.ashx?user="
+                string url = ServiceUrls.Resolve("https://ws.fieldgis.example/geodropbox/getimg.ashx?user=")
 					+ gdropbox.Attribute("GDBUserName").Value + "&pw=" 
 					+ gdropbox.Attribute("GDBPW").Value + "&theme="
 					+ this.ThemeName + "&id=" + this.ServerPoiId + "&num=";

@@ -23,7 +23,7 @@ public class DawaSearcher : SearchHelper
         var adgangsadresseid = placeList[(string)e.SelectedItem];
         if (adgangsadresseid.Equals(string.Empty)) return;
 
-        var request = WebRequest.CreateHttp($"http://dawa.aws.dk/adresser/{adgangsadresseid}");
+        var request = WebRequest.CreateHttp(ServiceUrls.Resolve($"http://dawa.aws.dk/adresser/{adgangsadresseid}"));
         request.BeginGetResponse(iar =>
         {
             try
@@ -67,7 +67,7 @@ public class DawaSearcher : SearchHelper
 
         var request =
             WebRequest.CreateHttp(
-                $"http://dawa.aws.dk/autocomplete?q={_searchEntry.Text}&type=adresse&fuzzy=");
+                ServiceUrls.Resolve($"http://dawa.aws.dk/autocomplete?q={_searchEntry.Text}&type=adresse&fuzzy="));
         request.BeginGetResponse(iar =>
         {
             var response = (HttpWebRequest)iar.AsyncState;

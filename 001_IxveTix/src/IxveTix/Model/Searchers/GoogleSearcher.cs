@@ -23,7 +23,7 @@ public class GoogleSearcher : SearchHelper
         var placeId = placeList[(string)e.SelectedItem];
         var request =
             WebRequest.CreateHttp(
-                $"https://maps.googleapis.com/maps/api/place/details/xml?placeid={placeId}&key=YOUR_GOOGLE_API_KEY");
+                ServiceUrls.Resolve($"https://maps.googleapis.com/maps/api/place/details/xml?placeid={placeId}&key=YOUR_GOOGLE_API_KEY"));
         request.BeginGetResponse(iar =>
         {
             var response = (HttpWebRequest)iar.AsyncState;
@@ -52,7 +52,7 @@ public class GoogleSearcher : SearchHelper
 
         var request =
             WebRequest.CreateHttp(
-                $"https://maps.googleapis.com/maps/api/place/autocomplete/xml?input={_searchEntry.Text}&types=address&key=YOUR_GOOGLE_API_KEY");
+                ServiceUrls.Resolve($"https://maps.googleapis.com/maps/api/place/autocomplete/xml?input={_searchEntry.Text}&types=address&key=YOUR_GOOGLE_API_KEY"));
         request.BeginGetResponse(iar =>
         {
             var response = (HttpWebRequest)iar.AsyncState;

@@ -44,7 +44,7 @@ namespace DaldaDex.Services.GeoLocation.Helpers
                 // cultures still send dots, for example 12,5 becomes 12.5.
                 link += $"POINT({longitude.ToString().Replace(',', '.')} {latitude.ToString().Replace(',', '.')})";
                 var request = new HttpClient();
-                var response = await request.GetStringAsync(link);
+                var response = await request.GetStringAsync(ServiceUrls.Resolve(link));
                 var jobj = JObject.Parse(response);
                 double altitude = (double)jobj["HentKoterRespons"]["data"][0]["kote"];
                 return altitude;
@@ -58,7 +58,7 @@ namespace DaldaDex.Services.GeoLocation.Helpers
             {
                 var link = $"https://maps.googleapis.com/maps/api/elevation/json?locations={latitude.ToString(CultureInfo.InvariantCulture)},{longitude.ToString(CultureInfo.InvariantCulture)}&key=YOUR_API_KEY";
                 var request = new HttpClient();
-                var response = await request.GetStringAsync(link);
+                var response = await request.GetStringAsync(ServiceUrls.Resolve(link));
                 var jobj = JObject.Parse(response);
                 double altitude = (double)jobj["results"][0]["elevation"];
                 return altitude;
