@@ -202,12 +202,13 @@ namespace HeadlessPlatform
         public void Dispose() => Stop();
 
         /// <summary>
-        /// Runs the test in a process of its own, since the app keeps state in statics that do not
-        /// start twice. The test must capture nothing (a static lambda); its failure is rethrown
-        /// here with what the process printed.
+        /// Runs the test with the arguments in a process of its own, since the app keeps state in
+        /// statics that do not start twice. The test must capture nothing (a static lambda); its
+        /// failure is rethrown here with what the process printed.
         /// </summary>
-        public static void RunInOwnProcess(Action test, int timeoutSeconds = 180)
+        public static void RunInOwnProcess(Action<string[]> test, params string[] args)
         {
+            const int timeoutSeconds = 180;
             var method = test.Method;
             if (method.DeclaringType.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic).Any())
                 throw new ArgumentException("The test must capture nothing.");
@@ -220,7 +221,7 @@ namespace HeadlessPlatform
                 RedirectStandardInput = true,
             };
             foreach (var arg in new[] { "exec", "--runtimeconfig", Path.Combine(folder, name + ".runtimeconfig.json"), "--depsfile", Path.Combine(folder, name + ".deps.json"),
-                Path.Combine(folder, "DaldaDex.Headless.dll"), "--test", method.DeclaringType.Assembly.Location, method.DeclaringType.FullName, method.Name })
+                Path.Combine(folder, "DaldaDex.Headless.dll"), "--test", method.DeclaringType.Assembly.Location, method.DeclaringType.FullName, method.Name }.Concat(args))
                 start.ArgumentList.Add(arg);
             using var process = Process.Start(start);
             var output = new System.Text.StringBuilder();
@@ -241,16 +242,17 @@ namespace HeadlessPlatform
 
         /// <summary>
         /// The other side of RunInOwnProcess: runs the test method named by the arguments
-        /// (assembly path, type, method) and ends the process with 0 when it passed.
+        /// (assembly path, type, method, then the test's arguments) and ends the process with 0
+        /// when it passed.
         /// </summary>
-        public static void RunTest(string assemblyPath, string typeName, string methodName)
+        public static void RunTest(string[] args)
         {
             int code = 0;
             try
             {
-                var type = Assembly.LoadFrom(assemblyPath).GetType(typeName, true);
-                var method = type.GetMethod(methodName, BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic);
-                method.Invoke(method.IsStatic ? null : Activator.CreateInstance(type, true), null);
+                var type = Assembly.LoadFrom(args[0]).GetType(args[1], true);
+                var method = type.GetMethod(args[2], BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic);
+                method.Invoke(method.IsStatic ? null : Activator.CreateInstance(type, true), new object[] { args.Skip(3).ToArray() });
             }
             catch (TargetInvocationException e)
             {

@@ -12,9 +12,9 @@ public static class Program
 {
     public static void Main(string[] args)
     {
-        if (args.Length == 4 && args[0] == "--test")
+        if (args.FirstOrDefault() == "--test")
         {
-            HeadlessApp.RunTest(args[1], args[2], args[3]);
+            HeadlessApp.RunTest(args.Skip(1).ToArray());
             return;
         }
 

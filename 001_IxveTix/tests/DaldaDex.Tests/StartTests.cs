@@ -1,0 +1,74 @@
+using System.Net;
+using System.Net.Sockets;
+using DaldaDex.Headless;
+using DaldaDex.Localization;
+using HeadlessPlatform;
+using IxveTix;
+using IxveTix.Helpers;
+using IxveTix.Pages;
+using Xunit;
+
+namespace DaldaDex.Tests;
+
+/// <summary>
+/// Jobs 1 and 2: the start and the onboarding. Each start runs in a process of its own, since the
+/// app's statics (GlobalStorage above all) hold the first data folder they read.
+/// </summary>
+[Collection("App")]
+public class StartTests
+{
+    static readonly TimeSpan Wait = TimeSpan.FromSeconds(30);
+
+    /// <summary>A loopback address nothing listens on: the start reaches no other address.</summary>
+    static string LocalUrl()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        return $"http://127.0.0.1:{port}";
+    }
+
+    /// <summary>The main page is shown and, with no config saved, the login selection over it.</summary>
+    static void WaitForLoginSelectionOverMainPage(HeadlessApp app)
+    {
+        app.WaitFor(() => app.TopPage is LoginSelectPage && app.TopPage.Navigation.NavigationStack.OfType<MainPage>().Any(), Wait);
+    }
+
+    [Fact]
+    public void OnboardingStartSavesTheFlagAndShowsTheMainPage()
+    {
+        HeadlessApp.RunInOwnProcess(static args =>
+        {
+            using var app = Program.Start(Directory.CreateTempSubdirectory().FullName, LocalUrl());
+            app.WaitFor(() => app.TopPage is OnboardingPage, Wait);
+
+            app.Tap(TextResource.OnboardStartWorking);
+
+            WaitForLoginSelectionOverMainPage(app);
+            Assert.True(GlobalStorage.Settings.IsAppNotFirstTime);
+            Assert.DoesNotContain(app.TopPage.Navigation.NavigationStack, p => p is OnboardingPage);
+        });
+    }
+
+    [Fact]
+    public void FirstStartShowsOnboardingAndALaterStartGoesToTheMainPage()
+    {
+        var folder = Directory.CreateTempSubdirectory().FullName;
+        HeadlessApp.RunInOwnProcess(static args =>
+        {
+            using var app = Program.Start(args[0], LocalUrl());
+            app.WaitFor(() => app.TopPage is OnboardingPage, Wait);
+            app.Tap(TextResource.OnboardStartWorking);
+            app.WaitFor(() => app.TopPage is MainPage || app.TopPage is LoginSelectPage, Wait);
+        }, folder);
+
+        HeadlessApp.RunInOwnProcess(static args =>
+        {
+            using var app = Program.Start(args[0], LocalUrl());
+
+            WaitForLoginSelectionOverMainPage(app);
+            Assert.DoesNotContain(Screen.Log, line => line.Contains(nameof(OnboardingPage)));
+        }, folder);
+    }
+}
