@@ -54,10 +54,11 @@ namespace HeadlessPlatform
             ((DaldaDex.App)Application).OnCloseAppRequest += (s, e) => exited.TrySetResult(true);
 
             // What a platform does as pages and views enter the screen: pages get a handler, a map
-            // control gets its native map view.
+            // control gets its native map view. A navigation page keeps none: with one it would wait
+            // for a native navigation that never comes.
             Application.DescendantAdded += (s, e) =>
             {
-                if (e.Element is Page page)
+                if (e.Element is Page page && page is not NavigationPage)
                 {
                     Screen.Show($"push {page.GetType().Name} \"{page.Title}\"");
                     if (page.Handler == null)
@@ -75,7 +76,7 @@ namespace HeadlessPlatform
             };
             Application.DescendantRemoved += (s, e) =>
             {
-                if (e.Element is Page page)
+                if (e.Element is Page page && page is not NavigationPage)
                     Screen.Show($"pop {page.GetType().Name} \"{page.Title}\"");
             };
 

@@ -58,6 +58,7 @@ namespace HeadlessPlatform
             SetEssential(typeof(MediaPicker), "SetDefault", new Camera());
             SetEssential(typeof(DeviceDisplay), "SetCurrent", new Display());
             SetEssential(typeof(Browser), "SetDefault", new Launcher());
+            SetEssential(typeof(Microsoft.Maui.Devices.Sensors.Compass), "SetDefault", new NoCompass());
 
             DependencyService.RegisterSingleton<IFileSaveLoad>(new FileSaveLoad());
             DependencyService.RegisterSingleton<ISQLite>(new Sqlite());
@@ -71,7 +72,7 @@ namespace HeadlessPlatform
             DependencyService.RegisterSingleton<IBgTask>(new BgTask());
             DependencyService.RegisterSingleton<IPermissionManager>(new PermissionManager());
             DependencyService.RegisterSingleton<IApplicationHelper>(new ApplicationHelper());
-            DependencyService.RegisterSingleton<IGeolocator>(HeadlessGps.Phone);
+            DependencyService.RegisterSingleton<IGeolocator>(HeadlessGps.Current);
             DependencyService.RegisterSingleton<IBtGpsManager>(new ReplayGpsManager("Bluetooth GPS"));
             DependencyService.RegisterSingleton<IUsbGpsManager>(new ReplayGpsManager("USB GPS"));
             DependencyService.RegisterSingleton<IWifiGpsManager>(new WifiGpsManager());

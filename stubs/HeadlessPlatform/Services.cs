@@ -4,9 +4,11 @@
 using DaldaDex.Services.Media;
 using IxveTix;
 using IxveTix.Controls;
+using IxveTix.Helpers;
 using IxveTix.Services;
 using Microsoft.Maui.ApplicationModel;
 using Microsoft.Maui.Devices;
+using Microsoft.Maui.Devices.Sensors;
 using Microsoft.Maui.Media;
 using Microsoft.Maui.Storage;
 using SkiaSharp;
@@ -207,10 +209,31 @@ namespace HeadlessPlatform
         public Task<FileResult> CaptureVideoAsync(MediaPickerOptions options = null) => Task.FromResult<FileResult>(null);
     }
 
+    /// <summary>The phone has no compass.</summary>
+    public class NoCompass : ICompass
+    {
+        public bool IsSupported => false;
+        public bool IsMonitoring => false;
+        public void Start(SensorSpeed sensorSpeed) => throw new FeatureNotSupportedException();
+        public void Start(SensorSpeed sensorSpeed, bool applyLowPassFilter) => throw new FeatureNotSupportedException();
+        public void Stop() { }
+        public event EventHandler<CompassChangedEventArgs> ReadingChanged { add { } remove { } }
+    }
+
     /// <summary>A background task: the action on a worker thread.</summary>
     public class BgTask : IBgTask
     {
-        public void Start(Action action) => new Thread(() => action()) { IsBackground = true, Name = "BgTask" }.Start();
+        public void Start(Action action) => new Thread(() =>
+        {
+            try
+            {
+                action();
+            }
+            catch (Exception e)
+            {
+                Screen.Show("error: " + e);
+            }
+        }) { IsBackground = true, Name = "BgTask" }.Start();
     }
 
     /// <summary>The permission dialog: Bluetooth is granted.</summary>

@@ -1,6 +1,5 @@
 using System.Net;
 using System.Net.Sockets;
-using DaldaDex.Headless;
 using DaldaDex.Localization;
 using HeadlessPlatform;
 using IxveTix;
@@ -40,7 +39,7 @@ public class StartTests
     {
         HeadlessApp.RunInOwnProcess(static args =>
         {
-            using var app = Program.Start(Directory.CreateTempSubdirectory().FullName, LocalUrl());
+            using var app = Headless.Program.Start(Directory.CreateTempSubdirectory().FullName, LocalUrl());
             app.WaitFor(() => app.TopPage is OnboardingPage, Wait);
 
             app.Tap(TextResource.OnboardStartWorking);
@@ -57,7 +56,7 @@ public class StartTests
         var folder = Directory.CreateTempSubdirectory().FullName;
         HeadlessApp.RunInOwnProcess(static args =>
         {
-            using var app = Program.Start(args[0], LocalUrl());
+            using var app = Headless.Program.Start(args[0], LocalUrl());
             app.WaitFor(() => app.TopPage is OnboardingPage, Wait);
             app.Tap(TextResource.OnboardStartWorking);
             app.WaitFor(() => app.TopPage is MainPage || app.TopPage is LoginSelectPage, Wait);
@@ -65,7 +64,7 @@ public class StartTests
 
         HeadlessApp.RunInOwnProcess(static args =>
         {
-            using var app = Program.Start(args[0], LocalUrl());
+            using var app = Headless.Program.Start(args[0], LocalUrl());
 
             WaitForLoginSelectionOverMainPage(app);
             Assert.DoesNotContain(Screen.Log, line => line.Contains(nameof(OnboardingPage)));
