@@ -12,6 +12,22 @@ namespace HeadlessPlatform
         protected override object CreatePlatformView() => new object();
     }
 
+    /// <summary>
+    /// A navigation page's handler: each navigation it is asked for is done at once, as the
+    /// native navigation would end.
+    /// </summary>
+    public class HeadlessNavigationHandler : ViewHandler<IStackNavigationView, object>
+    {
+        static readonly CommandMapper<IStackNavigationView, HeadlessNavigationHandler> Commands = new CommandMapper<IStackNavigationView, HeadlessNavigationHandler>(ViewCommandMapper)
+        {
+            [nameof(IStackNavigation.RequestNavigation)] = (handler, view, request) => view.NavigationFinished(((NavigationRequest)request).NavigationStack),
+        };
+
+        public HeadlessNavigationHandler() : base(ViewMapper, Commands) { }
+
+        protected override object CreatePlatformView() => new object();
+    }
+
     /// <summary>The window's handler: with it the window's alert manager reaches the answers.</summary>
     public class HeadlessWindowHandler : ElementHandler<IWindow, object>
     {

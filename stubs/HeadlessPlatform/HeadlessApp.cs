@@ -54,16 +54,16 @@ namespace HeadlessPlatform
             ((DaldaDex.App)Application).OnCloseAppRequest += (s, e) => exited.TrySetResult(true);
 
             // What a platform does as pages and views enter the screen: pages get a handler, a map
-            // control gets its native map view. A navigation page keeps none: with one it would wait
-            // for a native navigation that never comes.
+            // control gets its native map view.
             Application.DescendantAdded += (s, e) =>
             {
-                if (e.Element is Page page && page is not NavigationPage)
+                if (e.Element is Page page)
                 {
-                    Screen.Show($"push {page.GetType().Name} \"{page.Title}\"");
+                    if (page is not NavigationPage)
+                        Screen.Show("push " + Describe(page));
                     if (page.Handler == null)
                     {
-                        var handler = new HeadlessViewHandler();
+                        var handler = page is NavigationPage ? (IViewHandler)new HeadlessNavigationHandler() : new HeadlessViewHandler();
                         handler.SetMauiContext(context);
                         page.Handler = handler;
                     }
@@ -77,7 +77,7 @@ namespace HeadlessPlatform
             Application.DescendantRemoved += (s, e) =>
             {
                 if (e.Element is Page page && page is not NavigationPage)
-                    Screen.Show($"pop {page.GetType().Name} \"{page.Title}\"");
+                    Screen.Show("pop " + Describe(page));
             };
 
             Window = (Window)((IApplication)Application).CreateWindow(null);
@@ -91,6 +91,10 @@ namespace HeadlessPlatform
 
             Geolocator.Instance.LocationGranted();
         }
+
+        /// <summary>A page by its type and title; a popup's page by the popup's type.</summary>
+        static string Describe(Page page) =>
+            page is ContentPage { Content: CommunityToolkit.Maui.Views.Popup popup } ? "popup " + popup.GetType().Name : $"{page.GetType().Name} \"{page.Title}\"";
 
         /// <summary>The page on top: the last modal page, else the navigation page's current one.</summary>
         public Page TopPage => ui.Invoke(() =>
