@@ -17,7 +17,6 @@ namespace HeadlessPlatform
         readonly TaskCompletionSource<bool> exited = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
         bool stopped;
 
-        public MauiApp MauiApp { get; private set; }
         public Application Application { get; private set; }
         public Window Window { get; private set; }
 
@@ -45,9 +44,9 @@ namespace HeadlessPlatform
 
         void Create(Func<MauiApp> createMauiApp)
         {
-            MauiApp = createMauiApp();
-            var context = new MauiContext(MauiApp.Services);
-            Application = (Application)MauiApp.Services.GetRequiredService<IApplication>();
+            var services = createMauiApp().Services;
+            var context = new MauiContext(services);
+            Application = (Application)services.GetRequiredService<IApplication>();
             var appHandler = new HeadlessApplicationHandler(() => exited.TrySetResult(true));
             appHandler.SetMauiContext(context);
             Application.Handler = appHandler;
@@ -223,7 +222,6 @@ namespace HeadlessPlatform
             {
                 RedirectStandardOutput = true,
                 RedirectStandardError = true,
-                RedirectStandardInput = true,
             };
             foreach (var arg in new[] { "exec", "--runtimeconfig", Path.Combine(folder, name + ".runtimeconfig.json"), "--depsfile", Path.Combine(folder, name + ".deps.json"),
                 Path.Combine(folder, "DaldaDex.Headless.dll"), "--test", method.DeclaringType.Assembly.Location, method.DeclaringType.FullName, method.Name }.Concat(args))
@@ -234,7 +232,6 @@ namespace HeadlessPlatform
             process.ErrorDataReceived += (s, e) => { lock (output) output.AppendLine(e.Data); };
             process.BeginOutputReadLine();
             process.BeginErrorReadLine();
-            process.StandardInput.Close();
             if (!process.WaitForExit(timeoutSeconds * 1000))
             {
                 process.Kill(true);

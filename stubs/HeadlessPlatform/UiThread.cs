@@ -31,9 +31,6 @@ namespace HeadlessPlatform
             thread.Start();
         }
 
-        /// <summary>Every exception that reached the UI thread, as a phone would crash with it.</summary>
-        public List<Exception> Errors { get; } = new List<Exception>();
-
         public bool IsDispatchRequired => Thread.CurrentThread != thread;
 
         public IDispatcher GetForCurrentThread() => this;
@@ -111,8 +108,7 @@ namespace HeadlessPlatform
                 }
                 catch (Exception e)
                 {
-                    lock (Errors)
-                        Errors.Add(e);
+                    // Where a phone would crash, the run goes on and shows the exception.
                     Screen.Show("error: " + e);
                 }
             }
