@@ -19,7 +19,7 @@ public static class Program
         }
 
         string Option(string name) => args.SkipWhile(a => a != name).Skip(1).FirstOrDefault();
-        Phone.NmeaFile = Option("--nmea");
+        Phone.NmeaFile = Plugin.BLE.SimulatedReceiver.NmeaFile = Option("--nmea");
         var app = Start(Option("--data") ?? "data", Option("--server") ?? "http://127.0.0.1:5080");
         Console.CancelKeyPress += (s, e) =>
         {
