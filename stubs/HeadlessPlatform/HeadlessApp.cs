@@ -157,6 +157,14 @@ namespace HeadlessPlatform
             throw new InvalidOperationException($"\"{text}\" cannot be tapped");
         });
 
+        /// <summary>Types the text into the visible entry or editor of the top page that shows the placeholder.</summary>
+        public void Type(string placeholder, string text) => ui.Invoke(() =>
+        {
+            var input = Visible(TopPage).OfType<InputView>().FirstOrDefault(i => i.Placeholder == placeholder)
+                ?? throw new InvalidOperationException($"No entry \"{placeholder}\" on {TopPage.GetType().Name}");
+            input.Text = text;
+        });
+
         static IEnumerable<Element> Visible(Element element)
         {
             if (element is VisualElement visual && !visual.IsVisible)

@@ -6,7 +6,8 @@ namespace DaldaDex.Headless;
 /// Starts the app headless and does the phone's part: prints what the screen shows and runs until
 /// the app quits or is stopped. Options: --data folder (the app's files), --server url (the local
 /// services), --nmea file (what the GPS stand-ins replay). Commands read from the console: tap
-/// text, back, answer text (the next alert/sheet/prompt answer), gps lat lon [alt], quit.
+/// text, type placeholder=text, back, answer text (the next alert/sheet/prompt answer), gps lat lon
+/// [alt], quit.
 /// </summary>
 public static class Program
 {
@@ -53,6 +54,10 @@ public static class Program
                 switch (words[0])
                 {
                     case "tap": app.Tap(words[1]); break;
+                    case "type":
+                        var input = words[1].Split('=', 2);
+                        app.Type(input[0], input[1]);
+                        break;
                     case "back": app.Back(); break;
                     case "answer": Answers.Enqueue(words[1]); break;
                     case "gps":
@@ -60,7 +65,7 @@ public static class Program
                         HeadlessGps.Move(n[0], n[1], n.Length > 2 ? n[2] : null);
                         break;
                     case "quit": app.OnUi(() => Application.Current.Quit()); break;
-                    default: Console.WriteLine("commands: tap <text>, back, answer <text>, gps <lat> <lon> [alt], quit"); break;
+                    default: Console.WriteLine("commands: tap <text>, type <placeholder>=<text>, back, answer <text>, gps <lat> <lon> [alt], quit"); break;
                 }
             }
             catch (Exception e)

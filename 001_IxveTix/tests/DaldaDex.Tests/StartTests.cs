@@ -1,10 +1,9 @@
-using System.Net;
-using System.Net.Sockets;
 using DaldaDex.Localization;
 using HeadlessPlatform;
 using IxveTix;
 using IxveTix.Helpers;
 using IxveTix.Pages;
+using Server;
 using Xunit;
 
 namespace DaldaDex.Tests;
@@ -18,16 +17,6 @@ public class StartTests
 {
     static readonly TimeSpan Wait = TimeSpan.FromSeconds(30);
 
-    /// <summary>A loopback address nothing listens on: the start reaches no other address.</summary>
-    static string LocalUrl()
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return $"http://127.0.0.1:{port}";
-    }
-
     /// <summary>The main page is shown and, with no config saved, the login selection over it.</summary>
     static void WaitForLoginSelectionOverMainPage(HeadlessApp app)
     {
@@ -39,7 +28,8 @@ public class StartTests
     {
         HeadlessApp.RunInOwnProcess(static args =>
         {
-            using var app = Headless.Program.Start(Directory.CreateTempSubdirectory().FullName, LocalUrl());
+            using var server = LocalServer.Start(0);
+            using var app = Headless.Program.Start(Directory.CreateTempSubdirectory().FullName, server.BaseUrl);
             app.WaitFor(() => app.TopPage is OnboardingPage, Wait);
 
             app.Tap(TextResource.OnboardStartWorking);
@@ -56,7 +46,8 @@ public class StartTests
         var folder = Directory.CreateTempSubdirectory().FullName;
         HeadlessApp.RunInOwnProcess(static args =>
         {
-            using var app = Headless.Program.Start(args[0], LocalUrl());
+            using var server = LocalServer.Start(0);
+            using var app = Headless.Program.Start(args[0], server.BaseUrl);
             app.WaitFor(() => app.TopPage is OnboardingPage, Wait);
             app.Tap(TextResource.OnboardStartWorking);
             app.WaitFor(() => app.TopPage is MainPage || app.TopPage is LoginSelectPage, Wait);
@@ -64,7 +55,8 @@ public class StartTests
 
         HeadlessApp.RunInOwnProcess(static args =>
         {
-            using var app = Headless.Program.Start(args[0], LocalUrl());
+            using var server = LocalServer.Start(0);
+            using var app = Headless.Program.Start(args[0], server.BaseUrl);
 
             WaitForLoginSelectionOverMainPage(app);
             Assert.DoesNotContain(Screen.Log, line => line.Contains(nameof(OnboardingPage)));
