@@ -53,7 +53,7 @@ namespace HeadlessPlatform
             ((DaldaDex.App)Application).OnCloseAppRequest += (s, e) => exited.TrySetResult(true);
 
             // What a platform does as pages and views enter the screen: pages get a handler, a map
-            // control gets its native map view.
+            // control gets its native map view, a web view prints the address it would load.
             Application.DescendantAdded += (s, e) =>
             {
                 if (e.Element is Page page)
@@ -72,6 +72,8 @@ namespace HeadlessPlatform
                     Map = new HeadlessMapView();
                     map.MapControlExtention = Map;
                 }
+                else if (e.Element is WebView { Source: UrlWebViewSource web })
+                    Screen.Show("web view: " + web.Url);
             };
             Application.DescendantRemoved += (s, e) =>
             {
