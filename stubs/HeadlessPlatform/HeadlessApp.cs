@@ -133,27 +133,29 @@ namespace HeadlessPlatform
         }
 
         /// <summary>
-        /// Taps the visible element of the top page that shows the text: a button is clicked, else
-        /// the tap gesture of it or of its nearest parent that has one fires. Items of a carousel or
-        /// collection are built from their template to be found.
+        /// Taps the first visible element of the top page that shows the text and can be tapped: a
+        /// button is clicked, else the tap gesture of it or of its nearest parent that has one fires.
+        /// Items of a carousel or collection are built from their template to be found.
         /// </summary>
         public void Tap(string text) => ui.Invoke(() =>
         {
-            var target = Visible(TopPage).FirstOrDefault(e => (e.GetType().GetProperty("Text")?.GetValue(e) as string)?.Trim() == text)
-                ?? throw new InvalidOperationException($"Nothing shows \"{text}\" on {TopPage.GetType().Name}");
-            for (Element e = target; e != null; e = e.Parent)
-            {
-                if (e is Button button)
+            var targets = Visible(TopPage).Where(e => (e.GetType().GetProperty("Text")?.GetValue(e) as string)?.Trim() == text).ToList();
+            if (targets.Count == 0)
+                throw new InvalidOperationException($"Nothing shows \"{text}\" on {TopPage.GetType().Name}");
+            foreach (var target in targets)
+                for (Element e = target; e != null; e = e.Parent)
                 {
-                    button.SendClicked();
-                    return;
+                    if (e is Button button)
+                    {
+                        button.SendClicked();
+                        return;
+                    }
+                    if (e is View view && view.GestureRecognizers.OfType<TapGestureRecognizer>().FirstOrDefault() is TapGestureRecognizer tap)
+                    {
+                        typeof(TapGestureRecognizer).GetMethod("SendTapped", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(tap, new object[] { view, null });
+                        return;
+                    }
                 }
-                if (e is View view && view.GestureRecognizers.OfType<TapGestureRecognizer>().FirstOrDefault() is TapGestureRecognizer tap)
-                {
-                    typeof(TapGestureRecognizer).GetMethod("SendTapped", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(tap, new object[] { view, null });
-                    return;
-                }
-            }
             throw new InvalidOperationException($"\"{text}\" cannot be tapped");
         });
 

@@ -137,7 +137,7 @@ namespace DaldaDex
                 if (File.Exists(fileLogPath))
                 {
                     var text = $"User: {GlobalStorage.Settings.G4MLogin}\n" + File.ReadAllText(fileLogPath);
-                    await ApiManager.SendCrashReport(new SaveCrash()
+                    var sent = await ApiManager.SendCrashReport(new SaveCrash()
                     {
                         AppVersion = "1.0",
                         Date = DateTime.Now,
@@ -146,6 +146,8 @@ namespace DaldaDex
                     });
                     // The log is deleted only after the report call succeeds. On failure it stays
                     // for a later retry.
+                    if (sent.Status != ResponseStatus.Ok)
+                        throw new HttpRequestException(sent.Status.ToString());
                     File.Delete(fileLogPath);
                 }
                 // Also shown when no log file existed and nothing was sent.

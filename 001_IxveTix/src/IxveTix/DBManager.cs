@@ -104,6 +104,8 @@ namespace IxveTix
             {
                 connection.DeleteAll<Feature>();
                 connection.DeleteAll<ListOrder>();
+                // Gives the freed pages back, so the size the settings show drops.
+                connection.Execute("vacuum");
             }
         }
 
