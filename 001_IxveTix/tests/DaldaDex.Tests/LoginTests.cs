@@ -106,7 +106,7 @@ public class LoginTests
 
     /// <summary>
     /// Missing fields, a wrong password, a config with no visible map theme and a server that does
-    /// not answer each get their alert and save no login; the login selection's back closes the app.
+    /// not answer each get their alert and save no login; the login selection's back returns to the main page.
     /// </summary>
     [Fact]
     public void FailedLoginsGetTheirAlertAndSaveNoLogin()
@@ -135,7 +135,7 @@ public class LoginTests
             Assert.Equal("", GlobalStorage.Settings.G4MLogin);
 
             app.Back();
-            Assert.True(app.Exited.Wait(Driver.Wait));
+            app.WaitFor(() => app.TopPage is MainPage, Driver.Wait);
         });
     }
 }

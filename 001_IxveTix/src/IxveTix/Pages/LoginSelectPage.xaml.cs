@@ -63,10 +63,12 @@ public partial class LoginSelectPage
         return true;
     }
 
-    private void CloseAllPages()
+    private async void CloseAllPages()
     {
-        // The root page cannot be popped, so all pages close by closing the app, as the close
-        // button does.
-        DependencyService.Get<IApplicationHelper>()?.CloseApp();
+        // Pops one page at a time, awaiting each, until the stack count reaches zero.
+        while (Navigation.NavigationStack.Count > 0)
+        {
+            await this.Navigation.PopAsync();
+        }
     }
 }
