@@ -380,8 +380,8 @@ namespace IxveTix {
                     return;
                 }
 
-                // Map.Clear drops every layer, so selection and GPS layers are re-added below and
-                // point layers are rebuilt by ShowPois.
+                // Map.Clear drops every layer, so selection, GPS and alarm layers are re-added below
+                // and point layers are rebuilt by ShowPois.
                 mapControl.Map.Clear();
 
                 if (bgMapLayer != null) {
@@ -423,6 +423,9 @@ namespace IxveTix {
                 this.mapControl.Map.AddLayer(this.selectedPoiLayer);
                 if (this.gpsLayer != null) {
                     this.mapControl.Map.AddLayer(this.gpsLayer);
+                }
+                if (this.alarmPoiLayer != null) {
+                    this.mapControl.Map.AddLayer(this.alarmPoiLayer);
                 }
 
 
@@ -1112,7 +1115,7 @@ namespace IxveTix {
                     this.gpsMessageError.IsVisible = false;
                 }
 
-                if (this.poiLayerList != null) {
+                if (this.poiLayerList != null && gpsCoordinate != null) {
                     // Get themes wit alert defined
                     var poiLayerListAlert = this.poiLayerList.Where((l) => { return GlobalStorage.Config.IsThemeHasAlert(l.ThemeName); });
 

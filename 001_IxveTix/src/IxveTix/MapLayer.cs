@@ -201,7 +201,6 @@ namespace IxveTix
 
                 //собираем настройки штриховки и заливки если есть
                 color.ExtraStyle.LineSymbol = "";
-                color.ExtraStyle.DashStyle = null;
                 if (styleData != null)
                 {
                     // Style is JSON text with optional color, transparency, weight, symbol,
@@ -250,8 +249,8 @@ namespace IxveTix
                     {
                         color.Width = int.Parse(jData["weight"].ToString());
                     }
-                    // A new ExtraStyle is created here, so the LineSymbol and DashStyle reset
-                    // above, and any earlier TextLabel, are dropped.
+                    // A new ExtraStyle is created here, so the LineSymbol reset above, the config's
+                    // DashStyle and any earlier TextLabel are dropped.
                     color.ExtraStyle = new OsmSharp.UI.Map.Styles.ExtraStyleData();
                     if (jData["symbol"] != null)
                     {

@@ -208,6 +208,9 @@ namespace IxveTix.Controls
                     // non attr calc color
                     foreach (var kp in legendCalcMap)
                     {
+                        // Date rules are keyed by their attribute; only this attribute's belong here.
+                        if (!kp.Key.StartsWith(visibleAttrItem + "-"))
+                            continue;
                         // "--1=" is replaced before "-1=" because the latter is its suffix;
                         // "A--1=5" shows as "A<5", "A-1=5" as "A>5", "A-0=5" as "A=5".
                         nameColor = kp.Key.Replace("--1=", "<").Replace("-1=", ">").Replace("-0=", "=");

@@ -211,11 +211,11 @@ public class MainMenuLayout : ScrollView
 
             menuStack.Children.Add(horzLayout);            
 
-            // Autostart selects the follow-GPS and alarm items as if tapped, once each as its row
-            // is added. Subscribers must be attached before Build.
+            // Autostart selects the follow-GPS and alarm items as if tapped, as their rows are
+            // added, when they are off. Subscribers must be attached before Build.
             if (isAutostart)
             {
-                if (info.Id == MENU_TRACKLOCATION || info.Id == MENU_ALARM)
+                if ((info.Id == MENU_TRACKLOCATION && !State.IsFollowGps) || (info.Id == MENU_ALARM && !State.IsAlarmOn))
                 {
                     OnMenuItemSelect?.Invoke(info.Id);
                 }
