@@ -1,8 +1,10 @@
 // Stand-in of the phone platform: the native map view behind the app's OsmMapControl, on the
 // nominal screen, with Web Mercator maths (256 px tiles); it draws nothing.
+using IxveTix.Helpers;
 using OsmSharp.Math.Geo;
 using OsmSharp.Math.Primitives;
 using OsmSharp.UI;
+using OsmSharp.UI.Map.Layers;
 
 namespace HeadlessPlatform
 {
@@ -132,5 +134,18 @@ namespace HeadlessPlatform
 
         /// <summary>A pinch to the zoom level.</summary>
         public void Zoom(float level) => UiThread.Current.Invoke(() => MapZoom = level);
+
+        /// <summary>
+        /// Where a renderer takes a tile of the background layer from: the file cached under the
+        /// layer's CacheFolder (named by the stable hash of the tile's URL, as the app stores it),
+        /// else the URL it would fetch.
+        /// </summary>
+        public string TileSource(int x, int y, int zoom)
+        {
+            var layer = Map.Layers.OfType<LayerTile>().First();
+            var url = layer.Url.Replace("{x}", x.ToString()).Replace("{y}", y.ToString()).Replace("{z}", zoom.ToString());
+            var file = Path.Combine(Phone.AppFolder, "cache", layer.CacheFolder, url.GetStableHashCode() + ".cache");
+            return File.Exists(file) ? file : url;
+        }
     }
 }

@@ -27,7 +27,8 @@ public class FeatureStore
     readonly Dictionary<string, List<byte[]>> images = new Dictionary<string, List<byte[]>>();
 
     /// <summary>
-    /// Reads "theme;id;feature XML" lines ('#' starts a comment line).
+    /// Reads "theme;id;feature XML" lines ('#' starts a comment line). The seeded features were
+    /// changed a day before the start, as data that was on the server before.
     /// </summary>
     public void Seed(string file)
     {
@@ -38,6 +39,8 @@ public class FeatureStore
             var parts = line.Split(';', 3);
             Save(parts[0], parts[1], parts[2]);
         }
+        lock (sync)
+            features.ForEach(f => f.Changed = f.Changed.AddDays(-1));
     }
 
     /// <summary>
@@ -102,11 +105,15 @@ public class FeatureStore
     /// <summary>
     /// A null image removes picture num (later ones move down); otherwise it is put at num.
     /// The feature's PictureCount follows and its change time moves, so the next sync brings it.
+    /// False when the theme holds no such feature.
     /// </summary>
-    public void SaveImage(string id, int num, byte[] image)
+    public bool SaveImage(string theme, string id, int num, byte[] image)
     {
         lock (sync)
         {
+            var feature = features.FirstOrDefault(f => f.Theme == theme && f.Id == id);
+            if (feature == null)
+                return false;
             if (!images.TryGetValue(id, out var list))
                 images[id] = list = new List<byte[]>();
             if (image == null)
@@ -119,12 +126,9 @@ public class FeatureStore
             else
                 list.Add(image);
 
-            var feature = features.FirstOrDefault(f => f.Id == id);
-            if (feature != null)
-            {
-                feature.Data.SetElementValue("PictureCount", list.Count.ToString());
-                feature.Changed = DateTime.UtcNow;
-            }
+            feature.Data.SetElementValue("PictureCount", list.Count.ToString());
+            feature.Changed = DateTime.UtcNow;
+            return true;
         }
     }
 

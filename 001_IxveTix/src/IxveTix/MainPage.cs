@@ -358,6 +358,10 @@ namespace IxveTix {
 
                 this.menuLayout.Build(this.nearPoiAlertMessage, out this.nearPoiDistance);
 
+                // Map.Clear drops every layer, so the list view adds its layer after it, selection
+                // and GPS layers are re-added below and point layers are rebuilt by ShowPois.
+                mapControl.Map.Clear();
+
                 if (config.IsListViewExist()) {
                     this.listViewLayout.Init();
                     this.listViewLayout.Refresh(false);
@@ -379,10 +383,6 @@ namespace IxveTix {
 
                     return;
                 }
-
-                // Map.Clear drops every layer, so selection and GPS layers are re-added below and
-                // point layers are rebuilt by ShowPois.
-                mapControl.Map.Clear();
 
                 if (bgMapLayer != null) {
                     mapControl.Map.RemoveLayer(bgMapLayer);

@@ -287,7 +287,7 @@ namespace IxveTix{
 
                     // Если объект успешно выгружен то выгружаем картинки
 					if (isUploadOk)
-						isUploadOk = this.UploadImages(feature.Id, userId, userPswd, name, feature.ServerId);
+						isUploadOk = this.UploadImages(feature.Id, userId, userPswd, themeName, feature.ServerId);
 
                     // A feature is marked Updated = 1 only when both the feature and all its
                     // images were accepted.

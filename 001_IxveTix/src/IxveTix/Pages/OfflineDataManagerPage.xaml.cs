@@ -86,6 +86,7 @@ public partial class OfflineDataManagerPage : ContentPage
             selectedMapValue = mapDataList.First().Value;
 
         var selectedMap = mapDataList.Where(i => i.Value == selectedMapValue);
+        selectedMapIndex = mapDataList.FindIndex(i => i.Value == selectedMapValue);
 
         pickMapTheme.ItemSourse = mapDataList;
         pickMapTheme.SelectedItems = selectedMap;
