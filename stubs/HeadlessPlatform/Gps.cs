@@ -22,10 +22,10 @@ namespace HeadlessPlatform
 
         public bool IsListening => listening != 0;
 
-        /// <summary>The phone's GPS is now at this place (reported on the UI thread).</summary>
-        public static void Move(double lat, double lon, double? alt = null)
+        /// <summary>The phone's GPS is now at this place, with this accuracy in metres (reported on the UI thread).</summary>
+        public static void Move(double lat, double lon, double? alt = null, double accuracy = 3)
         {
-            Current.Report(new Position { Latitude = lat, Longitude = lon, Altitude = alt, Accuracy = 3, AccuracyString = "3.00/12/GPSFix", NumberOfSatellites = 12, Timestamp = DateTimeOffset.Now });
+            Current.Report(new Position { Latitude = lat, Longitude = lon, Altitude = alt, Accuracy = accuracy, AccuracyString = FormattableString.Invariant($"{accuracy:0.00}/12/GPSFix"), NumberOfSatellites = 12, Timestamp = DateTimeOffset.Now });
         }
 
         void Report(Position position)

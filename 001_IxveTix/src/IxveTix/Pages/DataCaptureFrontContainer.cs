@@ -43,12 +43,11 @@ namespace IxveTix.Pages
 
         public void ConfigurationChanged(double bottomMargin)
         {
-            // This stays false unless the panel is re-added to the main layout below, so on
-            // non-Android platforms it is false after the first show.
             isFrontPageActive = false;
             Children.Clear();
             if (GlobalStorage.Config.IsSelectedThemeIsFrontPage)
             {
+                isFrontPageActive = true;
                 var themes = GlobalStorage.Config.GetThemesAsFrontPageForm();
 
                 datacaptureFront1 = new DataCaptureFront(mainPageHelper, null);
@@ -72,7 +71,6 @@ namespace IxveTix.Pages
                     mainPageHelper.MainLayout.Children.Remove(this);
 
                     Margin = new Thickness(0, 0, 0, bottomMargin);
-                    isFrontPageActive = true;
                     mainPageHelper.MainLayout.Children.Add(this,
                         Constraint.Constant(0),
                         Constraint.RelativeToParent((p) =>

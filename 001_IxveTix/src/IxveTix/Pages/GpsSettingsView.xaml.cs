@@ -300,9 +300,9 @@ namespace IxveTix.Pages
 
                 // Altitude shown is corrected by the difference between the pole height being
                 // edited and the saved one, so typing a new height previews its effect. E.g.
-                // altitude 100.00 with saved 2.0 and typed 1.5 shows 99.50.
+                // altitude 100.00 with saved 2.0 and typed 1.5 shows 100.50.
                 double poleHeight = pos.Altitude ?? 0;
-                poleHeight += _currentPoleHeight - GlobalStorage.Settings.GpsPoleHeight;
+                poleHeight -= _currentPoleHeight - GlobalStorage.Settings.GpsPoleHeight;
 
                 satelitesLabel.Text = $"Number of satellites: {pos.NumberOfSatellites}";
                 accuracyLabel.Text = $"Accuracy: " + acc;

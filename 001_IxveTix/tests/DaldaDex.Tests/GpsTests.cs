@@ -1,0 +1,331 @@
+using System.Globalization;
+using System.Reflection;
+using DaldaDex.Localization;
+using HeadlessPlatform;
+using IxveTix;
+using IxveTix.Controls;
+using IxveTix.Helpers;
+using IxveTix.Pages;
+using IxveTix.Services.GeoLocation;
+using Ntrip;
+using Plugin.BLE;
+using Server;
+using XLabs.Platform.Services.Geolocation;
+using Xunit;
+
+namespace DaldaDex.Tests;
+
+/// <summary>
+/// Jobs 26-28: position tracking, the GPS settings and the NTRIP corrections, driven from the
+/// start; then the receiver and NTRIP rules they rest on.
+/// </summary>
+[Collection("App")]
+public class GpsTests
+{
+    static IEnumerable<Element> Tree(Element e) => new[] { e }.Concat(((IVisualTreeElement)e).GetVisualChildren().OfType<Element>().SelectMany(Tree));
+
+    static void TapView(View view) => typeof(TapGestureRecognizer).GetMethod("SendTapped", BindingFlags.NonPublic | BindingFlags.Instance)
+        .Invoke(view.GestureRecognizers.OfType<TapGestureRecognizer>().First(), new object[] { view, null });
+
+    /// <summary>
+    /// Taps the image of the top page that shows the file (or the view around it that takes the
+    /// tap).
+    /// </summary>
+    static void TapImage(HeadlessApp app, string file) => app.OnUi(() =>
+    {
+        Element e = Tree(app.TopPage).First(i => i is Image { Source: FileImageSource f } && f.File == file);
+        while (e is not View view || !view.GestureRecognizers.OfType<TapGestureRecognizer>().Any())
+            e = e.Parent;
+        TapView((View)e);
+    });
+
+    static void OpenMenu(HeadlessApp app, string item)
+    {
+        TapImage(app, "icon_menu.png");
+        app.WaitFor(() => Tree(app.TopPage).OfType<MainMenuLayout>().Single().IsVisible, Driver.Wait);
+        app.Tap(item);
+    }
+
+    /// <summary>
+    /// Picks the row of the list picker on top and taps Select; returns the rows it listed.
+    /// </summary>
+    static string[] Pick(HeadlessApp app, string title)
+    {
+        List<PickerItem> rows = null;
+        app.WaitFor(() => app.TopPage is CustomListPickerPage page && (rows = Tree(page).OfType<ListView>().Single().ItemsSource?.Cast<PickerItem>().ToList()) != null
+            && rows.Any(r => r.Tittle == title), Driver.Wait);
+        app.OnUi(() => Tree(app.TopPage).OfType<ListView>().Single().NotifyRowTapped(rows.FindIndex(r => r.Tittle == title), null));
+        app.Tap(StringResource.select);
+        return rows.Select(r => r.Tittle).ToArray();
+    }
+
+    /// <summary>
+    /// Map settings: the theme chosen as the selected one, then closed (which saves); returns once
+    /// the status bar names it and its front-page form is active.
+    /// </summary>
+    static void SelectTheme(HeadlessApp app, string title)
+    {
+        TapImage(app, "icon_map.png");
+        app.WaitFor(() => app.TopPage is MapSettingPage, Driver.Wait);
+        app.OnUi(() => TapView(((StackLayout)Tree(app.TopPage).OfType<MyLabel>().First(l => l.Text == title).Parent).Children.OfType<DaldaDex.Controls.RadioButton>().Single()));
+        TapImage(app, "n_close_inv.png");
+        app.WaitFor(() => app.TopPage is MainPage main && Tree(main).OfType<Label>().Any(l => l.FormattedText?.ToString().EndsWith(" | " + title) == true)
+            && main.DataCaptureFrontContainer.IsFrontPageActive, Driver.Wait);
+    }
+
+    /// <summary>Tracking bar Start, once the tracker holds its start point.</summary>
+    static void StartTracking(HeadlessApp app)
+    {
+        app.Tap(StringResource.trackingStart);
+        app.WaitFor(() => PositionTracking.Instance.PointCount == 1, Driver.Wait);
+    }
+
+    /// <summary>The phone GPS walks to each place, each taken by the tracker.</summary>
+    static void Walk(HeadlessApp app, params (double Lat, double Lon)[] path)
+    {
+        foreach (var (lat, lon) in path)
+        {
+            int count = PositionTracking.Instance.PointCount;
+            HeadlessGps.Move(lat, lon, 10);
+            app.WaitFor(() => PositionTracking.Instance.PointCount > count, Driver.Wait);
+        }
+    }
+
+    /// <summary>
+    /// The coordinates of each line the server holds for the theme, in upload order.
+    /// </summary>
+    static string[][] ServerLines(LocalServer server, string theme) => server.Features.Download(theme, 0, 0, 0, 0, new DateTime(2001, 1, 1), 0, 0, 0)
+        .Split('\n', StringSplitOptions.RemoveEmptyEntries)
+        .Select(l => l.Split("<posList>")[1].Split("</posList>")[0].Split(' ', StringSplitOptions.RemoveEmptyEntries)).ToArray();
+
+    static GpsSettingsView OpenGpsSettings(HeadlessApp app)
+    {
+        OpenMenu(app, "GPS");
+        app.WaitFor(() => GpsSettingsView._currentSettingView?.IsVisible == true, Driver.Wait);
+        return GpsSettingsView._currentSettingView;
+    }
+
+    static string[] ChooseSource(HeadlessApp app, GpsSettingsView view, string source)
+    {
+        app.OnUi(() => TapView(view.FindByName<CustomListPicker>("gpsPicker")));
+        return Pick(app, source);
+    }
+
+    /// <summary>
+    /// GPS settings: the simulated BLE receiver (playing the server's receiver track) picked and
+    /// its RTK fix shown.
+    /// </summary>
+    static GpsSettingsView ConnectBleReceiver(HeadlessApp app)
+    {
+        SimulatedReceiver.NmeaFile = Path.Combine(LocalServer.DefaultDataFolder, "receiver.nmea");
+        var view = OpenGpsSettings(app);
+        var sources = ChooseSource(app, view, StringResource.settingsGpsNearby);
+        Assert.Equal(new[] { StringResource.settingsGpsBuiltIn, StringResource.settingsGpsNearby, "WiFi" }, sources);
+        Pick(app, SimulatedReceiver.Current.Name);
+        app.WaitFor(() => Screen.Log.Contains("alert: IxveTix | External GPS connected [/OK] -> OK") && view.FindByName<Label>("fixmodeLabel").Text == "Fixmode: Rtk", Driver.Wait);
+        return view;
+    }
+
+    /// <summary>
+    /// NTRIP settings from the GPS settings view: types user, password, address, port and mount
+    /// point and saves; returns what the fields showed when opened.
+    /// </summary>
+    static string[] EnterNtrip(HeadlessApp app, params string[] values)
+    {
+        string[] names = { "userEntry", "pswdEntry", "addrEntry", "portEntry", "mountpointEntry" };
+        app.Tap("Ntrip Settings");
+        app.WaitFor(() => app.TopPage is NtripSettingsPage, Driver.Wait);
+        var shown = app.OnUi(() => names.Select(n => app.TopPage.FindByName<Entry>(n).Text).ToArray());
+        app.OnUi(() =>
+        {
+            for (int i = 0; i < names.Length; i++)
+                app.TopPage.FindByName<Entry>(names[i]).Text = values[i];
+        });
+        app.Tap(StringResource.verifySave);
+        return shown;
+    }
+
+    /// <summary>
+    /// Job 26: tracking the moving phone GPS; Stop saves the fixes within the accuracy setting as a
+    /// line of the tracking theme, which sync uploads.
+    /// </summary>
+    [Fact]
+    public void TrackingSavesTheWalkAsALineOfTheTrackingTheme()
+    {
+        HeadlessApp.RunInOwnProcess(static args =>
+        {
+            using var server = LocalServer.Start(0);
+            using var app = Driver.StartLoggedIn(server);
+            HeadlessGps.Move(55.676, 12.568, 10);
+            StartTracking(app);
+            Walk(app, (55.67618, 12.568));
+            // A fix worse than the accuracy setting (10 m) stays out; the tracker polls once a
+            // second, so it is given a poll while that fix is the last one.
+            HeadlessGps.Move(55.6765, 12.569, 10, accuracy: 25);
+            Thread.Sleep(1500);
+            Walk(app, (55.67636, 12.568));
+            app.Tap(StringResource.trackingStop);
+
+            app.WaitFor(() => ServerLines(server, "tracks").Length == 1, Driver.Wait);
+            Assert.Equal("55.676 12.568 10 55.67618 12.568 10 55.67636 12.568 10", string.Join(" ", ServerLines(server, "tracks")[0]));
+        });
+    }
+
+    /// <summary>
+    /// With a front-page form selected, each segment (ended by a saved observation, the last one
+    /// by Stop) goes to the form's path theme shifted to the side, and the server joins the
+    /// shifted segments where they cross.
+    /// </summary>
+    [Fact]
+    public void TrackingWithAFrontPageFormSavesShiftedSegmentsJoinedWhereTheyCross()
+    {
+        HeadlessApp.RunInOwnProcess(static args =>
+        {
+            using var server = LocalServer.Start(0);
+            using var app = Driver.StartLoggedIn(server);
+            SelectTheme(app, "Observations");
+            HeadlessGps.Move(55.676, 12.568, 10);
+            StartTracking(app);
+            Walk(app, (55.67618, 12.568), (55.67636, 12.568));
+            app.Tap(StringResource.verifySave);
+            Walk(app, (55.67636, 12.56768), (55.67636, 12.56736));
+            app.Tap(StringResource.trackingStop);
+
+            app.WaitFor(() => ServerLines(server, "paths") is { Length: 2 } lines && lines[0][^2..].SequenceEqual(lines[1][..2]), Driver.Wait);
+            var first = ServerLines(server, "paths")[0];
+            Assert.Equal(55.676, double.Parse(first[0], CultureInfo.InvariantCulture), 6);
+            Assert.InRange(12.568 - double.Parse(first[1], CultureInfo.InvariantCulture), 1e-5, 2e-5);
+            Assert.Empty(ServerLines(server, "tracks"));
+        });
+    }
+
+    /// <summary>
+    /// Job 27: the GPS settings switch from the BLE receiver to the Wi-Fi receiver and back to the
+    /// phone GPS, showing each fix; the pole height lowers the altitude.
+    /// </summary>
+    [Fact]
+    public void GpsSettingsSwitchReceiversAndThePoleHeightLowersTheAltitude()
+    {
+        HeadlessApp.RunInOwnProcess(static args =>
+        {
+            using var server = LocalServer.Start(0);
+            using var app = Driver.StartLoggedIn(server);
+            object source = null;
+            Geolocator.Instance.PositionChanged += (s, e) => source = s;
+            var view = ConnectBleReceiver(app);
+            string Shown(string label) => app.OnUi(() => view.FindByName<Label>(label).Text);
+            // The accuracy comes from the receiver's GST once one has arrived.
+            app.WaitFor(() => Shown("satelitesLabel") == "Number of satellites: 14" && Shown("accuracyLabel") == "Accuracy: 0.02", Driver.Wait);
+            Assert.IsType<BleGpsManager>(source);
+
+            // The pole height being typed lowers the altitude shown; OK saves it.
+            app.OnUi(() => view.FindByName<Entry>("poleHeightEntry").Text = "5");
+            app.WaitFor(() => Shown("positionLabel").EndsWith("Alt:" + (Geolocator.Instance.LastKnowPosition.Altitude - 5)?.ToString("0.00")), Driver.Wait);
+            app.Tap("OK");
+            Assert.Equal(5, GlobalStorage.Settings.GpsPoleHeight);
+
+            // Wi-Fi asks for the address of the receiver and reads its NMEA (altitudes 51.7-52.7 m, less the pole).
+            view = OpenGpsSettings(app);
+            ChooseSource(app, view, "WiFi");
+            app.WaitFor(() => app.TopPage is ContentPage { Content: IpPortRequestPage }, Driver.Wait);
+            app.OnUi(() =>
+            {
+                string[] ip = { "127", "0", "0", "1" };
+                for (int i = 0; i < ip.Length; i++)
+                    ((ContentPage)app.TopPage).Content.FindByName<Entry>("ipAddress" + (i + 1)).Text = ip[i];
+            });
+            app.Type("port", server.ReceiverPort.ToString());
+            app.Tap(StringResource.ok);
+            app.WaitFor(() => source is WifiGpsManager && Geolocator.Instance.LastKnowPosition.Altitude < 48 && Shown("deviceNameLabel") == $"Connected device: 127.0.0.1&{server.ReceiverPort}", Driver.Wait);
+            Assert.Equal($"127.0.0.1:{server.ReceiverPort}", GlobalStorage.Settings.WifiGpsIpAddress);
+
+            ChooseSource(app, view, StringResource.settingsGpsBuiltIn);
+            HeadlessGps.Move(55.68, 12.57, 30);
+            app.WaitFor(() => source is HeadlessGps && Shown("positionLabel") == "Lat:55.68000   Lon:12.57000   Alt:25.00" && Shown("deviceNameLabel") == "Connected device: Builtin", Driver.Wait);
+        });
+    }
+
+    /// <summary>
+    /// Job 28: the NTRIP settings saved with a receiver connected start the corrections; a wrong
+    /// password shows the NTRIP error.
+    /// </summary>
+    [Fact]
+    public void NtripSettingsStreamCorrectionsToTheReceiverAndAWrongPasswordShowsTheError()
+    {
+        HeadlessApp.RunInOwnProcess(static args =>
+        {
+            using var server = LocalServer.Start(0);
+            using var app = Driver.StartLoggedIn(server);
+            var view = ConnectBleReceiver(app);
+            string[] settings = { "rover", "rtk", "127.0.0.1", server.CasterPort.ToString(), "IXVE_RTCM3" };
+            EnterNtrip(app, settings);
+
+            // The receiver's GGA goes to the caster and the caster's corrections to the receiver.
+            var corrections = File.ReadAllBytes(Path.Combine(LocalServer.DefaultDataFolder, "corrections.rtcm"));
+            var received = SimulatedReceiver.Current.Received;
+            app.WaitFor(() => server.GgaSentences.Count > 0 && received.Count >= corrections.Length, Driver.Wait);
+            Assert.StartsWith("$GNGGA,", server.GgaSentences[0]);
+            lock (received)
+                Assert.Equal(corrections, received.Take(corrections.Length));
+
+            Assert.Equal(settings, EnterNtrip(app, "rover", "wrong", "127.0.0.1", server.CasterPort.ToString(), "IXVE_RTCM3"));
+            app.WaitFor(() => view.FindByName<Label>("ntripErrorLabel").Text.StartsWith("Ntrip error: ") && !NtripClient.Current.IsActive, Driver.Wait);
+        });
+    }
+
+    /// <summary>A receiver fed NMEA text in pieces, as the BLE and Wi-Fi links read it.</summary>
+    class Receiver : AExternalGpsManager
+    {
+        public void Read(string text)
+        {
+            NmeaData += text;
+            ProcessNmeaData();
+        }
+
+        public override Task<List<GpsDevice>> SearchDevices() => null;
+        public override Task<bool> ConnectToDevice(GpsDevice device) => null;
+        public override Task<bool> Connect(string address, int port) => null;
+        public override void Disconnect() { }
+        public override void WriteNtripData(byte[] data) { }
+        public override void WriteUBXData(byte[] data) { }
+    }
+
+    /// <summary>
+    /// The NMEA rules every external receiver rests on (AExternalGpsManager.ProcessNmeaData).
+    /// </summary>
+    [Fact]
+    public void ReceiverNmeaIsParsedByCompleteLinesSkippingBadOnes()
+    {
+        const string gga = "$GNGGA,120000.00,5540.56600000,N,01234.12667609,E,4,14,0.7,12.300,M,39.900,M,1.0,0000*64";
+        const string gst = "$GNGST,120000.00,0.9,0.03,0.02,45.0,0.021,0.018,0.035*7F";
+        const string gsv = "$GPGSV,3,1,12,02,45,120,44,05,62,210,46,07,30,045,41,09,15,300,38*7D";
+        var receiver = new Receiver();
+        var positions = new List<Position>();
+        var counts = new List<int>();
+        receiver.PositionChanged += (s, e) => positions.Add(e.Position);
+        receiver.SatelliteCountChange += (s, count) => counts.Add(count);
+
+        // A line split between two reads counts once its end arrives; a bad checksum is skipped.
+        receiver.Read(gga[..40]);
+        Assert.Empty(positions);
+        receiver.Read(gga[40..] + "\r\n" + gga[..^2] + "00\r\n");
+        Assert.Equal(55.676100, Assert.Single(positions).Latitude, 6);
+        Assert.Equal(0.7, positions[0].Accuracy);
+
+        // GST gives the accuracy of the next fixes; GSV reports a changed satellite count once.
+        receiver.Read(gst + "\r\n" + gsv + "\r\n" + gsv + "\r\n" + gga + "\r\n");
+        Assert.Equal(new[] { 12 }, counts);
+        Assert.Equal(0.0195, positions[1].Accuracy.Value, 6);
+        Assert.Equal("0.020/14/Rtk", positions[1].AccuracyString);
+    }
+
+    [Fact]
+    public void NtripClientReadsTheSourceTableOfTheCaster()
+    {
+        using var server = LocalServer.Start(0);
+        NtripClient.Current.ConfigClient("", "", "127.0.0.1", server.CasterPort.ToString(), "");
+        var table = NtripClient.Current.readMountPoints();
+        Assert.Contains("\nSTR;IXVE_RTCM3;", table);
+        Assert.EndsWith("ENDSOURCETABLE\r\n", table);
+    }
+}
