@@ -59,6 +59,7 @@ namespace HeadlessPlatform
             SetEssential(typeof(DeviceDisplay), "SetCurrent", new Display());
             SetEssential(typeof(Browser), "SetDefault", new Launcher());
             SetEssential(typeof(Microsoft.Maui.Devices.Sensors.Compass), "SetDefault", new NoCompass());
+            SetEssential(typeof(Microsoft.Maui.Networking.Connectivity), "SetCurrent", new Online());
 
             DependencyService.RegisterSingleton<IFileSaveLoad>(new FileSaveLoad());
             DependencyService.RegisterSingleton<ISQLite>(new Sqlite());

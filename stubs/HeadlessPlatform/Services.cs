@@ -220,6 +220,14 @@ namespace HeadlessPlatform
         public event EventHandler<CompassChangedEventArgs> ReadingChanged { add { } remove { } }
     }
 
+    /// <summary>The phone's network: online (the local services are reached over loopback).</summary>
+    public class Online : Microsoft.Maui.Networking.IConnectivity
+    {
+        public Microsoft.Maui.Networking.NetworkAccess NetworkAccess => Microsoft.Maui.Networking.NetworkAccess.Internet;
+        public IEnumerable<Microsoft.Maui.Networking.ConnectionProfile> ConnectionProfiles => new[] { Microsoft.Maui.Networking.ConnectionProfile.WiFi };
+        public event EventHandler<Microsoft.Maui.Networking.ConnectivityChangedEventArgs> ConnectivityChanged { add { } remove { } }
+    }
+
     /// <summary>A background task: the action on a worker thread.</summary>
     public class BgTask : IBgTask
     {

@@ -3,7 +3,7 @@
 using System.Globalization;
 using System.IO;
 using System.IO.Compression;
-using System.Net.NetworkInformation;
+using Microsoft.Maui.Networking;
 using System.Security.Cryptography;
 using System.Text;
 using DaldaDex.Localization;
@@ -35,7 +35,7 @@ public static class Utils
 
     public static bool IsNetworkAvailible()
     {
-        return NetworkInterface.GetIsNetworkAvailable();
+        return Connectivity.Current.NetworkAccess == NetworkAccess.Internet;
     }
 
     /// <summary>
