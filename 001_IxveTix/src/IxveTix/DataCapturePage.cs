@@ -1038,7 +1038,7 @@ namespace IxveTix
 		{
 			var themeN = (theme.First() as DCCustomPickerItem).Value;
 			await DrawLinePolygonHelper.Page.Navigation.PopAsync();
-			var ll = new DataCapturePage(themeN);
+			var ll = new DataCapturePage(selectTheme: themeN);
 			ll.DrawLinePolygonHelper = DrawLinePolygonHelper;
 			await DrawLinePolygonHelper.Navigation.PushAsync (ll);
 		}
@@ -1099,7 +1099,7 @@ namespace IxveTix
 				var action = await DisplayActionSheet (DaldaDex.Localization.StringResource.themeSelect, DaldaDex.Localization.StringResource.cancel, null, buttons);
 				if (action != null && !action.Equals (DaldaDex.Localization.StringResource.cancel)) { // Save pressed
 					await DrawLinePolygonHelper.Page.Navigation.PopAsync();
-					var ll = new DataCapturePage (nameTitleDict [action]);
+					var ll = new DataCapturePage (selectTheme: nameTitleDict [action]);
 					ll.DrawLinePolygonHelper = DrawLinePolygonHelper;
 					await DrawLinePolygonHelper.Navigation.PushAsync (ll);
 				}
@@ -1645,8 +1645,8 @@ namespace IxveTix
 					((Entry)pair.Value).Text = value;
 				} else if (pair.Value is Editor) {
 					((Editor)pair.Value).Text = value;
-				} else if (pair.Value is CheckBox) {
-					((CheckBox)pair.Value).IsChecked = Convert.ToBoolean (value);
+				} else if (pair.Value is CheckboxButton) {
+					((CheckboxButton)pair.Value).Checked = Convert.ToBoolean (value);
 				} else if (pair.Value is DatePicker) {
 					((DatePicker)pair.Value).Date = DateTime.Parse (value);
 				} else if (pair.Value is CustomListPicker) {

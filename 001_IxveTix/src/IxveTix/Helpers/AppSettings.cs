@@ -21,7 +21,7 @@ public class AppSettings
 
     public string PhoneNumber { get; set; }
 
-    public string Initials { get; set; }
+    public string Initials { get; set; } = "";
 
     /// <summary>
     /// "lat&amp;lon&amp;zoom" of the map when it was last left; null before that.

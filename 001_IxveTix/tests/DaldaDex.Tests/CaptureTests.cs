@@ -1,0 +1,192 @@
+using System.Reflection;
+using System.Xml.Linq;
+using DaldaDex.Localization;
+using HeadlessPlatform;
+using IxveTix;
+using DaldaDex.Controls;
+using IxveTix.Controls;
+using OsmSharp.Math.Geo;
+using Server;
+using Xunit;
+
+namespace DaldaDex.Tests;
+
+/// <summary>Jobs 10 to 16: data capture forms, driven on their pages.</summary>
+[Collection("App")]
+public class CaptureTests
+{
+    static readonly GeoCoordinate Park = new GeoCoordinate(55.6762, 12.5680);
+
+    /// <summary>Logs in and shows the sample park at street zoom, with the phone's GPS there.</summary>
+    static HeadlessApp StartInPark(LocalServer server)
+    {
+        var app = Driver.StartLoggedIn(server);
+        HeadlessGps.Move(Park.Latitude, Park.Longitude, 12.5);
+        app.OnUi(() => { app.Map.MapZoom = 17; app.Map.MapCenter = Park; });
+        return app;
+    }
+
+    static MainPage MainPageOf(HeadlessApp app) => app.OnUi(() => app.Window.Page.Navigation.NavigationStack.OfType<MainPage>().First());
+
+    /// <summary>The visible elements under the element, itself first.</summary>
+    static IEnumerable<Element> Tree(Element e) => e is VisualElement { IsVisible: false } ? []
+        : ((IVisualTreeElement)e).GetVisualChildren().OfType<Element>().SelectMany(Tree).Prepend(e);
+
+    /// <summary>A finger on the element: the tap gesture of it or of its nearest parent that has one.</summary>
+    static void TapOn(Element e)
+    {
+        if (e is ImageButton button)
+        {
+            button.SendClicked();
+            return;
+        }
+        for (; e != null; e = e.Parent)
+            if (e is View v && v.GestureRecognizers.OfType<TapGestureRecognizer>().FirstOrDefault() is { } tap)
+            {
+                typeof(TapGestureRecognizer).GetMethod("SendTapped", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(tap, new object[] { v, null });
+                return;
+            }
+        throw new InvalidOperationException("Nothing to tap");
+    }
+
+    /// <summary>Taps the index-th visible picture of the top page showing the file.</summary>
+    static void TapImage(HeadlessApp app, string file, int index = 0) => app.OnUi(() => TapOn(Tree(app.TopPage)
+        .Where(e => (e as Image)?.Source is FileImageSource f && f.File == file || (e as ImageButton)?.Source is FileImageSource b && b.File == file).ElementAt(index)));
+
+    static Label Label(HeadlessApp app, string text) => app.OnUi(() => Tree(app.TopPage).OfType<Label>().First(l => l.Text == text));
+
+    /// <summary>The input that follows the label with the title on the top page.</summary>
+    static T Field<T>(HeadlessApp app, string title) where T : View => app.OnUi(() =>
+    {
+        var label = Label(app, title);
+        var siblings = ((Layout)label.Parent).Children;
+        return Tree((Element)siblings[siblings.IndexOf(label) + 1]).OfType<T>().First();
+    });
+
+    /// <summary>Opens the picker, ticks the rows with the titles and presses Select.</summary>
+    static void Pick(HeadlessApp app, Element picker, params string[] titles)
+    {
+        app.OnUi(() => TapOn(picker));
+        app.WaitFor(() => app.TopPage is CustomListPickerPage, Driver.Wait);
+        app.OnUi(() =>
+        {
+            var list = Tree(app.TopPage).OfType<ListView>().First();
+            var rows = list.ItemsSource.Cast<PickerItem>().ToList();
+            foreach (var title in titles)
+                list.NotifyRowTapped(rows.FindIndex(r => r.Tittle == title), null);
+        });
+        app.Tap(StringResource.select);
+        app.WaitFor(() => app.TopPage is not CustomListPickerPage, Driver.Wait);
+    }
+
+    /// <summary>The form on top once it shows the theme title.</summary>
+    static DataCapturePage WaitForForm(HeadlessApp app, string title)
+    {
+        app.WaitFor(() => app.TopPage is DataCapturePage page && Tree(page).OfType<Label>().Any(l => l.Text == title), Driver.Wait);
+        return (DataCapturePage)app.TopPage;
+    }
+
+    static XElement Data(Feature feature) => (XElement)XElement.Parse(feature.Data).FirstNode;
+
+    [Fact]
+    public void NewTreeWithEveryFieldTypeIsSavedForSyncAndShownOnTheMap()
+    {
+        HeadlessApp.RunInOwnProcess(static args =>
+        {
+            using var server = LocalServer.Start(0);
+            using var app = StartInPark(server);
+
+            // Pin: a new feature of the selected theme; its theme can be switched and back.
+            TapImage(app, "icon_pin.png");
+            WaitForForm(app, "Trees");
+            foreach (var theme in new[] { "Hazards", "Trees" })
+            {
+                Pick(app, Label(app, theme == "Trees" ? "Hazards" : "Trees"), theme);
+                WaitForForm(app, theme);
+            }
+
+            // The required tree id left empty is refused.
+            app.Tap(StringResource.ok);
+            app.WaitFor(() => Screen.Log.Any(l => l.Contains(StringResource.dcRequiredAlert)), Driver.Wait);
+            Assert.Equal(Colors.Red, Label(app, "Tree id*").TextColor);
+
+            app.OnUi(() =>
+            {
+                Field<Entry>(app, "Tree id*").Text = "T-100";
+                Field<Entry>(app, "Height (m)").Text = "12";
+                Field<DatePicker>(app, "Planted").Date = new DateTime(2020, 4, 1);
+                Field<Editor>(app, "Remarks").Text = "Leaning";
+            });
+            Pick(app, Field<CustomListPicker>(app, "Species"), "Beech");
+            Pick(app, Field<CustomListPicker>(app, "Works needed"), "Prune", "Fell");
+            var place = app.OnUi(() => Tree(app.TopPage).OfType<DoubleListPicker>().First().Children.OfType<CustomListPicker>().ToList());
+            Pick(app, place[0], "Park");
+            Pick(app, place[1], "Pond");
+            TapImage(app, "unchecked_checkbox.png");
+            server.Stop();   // offline, so the saved feature stays as sync finds it
+            app.Tap(StringResource.ok);
+
+            // Saved for sync (Updated 3) with every value, and drawn on the map.
+            app.WaitFor(() => app.TopPage is MainPage, Driver.Wait);
+            var tree = DBManager.Instance.GetChangedFeatures("Trees").Single();
+            var data = Data(tree);
+            Assert.Equal(new[] { "T-100", "12", "2020-04-01", "Leaning", "beech", "good", "prune;fell", "park-pond", "true", "app", "City parks", "12.5" },
+                new[] { "TreeId", "Height", "Planted", "Remarks", "Species", "Condition", "Works", "Place", "Protected", "Source", "Owner", "Z" }.Select(n => data.Element(n).Value));
+            Assert.True(DateTime.TryParse(data.Element("RecordDT").Value, out _));
+            app.WaitFor(() => MainPageOf(app).CurrentPoiLayerList.First(l => l.ThemeName == "Trees").Pois.Any(p => p.Id == tree.Id), Driver.Wait);
+        });
+    }
+
+    /// <summary>Waits until the feature near the place is drawn, then taps it; its form opens.</summary>
+    static DataCapturePage OpenFeatureAt(HeadlessApp app, string theme, double lat, double lon)
+    {
+        var place = new GeoCoordinate(lat, lon);
+        app.WaitFor(() => MainPageOf(app).CurrentPoiLayerList.FirstOrDefault(l => l.ThemeName == theme)?.Pois.Any(p => p.GetEnvelope().Center.DistanceReal(place).Value < 1) == true, Driver.Wait);
+        app.Map.Tap(place);
+        return WaitForForm(app, theme);
+    }
+
+    [Fact]
+    public void FormExtrasCalculateFillRememberSendAndNavigate()
+    {
+        HeadlessApp.RunInOwnProcess(static args =>
+        {
+            using var server = LocalServer.Start(0);
+            using var app = StartInPark(server);
+
+            // A new tree: terrain height, GPS accuracy and the server's centre are filled in.
+            TapImage(app, "icon_pin.png");
+            WaitForForm(app, "Trees");
+            app.WaitFor(() => Field<Entry>(app, "Longitude").Text == "12.568000", Driver.Wait);
+            Assert.Equal(new[] { "23.48", "3.00", "55.676200" }, new[] { "Terrain height", "GPS accuracy", "Latitude" }.Select(t => Field<Entry>(app, t).Text));
+
+            // Today and Get Z fill their fields.
+            HeadlessGps.Move(Park.Latitude, Park.Longitude, 20);
+            app.Tap(StringResource.dcToday);
+            app.Tap("Get Z");
+            app.WaitFor(() => Field<Entry>(app, "GPS height").Text == "20.00", Driver.Wait);
+            Assert.StartsWith(DateTime.Now.ToString("yyyy-MM-dd"), Field<Entry>(app, "Last inspection").Text);
+
+            // Values kept in memory slot 1 are restored on another tree.
+            app.OnUi(() => Field<Entry>(app, "Tree id*").Text = "T-200");
+            TapImage(app, "unchecked_checkbox.png");
+            Pick(app, app.OnUi(() => Tree(app.TopPage).OfType<UserFilesButtonSave>().First()), "Save in memory 1");
+            app.Tap(StringResource.cancel);
+            OpenFeatureAt(app, "Trees", 55.67588, 12.56902);
+            Pick(app, app.OnUi(() => Tree(app.TopPage).OfType<UserFilesButtonLoad>().First()), "Restore from memory 1");
+            app.WaitFor(() => Field<Entry>(app, "Tree id*").Text == "T-200" && Tree(app.TopPage).OfType<CheckboxButton>().Single().Checked, Driver.Wait);
+
+            // Sent by e-mail through the server once the user's e-mail is known; shown in the maps app.
+            TapImage(app, "n_dc_mail.png");
+            app.WaitFor(() => Screen.Log.Any(l => l.Contains(StringResource.dcEmailValidationAlert)), Driver.Wait);
+            IxveTix.Helpers.GlobalStorage.Settings.Email = "free@example.com";
+            TapImage(app, "n_dc_mail.png");
+            app.WaitFor(() => app.TopPage is ContentPage { Content: CommunityToolkit.Maui.Views.Popup }, Driver.Wait);
+            app.Type(StringResource.sendMailTo, "boss@example.com");
+            app.Tap(StringResource.ok);
+            app.WaitFor(() => server.FeatureMails.Any(m => m.Contains("boss@example.com")), Driver.Wait);
+            TapImage(app, "n_dc_navigate.png");
+            Assert.Contains("maps app: 55.67588,12.56902", Screen.Log);
+        });
+    }
+}
