@@ -189,13 +189,13 @@ namespace HeadlessPlatform
                 File.WriteAllBytes(file, data.ToArray());
             }
             Screen.Show("camera: " + Path.GetFileName(file));
-            return Task.FromResult(new FileResult(file));
+            return Task.FromResult<FileResult>(new PhotoFile(file));
         }
 
         public async Task<FileResult> PickPhotoAsync(MediaPickerOptions options = null)
         {
             var newest = new DirectoryInfo(Album).GetFiles().OrderBy(f => f.LastWriteTimeUtc).LastOrDefault();
-            var file = newest != null ? new FileResult(newest.FullName) : await CapturePhotoAsync(options);
+            var file = newest != null ? new PhotoFile(newest.FullName) : await CapturePhotoAsync(options);
             Screen.Show("album: picked " + file.FileName);
             return file;
         }

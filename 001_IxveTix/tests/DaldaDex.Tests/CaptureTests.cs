@@ -189,4 +189,123 @@ public class CaptureTests
             Assert.Contains("maps app: 55.67588,12.56902", Screen.Log);
         });
     }
+
+    [Fact]
+    public void EditingATreeChangesItAndDeletingItAsksAndTakesItOffTheMap()
+    {
+        HeadlessApp.RunInOwnProcess(static args =>
+        {
+            using var server = LocalServer.Start(0);
+            using var app = StartInPark(server);
+            OpenFeatureAt(app, "Trees", 55.67630, 12.56780);
+            server.Stop();   // offline, so the changes stay as sync finds them
+
+            app.OnUi(() => Field<Entry>(app, "Height (m)").Text = "15");
+            app.Tap(StringResource.ok);
+            app.WaitFor(() => app.TopPage is MainPage, Driver.Wait);
+            var tree = DBManager.Instance.GetChangedFeatures("Trees").Single();
+            Assert.Equal(("T-001", "15"), (Data(tree).Element("TreeId").Value, Data(tree).Element("Height").Value));
+
+            OpenFeatureAt(app, "Trees", 55.67630, 12.56780);
+            TapImage(app, "n_dc_clean.png");
+            app.WaitFor(() => app.TopPage is MainPage, Driver.Wait);
+            Assert.Contains(Screen.Log, l => l.Contains(StringResource.dcDeleteConfirm));
+            Assert.Equal(2, DBManager.Instance.GetFeatureById(tree.Id).Updated);
+            app.WaitFor(() => !MainPageOf(app).CurrentPoiLayerList.First(l => l.ThemeName == "Trees").Pois.Any(p => p.Id == tree.Id), Driver.Wait);
+        });
+    }
+
+    [Fact]
+    public void MultiEditSetsOneValueOnEverySelectedTree()
+    {
+        HeadlessApp.RunInOwnProcess(static args =>
+        {
+            using var server = LocalServer.Start(0);
+            using var app = StartInPark(server);
+            TapImage(app, "icon_menu.png");
+            app.WaitFor(() => Tree(app.TopPage).OfType<Label>().Any(l => l.Text == StringResource.menuMultiEdit), Driver.Wait);
+            app.Tap(StringResource.menuMultiEdit);
+            app.Tap(StringResource.dcSelect);
+            OpenFeatureAt(app, "Trees", 55.67630, 12.56780);
+            app.Map.Tap(new GeoCoordinate(55.67588, 12.56902));
+            app.WaitFor(() => Label(app, "Selected: 2") != null, Driver.Wait);
+            app.Tap("ok");
+            WaitForForm(app, "Trees");
+            server.Stop();
+
+            Pick(app, Field<CustomListPicker>(app, "Condition"), "Dead");
+            app.Tap(StringResource.ok);
+            app.WaitFor(() => app.TopPage is MainPage, Driver.Wait);
+            var trees = DBManager.Instance.GetChangedFeatures("Trees").Select(Data).ToList();
+            Assert.Equal(new[] { "T-001 dead", "T-002 dead" }, trees.Select(t => t.Element("TreeId").Value + " " + t.Element("Condition").Value).Order());
+        });
+    }
+
+    [Fact]
+    public void PhotosAreTakenPickedShownRetakenDeletedDrawnOnAndListedForSync()
+    {
+        HeadlessApp.RunInOwnProcess(static args =>
+        {
+            using var server = LocalServer.Start(0);
+            using (var serverPicture = new SkiaSharp.SKBitmap(400, 300))
+                server.Features.SaveImage("5b1c0d1e-0001-4a00-8000-000000000001", 0, serverPicture.Encode(SkiaSharp.SKEncodedImageFormat.Jpeg, 90).ToArray());
+            using var app = StartInPark(server);
+
+            // A tree with a picture on the server shows its thumbnail, fetched from getimg.ashx.
+            var form = OpenFeatureAt(app, "Trees", 55.67630, 12.56780);
+            int Photos() => app.OnUi(() => Tree(app.TopPage).OfType<ImageButton>().Count());
+            app.WaitFor(() => Photos() == 1 && !Tree(app.TopPage).OfType<ActivityIndicator>().Any(), Driver.Wait);
+            using (var thumbnail = SkiaSharp.SKBitmap.Decode(Directory.GetFiles(Path.Combine(Phone.AppFolder, "thumb")).Single()))
+                Assert.Equal((200, 150), (thumbnail.Width, thumbnail.Height));
+            app.Tap(StringResource.cancel);
+
+            TapImage(app, "icon_pin.png");
+            form = WaitForForm(app, "Trees");
+            app.OnUi(() => Field<Entry>(app, "Tree id*").Text = "T-300");
+
+            // One from the camera, one from the album.
+            Answers.Enqueue(StringResource.dcImagePhoto);
+            TapImage(app, "n_dc_photo.png");
+            app.WaitFor(() => Photos() == 1, Driver.Wait);
+            Answers.Enqueue(StringResource.dcImageAlbum);
+            TapImage(app, "n_dc_photo_bottom.png");
+            app.WaitFor(() => Photos() == 2, Driver.Wait);
+
+            // Full size: the first is retaken, the second deleted.
+            app.OnUi(() => TapOn(((Layout)Tree(form).OfType<ImageButton>().First().Parent).Children.OfType<Image>().First()));
+            app.WaitFor(() => app.TopPage is FullImagePage, Driver.Wait);
+            Answers.Enqueue(StringResource.dcImagePhoto);
+            app.Tap("Retake");
+            app.WaitFor(() => Screen.Log.Count(l => l.StartsWith("camera:")) == 2, Driver.Wait);
+            app.Back();
+            app.OnUi(() => TapOn(((Layout)Tree(form).OfType<ImageButton>().Last().Parent).Children.OfType<Image>().First()));
+            app.WaitFor(() => app.TopPage is FullImagePage, Driver.Wait);
+            app.Tap(StringResource.delete);
+            app.WaitFor(() => app.TopPage == form && Photos() == 1, Driver.Wait);
+
+            // A stroke drawn on the photo makes a new picture.
+            TapImage(app, "n_menu_editmulti.png");
+            app.WaitFor(() => app.TopPage is DrawingPage, Driver.Wait);
+            var pan = app.OnUi(() => Tree(app.TopPage).OfType<GestureRecognizerView.MAUI.GestureRecognizerView>().Single());
+            app.OnUi(() =>
+            {
+                pan.SendPan(new() { Status = GestureRecognizerView.MAUI.GestureRecognizerStatus.Started, Pointers = [new() { StartPoint = new Microsoft.Maui.Graphics.Point(10, 10) }] });
+                pan.SendPan(new() { Status = GestureRecognizerView.MAUI.GestureRecognizerStatus.Running, TotalX = 100, TotalY = 60 });
+                pan.SendPan(new() { Status = GestureRecognizerView.MAUI.GestureRecognizerStatus.Ended });
+            });
+            TapImage(app, "check_black.png");
+            app.WaitFor(() => app.TopPage == form, Driver.Wait);
+            server.Stop();
+            app.Tap(StringResource.ok);
+            app.WaitFor(() => app.TopPage is MainPage, Driver.Wait);
+
+            var tree = DBManager.Instance.GetChangedFeatures("Trees").Single();
+            var items = XElement.Load(Path.Combine(Phone.AppFolder, "img", tree.Id, "imageItems")).Elements().ToList();
+            Assert.Single(items);
+            Assert.Equal("3", items[0].Element("Update").Value);
+            using var picture = SkiaSharp.SKBitmap.Decode(Path.Combine(Phone.AppFolder, items[0].Element("Url").Value.Replace('\\', '/')));
+            Assert.Equal((320, 240), (picture.Width, picture.Height));
+            Assert.True(picture.GetPixel(62, 41).Green < 64 && picture.GetPixel(300, 200).Green > 100, "the stroke is on the photo");
+        });
+    }
 }
