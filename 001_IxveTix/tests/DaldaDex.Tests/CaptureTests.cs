@@ -137,12 +137,17 @@ public class CaptureTests
         });
     }
 
-    /// <summary>Waits until the feature near the place is drawn, then taps it; its form opens.</summary>
-    static DataCapturePage OpenFeatureAt(HeadlessApp app, string theme, double lat, double lon)
+    /// <summary>Waits until the feature near the place is drawn, then taps it.</summary>
+    static void TapFeatureAt(HeadlessApp app, string theme, double lat, double lon)
     {
         var place = new GeoCoordinate(lat, lon);
         app.WaitFor(() => MainPageOf(app).CurrentPoiLayerList.FirstOrDefault(l => l.ThemeName == theme)?.Pois.Any(p => p.GetEnvelope().Center.DistanceReal(place).Value < 1) == true, Driver.Wait);
         app.Map.Tap(place);
+    }
+
+    static DataCapturePage OpenFeatureAt(HeadlessApp app, string theme, double lat, double lon)
+    {
+        TapFeatureAt(app, theme, lat, lon);
         return WaitForForm(app, theme);
     }
 
@@ -226,8 +231,8 @@ public class CaptureTests
             app.WaitFor(() => Tree(app.TopPage).OfType<Label>().Any(l => l.Text == StringResource.menuMultiEdit), Driver.Wait);
             app.Tap(StringResource.menuMultiEdit);
             app.Tap(StringResource.dcSelect);
-            OpenFeatureAt(app, "Trees", 55.67630, 12.56780);
-            app.Map.Tap(new GeoCoordinate(55.67588, 12.56902));
+            TapFeatureAt(app, "Trees", 55.67630, 12.56780);
+            TapFeatureAt(app, "Trees", 55.67588, 12.56902);
             app.WaitFor(() => Label(app, "Selected: 2") != null, Driver.Wait);
             app.Tap("ok");
             WaitForForm(app, "Trees");
