@@ -255,6 +255,11 @@ namespace IxveTix
                         
                         this.outerCoordinate = polyObj.Coordinate.OuterCoordinate;
                         this.innerCoordinate = polyObj.Coordinate.InnerCoordinate;
+                        // GML repeats a ring's first position at its end; the lists keep each
+                        // corner once, since GetGmlLinearRing closes the ring again.
+                        foreach (var ring in innerCoordinate.Append(outerCoordinate))
+                            if (ring.Count > 1 && ring[0].Latitude == ring[^1].Latitude && ring[0].Longitude == ring[^1].Longitude)
+                                ring.RemoveAt(ring.Count - 1);
                         break;
                 }
             }

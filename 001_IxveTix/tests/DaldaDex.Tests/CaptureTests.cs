@@ -49,9 +49,17 @@ public class CaptureTests
         throw new InvalidOperationException("Nothing to tap");
     }
 
-    /// <summary>Taps the index-th visible picture of the top page showing the file.</summary>
-    static void TapImage(HeadlessApp app, string file, int index = 0) => app.OnUi(() => TapOn(Tree(app.TopPage)
-        .Where(e => (e as Image)?.Source is FileImageSource f && f.File == file || (e as ImageButton)?.Source is FileImageSource b && b.File == file).ElementAt(index)));
+    /// <summary>
+    /// Taps the picture of the top page showing the file once it shows (pressed pictures flash another
+    /// file); of several, the last, which is on top.
+    /// </summary>
+    static void TapImage(HeadlessApp app, string file)
+    {
+        Element image = null;
+        app.WaitFor(() => (image = Tree(app.TopPage).LastOrDefault(e => (e as Image)?.Source is FileImageSource f && f.File == file
+            || (e as ImageButton)?.Source is FileImageSource b && b.File == file)) != null, Driver.Wait);
+        app.OnUi(() => TapOn(image));
+    }
 
     static Label Label(HeadlessApp app, string text) => app.OnUi(() => Tree(app.TopPage).OfType<Label>().First(l => l.Text == text));
 
@@ -141,7 +149,7 @@ public class CaptureTests
     static void TapFeatureAt(HeadlessApp app, string theme, double lat, double lon)
     {
         var place = new GeoCoordinate(lat, lon);
-        app.WaitFor(() => MainPageOf(app).CurrentPoiLayerList.FirstOrDefault(l => l.ThemeName == theme)?.Pois.Any(p => p.GetEnvelope().Center.DistanceReal(place).Value < 1) == true, Driver.Wait);
+        app.WaitFor(() => MainPageOf(app).CurrentPoiLayerList.FirstOrDefault(l => l.ThemeName == theme)?.Pois.Any(p => p.DistanceTo(place) < 1) == true, Driver.Wait);
         app.Map.Tap(place);
     }
 
@@ -311,6 +319,86 @@ public class CaptureTests
             using var picture = SkiaSharp.SKBitmap.Decode(Path.Combine(Phone.AppFolder, items[0].Element("Url").Value.Replace('\\', '/')));
             Assert.Equal((320, 240), (picture.Width, picture.Height));
             Assert.True(picture.GetPixel(62, 41).Green < 64 && picture.GetPixel(300, 200).Green > 100, "the stroke is on the photo");
+        });
+    }
+
+    /// <summary>The screen point where the map shows the place.</summary>
+    static (double X, double Y) At(HeadlessApp app, double lat, double lon) => app.OnUi(() =>
+    {
+        var p = app.Map.GeoToScreenPoint(new GeoCoordinate(lat, lon));
+        return (p[0], p[1]);
+    });
+
+    /// <summary>The map is moved to the place and its centre added as a vertex.</summary>
+    static void AddCentre(HeadlessApp app, double lat, double lon)
+    {
+        app.OnUi(() => app.Map.MapCenter = new GeoCoordinate(lat, lon));
+        TapImage(app, "n_mesure_center.png");
+    }
+
+    static int Positions(XElement ring) => ring.Value.Split(' ', StringSplitOptions.RemoveEmptyEntries).Length / 2;
+
+    [Fact]
+    public void LinesAndPolygonsAreDrawnEditedMeasuredAndSaved()
+    {
+        HeadlessApp.RunInOwnProcess(static args =>
+        {
+            using var server = LocalServer.Start(0);
+            using var app = StartInPark(server);
+
+            // Measure: a line from the map centre and the GPS, its length on OK.
+            TapImage(app, "icon_menu.png");
+            app.WaitFor(() => Label(app, StringResource.menuMeasure) != null, Driver.Wait);
+            app.Tap(StringResource.menuMeasure);
+            AddCentre(app, 55.6750, 12.5710);
+            HeadlessGps.Move(55.6750, 12.5735);
+            TapImage(app, "icon_gps.png");
+            app.Tap(StringResource.ok);
+            app.WaitFor(() => Screen.Log.Any(l => l.StartsWith("alert: ") && l.Contains("| 157m")), Driver.Wait);
+
+            // A new parcel: corners from the map centre and the GPS, one moved, one inserted, one deleted, and a hole.
+            TapImage(app, "icon_pin.png");
+            WaitForForm(app, "Trees");
+            Pick(app, Label(app, "Trees"), "Parcels");
+            app.WaitFor(() => app.TopPage is MainPage && Label(app, StringResource.dlpTitle) != null, Driver.Wait);
+            AddCentre(app, 55.6750, 12.5710);
+            TapImage(app, "icon_gps.png");
+            AddCentre(app, 55.6735, 12.5740);
+            AddCentre(app, 55.6735, 12.5710);
+            app.OnUi(() => app.Map.MapCenter = new GeoCoordinate(55.67425, 12.57225));
+            TapImage(app, "n_mesure_path_line.png");
+            var (fromX, fromY) = At(app, 55.6735, 12.5740);
+            var (toX, toY) = At(app, 55.6735, 12.5735);
+            app.Map.Drag(fromX, fromY, toX, toY);
+            TapImage(app, "icon_insert_point.png");
+            var (midX, midY) = At(app, 55.6750, 12.57225);
+            app.Map.Tap(midX, midY);
+            TapImage(app, "n_mesure_remove.png");
+            var (cornerX, cornerY) = At(app, 55.6735, 12.5710);
+            app.Map.Tap(cornerX, cornerY);
+            TapImage(app, "n_mesure_path_line_s.png");
+            TapImage(app, "glyphicons97vectorpathpolygon.png");
+            AddCentre(app, 55.6745, 12.5718);
+            AddCentre(app, 55.6745, 12.5725);
+            AddCentre(app, 55.6741, 12.5725);
+            Assert.Equal("552m  0.01km2", Label(app, "552m  0.01km2").Text);
+            app.Tap(StringResource.ok);
+
+            // The form computes the area; saved, the parcel holds its corners and hole, closed once, also when saved again.
+            WaitForForm(app, "Parcels");
+            app.WaitFor(() => Field<Entry>(app, "Area (m2)").Text?.Length > 0, Driver.Wait);
+            Assert.InRange(double.Parse(Field<Entry>(app, "Area (m2)").Text), 12800, 13400);
+            app.OnUi(() => Field<Entry>(app, "Parcel no.*").Text = "P-9");
+            server.Stop();
+            for (int save = 0; save < 2; save++)
+            {
+                if (save == 1)
+                    OpenFeatureAt(app, "Parcels", 55.67425, 12.5735);
+                app.Tap(StringResource.ok);
+                app.WaitFor(() => app.TopPage is MainPage, Driver.Wait);
+                var polygon = Data(DBManager.Instance.GetChangedFeatures("Parcels").Single()).Elements().First();
+                Assert.Equal((5, 4), (Positions(polygon.Descendants().First(e => e.Name.LocalName == "exterior")), Positions(polygon.Descendants().First(e => e.Name.LocalName == "interior"))));
+            }
         });
     }
 }
