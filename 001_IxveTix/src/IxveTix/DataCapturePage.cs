@@ -1023,7 +1023,7 @@ namespace IxveTix
 			if (attr.Attribute("Req")!=null && attr.Attribute("Req").Value.Equals("1")) {
 				attrTitle+="*";
 				label.Tag = el;
-				if (!isMultiEdit) requiredList.Add (label); // in multi-edit a blank keeps each feature's own value
+				if (!isMultiEdit) requiredList?.Add (label); // in multi-edit a blank keeps each feature's own value
 			}
 			label.Text = attrTitle;
 		}

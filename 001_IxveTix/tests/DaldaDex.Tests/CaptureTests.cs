@@ -401,4 +401,63 @@ public class CaptureTests
             }
         });
     }
+
+    [Fact]
+    public void FrontPageFormSavesPointsAtTheMapCentreAndThePathLineThroughThem()
+    {
+        HeadlessApp.RunInOwnProcess(static args =>
+        {
+            using var server = LocalServer.Start(0);
+            using var app = StartInPark(server);
+
+            // Map settings: Observations, a front-page form, becomes the selected theme instead of Trees.
+            TapImage(app, "icon_map.png");
+            app.WaitFor(() => app.TopPage is MapSettingPage, Driver.Wait);
+            foreach (var theme in new[] { "Trees", "Observations" })
+                app.OnUi(() => TapOn(((Layout)Label(app, theme).Parent).Children.OfType<DaldaDex.Controls.RadioButton>().Single()));
+            TapImage(app, "n_close_inv.png");
+            app.WaitFor(() => app.TopPage is MainPage && Label(app, "Count*") != null, Driver.Wait);
+            server.Stop();
+
+            // Two observations at the map centre; the line through them is ended.
+            app.OnUi(() => Field<Editor>(app, "Note").Text = "Pair by the pond");
+            foreach (var (lat, lon) in new[] { (55.6762, 12.568), (55.6766, 12.569) })
+            {
+                app.OnUi(() => app.Map.MapCenter = new GeoCoordinate(lat, lon));
+                app.Tap(StringResource.verifySave);
+            }
+            app.Tap("End line");
+
+            var points = DBManager.Instance.GetChangedFeatures("Observations").Select(Data).ToList();
+            Assert.Equal(new[] { "55.6762 12.568 bird 1 Pair by the pond", "55.6766 12.569 bird 1 Pair by the pond" },
+                points.Select(p => string.Join(" ", p.Elements().First().Value, p.Element("Kind").Value, p.Element("Count").Value, p.Element("Note").Value)).Order());
+            var path = Data(DBManager.Instance.GetChangedFeatures("Paths").Single());
+            Assert.Equal("55.6762 12.568 55.6766 12.569 bird Pair by the pond", string.Join(" ", path.Elements().First().Value.Trim(), path.Element("Kind").Value, path.Element("Note").Value));
+        });
+    }
+
+    /// <summary>What a field saves: a decimal point in numbers, blanks for untouched fields in multi-edit, a value the list lacks.</summary>
+    [Fact]
+    public void FieldValuesAsTheFormSavesThem()
+    {
+        static string Value(View view, bool multiEdit = false) => DataCapturePage.GetValueOfControl(new("f", view), multiEdit);
+        Assert.Equal(("12.5", "Hill, north"), (Value(new Entry { Text = "12,5" }), Value(new Editor { Text = "Hill, north" })));
+        Assert.Equal(("true", ""), (Value(new CheckboxButton { Checked = true }), Value(new CheckboxButton { Checked = true }, true)));
+        Assert.Equal(("2020-04-01", ""), (Value(new CustomDatePicker { Date = new DateTime(2020, 4, 1) }), Value(new CustomDatePicker(), true)));
+        Assert.Equal(("old", "prune;fell"), (Value(new CustomListPicker { ItemSourse = [], NotValidValue = "old" }),
+            Value(new CustomListPicker { SelectedItems = [new DCCustomPickerItem { Title = "Prune", Value = "prune" }, new DCCustomPickerItem { Title = "Fell", Value = "fell" }] })));
+    }
+
+    /// <summary>Rings are written closed once, 3D only when every corner has a height; area and length read back from the GML.</summary>
+    [Fact]
+    public void GeometryIsWrittenAsGmlAndMeasuredFromIt()
+    {
+        var corners = new List<GeoCoordinate3d> { new(55.675, 12.571, 3), new(55.675, 12.5735, 4), new(55.6735, 12.5735, 5) };
+        var ring = XElement.Parse(DrawLinePolygonPage.GetGmlLinearRing(corners, false));
+        Assert.Equal(("3", 12), (ring.Attribute("srsDimension").Value, ring.Value.Split(' ').Length));
+        corners.Add(new(55.6735, 12.571));
+        var polygon = $"<Polygon xmlns=\"http://www.opengis.net/gml\" srsDimension=\"2\"><exterior>{DrawLinePolygonPage.GetGmlLinearRing(corners, false)}</exterior></Polygon>";
+        Assert.InRange(DrawLinePolygonPage.GetPolygonAriaFromGml(polygon), 26000, 26600);
+        Assert.InRange(DrawLinePolygonPage.GetLineLengthFromGml(DrawLinePolygonPage.GetGmlLinearRing(corners, true)), 475, 485);
+    }
 }

@@ -182,7 +182,7 @@ namespace IxveTix.Pages
                     myEntry.Margin = new Thickness(0);
                     myEntry.HeightRequest = 40;
                     myEntry.VerticalOptions = LayoutOptions.Center;
-                    ((MyEntry)myEntry).FontSize = 16;
+                    if (myEntry is MyEntry entry) entry.FontSize = 16;
                     myLabel.WidthRequest = elementWidth;
                     myLabel.VerticalOptions = LayoutOptions.Center;
                     myLabel.Margin = new Thickness(0);
