@@ -21,9 +21,16 @@ public class CaptureTests
     static HeadlessApp StartInPark(LocalServer server)
     {
         var app = Driver.StartLoggedIn(server);
-        HeadlessGps.Move(Park.Latitude, Park.Longitude, 12.5);
+        MoveGps(app, Park.Latitude, Park.Longitude, 12.5);
         app.OnUi(() => { app.Map.MapZoom = 17; app.Map.MapCenter = Park; });
         return app;
+    }
+
+    /// <summary>The phone's GPS moves; returns once the app has the new fix.</summary>
+    static void MoveGps(HeadlessApp app, double lat, double lon, double? alt = null)
+    {
+        HeadlessGps.Move(lat, lon, alt);
+        app.WaitFor(() => IxveTix.Services.GeoLocation.Geolocator.Instance.LastKnowPosition is { } p && p.Latitude == lat && p.Longitude == lon && p.Altitude == alt, Driver.Wait);
     }
 
     static MainPage MainPageOf(HeadlessApp app) => app.OnUi(() => app.Window.Page.Navigation.NavigationStack.OfType<MainPage>().First());
@@ -174,7 +181,7 @@ public class CaptureTests
             Assert.Equal(new[] { "23.48", "3.00", "55.676200" }, new[] { "Terrain height", "GPS accuracy", "Latitude" }.Select(t => Field<Entry>(app, t).Text));
 
             // Today and Get Z fill their fields.
-            HeadlessGps.Move(Park.Latitude, Park.Longitude, 20);
+            MoveGps(app, Park.Latitude, Park.Longitude, 20);
             app.Tap(StringResource.dcToday);
             app.Tap("Get Z");
             app.WaitFor(() => Field<Entry>(app, "GPS height").Text == "20.00", Driver.Wait);
@@ -265,7 +272,7 @@ public class CaptureTests
             using var app = StartInPark(server);
 
             // A tree with a picture on the server shows its thumbnail, fetched from getimg.ashx.
-            var form = OpenFeatureAt(app, "Trees", 55.67630, 12.56780);
+            OpenFeatureAt(app, "Trees", 55.67630, 12.56780);
             int Photos() => app.OnUi(() => Tree(app.TopPage).OfType<ImageButton>().Count());
             app.WaitFor(() => Photos() == 1 && !Tree(app.TopPage).OfType<ActivityIndicator>().Any(), Driver.Wait);
             using (var thumbnail = SkiaSharp.SKBitmap.Decode(Directory.GetFiles(Path.Combine(Phone.AppFolder, "thumb")).Single()))
@@ -273,7 +280,7 @@ public class CaptureTests
             app.Tap(StringResource.cancel);
 
             TapImage(app, "icon_pin.png");
-            form = WaitForForm(app, "Trees");
+            var form = WaitForForm(app, "Trees");
             app.OnUi(() => Field<Entry>(app, "Tree id*").Text = "T-300");
 
             // One from the camera, one from the album.
@@ -298,7 +305,7 @@ public class CaptureTests
 
             // A stroke drawn on the photo makes a new picture.
             TapImage(app, "n_menu_editmulti.png");
-            app.WaitFor(() => app.TopPage is DrawingPage, Driver.Wait);
+            app.WaitFor(() => Tree(app.TopPage).OfType<GraphicsView>().SingleOrDefault()?.Drawable is DrawingPageDrawable { BackgroundImage: not null }, Driver.Wait);
             var pan = app.OnUi(() => Tree(app.TopPage).OfType<GestureRecognizerView.MAUI.GestureRecognizerView>().Single());
             app.OnUi(() =>
             {
@@ -351,7 +358,7 @@ public class CaptureTests
             app.WaitFor(() => Label(app, StringResource.menuMeasure) != null, Driver.Wait);
             app.Tap(StringResource.menuMeasure);
             AddCentre(app, 55.6750, 12.5710);
-            HeadlessGps.Move(55.6750, 12.5735);
+            MoveGps(app, 55.6750, 12.5735);
             TapImage(app, "icon_gps.png");
             app.Tap(StringResource.ok);
             app.WaitFor(() => Screen.Log.Any(l => l.StartsWith("alert: ") && l.Contains("| 157m")), Driver.Wait);
@@ -419,14 +426,18 @@ public class CaptureTests
             app.WaitFor(() => app.TopPage is MainPage && Label(app, "Count*") != null, Driver.Wait);
             server.Stop();
 
-            // Two observations at the map centre; the line through them is ended.
-            app.OnUi(() => Field<Editor>(app, "Note").Text = "Pair by the pond");
-            foreach (var (lat, lon) in new[] { (55.6762, 12.568), (55.6766, 12.569) })
+            // Two observations at the map centre; the line through them is ended. In one go, since the
+            // panel is built anew once the map icons are loaded.
+            app.OnUi(() =>
             {
-                app.OnUi(() => app.Map.MapCenter = new GeoCoordinate(lat, lon));
-                app.Tap(StringResource.verifySave);
-            }
-            app.Tap("End line");
+                Field<Editor>(app, "Note").Text = "Pair by the pond";
+                foreach (var (lat, lon) in new[] { (55.6762, 12.568), (55.6766, 12.569) })
+                {
+                    app.Map.MapCenter = new GeoCoordinate(lat, lon);
+                    app.Tap(StringResource.verifySave);
+                }
+                app.Tap("End line");
+            });
 
             var points = DBManager.Instance.GetChangedFeatures("Observations").Select(Data).ToList();
             Assert.Equal(new[] { "55.6762 12.568 bird 1 Pair by the pond", "55.6766 12.569 bird 1 Pair by the pond" },
