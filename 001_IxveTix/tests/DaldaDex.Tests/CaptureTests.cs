@@ -268,7 +268,7 @@ public class CaptureTests
         {
             using var server = LocalServer.Start(0);
             using (var serverPicture = new SkiaSharp.SKBitmap(400, 300))
-                server.Features.SaveImage("5b1c0d1e-0001-4a00-8000-000000000001", 0, serverPicture.Encode(SkiaSharp.SKEncodedImageFormat.Jpeg, 90).ToArray());
+                server.Features.SaveImage("trees", "5b1c0d1e-0001-4a00-8000-000000000001", 0, serverPicture.Encode(SkiaSharp.SKEncodedImageFormat.Jpeg, 90).ToArray());
             using var app = StartInPark(server);
 
             // A tree with a picture on the server shows its thumbnail, fetched from getimg.ashx.
