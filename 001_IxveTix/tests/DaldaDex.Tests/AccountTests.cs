@@ -15,53 +15,24 @@ namespace DaldaDex.Tests;
 [Collection("App")]
 public class AccountTests
 {
-    static IEnumerable<Element> Descendants(Page page) => ((IVisualTreeElement)page).GetVisualTreeDescendants().OfType<Element>();
-
-    static bool Shown(string text) => Screen.Log.Any(line => line.Contains(text));
-
     static bool PopupOnTop<T>(HeadlessApp app) => app.TopPage is ContentPage { Content: T };
 
     /// <summary>A fresh start through the onboarding to the company login of G4M/user (password as the user).</summary>
     static HeadlessApp LogInAs(LocalServer server, string user)
     {
-        var app = Headless.Program.Start(Directory.CreateTempSubdirectory().FullName, server.BaseUrl);
-        app.WaitFor(() => app.TopPage is OnboardingPage, Driver.Wait);
-        app.Tap(TextResource.OnboardStartWorking);
-        app.WaitFor(() => app.TopPage is LoginSelectPage, Driver.Wait);
+        var app = Driver.StartAtLoginSelection(server);
         Driver.LogIn(app, "G4M", user, user);
         return app;
     }
 
-    /// <summary>The menu button of the bottom bar, then the menu item that shows the text.</summary>
-    static void OpenMenu(HeadlessApp app, string item)
-    {
-        app.OnUi(() => Descendants(app.TopPage).OfType<MyImageButton>().Single(b => b.Children[0] is Image { Source: FileImageSource { File: "icon_menu.png" } })
-            .GestureRecognizers.OfType<TapGestureRecognizer>().Single().Command.Execute(null));
-        app.WaitFor(() => Descendants(app.TopPage).OfType<MainMenuLayout>().Single() is { IsVisible: true } menu
-            && ((IVisualTreeElement)menu).GetVisualTreeDescendants().OfType<Label>().Any(l => l.Text == item), Driver.Wait);
-        app.Tap(item);
-    }
-
     /// <summary>Types into the entry or editor under the label that shows the caption.</summary>
-    static void Fill(HeadlessApp app, string caption, string text) => app.OnUi(() =>
-    {
-        var label = Descendants(app.TopPage).OfType<Label>().First(l => l.Text == caption);
-        var fields = ((Layout)label.Parent).Children;
-        ((InputView)fields[fields.IndexOf(label) + 1]).Text = text;
-    });
+    static void Fill(HeadlessApp app, string caption, string text) => app.OnUi(() => Driver.Field<InputView>(app, caption).Text = text);
 
     /// <summary>Opens the list picker that shows the current value, taps the row of the choice and selects it.</summary>
     static void Pick(HeadlessApp app, string current, string choice)
     {
         app.Tap(current);
-        app.WaitFor(() => app.TopPage is CustomListPickerPage, Driver.Wait);
-        app.OnUi(() =>
-        {
-            var list = Descendants(app.TopPage).OfType<ListView>().Single();
-            list.NotifyRowTapped(list.ItemsSource.Cast<PickerItem>().ToList().FindIndex(i => i.Tittle == choice));
-        });
-        app.Tap(StringResource.select);
-        app.WaitFor(() => app.TopPage is not CustomListPickerPage, Driver.Wait);
+        Driver.Pick(app, null, choice);
     }
 
     [Fact]
@@ -74,7 +45,7 @@ public class AccountTests
             app.WaitFor(() => app.TopPage is RegisterPage, Driver.Wait);
 
             app.Back();
-            app.WaitFor(() => Shown(string.Format(StringResource.verifyRequiredMessage, "G4M/verify")), Driver.Wait);
+            app.WaitFor(() => Driver.Shown(string.Format(StringResource.verifyRequiredMessage, "G4M/verify")), Driver.Wait);
             Assert.IsType<RegisterPage>(app.TopPage);
 
             app.Type(TextResource.RegisterEmail, "ann@mail.example");
@@ -88,7 +59,7 @@ public class AccountTests
             Assert.Equal(("ann@mail.example", "5550101", "AL"), (settings.Email, settings.PhoneNumber, settings.Initials));
 
             // From the settings the page opens without force, and back leaves it.
-            OpenMenu(app, StringResource.menuSettings);
+            Driver.OpenMenu(app, StringResource.menuSettings);
             app.WaitFor(() => app.TopPage is SettingsPage, Driver.Wait);
             app.Tap(TextResource.LoginRegister);
             app.WaitFor(() => app.TopPage is RegisterPage, Driver.Wait);
@@ -105,10 +76,10 @@ public class AccountTests
             using var server = LocalServer.Start(0);
             using var app = LogInAs(server, "app");
             app.WaitFor(() => app.TopPage is InAppPurchasePage, Driver.Wait);
-            Assert.True(app.OnUi(() => Descendants(app.TopPage).OfType<Label>().Any(l => l.Text.Contains("€9.99 / month"))));
+            Assert.True(app.OnUi(() => Driver.Tree(app.TopPage, hidden: true).OfType<Label>().Any(l => l.Text.Contains("€9.99 / month"))));
 
             app.Tap("Make payment");
-            app.WaitFor(() => Shown("Error in purchase"), Driver.Wait);
+            app.WaitFor(() => Driver.Shown("Error in purchase"), Driver.Wait);
             Assert.IsType<InAppPurchasePage>(app.TopPage);
 
             // Only the store's own test hook pays; then the purchase page leaves.
@@ -125,11 +96,11 @@ public class AccountTests
         {
             using var server = LocalServer.Start(0);
             using var app = Driver.StartLoggedIn(server);
-            OpenMenu(app, TextResource.ContactUsMenu);
+            Driver.OpenMenu(app, TextResource.ContactUsMenu);
             app.WaitFor(() => PopupOnTop<ContactUsPage>(app), Driver.Wait);
 
             app.Tap(TextResource.LoginCSend);
-            app.WaitFor(() => Shown(TextResource.LoginCAlertRequired), Driver.Wait);
+            app.WaitFor(() => Driver.Shown(TextResource.LoginCAlertRequired), Driver.Wait);
             Assert.True(PopupOnTop<ContactUsPage>(app));
 
             Fill(app, TextResource.LoginCFirstName, "Ann");
@@ -149,8 +120,8 @@ public class AccountTests
     /// <summary>The texts of the settings page's pickers (image size, language, alarm time) and its scaling.</summary>
     static (string, string, string, double) ShownSettings(HeadlessApp app) => app.OnUi(() =>
     {
-        var pickers = Descendants(app.TopPage).OfType<CustomListPicker>().Select(p => p.TextLabel.Text).ToList();
-        return (pickers[0], pickers[1], pickers[2], Descendants(app.TopPage).OfType<Slider>().Single().Value);
+        var pickers = Driver.Tree(app.TopPage, hidden: true).OfType<CustomListPicker>().Select(p => p.TextLabel.Text).ToList();
+        return (pickers[0], pickers[1], pickers[2], Driver.Tree(app.TopPage, hidden: true).OfType<Slider>().Single().Value);
     });
 
     [Fact]
@@ -161,14 +132,14 @@ public class AccountTests
         {
             using var server = LocalServer.Start(0);
             using var app = Driver.StartLoggedIn(server, args[0]);
-            OpenMenu(app, StringResource.menuSettings);
+            Driver.OpenMenu(app, StringResource.menuSettings);
             app.WaitFor(() => app.TopPage is SettingsPage, Driver.Wait);
             Assert.Equal((StringResource.settingsCameraFullSize, "English", "10min", 1.0), ShownSettings(app));
 
             Pick(app, StringResource.settingsCameraFullSize, "800x600");
             Pick(app, "English", "Dansk");
             Pick(app, "10min", "30min");
-            app.OnUi(() => Descendants(app.TopPage).OfType<Slider>().Single().Value = 1.5);
+            app.OnUi(() => Driver.Tree(app.TopPage, hidden: true).OfType<Slider>().Single().Value = 1.5);
             var config = GlobalStorage.Config;
             app.Tap(StringResource.verifySave);
             app.WaitFor(() => app.TopPage is MainPage && GlobalStorage.Config != config, Driver.Wait);
@@ -180,7 +151,7 @@ public class AccountTests
             using var app = Driver.StartLoggedIn(server, args[0]);
             var settings = GlobalStorage.Settings;
             Assert.Equal((3, 1, 30, 1.5f), (settings.Imagesize, settings.Language, settings.AlarmChangeTime, settings.Scaling));
-            OpenMenu(app, StringResource.menuSettings);
+            Driver.OpenMenu(app, StringResource.menuSettings);
             app.WaitFor(() => app.TopPage is SettingsPage, Driver.Wait);
             Assert.Equal(("800x600", "Dansk", "30min", 1.5), ShownSettings(app));
         }, folder);
@@ -201,10 +172,10 @@ public class AccountTests
             var cache = Path.Combine(Phone.AppFolder, "cache", "streets");
             Directory.CreateDirectory(cache);
             File.WriteAllBytes(Path.Combine(cache, "tile.cache"), new byte[200 * 1024]);
-            string SizesShown() => app.OnUi(() => Descendants(app.TopPage).OfType<Label>().Single(l => l.Text.StartsWith("Offline data:")).Text);
+            string SizesShown() => app.OnUi(() => Driver.Tree(app.TopPage, hidden: true).OfType<Label>().Single(l => l.Text.StartsWith("Offline data:")).Text);
 
             // Clear offline data: the features and the map cache go, and the sizes shown drop.
-            OpenMenu(app, StringResource.menuSettings);
+            Driver.OpenMenu(app, StringResource.menuSettings);
             app.WaitFor(() => SizesShown().EndsWith("Maps cache: 200KB"), Driver.Wait);
             var before = SizesShown();
             app.Tap(StringResource.settingsClearCache);
@@ -221,7 +192,7 @@ public class AccountTests
             // Clear map cache: the cache alone goes.
             Directory.CreateDirectory(cache);
             File.WriteAllBytes(Path.Combine(cache, "tile.cache"), new byte[200 * 1024]);
-            OpenMenu(app, StringResource.menuSettings);
+            Driver.OpenMenu(app, StringResource.menuSettings);
             app.WaitFor(() => SizesShown().EndsWith("Maps cache: 200KB"), Driver.Wait);
             app.Tap(StringResource.settingsClearMapCache);
             app.WaitFor(() => SizesShown().EndsWith("Maps cache: 0B"), Driver.Wait);
@@ -232,13 +203,13 @@ public class AccountTests
             app.Back();
             app.WaitFor(() => app.TopPage is SettingsPage, Driver.Wait);
             app.Tap("Delete account");
-            app.WaitFor(() => app.TopPage is LoginSelectPage && Shown("deleteaccount?email=" + Utils.CreateMD5("free@fieldgis.example")), Driver.Wait);
+            app.WaitFor(() => app.TopPage is LoginSelectPage && Driver.Shown("deleteaccount?email=" + Utils.CreateMD5("free@fieldgis.example")), Driver.Wait);
             Assert.Null(GlobalStorage.Config);
 
             // With no config, back leaves the login selection, and back on the settings closes the app.
             app.Back();
             app.WaitFor(() => app.TopPage is MainPage, Driver.Wait);
-            OpenMenu(app, StringResource.menuSettings);
+            Driver.OpenMenu(app, StringResource.menuSettings);
             app.WaitFor(() => app.TopPage is SettingsPage, Driver.Wait);
             app.Back();
             Assert.True(app.Exited.Wait(Driver.Wait));
@@ -254,13 +225,13 @@ public class AccountTests
             using var app = LogInAs(server, "app");
             app.WaitFor(() => app.TopPage is InAppPurchasePage, Driver.Wait);
             app.Back();
-            OpenMenu(app, StringResource.menuSettings);
+            Driver.OpenMenu(app, StringResource.menuSettings);
             app.WaitFor(() => app.TopPage is SettingsPage, Driver.Wait);
             var log = Path.Combine(Phone.ExternalFolder, "g4m", "g4mlog.txt");
             Assert.True(File.Exists(log));
 
             app.Tap("Send data to developer");
-            app.WaitFor(() => Shown("Data sent"), Driver.Wait);
+            app.WaitFor(() => Driver.Shown("Data sent"), Driver.Wait);
             Assert.Contains("User: G4M/app\\n", server.CrashReports.Single());
             Assert.Contains("validPayments - false", server.CrashReports.Single());
             Assert.False(File.Exists(log));
@@ -269,7 +240,7 @@ public class AccountTests
             app.OnUi(() => ((App)app.Application).SaveLog("after the first send"));
             server.Stop();
             app.Tap("Send data to developer");
-            app.WaitFor(() => Shown("Data not sent"), Driver.Wait);
+            app.WaitFor(() => Driver.Shown("Data not sent"), Driver.Wait);
             Assert.True(File.Exists(log));
         });
     }

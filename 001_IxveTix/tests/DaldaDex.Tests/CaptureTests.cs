@@ -1,4 +1,3 @@
-using System.Reflection;
 using System.Xml.Linq;
 using DaldaDex.Localization;
 using HeadlessPlatform;
@@ -21,83 +20,17 @@ public class CaptureTests
     static HeadlessApp StartInPark(LocalServer server)
     {
         var app = Driver.StartLoggedIn(server);
-        MoveGps(app, Park.Latitude, Park.Longitude, 12.5);
+        Driver.MoveGps(app, Park.Latitude, Park.Longitude, 12.5);
         app.OnUi(() => { app.Map.MapZoom = 17; app.Map.MapCenter = Park; });
         return app;
     }
 
-    /// <summary>The phone's GPS moves; returns once the app has the new fix.</summary>
-    static void MoveGps(HeadlessApp app, double lat, double lon, double? alt = null)
-    {
-        HeadlessGps.Move(lat, lon, alt);
-        app.WaitFor(() => IxveTix.Services.GeoLocation.Geolocator.Instance.LastKnowPosition is { } p && p.Latitude == lat && p.Longitude == lon && p.Altitude == alt, Driver.Wait);
-    }
-
     static MainPage MainPageOf(HeadlessApp app) => app.OnUi(() => app.Window.Page.Navigation.NavigationStack.OfType<MainPage>().First());
-
-    /// <summary>The visible elements under the element, itself first.</summary>
-    static IEnumerable<Element> Tree(Element e) => e is VisualElement { IsVisible: false } ? []
-        : ((IVisualTreeElement)e).GetVisualChildren().OfType<Element>().SelectMany(Tree).Prepend(e);
-
-    /// <summary>A finger on the element: the tap gesture of it or of its nearest parent that has one.</summary>
-    static void TapOn(Element e)
-    {
-        if (e is ImageButton button)
-        {
-            button.SendClicked();
-            return;
-        }
-        for (; e != null; e = e.Parent)
-            if (e is View v && v.GestureRecognizers.OfType<TapGestureRecognizer>().FirstOrDefault() is { } tap)
-            {
-                typeof(TapGestureRecognizer).GetMethod("SendTapped", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(tap, new object[] { v, null });
-                return;
-            }
-        throw new InvalidOperationException("Nothing to tap");
-    }
-
-    /// <summary>
-    /// Taps the picture of the top page showing the file once it shows (pressed pictures flash another
-    /// file); of several, the last, which is on top.
-    /// </summary>
-    static void TapImage(HeadlessApp app, string file)
-    {
-        Element image = null;
-        app.WaitFor(() => (image = Tree(app.TopPage).LastOrDefault(e => (e as Image)?.Source is FileImageSource f && f.File == file
-            || (e as ImageButton)?.Source is FileImageSource b && b.File == file)) != null, Driver.Wait);
-        app.OnUi(() => TapOn(image));
-    }
-
-    static Label Label(HeadlessApp app, string text) => app.OnUi(() => Tree(app.TopPage).OfType<Label>().First(l => l.Text == text));
-
-    /// <summary>The input that follows the label with the title on the top page.</summary>
-    static T Field<T>(HeadlessApp app, string title) where T : View => app.OnUi(() =>
-    {
-        var label = Label(app, title);
-        var siblings = ((Layout)label.Parent).Children;
-        return Tree((Element)siblings[siblings.IndexOf(label) + 1]).OfType<T>().First();
-    });
-
-    /// <summary>Opens the picker, ticks the rows with the titles and presses Select.</summary>
-    static void Pick(HeadlessApp app, Element picker, params string[] titles)
-    {
-        app.OnUi(() => TapOn(picker));
-        app.WaitFor(() => app.TopPage is CustomListPickerPage, Driver.Wait);
-        app.OnUi(() =>
-        {
-            var list = Tree(app.TopPage).OfType<ListView>().First();
-            var rows = list.ItemsSource.Cast<PickerItem>().ToList();
-            foreach (var title in titles)
-                list.NotifyRowTapped(rows.FindIndex(r => r.Tittle == title), null);
-        });
-        app.Tap(StringResource.select);
-        app.WaitFor(() => app.TopPage is not CustomListPickerPage, Driver.Wait);
-    }
 
     /// <summary>The form on top once it shows the theme title.</summary>
     static DataCapturePage WaitForForm(HeadlessApp app, string title)
     {
-        app.WaitFor(() => app.TopPage is DataCapturePage page && Tree(page).OfType<Label>().Any(l => l.Text == title), Driver.Wait);
+        app.WaitFor(() => app.TopPage is DataCapturePage page && Driver.Tree(page).OfType<Label>().Any(l => l.Text == title), Driver.Wait);
         return (DataCapturePage)app.TopPage;
     }
 
@@ -112,32 +45,32 @@ public class CaptureTests
             using var app = StartInPark(server);
 
             // Pin: a new feature of the selected theme; its theme can be switched and back.
-            TapImage(app, "icon_pin.png");
+            Driver.TapImage(app, "icon_pin.png");
             WaitForForm(app, "Trees");
             foreach (var theme in new[] { "Hazards", "Trees" })
             {
-                Pick(app, Label(app, theme == "Trees" ? "Hazards" : "Trees"), theme);
+                Driver.Pick(app, Driver.Label(app, theme == "Trees" ? "Hazards" : "Trees"), theme);
                 WaitForForm(app, theme);
             }
 
             // The required tree id left empty is refused.
             app.Tap(StringResource.ok);
-            app.WaitFor(() => Screen.Log.Any(l => l.Contains(StringResource.dcRequiredAlert)), Driver.Wait);
-            Assert.Equal(Colors.Red, Label(app, "Tree id*").TextColor);
+            app.WaitFor(() => Driver.Shown(StringResource.dcRequiredAlert), Driver.Wait);
+            Assert.Equal(Colors.Red, Driver.Label(app, "Tree id*").TextColor);
 
             app.OnUi(() =>
             {
-                Field<Entry>(app, "Tree id*").Text = "T-100";
-                Field<Entry>(app, "Height (m)").Text = "12";
-                Field<DatePicker>(app, "Planted").Date = new DateTime(2020, 4, 1);
-                Field<Editor>(app, "Remarks").Text = "Leaning";
+                Driver.Field<Entry>(app, "Tree id*").Text = "T-100";
+                Driver.Field<Entry>(app, "Height (m)").Text = "12";
+                Driver.Field<DatePicker>(app, "Planted").Date = new DateTime(2020, 4, 1);
+                Driver.Field<Editor>(app, "Remarks").Text = "Leaning";
             });
-            Pick(app, Field<CustomListPicker>(app, "Species"), "Beech");
-            Pick(app, Field<CustomListPicker>(app, "Works needed"), "Prune", "Fell");
-            var place = app.OnUi(() => Tree(app.TopPage).OfType<DoubleListPicker>().First().Children.OfType<CustomListPicker>().ToList());
-            Pick(app, place[0], "Park");
-            Pick(app, place[1], "Pond");
-            TapImage(app, "unchecked_checkbox.png");
+            Driver.Pick(app, Driver.Field<CustomListPicker>(app, "Species"), "Beech");
+            Driver.Pick(app, Driver.Field<CustomListPicker>(app, "Works needed"), "Prune", "Fell");
+            var place = app.OnUi(() => Driver.Tree(app.TopPage).OfType<DoubleListPicker>().First().Children.OfType<CustomListPicker>().ToList());
+            Driver.Pick(app, place[0], "Park");
+            Driver.Pick(app, place[1], "Pond");
+            Driver.TapImage(app, "unchecked_checkbox.png");
             server.Stop();   // offline, so the saved feature stays as sync finds it
             app.Tap(StringResource.ok);
 
@@ -175,37 +108,37 @@ public class CaptureTests
             using var app = StartInPark(server);
 
             // A new tree: terrain height, GPS accuracy and the server's centre are filled in.
-            TapImage(app, "icon_pin.png");
+            Driver.TapImage(app, "icon_pin.png");
             WaitForForm(app, "Trees");
-            app.WaitFor(() => Field<Entry>(app, "Longitude").Text == "12.568000", Driver.Wait);
-            Assert.Equal(new[] { "23.48", "3.00", "55.676200" }, new[] { "Terrain height", "GPS accuracy", "Latitude" }.Select(t => Field<Entry>(app, t).Text));
+            app.WaitFor(() => Driver.Field<Entry>(app, "Longitude").Text == "12.568000", Driver.Wait);
+            Assert.Equal(new[] { "23.48", "3.00", "55.676200" }, new[] { "Terrain height", "GPS accuracy", "Latitude" }.Select(t => Driver.Field<Entry>(app, t).Text));
 
             // Today and Get Z fill their fields.
-            MoveGps(app, Park.Latitude, Park.Longitude, 20);
+            Driver.MoveGps(app, Park.Latitude, Park.Longitude, 20);
             app.Tap(StringResource.dcToday);
             app.Tap("Get Z");
-            app.WaitFor(() => Field<Entry>(app, "GPS height").Text == "20.00", Driver.Wait);
-            Assert.StartsWith(DateTime.Now.ToString("yyyy-MM-dd"), Field<Entry>(app, "Last inspection").Text);
+            app.WaitFor(() => Driver.Field<Entry>(app, "GPS height").Text == "20.00", Driver.Wait);
+            Assert.StartsWith(DateTime.Now.ToString("yyyy-MM-dd"), Driver.Field<Entry>(app, "Last inspection").Text);
 
             // Values kept in memory slot 1 are restored on another tree.
-            app.OnUi(() => Field<Entry>(app, "Tree id*").Text = "T-200");
-            TapImage(app, "unchecked_checkbox.png");
-            Pick(app, app.OnUi(() => Tree(app.TopPage).OfType<UserFilesButtonSave>().First()), "Save in memory 1");
+            app.OnUi(() => Driver.Field<Entry>(app, "Tree id*").Text = "T-200");
+            Driver.TapImage(app, "unchecked_checkbox.png");
+            Driver.Pick(app, app.OnUi(() => Driver.Tree(app.TopPage).OfType<UserFilesButtonSave>().First()), "Save in memory 1");
             app.Tap(StringResource.cancel);
             OpenFeatureAt(app, "Trees", 55.67588, 12.56902);
-            Pick(app, app.OnUi(() => Tree(app.TopPage).OfType<UserFilesButtonLoad>().First()), "Restore from memory 1");
-            app.WaitFor(() => Field<Entry>(app, "Tree id*").Text == "T-200" && Tree(app.TopPage).OfType<CheckboxButton>().Single().Checked, Driver.Wait);
+            Driver.Pick(app, app.OnUi(() => Driver.Tree(app.TopPage).OfType<UserFilesButtonLoad>().First()), "Restore from memory 1");
+            app.WaitFor(() => Driver.Field<Entry>(app, "Tree id*").Text == "T-200" && Driver.Tree(app.TopPage).OfType<CheckboxButton>().Single().Checked, Driver.Wait);
 
             // Sent by e-mail through the server once the user's e-mail is known; shown in the maps app.
-            TapImage(app, "n_dc_mail.png");
-            app.WaitFor(() => Screen.Log.Any(l => l.Contains(StringResource.dcEmailValidationAlert)), Driver.Wait);
+            Driver.TapImage(app, "n_dc_mail.png");
+            app.WaitFor(() => Driver.Shown(StringResource.dcEmailValidationAlert), Driver.Wait);
             IxveTix.Helpers.GlobalStorage.Settings.Email = "free@example.com";
-            TapImage(app, "n_dc_mail.png");
+            Driver.TapImage(app, "n_dc_mail.png");
             app.WaitFor(() => app.TopPage is ContentPage { Content: CommunityToolkit.Maui.Views.Popup }, Driver.Wait);
             app.Type(StringResource.sendMailTo, "boss@example.com");
             app.Tap(StringResource.ok);
             app.WaitFor(() => server.FeatureMails.Any(m => m.Contains("boss@example.com")), Driver.Wait);
-            TapImage(app, "n_dc_navigate.png");
+            Driver.TapImage(app, "n_dc_navigate.png");
             Assert.Contains("maps app: 55.67588,12.56902", Screen.Log);
         });
     }
@@ -220,14 +153,14 @@ public class CaptureTests
             OpenFeatureAt(app, "Trees", 55.67630, 12.56780);
             server.Stop();   // offline, so the changes stay as sync finds them
 
-            app.OnUi(() => Field<Entry>(app, "Height (m)").Text = "15");
+            app.OnUi(() => Driver.Field<Entry>(app, "Height (m)").Text = "15");
             app.Tap(StringResource.ok);
             app.WaitFor(() => app.TopPage is MainPage, Driver.Wait);
             var tree = DBManager.Instance.GetChangedFeatures("Trees").Single();
             Assert.Equal(("T-001", "15"), (Data(tree).Element("TreeId").Value, Data(tree).Element("Height").Value));
 
             OpenFeatureAt(app, "Trees", 55.67630, 12.56780);
-            TapImage(app, "n_dc_clean.png");
+            Driver.TapImage(app, "n_dc_clean.png");
             app.WaitFor(() => app.TopPage is MainPage, Driver.Wait);
             Assert.Contains(Screen.Log, l => l.Contains(StringResource.dcDeleteConfirm));
             Assert.Equal(2, DBManager.Instance.GetFeatureById(tree.Id).Updated);
@@ -242,18 +175,18 @@ public class CaptureTests
         {
             using var server = LocalServer.Start(0);
             using var app = StartInPark(server);
-            TapImage(app, "icon_menu.png");
-            app.WaitFor(() => Tree(app.TopPage).OfType<Label>().Any(l => l.Text == StringResource.menuMultiEdit), Driver.Wait);
+            Driver.TapImage(app, "icon_menu.png");
+            app.WaitFor(() => Driver.Tree(app.TopPage).OfType<Label>().Any(l => l.Text == StringResource.menuMultiEdit), Driver.Wait);
             app.Tap(StringResource.menuMultiEdit);
             app.Tap(StringResource.dcSelect);
             TapFeatureAt(app, "Trees", 55.67630, 12.56780);
             TapFeatureAt(app, "Trees", 55.67588, 12.56902);
-            app.WaitFor(() => Label(app, "Selected: 2") != null, Driver.Wait);
+            app.WaitFor(() => Driver.Label(app, "Selected: 2") != null, Driver.Wait);
             app.Tap("ok");
             WaitForForm(app, "Trees");
             server.Stop();
 
-            Pick(app, Field<CustomListPicker>(app, "Condition"), "Dead");
+            Driver.Pick(app, Driver.Field<CustomListPicker>(app, "Condition"), "Dead");
             app.Tap(StringResource.ok);
             app.WaitFor(() => app.TopPage is MainPage, Driver.Wait);
             var trees = DBManager.Instance.GetChangedFeatures("Trees").Select(Data).ToList();
@@ -273,47 +206,47 @@ public class CaptureTests
 
             // A tree with a picture on the server shows its thumbnail, fetched from getimg.ashx.
             OpenFeatureAt(app, "Trees", 55.67630, 12.56780);
-            int Photos() => app.OnUi(() => Tree(app.TopPage).OfType<ImageButton>().Count());
-            app.WaitFor(() => Photos() == 1 && !Tree(app.TopPage).OfType<ActivityIndicator>().Any(), Driver.Wait);
+            int Photos() => app.OnUi(() => Driver.Tree(app.TopPage).OfType<ImageButton>().Count());
+            app.WaitFor(() => Photos() == 1 && !Driver.Tree(app.TopPage).OfType<ActivityIndicator>().Any(), Driver.Wait);
             using (var thumbnail = SkiaSharp.SKBitmap.Decode(Directory.GetFiles(Path.Combine(Phone.AppFolder, "thumb")).Single()))
                 Assert.Equal((200, 150), (thumbnail.Width, thumbnail.Height));
             app.Tap(StringResource.cancel);
 
-            TapImage(app, "icon_pin.png");
+            Driver.TapImage(app, "icon_pin.png");
             var form = WaitForForm(app, "Trees");
-            app.OnUi(() => Field<Entry>(app, "Tree id*").Text = "T-300");
+            app.OnUi(() => Driver.Field<Entry>(app, "Tree id*").Text = "T-300");
 
             // One from the camera, one from the album.
             Answers.Enqueue(StringResource.dcImagePhoto);
-            TapImage(app, "n_dc_photo.png");
+            Driver.TapImage(app, "n_dc_photo.png");
             app.WaitFor(() => Photos() == 1, Driver.Wait);
             Answers.Enqueue(StringResource.dcImageAlbum);
-            TapImage(app, "n_dc_photo_bottom.png");
+            Driver.TapImage(app, "n_dc_photo_bottom.png");
             app.WaitFor(() => Photos() == 2, Driver.Wait);
 
             // Full size: the first is retaken, the second deleted.
-            app.OnUi(() => TapOn(((Layout)Tree(form).OfType<ImageButton>().First().Parent).Children.OfType<Image>().First()));
+            app.OnUi(() => Driver.TapOn(((Layout)Driver.Tree(form).OfType<ImageButton>().First().Parent).Children.OfType<Image>().First()));
             app.WaitFor(() => app.TopPage is FullImagePage, Driver.Wait);
             Answers.Enqueue(StringResource.dcImagePhoto);
             app.Tap("Retake");
             app.WaitFor(() => Screen.Log.Count(l => l.StartsWith("camera:")) == 2, Driver.Wait);
             app.Back();
-            app.OnUi(() => TapOn(((Layout)Tree(form).OfType<ImageButton>().Last().Parent).Children.OfType<Image>().First()));
+            app.OnUi(() => Driver.TapOn(((Layout)Driver.Tree(form).OfType<ImageButton>().Last().Parent).Children.OfType<Image>().First()));
             app.WaitFor(() => app.TopPage is FullImagePage, Driver.Wait);
             app.Tap(StringResource.delete);
             app.WaitFor(() => app.TopPage == form && Photos() == 1, Driver.Wait);
 
             // A stroke drawn on the photo makes a new picture.
-            TapImage(app, "n_menu_editmulti.png");
-            app.WaitFor(() => Tree(app.TopPage).OfType<GraphicsView>().SingleOrDefault()?.Drawable is DrawingPageDrawable { BackgroundImage: not null }, Driver.Wait);
-            var pan = app.OnUi(() => Tree(app.TopPage).OfType<GestureRecognizerView.MAUI.GestureRecognizerView>().Single());
+            Driver.TapImage(app, "n_menu_editmulti.png");
+            app.WaitFor(() => Driver.Tree(app.TopPage).OfType<GraphicsView>().SingleOrDefault()?.Drawable is DrawingPageDrawable { BackgroundImage: not null }, Driver.Wait);
+            var pan = app.OnUi(() => Driver.Tree(app.TopPage).OfType<GestureRecognizerView.MAUI.GestureRecognizerView>().Single());
             app.OnUi(() =>
             {
                 pan.SendPan(new() { Status = GestureRecognizerView.MAUI.GestureRecognizerStatus.Started, Pointers = [new() { StartPoint = new Microsoft.Maui.Graphics.Point(10, 10) }] });
                 pan.SendPan(new() { Status = GestureRecognizerView.MAUI.GestureRecognizerStatus.Running, TotalX = 100, TotalY = 60 });
                 pan.SendPan(new() { Status = GestureRecognizerView.MAUI.GestureRecognizerStatus.Ended });
             });
-            TapImage(app, "check_black.png");
+            Driver.TapImage(app, "check_black.png");
             app.WaitFor(() => app.TopPage == form, Driver.Wait);
             server.Stop();
             app.Tap(StringResource.ok);
@@ -340,7 +273,7 @@ public class CaptureTests
     static void AddCentre(HeadlessApp app, double lat, double lon)
     {
         app.OnUi(() => app.Map.MapCenter = new GeoCoordinate(lat, lon));
-        TapImage(app, "n_mesure_center.png");
+        Driver.TapImage(app, "n_mesure_center.png");
     }
 
     static int Positions(XElement ring) => ring.Value.Split(' ', StringSplitOptions.RemoveEmptyEntries).Length / 2;
@@ -354,48 +287,48 @@ public class CaptureTests
             using var app = StartInPark(server);
 
             // Measure: a line from the map centre and the GPS, its length on OK.
-            TapImage(app, "icon_menu.png");
-            app.WaitFor(() => Label(app, StringResource.menuMeasure) != null, Driver.Wait);
+            Driver.TapImage(app, "icon_menu.png");
+            app.WaitFor(() => Driver.Label(app, StringResource.menuMeasure) != null, Driver.Wait);
             app.Tap(StringResource.menuMeasure);
             AddCentre(app, 55.6750, 12.5710);
-            MoveGps(app, 55.6750, 12.5735);
-            TapImage(app, "icon_gps.png");
+            Driver.MoveGps(app, 55.6750, 12.5735);
+            Driver.TapImage(app, "icon_gps.png");
             app.Tap(StringResource.ok);
             app.WaitFor(() => Screen.Log.Any(l => l.StartsWith("alert: ") && l.Contains("| 157m")), Driver.Wait);
 
             // A new parcel: corners from the map centre and the GPS, one moved, one inserted, one deleted, and a hole.
-            TapImage(app, "icon_pin.png");
+            Driver.TapImage(app, "icon_pin.png");
             WaitForForm(app, "Trees");
-            Pick(app, Label(app, "Trees"), "Parcels");
-            app.WaitFor(() => app.TopPage is MainPage && Label(app, StringResource.dlpTitle) != null, Driver.Wait);
+            Driver.Pick(app, Driver.Label(app, "Trees"), "Parcels");
+            app.WaitFor(() => app.TopPage is MainPage && Driver.Label(app, StringResource.dlpTitle) != null, Driver.Wait);
             AddCentre(app, 55.6750, 12.5710);
-            TapImage(app, "icon_gps.png");
+            Driver.TapImage(app, "icon_gps.png");
             AddCentre(app, 55.6735, 12.5740);
             AddCentre(app, 55.6735, 12.5710);
             app.OnUi(() => app.Map.MapCenter = new GeoCoordinate(55.67425, 12.57225));
-            TapImage(app, "n_mesure_path_line.png");
+            Driver.TapImage(app, "n_mesure_path_line.png");
             var (fromX, fromY) = At(app, 55.6735, 12.5740);
             var (toX, toY) = At(app, 55.6735, 12.5735);
             app.Map.Drag(fromX, fromY, toX, toY);
-            TapImage(app, "icon_insert_point.png");
+            Driver.TapImage(app, "icon_insert_point.png");
             var (midX, midY) = At(app, 55.6750, 12.57225);
             app.Map.Tap(midX, midY);
-            TapImage(app, "n_mesure_remove.png");
+            Driver.TapImage(app, "n_mesure_remove.png");
             var (cornerX, cornerY) = At(app, 55.6735, 12.5710);
             app.Map.Tap(cornerX, cornerY);
-            TapImage(app, "n_mesure_path_line_s.png");
-            TapImage(app, "glyphicons97vectorpathpolygon.png");
+            Driver.TapImage(app, "n_mesure_path_line_s.png");
+            Driver.TapImage(app, "glyphicons97vectorpathpolygon.png");
             AddCentre(app, 55.6745, 12.5718);
             AddCentre(app, 55.6745, 12.5725);
             AddCentre(app, 55.6741, 12.5725);
-            Assert.Equal("552m  0.01km2", Label(app, "552m  0.01km2").Text);
+            Assert.Equal("552m  0.01km2", Driver.Label(app, "552m  0.01km2").Text);
             app.Tap(StringResource.ok);
 
             // The form computes the area; saved, the parcel holds its corners and hole, closed once, also when saved again.
             WaitForForm(app, "Parcels");
-            app.WaitFor(() => Field<Entry>(app, "Area (m2)").Text?.Length > 0, Driver.Wait);
-            Assert.InRange(double.Parse(Field<Entry>(app, "Area (m2)").Text), 12800, 13400);
-            app.OnUi(() => Field<Entry>(app, "Parcel no.*").Text = "P-9");
+            app.WaitFor(() => Driver.Field<Entry>(app, "Area (m2)").Text?.Length > 0, Driver.Wait);
+            Assert.InRange(double.Parse(Driver.Field<Entry>(app, "Area (m2)").Text), 12800, 13400);
+            app.OnUi(() => Driver.Field<Entry>(app, "Parcel no.*").Text = "P-9");
             server.Stop();
             for (int save = 0; save < 2; save++)
             {
@@ -418,19 +351,19 @@ public class CaptureTests
             using var app = StartInPark(server);
 
             // Map settings: Observations, a front-page form, becomes the selected theme instead of Trees.
-            TapImage(app, "icon_map.png");
+            Driver.TapImage(app, "icon_map.png");
             app.WaitFor(() => app.TopPage is MapSettingPage, Driver.Wait);
             foreach (var theme in new[] { "Trees", "Observations" })
-                app.OnUi(() => TapOn(((Layout)Label(app, theme).Parent).Children.OfType<DaldaDex.Controls.RadioButton>().Single()));
-            TapImage(app, "n_close_inv.png");
-            app.WaitFor(() => app.TopPage is MainPage && Label(app, "Count*") != null, Driver.Wait);
+                app.OnUi(() => Driver.TapOn(((Layout)Driver.Label(app, theme).Parent).Children.OfType<DaldaDex.Controls.RadioButton>().Single()));
+            Driver.TapImage(app, "n_close_inv.png");
+            app.WaitFor(() => app.TopPage is MainPage && Driver.Label(app, "Count*") != null, Driver.Wait);
             server.Stop();
 
             // Two observations at the map centre; the line through them is ended. In one go, since the
             // panel is built anew once the map icons are loaded.
             app.OnUi(() =>
             {
-                Field<Editor>(app, "Note").Text = "Pair by the pond";
+                Driver.Field<Editor>(app, "Note").Text = "Pair by the pond";
                 foreach (var (lat, lon) in new[] { (55.6762, 12.568), (55.6766, 12.569) })
                 {
                     app.Map.MapCenter = new GeoCoordinate(lat, lon);

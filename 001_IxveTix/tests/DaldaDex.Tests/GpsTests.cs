@@ -1,5 +1,4 @@
 using System.Globalization;
-using System.Reflection;
 using DaldaDex.Localization;
 using HeadlessPlatform;
 using IxveTix;
@@ -22,54 +21,17 @@ namespace DaldaDex.Tests;
 [Collection("App")]
 public class GpsTests
 {
-    static IEnumerable<Element> Tree(Element e) => new[] { e }.Concat(((IVisualTreeElement)e).GetVisualChildren().OfType<Element>().SelectMany(Tree));
-
-    static void TapView(View view) => typeof(TapGestureRecognizer).GetMethod("SendTapped", BindingFlags.NonPublic | BindingFlags.Instance)
-        .Invoke(view.GestureRecognizers.OfType<TapGestureRecognizer>().First(), new object[] { view, null });
-
-    /// <summary>
-    /// Taps the image of the top page that shows the file (or the view around it that takes the
-    /// tap).
-    /// </summary>
-    static void TapImage(HeadlessApp app, string file) => app.OnUi(() =>
-    {
-        Element e = Tree(app.TopPage).First(i => i is Image { Source: FileImageSource f } && f.File == file);
-        while (e is not View view || !view.GestureRecognizers.OfType<TapGestureRecognizer>().Any())
-            e = e.Parent;
-        TapView((View)e);
-    });
-
-    static void OpenMenu(HeadlessApp app, string item)
-    {
-        TapImage(app, "icon_menu.png");
-        app.WaitFor(() => Tree(app.TopPage).OfType<MainMenuLayout>().Single().IsVisible, Driver.Wait);
-        app.Tap(item);
-    }
-
-    /// <summary>
-    /// Picks the row of the list picker on top and taps Select; returns the rows it listed.
-    /// </summary>
-    static string[] Pick(HeadlessApp app, string title)
-    {
-        List<PickerItem> rows = null;
-        app.WaitFor(() => app.TopPage is CustomListPickerPage page && (rows = Tree(page).OfType<ListView>().Single().ItemsSource?.Cast<PickerItem>().ToList()) != null
-            && rows.Any(r => r.Tittle == title), Driver.Wait);
-        app.OnUi(() => Tree(app.TopPage).OfType<ListView>().Single().NotifyRowTapped(rows.FindIndex(r => r.Tittle == title), null));
-        app.Tap(StringResource.select);
-        return rows.Select(r => r.Tittle).ToArray();
-    }
-
     /// <summary>
     /// Map settings: the theme chosen as the selected one, then closed (which saves); returns once
     /// the status bar names it and its front-page form is active.
     /// </summary>
     static void SelectTheme(HeadlessApp app, string title)
     {
-        TapImage(app, "icon_map.png");
+        Driver.TapImage(app, "icon_map.png");
         app.WaitFor(() => app.TopPage is MapSettingPage, Driver.Wait);
-        app.OnUi(() => TapView(((StackLayout)Tree(app.TopPage).OfType<MyLabel>().First(l => l.Text == title).Parent).Children.OfType<DaldaDex.Controls.RadioButton>().Single()));
-        TapImage(app, "n_close_inv.png");
-        app.WaitFor(() => app.TopPage is MainPage main && Tree(main).OfType<Label>().Any(l => l.FormattedText?.ToString().EndsWith(" | " + title) == true)
+        Driver.TapInRow<DaldaDex.Controls.RadioButton>(app, title);
+        Driver.TapImage(app, "n_close_inv.png");
+        app.WaitFor(() => app.TopPage is MainPage main && Driver.Tree(main, hidden: true).OfType<Label>().Any(l => l.FormattedText?.ToString().EndsWith(" | " + title) == true)
             && main.DataCaptureFrontContainer.IsFrontPageActive, Driver.Wait);
     }
 
@@ -100,16 +62,13 @@ public class GpsTests
 
     static GpsSettingsView OpenGpsSettings(HeadlessApp app)
     {
-        OpenMenu(app, "GPS");
+        Driver.OpenMenu(app, "GPS");
         app.WaitFor(() => GpsSettingsView._currentSettingView?.IsVisible == true, Driver.Wait);
         return GpsSettingsView._currentSettingView;
     }
 
-    static string[] ChooseSource(HeadlessApp app, GpsSettingsView view, string source)
-    {
-        app.OnUi(() => TapView(view.FindByName<CustomListPicker>("gpsPicker")));
-        return Pick(app, source);
-    }
+    static string[] ChooseSource(HeadlessApp app, GpsSettingsView view, string source) =>
+        Driver.Pick(app, app.OnUi(() => view.FindByName<CustomListPicker>("gpsPicker")), source);
 
     /// <summary>
     /// GPS settings: the simulated BLE receiver (playing the server's receiver track) picked and
@@ -121,7 +80,7 @@ public class GpsTests
         var view = OpenGpsSettings(app);
         var sources = ChooseSource(app, view, StringResource.settingsGpsNearby);
         Assert.Equal(new[] { StringResource.settingsGpsBuiltIn, StringResource.settingsGpsNearby, "WiFi" }, sources);
-        Pick(app, SimulatedReceiver.Current.Name);
+        Driver.Pick(app, null, SimulatedReceiver.Current.Name);
         app.WaitFor(() => Screen.Log.Contains("alert: IxveTix | External GPS connected [/OK] -> OK") && view.FindByName<Label>("fixmodeLabel").Text == "Fixmode: Rtk", Driver.Wait);
         return view;
     }

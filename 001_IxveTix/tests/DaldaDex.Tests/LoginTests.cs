@@ -14,16 +14,6 @@ namespace DaldaDex.Tests;
 [Collection("App")]
 public class LoginTests
 {
-    /// <summary>A fresh start through the onboarding to the login selection.</summary>
-    static HeadlessApp StartAtLoginSelection(LocalServer server)
-    {
-        var app = Headless.Program.Start(Directory.CreateTempSubdirectory().FullName, server.BaseUrl);
-        app.WaitFor(() => app.TopPage is OnboardingPage, Driver.Wait);
-        app.Tap(TextResource.OnboardStartWorking);
-        app.WaitFor(() => app.TopPage is LoginSelectPage, Driver.Wait);
-        return app;
-    }
-
     /// <summary>Waits until an alert showed the message and the page of type T is on top again.</summary>
     static void WaitForAlert<T>(HeadlessApp app, string message) =>
         app.WaitFor(() => Screen.Log.Any(l => l.StartsWith("alert:") && l.Contains(message)) && app.TopPage is T, Driver.Wait);
@@ -48,7 +38,7 @@ public class LoginTests
         HeadlessApp.RunInOwnProcess(static args =>
         {
             using var server = LocalServer.Start(0);
-            using var app = StartAtLoginSelection(server);
+            using var app = Driver.StartAtLoginSelection(server);
 
             app.Tap(TextResource.LoginFreeAccount);
             app.WaitFor(() => app.TopPage is LoginPage, Driver.Wait);
@@ -65,7 +55,7 @@ public class LoginTests
         HeadlessApp.RunInOwnProcess(static args =>
         {
             using var server = LocalServer.Start(0);
-            using var app = StartAtLoginSelection(server);
+            using var app = Driver.StartAtLoginSelection(server);
             app.Tap(TextResource.LoginSingleAccount);
             app.WaitFor(() => app.TopPage is LoginPage, Driver.Wait);
             app.Type("Email", "worker@company.example");
@@ -90,7 +80,7 @@ public class LoginTests
         HeadlessApp.RunInOwnProcess(static args =>
         {
             using var server = LocalServer.Start(0);
-            using var app = StartAtLoginSelection(server);
+            using var app = Driver.StartAtLoginSelection(server);
             app.Tap(TextResource.LoginSingleAccount);
             app.WaitFor(() => app.TopPage is LoginPage, Driver.Wait);
 
@@ -114,7 +104,7 @@ public class LoginTests
         HeadlessApp.RunInOwnProcess(static args =>
         {
             var server = LocalServer.Start(0);
-            using var app = StartAtLoginSelection(server);
+            using var app = Driver.StartAtLoginSelection(server);
 
             Driver.LogIn(app, "G4M", "free", "");
             WaitForAlert<LoginPage>(app, TextResource.LoginCAlertRequired);

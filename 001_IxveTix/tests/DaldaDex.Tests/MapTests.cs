@@ -43,55 +43,17 @@ public class MapTests
         app.WaitFor(() => Drawn(app, "Trees").Length == 3, Driver.Wait);
     }
 
-    static IEnumerable<Element> All(Element element, bool visibleOnly = true)
-    {
-        if (visibleOnly && element is VisualElement { IsVisible: false })
-            yield break;
-        yield return element;
-        foreach (var child in ((IVisualTreeElement)element).GetVisualChildren().OfType<Element>())
-            foreach (var e in All(child, visibleOnly))
-                yield return e;
-    }
-
     /// <summary>The texts the top page shows (labels, formatted labels, entries).</summary>
-    static string[] Texts(HeadlessApp app) => app.OnUi(() => All(app.TopPage)
+    static string[] Texts(HeadlessApp app) => app.OnUi(() => Driver.Tree(app.TopPage)
         .Select(e => e is Label l ? l.FormattedText?.ToString() ?? l.Text : (e as InputView)?.Text).Where(t => t != null).ToArray());
-
-    /// <summary>A tap on the view: the tap gesture of it or of its nearest parent that has one fires.</summary>
-    static void TapView(Element view)
-    {
-        for (var e = view; e != null; e = e.Parent)
-            if (e is View v && v.GestureRecognizers.OfType<TapGestureRecognizer>().FirstOrDefault() is TapGestureRecognizer tap)
-            {
-                typeof(TapGestureRecognizer).GetMethod("SendTapped", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(tap, new object[] { v, null });
-                return;
-            }
-        throw new InvalidOperationException("Nothing to tap");
-    }
-
-    /// <summary>Taps the image (or the image button showing it) on the top page.</summary>
-    static void TapImage(HeadlessApp app, string file) =>
-        app.OnUi(() => TapView(All(app.TopPage).OfType<Image>().First(i => (i.Source as FileImageSource)?.File == file)));
-
-    /// <summary>Taps the first T in the row that shows the text (a checkbox or radio beside its label).</summary>
-    static void TapInRow<T>(HeadlessApp app, string text) where T : View =>
-        app.OnUi(() => TapView(((Layout)All(app.TopPage).OfType<Label>().First(l => l.Text == text).Parent).Children.OfType<T>().First()));
-
-    /// <summary>The main menu opened from the bottom bar, and an item of it tapped.</summary>
-    static void TapMenu(HeadlessApp app, string item)
-    {
-        TapImage(app, "icon_menu.png");
-        app.WaitFor(() => Texts(app).Contains(item), Driver.Wait);
-        app.Tap(item);
-    }
 
     /// <summary>The map settings opened from the bottom bar; taps there, then its close image saves and applies.</summary>
     static void ChangeMapSettings(HeadlessApp app, Action taps)
     {
-        TapImage(app, "icon_map.png");
+        Driver.TapImage(app, "icon_map.png");
         app.WaitFor(() => app.TopPage is MapSettingPage, Driver.Wait);
         taps();
-        TapImage(app, "n_close_inv.png");
+        Driver.TapImage(app, "n_close_inv.png");
         app.WaitFor(() => app.TopPage is MainPage, Driver.Wait);
     }
 
@@ -116,12 +78,12 @@ public class MapTests
             Assert.Contains(Texts(app), t => Regex.IsMatch(t, @"^1\.\d{3}km \| Trees$"));
 
             // Zoomed out twice, the screen is wider than the trees' MaxScale: only the pipes stay.
-            TapImage(app, "zoomout.png");
+            Driver.TapImage(app, "zoomout.png");
             app.WaitFor(() => app.Map.MapZoom == 15, Driver.Wait);
-            TapImage(app, "zoomout.png");
+            Driver.TapImage(app, "zoomout.png");
             app.WaitFor(() => app.Map.MapZoom == 14 && Drawn(app, "Trees").Length == 0 && Drawn(app, "Pipes").Length == 2
                 && Texts(app).Any(t => Regex.IsMatch(t, @"^5\.\d{3}km \| Trees$")), Driver.Wait);
-            TapImage(app, "zoomin.png");
+            Driver.TapImage(app, "zoomin.png");
             app.WaitFor(() => app.Map.MapZoom == 15 && Drawn(app, "Trees").Length == 3, Driver.Wait);
         });
     }
@@ -145,13 +107,13 @@ public class MapTests
             // Tree T-001 lies on pipe P-17: the selector lists both, the pipe's arrow opens the pipe.
             app.Map.Tap(new GeoCoordinate(55.67630, 12.56780));
             app.WaitFor(() => Texts(app).Contains("1 Trees") && Texts(app).Contains("1 Pipes"), Driver.Wait);
-            TapInRow<Image>(app, "1 Pipes");
+            Driver.TapInRow<Image>(app, "1 Pipes");
             app.WaitFor(() => app.TopPage is DataCapturePage && Texts(app).Contains("P-17"), Driver.Wait);
             app.Back();
             app.WaitFor(() => app.TopPage is MainPage, Driver.Wait);
 
             // Click for info, then a tap: the info page of that place opens in the browser.
-            TapMenu(app, StringResource.menuClickForInfo);
+            Driver.OpenMenu(app, StringResource.menuClickForInfo);
             app.Map.Tap(Sample);
             Assert.Matches(@"^browser: http://wms1\.mapinfo\.example/info\.aspx\?uid=G4M/free&x=12\.56\d+&y=55\.67\d+&lyrs=streets&z=16$", Screen.Log.Last());
         });
@@ -169,9 +131,9 @@ public class MapTests
             app.WaitFor(() => Drawn(app, "Pipes").Length == 2, Driver.Wait);
             ChangeMapSettings(app, () =>
             {
-                TapInRow<CheckboxButton>(app, "Pipes");
-                TapInRow<DaldaDex.Controls.RadioButton>(app, "Aerial photo");
-                TapInRow<CheckboxButton>(app, StringResource.msLabels);
+                Driver.TapInRow<CheckboxButton>(app, "Pipes");
+                Driver.TapInRow<DaldaDex.Controls.RadioButton>(app, "Aerial photo");
+                Driver.TapInRow<CheckboxButton>(app, StringResource.msLabels);
             });
             AssertApplied(app);
         }, folder);
@@ -195,11 +157,11 @@ public class MapTests
         {
             using var server = LocalServer.Start(0);
             using var app = Driver.StartLoggedIn(server);
-            TapMenu(app, StringResource.colorLegend);
+            Driver.OpenMenu(app, StringResource.colorLegend);
             app.WaitFor(() => Texts(app).Contains(StringResource.legendTitle), Driver.Wait);
 
             // A row is a colour box beside its rule.
-            var rows = app.OnUi(() => All(app.TopPage).OfType<ColorLegendView>().Single().GetVisualTreeDescendants().OfType<StackLayout>()
+            var rows = app.OnUi(() => Driver.Tree(app.TopPage).OfType<ColorLegendView>().Single().GetVisualTreeDescendants().OfType<StackLayout>()
                 .Where(r => r.Children.FirstOrDefault() is BoxView).Select(r => (Text: ((Label)r.Children[1]).Text, ((BoxView)r.Children[0]).Color)).ToList());
             Assert.Equal(8, rows.Count(r => r.Text == "Default"));
             Assert.Equal(new[] { "Condition=dead", "Condition=good", "Condition=poor", "Inspected< today-[Days]", "Inspected= today-[Days]", "Inspected> today-[Days]", "Material=pvc", "Material=steel" },
@@ -219,7 +181,7 @@ public class MapTests
             app.WaitFor(() => Drawn(app, "Hazards").Length == 1, Driver.Wait);
 
             // Alarm on before any fix: the missing signal is shown, no warning.
-            TapMenu(app, StringResource.menuAlarm);
+            Driver.OpenMenu(app, StringResource.menuAlarm);
             app.WaitFor(() => Texts(app).Contains("There is not gps signal. Check the connection"), Driver.Wait);
             Assert.DoesNotContain("Hazard nearby!", Texts(app));
 
@@ -252,7 +214,7 @@ public class MapTests
             using var server = LocalServer.Start(0, args[0]);
             using var app = Driver.StartLoggedIn(server);
             // The menu's rows, whether it is open or not, and the tick beside a row.
-            Label[] Rows() => All(App.HomePage, false).OfType<MainMenuLayout>().Single().GetVisualTreeDescendants().OfType<Label>().ToArray();
+            Label[] Rows() => Driver.Tree(App.HomePage, hidden: true).OfType<MainMenuLayout>().Single().GetVisualTreeDescendants().OfType<Label>().ToArray();
             bool Ticked(string item) => app.OnUi(() => ((View)((Layout)Rows().Single(l => l.Text == item).Parent).Children[2]).IsVisible);
             app.WaitFor(() => Ticked(StringResource.menuAlarm) && Ticked(StringResource.menuTracklocation), Driver.Wait);
 
@@ -271,7 +233,7 @@ public class MapTests
         {
             using var server = LocalServer.Start(0);
             using var app = Driver.StartLoggedIn(server);
-            TapMenu(app, StringResource.menuTracklocation);
+            Driver.OpenMenu(app, StringResource.menuTracklocation);
 
             // Each position more than a quarter screen away from the centre: the map follows.
             foreach (var east in new[] { 0, 0.02, 0.04 })

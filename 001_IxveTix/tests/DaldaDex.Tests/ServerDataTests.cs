@@ -1,4 +1,3 @@
-using System.Reflection;
 using System.Xml.Serialization;
 using DaldaDex.Controls;
 using DaldaDex.Localization;
@@ -23,57 +22,8 @@ public class ServerDataTests
     const string Gml = "xmlns=\"http://www.opengis.net/gml\" srsName=\"urn:ogc:def:crs:EPSG::4326\" srsDimension=\"2\"";
     const string Tree = "5b1c0d1e-0001-4a00-8000-00000000000";
 
-    static bool Shown(Element element)
-    {
-        for (var e = element; e != null; e = e.Parent)
-            if (e is VisualElement { IsVisible: false })
-                return false;
-        return true;
-    }
-
-    /// <summary>
-    /// Taps the element once it is found, as a finger would: the tap gesture of it or of its
-    /// nearest parent that has one fires.
-    /// </summary>
-    static void Tap(HeadlessApp app, Func<Element> find)
-    {
-        app.WaitFor(() => find() != null, Driver.Wait);
-        app.OnUi(() =>
-        {
-            for (var e = find(); e != null; e = e.Parent)
-                if (e is View view && view.GestureRecognizers.OfType<TapGestureRecognizer>().FirstOrDefault() is TapGestureRecognizer tap)
-                {
-                    typeof(TapGestureRecognizer).GetMethod("SendTapped", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(tap, new object[] { view, null });
-                    return;
-                }
-        });
-    }
-
     /// <summary>The shown image of the file under root.</summary>
-    static Image ImageOf(Element root, string file) =>
-        root.GetVisualTreeDescendants().OfType<Image>().FirstOrDefault(i => i.Source is FileImageSource f && f.File == file && Shown(i));
-
-    static void TapImage(HeadlessApp app, string file) => Tap(app, () => ImageOf(app.TopPage, file));
-
-    /// <summary>The row (the layout) of the label that shows the text.</summary>
-    static Layout RowOf(Page page, string text) =>
-        page.GetVisualTreeDescendants().OfType<Label>().FirstOrDefault(l => l.Text == text && Shown(l))?.Parent as Layout;
-
-    /// <summary>The check box or radio button in the row of the label that shows the text.</summary>
-    static CheckboxButton CheckBesides(Page page, string text) => RowOf(page, text)?.Children.OfType<CheckboxButton>().First();
-
-    /// <summary>Taps the text once the top page shows it.</summary>
-    static void TapText(HeadlessApp app, string text)
-    {
-        app.WaitFor(() => app.TopPage.GetVisualTreeDescendants().Any(e => (e.GetType().GetProperty("Text")?.GetValue(e) as string)?.Trim() == text && Shown((Element)e)), Driver.Wait);
-        app.Tap(text);
-    }
-
-    static void OpenMenu(HeadlessApp app, string item)
-    {
-        TapImage(app, "icon_menu.png");
-        TapText(app, item);
-    }
+    static Image ImageOf(Element root, string file) => Driver.Tree(root).OfType<Image>().FirstOrDefault(i => i.Source is FileImageSource f && f.File == file);
 
     static bool Near(GeoCoordinate c, double lat, double lon) => Math.Abs(c.Latitude - lat) < 1e-6 && Math.Abs(c.Longitude - lon) < 1e-6;
 
@@ -81,7 +31,7 @@ public class ServerDataTests
     static HeadlessApp StartInSampleArea(LocalServer server, string folder = null)
     {
         var app = Driver.StartLoggedIn(server, folder);
-        HeadlessGps.Move(55.676, 12.568);
+        Driver.MoveGps(app, 55.676, 12.568);
         app.WaitFor(() => DBManager.Instance.SelectFeauresByTheme("Trees").Count == 4, Driver.Wait);
         return app;
     }
@@ -137,7 +87,7 @@ public class ServerDataTests
             server.Features.Save("trees", added, $"<Trees><Point {Gml}><pos>55.6759 12.5679</pos></Point><TreeId>T-SRV</TreeId></Trees>");
             server.Features.Delete("trees", Tree + "1");
 
-            TapImage(app, "icon_sync.png");
+            Driver.TapImage(app, "icon_sync.png");
 
             app.WaitFor(() => DBManager.Instance.GetFeatureById(created + "+Trees").Updated == 1, Driver.Wait);
             Assert.Equal(photo, server.Features.GetImage(created, 0));
@@ -175,12 +125,12 @@ public class ServerDataTests
             // Open and started tasks by due date; the done one is filtered out.
             app.WaitFor(() => Rows(app).SequenceEqual(new[] { "Repair bench |Status: Started |Due: 2030-04-15 Mill Lane 3 ", "Check drain |Status: Open |Due: 2030-05-01 Harbour Street 1 " }), Driver.Wait);
 
-            Tap(app, () => Row(app, "Repair bench").GetVisualTreeDescendants().OfType<Label>().First());
-            Tap(app, () => ImageOf(Row(app, "Repair bench"), "unchecked_checkbox.png"));
+            Driver.Tap(app, () => Row(app, "Repair bench").GetVisualTreeDescendants().OfType<Label>().First());
+            Driver.Tap(app, () => ImageOf(Row(app, "Repair bench"), "unchecked_checkbox.png"));
             app.WaitFor(() => app.Map.Map.Layers.OfType<LayerPrimitives>().Any(l => l.Primitives.Count == 1 && Near(l.Primitives[0].Coordinates[0], 55.6749, 12.56511)), Driver.Wait);
-            Tap(app, () => ImageOf(Row(app, "Repair bench"), "listview_arrow_black.png"));
+            Driver.Tap(app, () => ImageOf(Row(app, "Repair bench"), "listview_arrow_black.png"));
             app.WaitFor(() => Near(app.Map.MapCenter, 55.6749, 12.56511), Driver.Wait);
-            Tap(app, () => ImageOf(Row(app, "Repair bench"), "listview_edit_black.png"));
+            Driver.Tap(app, () => ImageOf(Row(app, "Repair bench"), "listview_edit_black.png"));
             app.WaitFor(() => app.TopPage is DataCapturePage, Driver.Wait);
             app.Back();
             app.WaitFor(() => app.TopPage is MainPage, Driver.Wait);
@@ -188,7 +138,7 @@ public class ServerDataTests
             // A task added on the server and one deleted there: the list sync follows both.
             server.Features.Save("tasks", Guid.NewGuid().ToString(), "<Tasks><Point xmlns=\"http://www.opengis.net/gml\"><pos>55.6755 12.566</pos></Point><Title>Water plants</Title><Status>open</Status><Due>2030-01-10</Due></Tasks>");
             server.Features.Delete("tasks", "5b1c0d1e-0006-4a00-8000-000000000001");
-            TapImage(app, "icon_sync.png");
+            Driver.TapImage(app, "icon_sync.png");
             app.WaitFor(() => Rows(app).Select(r => r.Split('|')[0]).SequenceEqual(new[] { "Water plants ", "Repair bench " }), Driver.Wait);
         });
     }
@@ -196,10 +146,10 @@ public class ServerDataTests
     /// <summary>Waits for the shown suggestion and picks it.</summary>
     static void Pick(HeadlessApp app, string suggestion)
     {
-        app.WaitFor(() => app.TopPage.GetVisualTreeDescendants().OfType<ListView>().Any(l => Shown(l) && l.ItemsSource is IEnumerable<HelperList> rows && rows.Any(r => r.Address == suggestion)), Driver.Wait);
+        app.WaitFor(() => Driver.Tree(app.TopPage).OfType<ListView>().Any(l => l.ItemsSource is IEnumerable<HelperList> rows && rows.Any(r => r.Address == suggestion)), Driver.Wait);
         app.OnUi(() =>
         {
-            var list = app.TopPage.GetVisualTreeDescendants().OfType<ListView>().First(l => Shown(l) && l.ItemsSource is IEnumerable<HelperList>);
+            var list = Driver.Tree(app.TopPage).OfType<ListView>().First(l => l.ItemsSource is IEnumerable<HelperList>);
             list.SelectedItem = ((IEnumerable<HelperList>)list.ItemsSource).First(r => r.Address == suggestion);
         });
     }
@@ -212,15 +162,15 @@ public class ServerDataTests
             using var server = LocalServer.Start(0);
             using var app = StartInSampleArea(server);
 
-            OpenMenu(app, StringResource.menuSearch);
-            TapText(app, StringResource.searchAddress);
+            Driver.OpenMenu(app, StringResource.menuSearch);
+            Driver.TapText(app, StringResource.searchAddress);
             app.Type(StringResource.searchPlaceholder, "mill lane");
             Pick(app, "Mill Lane 18, 1000 Sample Town");
             app.WaitFor(() => app.TopPage is MainPage && Near(app.Map.MapCenter, 55.67452, 12.5662), Driver.Wait);
 
-            OpenMenu(app, StringResource.menuSearch);
+            Driver.OpenMenu(app, StringResource.menuSearch);
             var column = GlobalStorage.Config.GetSearchColumn();
-            TapText(app, string.Format(StringResource.searchInData, column.Item1, column.Item2));
+            Driver.TapText(app, string.Format(StringResource.searchInData, column.Item1, column.Item2));
             app.Type(StringResource.searchInDataPlaceholder, "t-002");
             Pick(app, "TreeId=T-002");
             // Centred on the tree, which is drawn a second time, highlighted.
@@ -235,10 +185,10 @@ public class ServerDataTests
     /// </summary>
     static void DownloadMaps(HeadlessApp app, string cacheFolder)
     {
-        OpenMenu(app, StringResource.menuCache);
+        Driver.OpenMenu(app, StringResource.menuCache);
         var question = StringResource.cacheDownloadQuestion.Split("{0}")[1];
         int asked = Screen.Log.Count(l => l.Contains(question));
-        TapText(app, StringResource.createCacheButton);
+        Driver.TapText(app, StringResource.createCacheButton);
         app.WaitFor(() => Screen.Log.Count(l => l.Contains(question)) > asked, Driver.Wait);
         var alert = Screen.Log.Last(l => l.Contains(question));
         int count = int.Parse(alert.Substring(0, alert.IndexOf(question)).Split(' ').Last());
@@ -260,20 +210,20 @@ public class ServerDataTests
             using var server = LocalServer.Start(int.Parse(args[1]));
             using var app = StartInSampleArea(server, args[0]);
             DownloadMaps(app, "streets");
-            TapImage(app, "n_close_inv.png");
+            Driver.TapImage(app, "n_close_inv.png");
             // The aerial photo made the visible map: its tiles go to its own folder.
-            TapImage(app, "icon_map.png");
-            Tap(app, () => CheckBesides(app.TopPage, "Aerial photo"));
-            TapImage(app, "n_close_inv.png");
+            Driver.TapImage(app, "icon_map.png");
+            Driver.TapInRow<CheckboxButton>(app, "Aerial photo");
+            Driver.TapImage(app, "n_close_inv.png");
             app.WaitFor(() => app.TopPage is MainPage && app.Map.Map.Layers.OfType<LayerTile>().Single().CacheFolder == "aerial", Driver.Wait);
             DownloadMaps(app, "aerial");
 
             // Another device added a hazard; the ticked theme brings it with the one seeded.
             string hazard = Guid.NewGuid().ToString();
             server.Features.Save("hazards", hazard, "<Hazards><Point xmlns=\"http://www.opengis.net/gml\"><pos>55.6762 12.5684</pos></Point></Hazards>");
-            Tap(app, () => CheckBesides(app.TopPage, "Hazards"));
+            Driver.TapInRow<CheckboxButton>(app, "Hazards");
             app.Tap(StringResource.syncSelectedButton);
-            app.WaitFor(() => RowOf(app.TopPage, "Hazards").Children.OfType<Label>().Any(l => l.Text == "2" + StringResource.cacheSyncEndDownload), Driver.Wait);
+            app.WaitFor(() => Driver.RowOf(app, "Hazards").Children.OfType<Label>().Any(l => l.Text == "2" + StringResource.cacheSyncEndDownload), Driver.Wait);
             Assert.NotNull(DBManager.Instance.GetFeatureById(hazard + "+Hazards"));
         }, folder, port);
 
@@ -285,8 +235,8 @@ public class ServerDataTests
             var tile = TileRange.CreateAroundBoundingBox(new GeoCoordinateBox(new GeoCoordinate(55.676, 12.568), new GeoCoordinate(55.676, 12.568)), 17).First();
             app.WaitFor(() => app.Map.TileSource(tile.X, tile.Y, 17).StartsWith(Path.Combine(Phone.AppFolder, "cache", "streets")), Driver.Wait);
 
-            OpenMenu(app, StringResource.menuCache);
-            TapText(app, StringResource.deleteCacheButton);
+            Driver.OpenMenu(app, StringResource.menuCache);
+            Driver.TapText(app, StringResource.deleteCacheButton);
             app.WaitFor(() => app.Map.TileSource(tile.X, tile.Y, 17).StartsWith("http:"), Driver.Wait);
         }, folder, port);
     }

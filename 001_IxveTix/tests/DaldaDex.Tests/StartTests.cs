@@ -15,12 +15,10 @@ namespace DaldaDex.Tests;
 [Collection("App")]
 public class StartTests
 {
-    static readonly TimeSpan Wait = TimeSpan.FromSeconds(30);
-
     /// <summary>The main page is shown and, with no config saved, the login selection over it.</summary>
     static void WaitForLoginSelectionOverMainPage(HeadlessApp app)
     {
-        app.WaitFor(() => app.TopPage is LoginSelectPage && app.TopPage.Navigation.NavigationStack.OfType<MainPage>().Any(), Wait);
+        app.WaitFor(() => app.TopPage is LoginSelectPage && app.TopPage.Navigation.NavigationStack.OfType<MainPage>().Any(), Driver.Wait);
     }
 
     [Fact]
@@ -30,7 +28,7 @@ public class StartTests
         {
             using var server = LocalServer.Start(0);
             using var app = Headless.Program.Start(Directory.CreateTempSubdirectory().FullName, server.BaseUrl);
-            app.WaitFor(() => app.TopPage is OnboardingPage, Wait);
+            app.WaitFor(() => app.TopPage is OnboardingPage, Driver.Wait);
 
             app.Tap(TextResource.OnboardStartWorking);
 
@@ -48,9 +46,9 @@ public class StartTests
         {
             using var server = LocalServer.Start(0);
             using var app = Headless.Program.Start(args[0], server.BaseUrl);
-            app.WaitFor(() => app.TopPage is OnboardingPage, Wait);
+            app.WaitFor(() => app.TopPage is OnboardingPage, Driver.Wait);
             app.Tap(TextResource.OnboardStartWorking);
-            app.WaitFor(() => app.TopPage is MainPage || app.TopPage is LoginSelectPage, Wait);
+            app.WaitFor(() => app.TopPage is MainPage || app.TopPage is LoginSelectPage, Driver.Wait);
         }, folder);
 
         HeadlessApp.RunInOwnProcess(static args =>
