@@ -5,7 +5,6 @@ using DaldaDex.Localization;
 using HeadlessPlatform;
 using IxveTix;
 using IxveTix.Controls;
-using IxveTix.Helpers;
 using OsmSharp.Math.Geo;
 using OsmSharp.UI.Map.Layers;
 using Server;

@@ -4,7 +4,6 @@ using DaldaDex.Localization;
 using HeadlessPlatform;
 using IxveTix;
 using IxveTix.Helpers;
-using Microsoft.Maui;
 using Microsoft.Maui.Controls;
 using OsmSharp.Math.Geo;
 using OsmSharp.Osm.Tiles;
