@@ -86,6 +86,10 @@ public class AccountTests
             CrossInAppBilling.Current.CompleteNextPayment();
             app.Tap("Make payment");
             app.WaitFor(() => app.TopPage is MainPage, Driver.Wait);
+
+            // The next config load's check tells the date the paid month runs to.
+            app.OnUi(InAppPurchasePage.CheckForPayment);
+            app.WaitFor(() => Driver.Shown("You have subscription till " + DateTime.UtcNow.AddDays(31).ToShortDateString()), Driver.Wait);
         });
     }
 

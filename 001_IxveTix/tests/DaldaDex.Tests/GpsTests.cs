@@ -71,18 +71,35 @@ public class GpsTests
         Driver.Pick(app, app.OnUi(() => view.FindByName<CustomListPicker>("gpsPicker")), source);
 
     /// <summary>
-    /// GPS settings: the simulated BLE receiver (playing the server's receiver track) picked and
-    /// its RTK fix shown.
+    /// GPS settings (the open view, else opened from the menu): the simulated BLE receiver
+    /// (playing the server's receiver track) picked and its RTK fix shown.
     /// </summary>
-    static GpsSettingsView ConnectBleReceiver(HeadlessApp app)
+    static GpsSettingsView ConnectBleReceiver(HeadlessApp app, GpsSettingsView view = null)
     {
         SimulatedReceiver.NmeaFile = Path.Combine(LocalServer.DefaultDataFolder, "receiver.nmea");
-        var view = OpenGpsSettings(app);
+        view ??= OpenGpsSettings(app);
         var sources = ChooseSource(app, view, StringResource.settingsGpsNearby);
         Assert.Equal(new[] { StringResource.settingsGpsBuiltIn, StringResource.settingsGpsNearby, "WiFi" }, sources);
+        const string connected = "alert: IxveTix | External GPS connected [/OK] -> OK";
+        int before = Screen.Log.Count(l => l == connected);
         Driver.Pick(app, null, SimulatedReceiver.Current.Name);
-        app.WaitFor(() => Screen.Log.Contains("alert: IxveTix | External GPS connected [/OK] -> OK") && view.FindByName<Label>("fixmodeLabel").Text == "Fixmode: Rtk", Driver.Wait);
+        app.WaitFor(() => Screen.Log.Count(l => l == connected) > before && view.FindByName<Label>("fixmodeLabel").Text == "Fixmode: Rtk", Driver.Wait);
         return view;
+    }
+
+    /// <summary>GPS settings: the Wi-Fi receiver chosen, and 127.0.0.1 with the port typed as its address.</summary>
+    static void ChooseWifiReceiver(HeadlessApp app, GpsSettingsView view, int port)
+    {
+        ChooseSource(app, view, "WiFi");
+        app.WaitFor(() => app.TopPage is ContentPage { Content: IpPortRequestPage }, Driver.Wait);
+        app.OnUi(() =>
+        {
+            string[] ip = { "127", "0", "0", "1" };
+            for (int i = 0; i < ip.Length; i++)
+                ((ContentPage)app.TopPage).Content.FindByName<Entry>("ipAddress" + (i + 1)).Text = ip[i];
+        });
+        app.Type("port", port.ToString());
+        app.Tap(StringResource.ok);
     }
 
     /// <summary>
@@ -159,8 +176,9 @@ public class GpsTests
     }
 
     /// <summary>
-    /// Job 27: the GPS settings switch from the BLE receiver to the Wi-Fi receiver and back to the
-    /// phone GPS, showing each fix; the pole height lowers the altitude.
+    /// Job 27: the GPS settings switch from the BLE receiver to the Wi-Fi receiver (an address
+    /// that does not answer keeps the phone GPS), to the BLE receiver again and to the phone GPS,
+    /// each source alone showing its fixes; the pole height lowers the altitude.
     /// </summary>
     [Fact]
     public void GpsSettingsSwitchReceiversAndThePoleHeightLowersTheAltitude()
@@ -170,7 +188,8 @@ public class GpsTests
             using var server = LocalServer.Start(0);
             using var app = Driver.StartLoggedIn(server);
             object source = null;
-            Geolocator.Instance.PositionChanged += (s, e) => source = s;
+            var sources = new System.Collections.Concurrent.ConcurrentQueue<object>();
+            Geolocator.Instance.PositionChanged += (s, e) => sources.Enqueue(source = s);
             var view = ConnectBleReceiver(app);
             string Shown(string label) => app.OnUi(() => view.FindByName<Label>(label).Text);
             // The accuracy comes from the receiver's GST once one has arrived.
@@ -183,30 +202,36 @@ public class GpsTests
             app.Tap("OK");
             Assert.Equal(5, GlobalStorage.Settings.GpsPoleHeight);
 
-            // Wi-Fi asks for the address of the receiver and reads its NMEA (altitudes 51.7-52.7 m, less the pole).
+            // Wi-Fi asks for the address of the receiver; where none answers, the phone GPS goes on.
             view = OpenGpsSettings(app);
-            ChooseSource(app, view, "WiFi");
-            app.WaitFor(() => app.TopPage is ContentPage { Content: IpPortRequestPage }, Driver.Wait);
-            app.OnUi(() =>
-            {
-                string[] ip = { "127", "0", "0", "1" };
-                for (int i = 0; i < ip.Length; i++)
-                    ((ContentPage)app.TopPage).Content.FindByName<Entry>("ipAddress" + (i + 1)).Text = ip[i];
-            });
-            app.Type("port", server.ReceiverPort.ToString());
-            app.Tap(StringResource.ok);
+            var closed = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            closed.Start();
+            closed.Stop();
+            ChooseWifiReceiver(app, view, ((System.Net.IPEndPoint)closed.LocalEndpoint).Port);
+            app.WaitFor(() => Shown("deviceNameLabel") == "Connected device: Builtin", Driver.Wait);
+            HeadlessGps.Move(55.68, 12.57, 30);
+            app.WaitFor(() => source is HeadlessGps && Shown("positionLabel") == "Lat:55.68000   Lon:12.57000   Alt:25.00", Driver.Wait);
+
+            // The receiver's NMEA is read (altitudes 51.7-52.7 m, less the pole).
+            ChooseWifiReceiver(app, view, server.ReceiverPort);
             app.WaitFor(() => source is WifiGpsManager && Geolocator.Instance.LastKnowPosition.Altitude < 48 && Shown("deviceNameLabel") == $"Connected device: 127.0.0.1&{server.ReceiverPort}", Driver.Wait);
             Assert.Equal($"127.0.0.1:{server.ReceiverPort}", GlobalStorage.Settings.WifiGpsIpAddress);
 
+            // Back on the BLE receiver, the Wi-Fi receiver sends no more fixes.
+            ConnectBleReceiver(app, view);
+            sources.Clear();
+            app.WaitFor(() => sources.Count(s => s is BleGpsManager) >= 3, Driver.Wait);
+            Assert.DoesNotContain(sources, s => s is WifiGpsManager);
+
             ChooseSource(app, view, StringResource.settingsGpsBuiltIn);
-            HeadlessGps.Move(55.68, 12.57, 30);
-            app.WaitFor(() => source is HeadlessGps && Shown("positionLabel") == "Lat:55.68000   Lon:12.57000   Alt:25.00" && Shown("deviceNameLabel") == "Connected device: Builtin", Driver.Wait);
+            HeadlessGps.Move(55.69, 12.57, 30);
+            app.WaitFor(() => source is HeadlessGps && Shown("positionLabel") == "Lat:55.69000   Lon:12.57000   Alt:25.00" && Shown("deviceNameLabel") == "Connected device: Builtin", Driver.Wait);
         });
     }
 
     /// <summary>
-    /// Job 28: the NTRIP settings saved with a receiver connected start the corrections; a wrong
-    /// password shows the NTRIP error.
+    /// Job 28: the NTRIP settings saved with a receiver connected start the corrections, also
+    /// after a switch from the BLE to the Wi-Fi receiver; a wrong password shows the NTRIP error.
     /// </summary>
     [Fact]
     public void NtripSettingsStreamCorrectionsToTheReceiverAndAWrongPasswordShowsTheError()
@@ -229,6 +254,15 @@ public class GpsTests
 
             Assert.Equal(settings, EnterNtrip(app, "rover", "wrong", "127.0.0.1", server.CasterPort.ToString(), "IXVE_RTCM3"));
             app.WaitFor(() => view.FindByName<Label>("ntripErrorLabel").Text.StartsWith("Ntrip error: ") && !NtripClient.Current.IsActive, Driver.Wait);
+
+            ChooseWifiReceiver(app, view, server.ReceiverPort);
+            app.WaitFor(() => view.FindByName<Label>("deviceNameLabel").Text == $"Connected device: 127.0.0.1&{server.ReceiverPort}", Driver.Wait);
+            EnterNtrip(app, settings);
+            app.WaitFor(() =>
+            {
+                lock (server.ReceiverInput)
+                    return server.ReceiverInput.ToArray().AsSpan().IndexOf(corrections) >= 0;
+            }, Driver.Wait);
         });
     }
 

@@ -149,12 +149,24 @@ public class MapTests
     static void AssertApplied(HeadlessApp app) => app.WaitFor(() => app.Map.Map.Layers.OfType<LayerTile>().Single().Url.Contains("/tiles/tile.ashx?lyrs=aerial&x={x}&y={y}&z={z}")
         && Drawn(app, "Pipes").Length == 0 && Drawn(app, "Trees").Length == 3 && Drawn(app, "Trees").All(p => string.IsNullOrEmpty(p.Text)), Driver.Wait);
 
+    /// <summary>A copy of the server's sample data whose config has one text replaced.</summary>
+    static string SampleDataWith(string text, string replacement)
+    {
+        var data = Directory.CreateTempSubdirectory().FullName;
+        foreach (var file in Directory.GetFiles(LocalServer.DefaultDataFolder))
+            File.Copy(file, Path.Combine(data, Path.GetFileName(file)));
+        File.WriteAllText(Path.Combine(data, "config.xml"), File.ReadAllText(Path.Combine(data, "config.xml")).Replace(text, replacement));
+        return data;
+    }
+
     [Fact]
     public void LegendShowsEachColourRuleOfTheConfigOnce()
     {
+        // The trees also get a rule on an attribute shorter than Condition.
+        var data = SampleDataWith("<Label maxzoom=\"1500\" label=\"[TreeId]\" />", "<Symbol AttrName=\"Age\" AttrValue=\"5\" Color=\"0,0,255\" Width=\"3\" /><Label maxzoom=\"1500\" label=\"[TreeId]\" />");
         HeadlessApp.RunInOwnProcess(static args =>
         {
-            using var server = LocalServer.Start(0);
+            using var server = LocalServer.Start(0, args[0]);
             using var app = Driver.StartLoggedIn(server);
             Driver.OpenMenu(app, StringResource.colorLegend);
             app.WaitFor(() => Texts(app).Contains(StringResource.legendTitle), Driver.Wait);
@@ -163,10 +175,10 @@ public class MapTests
             var rows = app.OnUi(() => Driver.Tree(app.TopPage).OfType<ColorLegendView>().Single().GetVisualTreeDescendants().OfType<StackLayout>()
                 .Where(r => r.Children.FirstOrDefault() is BoxView).Select(r => (Text: ((Label)r.Children[1]).Text, ((BoxView)r.Children[0]).Color)).ToList());
             Assert.Equal(8, rows.Count(r => r.Text == "Default"));
-            Assert.Equal(new[] { "Condition=dead", "Condition=good", "Condition=poor", "Inspected< today-[Days]", "Inspected= today-[Days]", "Inspected> today-[Days]", "Material=pvc", "Material=steel" },
+            Assert.Equal(new[] { "Age=5", "Condition=dead", "Condition=good", "Condition=poor", "Inspected< today-[Days]", "Inspected= today-[Days]", "Inspected> today-[Days]", "Material=pvc", "Material=steel" },
                 rows.Select(r => r.Text).Where(t => t != "Default").Order(StringComparer.Ordinal));
             Assert.Equal(Color.FromRgb(230, 150, 0), rows.Single(r => r.Text == "Condition=poor").Color);
-        });
+        }, data);
     }
 
     [Fact]
@@ -203,10 +215,7 @@ public class MapTests
     public void AlarmAndFollowGpsStartedByTheConfigStayOnAfterAConfigChange()
     {
         // The sample data with the alarm theme's autostart on.
-        var data = Directory.CreateTempSubdirectory().FullName;
-        foreach (var file in Directory.GetFiles(LocalServer.DefaultDataFolder))
-            File.Copy(file, Path.Combine(data, Path.GetFileName(file)));
-        File.WriteAllText(Path.Combine(data, "config.xml"), File.ReadAllText(Path.Combine(data, "config.xml")).Replace("autostart=\"0\"", "autostart=\"1\""));
+        var data = SampleDataWith("autostart=\"0\"", "autostart=\"1\"");
 
         HeadlessApp.RunInOwnProcess(static args =>
         {

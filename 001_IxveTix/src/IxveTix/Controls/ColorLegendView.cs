@@ -167,10 +167,8 @@ namespace IxveTix.Controls
                         // Strip the theme prefix, e.g. key "Soil-Clay-1" under theme "Soil"
                         // becomes "Clay-1".
                         var value = kp.Key.Replace(nameTheme + "-", "");
-                        // Matches keys whose remainder starts with the visible attribute; Remove
-                        // throws if the remainder is shorter than the attribute, which the length
-                        // check on the full key does not rule out.
-                        if (kp.Key.Length > visibleAttrItem.Length && visibleAttrItem == value.Remove(visibleAttrItem.Length))
+                        // Matches keys whose remainder starts with the visible attribute.
+                        if (value.Length > visibleAttrItem.Length && visibleAttrItem == value.Remove(visibleAttrItem.Length))
                         {
                             // Dashes become equals signs for display, e.g. "Clay-1" shows as
                             // "Clay=1".

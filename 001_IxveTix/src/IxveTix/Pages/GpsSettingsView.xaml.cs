@@ -214,6 +214,7 @@ namespace IxveTix.Pages
 
                 case 2: //bluetooth
                     await Geolocator.Instance.SetUseUsb(false);                    
+                    await Geolocator.Instance.SetUseWifi(false);
                     
                     if (!await Geolocator.Instance.SetUseBtGPS(true))
                     {
@@ -230,6 +231,7 @@ namespace IxveTix.Pages
                 // GPS off first.
                 case 3:
                     await Geolocator.Instance.SetUseUsb(false);
+                    await Geolocator.Instance.SetUseWifi(false);
 
                     if (!await Geolocator.Instance.SetUseBleGPS(true))
                     {

@@ -330,10 +330,8 @@ public partial class OfflineDataManagerPage : ContentPage
 
         try
         {
-            // One is added to each parsed picker value, so the tile ranges built below are one
-            // level above the number parsed.
-            int zoomFrom = int.Parse(pickerFrom.SelectedItems.First().ToString()) + 1;
-            int zoomTo = int.Parse(pickerTo.SelectedItems.First().ToString()) + 1;
+            int zoomFrom = int.Parse(pickerFrom.SelectedItems.First().ToString());
+            int zoomTo = int.Parse(pickerTo.SelectedItems.First().ToString());
 
             rangeList = new List<TileRange>();
             tilesCount = 0;

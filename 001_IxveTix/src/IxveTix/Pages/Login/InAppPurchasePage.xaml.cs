@@ -81,9 +81,7 @@ namespace IxveTix.Pages.Login
                     var payment = validPayments.First();
                     ((DaldaDex.App)Application.Current).SaveLog("validPayment " + payment.TransactionDateUtc.ToString());
 
-                    // Shows the days elapsed since the transaction, not an end date; a payment
-                    // made 3.5 days ago shows 3.5.
-                    string str = $"You have subscription till {(DateTime.UtcNow - payment.TransactionDateUtc).TotalDays}";
+                    string str = $"You have subscription till {payment.TransactionDateUtc.AddDays(31).ToShortDateString()}";
                     await Application.Current.MainPage.DisplayAlert(StringResource.appTitle, str, StringResource.ok);
                 }
                 else

@@ -222,6 +222,7 @@ namespace IxveTix.Services.GeoLocation
             else
             {
                 this.btGpsManager?.Disconnect();
+                this.btGpsManager = null;
 
                 if (!this.locator.IsListening)
                 {
@@ -246,6 +247,7 @@ namespace IxveTix.Services.GeoLocation
             else
             {
                 this.btGpsManager?.Disconnect();
+                this.btGpsManager = null;
                 // Unlike the classic Bluetooth path, this also stops the NTRIP correction stream
                 // when the source is turned off.
                 Ntrip.NtripClient.Current.Stop();
@@ -661,9 +663,8 @@ namespace IxveTix.Services.GeoLocation
                         // Saved only after a successful connection, so the next auto-connect
                         // reuses a working address.
                         GlobalStorage.SetKeyValue(Geolocator.LatestConnectExternalDevice,$"{ipPortRequest.IpAddress}&{ipPortRequest.Port}");
+                        this.locator.StopListening();
                     }
-                    // The phone GPS is stopped even when the connection failed.
-                    this.locator.StopListening();
                 }
             }
             else
