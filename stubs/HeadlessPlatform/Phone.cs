@@ -57,6 +57,7 @@ namespace HeadlessPlatform
 
             SetEssential(typeof(MediaPicker), "SetDefault", new Camera());
             SetEssential(typeof(DeviceDisplay), "SetCurrent", new Display());
+            SetEssential(typeof(DeviceInfo), "SetCurrent", new PhoneDevice());
             SetEssential(typeof(Browser), "SetDefault", new Launcher());
             SetEssential(typeof(Microsoft.Maui.Devices.Sensors.Compass), "SetDefault", new NoCompass());
             SetEssential(typeof(Microsoft.Maui.Networking.Connectivity), "SetCurrent", new Online());

@@ -86,8 +86,8 @@ namespace HeadlessPlatform
         public string GetFilePath() => Path.Combine(Phone.AppFolder, "ixvetix.db3");
     }
 
-    /// <summary>The phone itself: an id kept in the data folder, and the nominal screen.</summary>
-    public class PhoneDevice : IDevice
+    /// <summary>The phone itself, an Android phone: an id kept in the data folder, and the nominal screen.</summary>
+    public class PhoneDevice : IDevice, IDeviceInfo
     {
         public string Id
         {
@@ -110,6 +110,12 @@ namespace HeadlessPlatform
         public double TimeZoneOffset => TimeZoneInfo.Local.BaseUtcOffset.TotalHours;
         public string TimeZone => TimeZoneInfo.Local.Id;
         public IDisplay Display { get; } = new Display();
+        public string Model => "Headless";
+        public string VersionString => "14";
+        public Version Version => new Version(14, 0);
+        public DevicePlatform Platform => DevicePlatform.Android;
+        public DeviceIdiom Idiom => DeviceIdiom.Phone;
+        public DeviceType DeviceType => DeviceType.Virtual;
 
         public Task<bool> LaunchUriAsync(Uri uri) => new Launcher().OpenAsync(uri, null);
     }

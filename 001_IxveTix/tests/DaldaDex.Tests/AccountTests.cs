@@ -201,11 +201,10 @@ public class AccountTests
             app.Tap(StringResource.settingsClearMapCache);
             app.WaitFor(() => SizesShown().EndsWith("Maps cache: 0B"), Driver.Wait);
 
-            // Terms open their page; delete account clears the config and opens the web page.
+            // Terms open in the browser; delete account clears the config and opens the web page.
             app.Tap("Please find IxveTix Privacy Policy and Terms of Use");
-            app.WaitFor(() => app.TopPage is WebViewPage, Driver.Wait);
-            app.Back();
-            app.WaitFor(() => app.TopPage is SettingsPage, Driver.Wait);
+            app.WaitFor(() => Driver.Shown("browser: https://www.mapapp.example/legal-stuff/"), Driver.Wait);
+            Assert.IsType<SettingsPage>(app.TopPage);
             app.Tap("Delete account");
             app.WaitFor(() => app.TopPage is LoginSelectPage && Driver.Shown("deleteaccount?email=" + Utils.CreateMD5("free@fieldgis.example")), Driver.Wait);
             Assert.Null(GlobalStorage.Config);

@@ -79,7 +79,7 @@ public class GpsTests
         SimulatedReceiver.NmeaFile = Path.Combine(LocalServer.DefaultDataFolder, "receiver.nmea");
         view ??= OpenGpsSettings(app);
         var sources = ChooseSource(app, view, StringResource.settingsGpsNearby);
-        Assert.Equal(new[] { StringResource.settingsGpsBuiltIn, StringResource.settingsGpsNearby, "WiFi" }, sources);
+        Assert.Equal(new[] { StringResource.settingsGpsBuiltIn, "Bluetooth", StringResource.settingsGpsNearby, "WiFi" }, sources);
         const string connected = "alert: IxveTix | External GPS connected [/OK] -> OK";
         int before = Screen.Log.Count(l => l == connected);
         Driver.Pick(app, null, SimulatedReceiver.Current.Name);
@@ -177,8 +177,9 @@ public class GpsTests
 
     /// <summary>
     /// Job 27: the GPS settings switch from the BLE receiver to the Wi-Fi receiver (an address
-    /// that does not answer keeps the phone GPS), to the BLE receiver again and to the phone GPS,
-    /// each source alone showing its fixes; the pole height lowers the altitude.
+    /// that does not answer keeps the phone GPS), to the BLE receiver again, to the Bluetooth
+    /// receiver and to the phone GPS, each source alone showing its fixes; the pole height lowers
+    /// the altitude.
     /// </summary>
     [Fact]
     public void GpsSettingsSwitchReceiversAndThePoleHeightLowersTheAltitude()
@@ -222,6 +223,13 @@ public class GpsTests
             sources.Clear();
             app.WaitFor(() => sources.Count(s => s is BleGpsManager) >= 3, Driver.Wait);
             Assert.DoesNotContain(sources, s => s is WifiGpsManager);
+
+            // The Bluetooth receiver found by the search replays its NMEA file.
+            Phone.NmeaFile = SimulatedReceiver.NmeaFile;
+            ChooseSource(app, view, "Bluetooth");
+            Driver.Pick(app, null, "Bluetooth GPS");
+            app.WaitFor(() => source is ReplayGpsManager && Shown("fixmodeLabel") == "Fixmode: Rtk" && Shown("deviceNameLabel") == "Connected device: Bluetooth GPS", Driver.Wait);
+            Phone.NmeaFile = null;
 
             ChooseSource(app, view, StringResource.settingsGpsBuiltIn);
             HeadlessGps.Move(55.69, 12.57, 30);

@@ -97,8 +97,10 @@ public class MapTests
             GoToSampleArea(app);
             app.WaitFor(() => Drawn(app, "Pipes").Length == 2, Driver.Wait);
 
-            // Tree T-002 stands alone: its form opens.
-            app.Map.Tap(new GeoCoordinate(55.67588, 12.56902));
+            // Tree T-002 stands alone: dragged under the centre crosshair, a tap there opens its form.
+            var tree = app.OnUi(() => app.Map.GeoToScreenPoint(new GeoCoordinate(55.67588, 12.56902)));
+            app.Map.Drag(tree[0], tree[1], Phone.ScreenWidth / 2, Phone.ScreenHeight / 2);
+            Driver.TapImage(app, "center.png");
             app.WaitFor(() => app.TopPage is DataCapturePage && Texts(app).Contains("T-002"), Driver.Wait);
             app.Back();
             app.WaitFor(() => app.TopPage is MainPage, Driver.Wait);
