@@ -231,10 +231,11 @@ public class ServerDataTests
         {
             using var server = LocalServer.Start(int.Parse(args[1]));
             using var app = Driver.StartLoggedIn(server, args[0]);
-            var tile = TileRange.CreateAroundBoundingBox(new GeoCoordinateBox(new GeoCoordinate(55.676, 12.568), new GeoCoordinate(55.676, 12.568)), 17).First();
+            var place = new GeoCoordinateBox(new GeoCoordinate(55.676, 12.568), new GeoCoordinate(55.676, 12.568));
+            var tile = TileRange.CreateAroundBoundingBox(place, 17).First();
             app.WaitFor(() => app.Map.TileSource(tile.X, tile.Y, 17).StartsWith(Path.Combine(Phone.AppFolder, "cache", "streets")), Driver.Wait);
             // The levels chosen (up to 17) were downloaded, none above them.
-            var above = TileRange.CreateAroundBoundingBox(new GeoCoordinateBox(new GeoCoordinate(55.676, 12.568), new GeoCoordinate(55.676, 12.568)), 18).First();
+            var above = TileRange.CreateAroundBoundingBox(place, 18).First();
             Assert.StartsWith("http:", app.Map.TileSource(above.X, above.Y, 18));
 
             Driver.OpenMenu(app, StringResource.menuCache);
