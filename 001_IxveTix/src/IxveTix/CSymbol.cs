@@ -34,6 +34,7 @@ namespace IxveTix
                 FillColor = FillColor,
                 Width = Width,
                 Icon = Icon,
+                IconScale = IconScale,
                 ExtraStyle = ExtraStyle?.Clone()
             };
         }

@@ -40,6 +40,7 @@ namespace IxveTix
     private Button createCacheButton;
     private Button deleteCacheButton;
     List<string> lyrses;
+    List<string> urls;
     /// <summary>
     /// checkBoxList, checkBoxLabelsList and checkBoxThemes are filled in the same loop as
     /// gdbThemes, so one index addresses the same theme in all four lists; DoSync depends on this.
@@ -73,6 +74,7 @@ namespace IxveTix
       checkBoxThemes = new List<string>();
 
       lyrses = new List<string>();
+      urls = new List<string>();
 
       bgMapThemes = config.GetBgMapThemes();
       gdbThemes = config.GetGDropBoxThemes(false);
@@ -109,8 +111,9 @@ namespace IxveTix
 
       pickerMapTheme = new Picker();
 
-      // lyrses gets one entry per theme not skipped here, in theme order. DoCacheDownload reads it
-      // by the map picker's selected index, so the two must keep the same order.
+      // lyrses, urls and the map picker get one entry per theme not skipped here, in theme order.
+      // DoCacheDownload reads the lists by the map picker's selected index, so they must keep the
+      // same order.
       foreach (var mapTheme in bgMapThemes)
       {
         string url = mapTheme.Attribute("URL").Value;
@@ -121,8 +124,14 @@ namespace IxveTix
           url += mapTheme.Attribute("Lyrs").Value + "&x={x}&y={y}&z={z}";
 
         lyrses.Add(mapTheme.Attribute("Lyrs").Value);
+        urls.Add(url);
+        pickerMapTheme.Items.Add(mapTheme.Attribute("Title").Value);
         bool visible = mapTheme.Attribute("Visible").Value == "1";
+        if (visible)
+          pickerMapTheme.SelectedIndex = pickerMapTheme.Items.Count - 1;
       }
+      if (pickerMapTheme.SelectedIndex < 0)
+        pickerMapTheme.SelectedIndex = 0;
 
       pickerMapTheme.SelectedIndexChanged += PickerMapTheme_SelectedIndexChanged;
       pickerFrom = new Picker();
@@ -364,7 +373,7 @@ namespace IxveTix
         percentLabel.Text = "0%";
         createCacheButton.IsEnabled = false;
       });
-      string urlTemplate = null;
+      string urlTemplate = urls[pickerMapTheme.SelectedIndex];
 
       string directory = lyrses[pickerMapTheme.SelectedIndex];
       Task.Factory.StartNew(() =>

@@ -1347,8 +1347,8 @@ namespace IxveTix
 				if (dlpPage == null)
 				{
 					dlpPage = new DrawLinePolygonPage(this.DrawLinePolygonHelper);
-					dlpPage.Position = currentPosition;
 				}
+				dlpPage.Position = currentPosition;
 			}
 			else
 			{

@@ -518,8 +518,9 @@ namespace IxveTix
             {
                 mode = (DrawLinePolygonMode)obj;
                 // Switching type discards the current shape, because coordinates of one type
-                // cannot be read as another.
+                // cannot be read as another; with the holes gone, hole mode ends too.
                 this.Position = null;
+                isHoleMode = false;
                 this.mapLayer.Clear();
                 this.BuildLayout();
                 Redraw();
@@ -1165,12 +1166,14 @@ namespace IxveTix
             double sum = 0;
             if (list.Count > 1)
             {
-                for (int i = 0; i < list.Count - 1; i++)
+                for (int i = 0; i < list.Count; i++)
                 {
-                    // Trapezoid (shoelace-style) signed sum over the open ring, using degrees as
-                    // planar x/y. Only its sign is used, to pick the winding direction.
-                    sum += (list[i + 1].Longitude - list[i].Longitude)
-                        * (list[i + 1].Latitude + list[i].Latitude) / 2;
+                    // Trapezoid (shoelace-style) signed sum over the ring, with its closing edge
+                    // from the last corner back to the first, using degrees as planar x/y. Only
+                    // its sign is used, to pick the winding direction.
+                    var next = list[(i + 1) % list.Count];
+                    sum += (next.Longitude - list[i].Longitude)
+                        * (next.Latitude + list[i].Latitude) / 2;
                 }
             }
             // A negative sum keeps the input order. Otherwise a reversed copy is returned, so the

@@ -233,7 +233,7 @@ namespace IxveTix
 
 			MakeRequest("SaveOrUpdateImageV2", request, r =>
 			{
-				SaveOrUpdateImageV2WithTextCompleted?.Invoke(this, r);
+				SaveOrUpdateImageV2Completed?.Invoke(this, r);
 			}, TimeSpan.FromSeconds(200), false);
 
 		}

@@ -1110,14 +1110,19 @@ namespace IxveTix {
                 }
 
                 if (gpsCoordinate == null) {
-                    this.gpsMessageError.IsVisible = true;
+                    Device.BeginInvokeOnMainThread(() => { this.gpsMessageError.IsVisible = true; });
                 } else {
-                    this.gpsMessageError.IsVisible = false;
+                    Device.BeginInvokeOnMainThread(() => { this.gpsMessageError.IsVisible = false; });
                 }
 
-                if (this.poiLayerList != null && gpsCoordinate != null) {
-                    // Get themes wit alert defined
-                    var poiLayerListAlert = this.poiLayerList.Where((l) => { return GlobalStorage.Config.IsThemeHasAlert(l.ThemeName); });
+                var layers = this.poiLayerList;
+                if (layers != null && gpsCoordinate != null) {
+                    // Get themes wit alert defined, copied under the lock that the layer rebuild
+                    // clears the list under
+                    List<MapLayer> poiLayerListAlert;
+                    lock (layers) {
+                        poiLayerListAlert = layers.Where((l) => { return GlobalStorage.Config.IsThemeHasAlert(l.ThemeName); }).ToList();
+                    }
 
                     foreach (MapLayer mapLayer in poiLayerListAlert) {
                         foreach (Poi poi in mapLayer.Pois) {

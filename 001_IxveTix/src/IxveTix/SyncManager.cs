@@ -427,8 +427,9 @@ namespace IxveTix{
             GeoDropBoxSoapLient wsClient = new GeoDropBoxSoapLient();
             AutoResetEvent ev = new AutoResetEvent(false);
             string themeName = null;
-            // The handler reads the shared themeName variable; this works because each request is
-            // awaited with WaitOne before the loop assigns the next theme.
+            string requestTime = null;
+            // The handler reads the shared themeName and requestTime variables; this works because
+            // each request is awaited with WaitOne before the loop assigns the next theme.
             wsClient.GetDeletedFeaturesSinceDateCompleted += delegate(object o, ResponseData args) {
                 if (args.Code == ResponseCode.OK && args.Result != null){
                     // A result without ';' yields a single id, and an empty result yields one
@@ -437,6 +438,10 @@ namespace IxveTix{
                         DBManager.Instance.DeleteFeature(serverId, themeName);
                     }
                 }
+                // The time is stored only once the server answered, so a failed request asks for
+                // the same deletions again on the next run.
+                if (args.Code == ResponseCode.OK)
+                    GlobalStorage.SetKeyValue("lastTimeDelete" + themeName, requestTime);
                 ev.Set();
             };
             foreach (var theme in themes){
@@ -453,9 +458,9 @@ namespace IxveTix{
                 DateTime sinceDate = utcTime.AddMinutes(-3);
                 // Сохраняем текущее время как время последней синхронизации
                 caption = "lastTimeDelete" + themeName;
-                // The local time is stored and then shifted by serverOffset when it is read on the
-                // next run.
-                GlobalStorage.SetKeyValue(caption, DateTime.Now.ToString());
+                // The local time is stored by the handler and then shifted by serverOffset when it
+                // is read on the next run.
+                requestTime = DateTime.Now.ToString();
                 ev.Reset();
                 wsClient.GetDeletedFeaturesSinceDateAsync(userId, userPswd, themeGDBName, sinceDate);
                 ev.WaitOne();

@@ -90,7 +90,9 @@ namespace Ntrip
                         send = GetMountPointString();
                         byte[] DataOut = Encoding.ASCII.GetBytes(send);
                         socket.Send(DataOut);
-                        while (socket.Available == 0)
+                        // Waits for the reply no longer than the receive timeout.
+                        DateTime replyDeadline = DateTime.Now.AddMilliseconds(socket.ReceiveTimeout);
+                        while (socket.Available == 0 && DateTime.Now < replyDeadline)
                             System.Threading.Thread.Sleep(100);
                         bool readMoreBuffers = true;
 
@@ -103,6 +105,10 @@ namespace Ntrip
                                 throw new Exception("Fejl ved læsning");
                             }
                             if (Datastream.IndexOf("ENDSOURCETABLE") > 0)  // Find text ENDSOURCETABLE in top
+                            {
+                                readMoreBuffers = false;
+                            }
+                            if (count == 0)  // The caster closed the connection
                             {
                                 readMoreBuffers = false;
                             }

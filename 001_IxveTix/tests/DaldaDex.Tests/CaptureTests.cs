@@ -301,6 +301,11 @@ public class CaptureTests
             WaitForForm(app, "Trees");
             Driver.Pick(app, Driver.Label(app, "Trees"), "Parcels");
             app.WaitFor(() => app.TopPage is MainPage && Driver.Label(app, StringResource.dlpTitle) != null, Driver.Wait);
+            // Hole mode ends when the type changes: a line takes the map centre, then back to polygon.
+            Driver.TapImage(app, "glyphicons97vectorpathpolygon.png");
+            app.Tap(StringResource.dlpLine);
+            AddCentre(app, 55.6750, 12.5710);
+            app.Tap(StringResource.dlpPolygon);
             AddCentre(app, 55.6750, 12.5710);
             Driver.TapImage(app, "icon_gps.png");
             AddCentre(app, 55.6735, 12.5740);
@@ -399,6 +404,9 @@ public class CaptureTests
         var corners = new List<GeoCoordinate3d> { new(55.675, 12.571, 3), new(55.675, 12.5735, 4), new(55.6735, 12.5735, 5) };
         var ring = XElement.Parse(DrawLinePolygonPage.GetGmlLinearRing(corners, false));
         Assert.Equal(("3", 12), (ring.Attribute("srsDimension").Value, ring.Value.Split(' ').Length));
+        // Counter-clockwise as drawn (east, then north), a ring keeps its order.
+        var counterClockwise = XElement.Parse(DrawLinePolygonPage.GetGmlLinearRing([new(55.675, 12.571), new(55.675, 12.5735), new(55.6765, 12.5735)], false));
+        Assert.StartsWith("55.675 12.571 55.675 12.5735 ", counterClockwise.Value);
         corners.Add(new(55.6735, 12.571));
         var polygon = $"<Polygon xmlns=\"http://www.opengis.net/gml\" srsDimension=\"2\"><exterior>{DrawLinePolygonPage.GetGmlLinearRing(corners, false)}</exterior></Polygon>";
         Assert.InRange(DrawLinePolygonPage.GetPolygonAriaFromGml(polygon), 26000, 26600);

@@ -190,7 +190,8 @@ public class GpsTests
             using var app = Driver.StartLoggedIn(server);
             object source = null;
             var sources = new System.Collections.Concurrent.ConcurrentQueue<object>();
-            Geolocator.Instance.PositionChanged += (s, e) => sources.Enqueue(source = s);
+            var fixes = new System.Collections.Concurrent.ConcurrentQueue<PositionEventArgs>();
+            Geolocator.Instance.PositionChanged += (s, e) => { sources.Enqueue(source = s); fixes.Enqueue(e); };
             var view = ConnectBleReceiver(app);
             string Shown(string label) => app.OnUi(() => view.FindByName<Label>(label).Text);
             // The accuracy comes from the receiver's GST once one has arrived.
@@ -229,6 +230,12 @@ public class GpsTests
             ChooseSource(app, view, "Bluetooth");
             Driver.Pick(app, null, "Bluetooth GPS");
             app.WaitFor(() => source is ReplayGpsManager && Shown("fixmodeLabel") == "Fixmode: Rtk" && Shown("deviceNameLabel") == "Connected device: Bluetooth GPS", Driver.Wait);
+            // Connected again, each of its fixes still comes once.
+            ChooseSource(app, view, "Bluetooth");
+            Driver.Pick(app, null, "Bluetooth GPS");
+            fixes.Clear();
+            app.WaitFor(() => fixes.Count >= 4, Driver.Wait);
+            Assert.Equal(fixes.Count, fixes.Distinct().Count());
             Phone.NmeaFile = null;
 
             ChooseSource(app, view, StringResource.settingsGpsBuiltIn);
@@ -328,5 +335,35 @@ public class GpsTests
         var table = NtripClient.Current.readMountPoints();
         Assert.Contains("\nSTR;IXVE_RTCM3;", table);
         Assert.EndsWith("ENDSOURCETABLE\r\n", table);
+
+        // A caster that closes before the end of its table gives what it sent.
+        var caster = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        caster.Start();
+        var answer = Task.Run(() =>
+        {
+            using var socket = caster.AcceptSocket();
+            socket.Receive(new byte[1000]);
+            socket.Send(System.Text.Encoding.ASCII.GetBytes("SOURCETABLE 200 OK\r\nSTR;IXVE_RTCM3;\r\n"));
+            Thread.Sleep(200);
+            socket.Shutdown(System.Net.Sockets.SocketShutdown.Both);
+        });
+        NtripClient.Current.ConfigClient("", "", "127.0.0.1", ((System.Net.IPEndPoint)caster.LocalEndpoint).Port.ToString(), "");
+        var reading = Task.Run(NtripClient.Current.readMountPoints);
+        Assert.True(reading.Wait(Driver.Wait));
+        Assert.Equal("SOURCETABLE 200 OK\r\nSTR;IXVE_RTCM3;\r\n", reading.Result);
+        caster.Stop();
+    }
+
+    /// <summary>
+    /// A tracked line copied to the side (a front-page form's path) keeps its corner where the
+    /// shifted segments cross, so the second segment stays parallel to the walk.
+    /// </summary>
+    [Fact]
+    public void ACopiedLineIsJoinedAtItsCorner()
+    {
+        var copy = LineHelper.CopyLine([new(55.676, 12.568), new(55.677, 12.569), new(55.677, 12.571)], 150);
+        Assert.Equal(3, copy.Count);
+        Assert.Equal(copy[2].Latitude, copy[1].Latitude, 9);
+        Assert.InRange(copy[2].Latitude - 55.677, 5e-6, 1e-5);
     }
 }

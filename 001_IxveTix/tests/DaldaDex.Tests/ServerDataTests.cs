@@ -97,6 +97,16 @@ public class ServerDataTests
             app.WaitFor(() => DBManager.Instance.GetFeatureById(added + "+Trees") != null && DBManager.Instance.GetFeatureById(Tree + "4+Trees") != null, Driver.Wait);
             Assert.Null(DBManager.Instance.GetFeatureById(Tree + "1+Trees"));
             app.WaitFor(() => app.TopPage.GetVisualTreeDescendants().OfType<Label>().Any(l => l.Text == server.Features.PositionStatus(55.676, 12.568)), Driver.Wait);
+
+            // With the server gone, the deletions are asked for again from the same time next sync.
+            string since = new DateTime(2026, 1, 1).ToString();
+            GlobalStorage.SetKeyValue("lastTimeDeleteTrees", since);
+            server.Stop();
+            using var synced = new ManualResetEventSlim();
+            SyncManager.Instance.OnSyncDone += (s, e) => synced.Set();
+            Driver.TapImage(app, "icon_sync.png");
+            Assert.True(synced.Wait(Driver.Wait));
+            Assert.Equal(since, GlobalStorage.GetValueByKey("lastTimeDeleteTrees", ""));
         });
     }
 

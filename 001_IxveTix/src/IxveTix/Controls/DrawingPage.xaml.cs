@@ -235,6 +235,10 @@ public partial class DrawingPage : ContentPage
         else
         {
             IImage backgroundImage = drawable.BackgroundImage;
+            // Until the picture has loaded and decoded there is nothing to draw on, so the tap
+            // is ignored.
+            if (backgroundImage == null)
+                return;
             // The result bitmap has the image's own pixel size, not the on-screen size.
             SKBitmap resultBitmap = new SKBitmap((int)backgroundImage.Width, (int)backgroundImage.Height, false);
             SKCanvas resultCanvas = new SKCanvas(resultBitmap);

@@ -5,6 +5,7 @@ namespace IxveTix.Controls;
 public class MyEntry : Entry
 {
     private bool _isEnabled = true;
+    private Effect _stateEffect;
 
     public MyEntry()
     {
@@ -38,15 +39,15 @@ public class MyEntry : Entry
         {
             _isEnabled = value;
 
+            // Only the effect of the previous state is removed; effects added by others stay.
+            this.Effects.Remove(_stateEffect);
             if (_isEnabled)
             {
-                // Each set adds another effect without removing earlier ones, so toggling
-                // accumulates effects.
-                this.Effects.Add(new BorderedEffect());
+                this.Effects.Add(_stateEffect = new BorderedEffect());
             }
             else
             {
-                this.Effects.Add(new BgGreyRoundEffect());
+                this.Effects.Add(_stateEffect = new BgGreyRoundEffect());
             }
         }
     }

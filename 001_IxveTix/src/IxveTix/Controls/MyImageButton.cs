@@ -45,13 +45,14 @@ public class MyImageButton : AbsoluteLayout
     }
 
     /// <summary>
-    /// In toggle mode the pressed image stays shown, because nothing here swaps the images back.
-    /// Otherwise it flashes for 100 ms.
+    /// In toggle mode each tap switches between the two images, so the pressed image stays shown
+    /// until the next tap. Otherwise it flashes for 100 ms.
     /// </summary>
     private async void OnTap()
     {        
-        image1.IsVisible = false;
-        image2.IsVisible = true;
+        bool wasPressed = IsToggleMode && image2.IsVisible;
+        image1.IsVisible = wasPressed;
+        image2.IsVisible = !wasPressed;
 
         if (!IsToggleMode)
         {

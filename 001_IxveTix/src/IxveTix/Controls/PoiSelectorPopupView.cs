@@ -36,6 +36,8 @@ namespace IxveTix.Controls
 
         public void Show()
         {
+            // Rows of an earlier Show are removed, so a popup shown again lists each row once.
+            this.Children.Clear();
             Image image = new Image()
             {
                 Source = "header.png",

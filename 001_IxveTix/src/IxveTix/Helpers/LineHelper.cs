@@ -128,9 +128,9 @@ public class LineHelper
                 var l = cs[i];
                 l.shift(movecm);
 
-                // From the third segment on, the previous segment's end and this segment's start
+                // From the second segment on, the previous segment's end and this segment's start
                 // are both moved to the point where the two shifted lines cross.
-                if (i > 1)
+                if (i > 0)
                 {
                     var l2 = cs[i - 1];
                     //forlæng eller afkort
@@ -209,14 +209,15 @@ public class LineHelper
         var last = mline[mline.Count - 2];
 
         var firstAngle = Atan2(beforeLast, meters) * 180 / Math.PI;
-        var secAngle = Atan2(beforeLast, last) * 180 / Math.PI;
+        var secAngle = Atan2(last, beforeLast) * 180 / Math.PI;
 
-        // Both angles are measured from the same point, in degrees. A difference above 180 is
-        // folded, so 190 counts as 10.
+        // The directions of the last segment and of the new one, in degrees. A difference above
+        // 180 is folded, so 350 counts as 10; going straight on gives about 0, turning back about
+        // 180.
         var angle = Math.Abs(firstAngle - secAngle);
 
         if (angle > 180)
-            angle -= 180;
+            angle = 360 - angle;
 
         // Less than 15 degrees counts as straight.
         if (angle < 15)

@@ -80,15 +80,15 @@ namespace IxveTix.Model
                     var url = "piccache/" + picUrlMap.Url.GetStableHashCode().ToString();
                     var fstream = _fileManager.OpenFile(url);
                     // A file that already has content counts as cached and is not downloaded
-                    // again.
-                    if (fstream == null || fstream.Length == 0)
+                    // again; with no file to store it in, the picture is skipped.
+                    if (fstream != null && fstream.Length == 0)
                     {
                         var client = new HttpClient();
                         var data = await client.GetStreamAsync(picUrlMap.Url);
                         data.CopyTo(fstream);
                         data.Dispose();
                     }
-                    fstream.Dispose();
+                    fstream?.Dispose();
                     Device.BeginInvokeOnMainThread(() =>
                     {
                         // Shows the share done before this picture: with 4 pictures the formula

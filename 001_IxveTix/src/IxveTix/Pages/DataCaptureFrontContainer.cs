@@ -54,6 +54,8 @@ namespace IxveTix.Pages
                 datacaptureFront1.OnPoiChanged += OnDataCaptureFrontPoiChanged;
                 Children.Add(datacaptureFront1.Build());
 
+                // A second form from an earlier configuration is dropped.
+                datacaptureFront2 = null;
                 if (themes.Count >= 2)
                 {
                     datacaptureFront2 = new DataCaptureFront(mainPageHelper, themes[1]);

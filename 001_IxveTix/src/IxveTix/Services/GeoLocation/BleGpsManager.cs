@@ -532,7 +532,11 @@ namespace IxveTix.Services.GeoLocation
                     {
                         try
                         {
-                            var data = _ntripDataQueue.Dequeue();
+                            byte[] data;
+                            lock (_ntripDataQueue)
+                            {
+                                data = _ntripDataQueue.Dequeue();
+                            }
                             Log($"WriteNtripData start: {data.Length}");
 
                             // When no write characteristic exists, the dequeued data is dropped

@@ -284,6 +284,13 @@ namespace IxveTix.Services.GeoLocation
                 else
                 {
                     this.btGpsManager = DependencyService.Get<IBtGpsManager>(DependencyFetchTarget.GlobalInstance);
+                    // The shared manager still holds the handlers of an earlier start; they are
+                    // removed so each is added once below.
+                    this.btGpsManager.PositionChanged -= this.Locator_PositionChanged;
+                    this.btGpsManager.Disconnected -= this.BtGpsManager_Disconnected;
+                    this.btGpsManager.ConnectionLost -= this.BtGpsManager_ConnectionLost;
+                    this.btGpsManager.LowBattery -= OnLowBattery;
+                    this.btGpsManager.SatelliteCountChange -= OnSatelliteCountChange;
                 }
 
                 this.btGpsManager.PositionChanged += this.Locator_PositionChanged;
