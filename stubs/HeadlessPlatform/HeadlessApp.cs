@@ -190,10 +190,19 @@ namespace HeadlessPlatform
                     yield return e;
         }
 
-        /// <summary>The back button: the page may handle it, else the top page is popped.</summary>
+        /// <summary>
+        /// The back button: the page (a modal one first) may handle it, else the top page is
+        /// popped.
+        /// </summary>
         public void Back() => ui.Invoke(() =>
         {
-            if (!Window.Page.SendBackButtonPressed() && TopPage.Navigation.NavigationStack.Count > 1)
+            var modal = Window.Navigation.ModalStack.LastOrDefault();
+            if (modal != null)
+            {
+                if (!modal.SendBackButtonPressed())
+                    Window.Navigation.PopModalAsync();
+            }
+            else if (!Window.Page.SendBackButtonPressed() && TopPage.Navigation.NavigationStack.Count > 1)
                 TopPage.Navigation.PopAsync();
         });
 

@@ -161,6 +161,9 @@ namespace IxveTix
 
                     request.BeginGetResponse(iar2 =>
                     {
+                        // A request the timer aborted has been answered already.
+                        if (!isRunning)
+                            return;
                         isRunning = false;
 
                         try
@@ -209,6 +212,7 @@ namespace IxveTix
             {
                 if (isRunning)
                 {
+                    isRunning = false;
                     request.Abort();
                     callback(new ResponseData(ResponseCode.Fail, null, new TimeoutException()));
                 }

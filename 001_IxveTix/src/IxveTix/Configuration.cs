@@ -162,8 +162,8 @@ namespace IxveTix
         }
 
         /// <summary>
-        /// Any failure, such as a theme without a DataCapture entry, is swallowed and returns the
-        /// themes found up to that point.
+        /// A theme without a DataCapture entry is skipped; any other failure is swallowed and
+        /// returns the themes found up to that point.
         /// </summary>
         public List<string> GetThemesAsFrontPageForm()
         {
@@ -177,7 +177,7 @@ namespace IxveTix
                     if (mapTheme.Attribute("Type").Value == "GDropBox")
                     {
                         string gDropBoxTheme = mapTheme.Attribute("Name").Value;
-                        XAttribute gDropTheFrontPageForm = GetDataCaptureAttributes(gDropBoxTheme).Attribute("useAsFrontPageForm");
+                        XAttribute gDropTheFrontPageForm = GetDataCaptureAttributes(gDropBoxTheme)?.Attribute("useAsFrontPageForm");
                         if (gDropTheFrontPageForm != null && gDropTheFrontPageForm.Value == "1")
                         {
                             gDropBoxThemesWithFrontPage.Add(gDropBoxTheme);

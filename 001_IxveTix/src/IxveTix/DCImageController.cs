@@ -289,6 +289,7 @@ namespace IxveTix
 					}
 					catch (Exception)
 					{
+						MainThread.BeginInvokeOnMainThread(() => spinner.IsVisible = false);
 					}
 				});
 			}

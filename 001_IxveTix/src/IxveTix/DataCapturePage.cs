@@ -420,7 +420,8 @@ namespace IxveTix
 					}
 
 					if (name.ToLower () == "gpsz" && Geolocator.Instance.LastKnowPosition != null) {
-						val = Geolocator.Instance.LastKnowPosition.Altitude?.ToString ("0.00", Utils.EnCulture);
+						// A fix without an altitude keeps the value set above.
+						val = Geolocator.Instance.LastKnowPosition.Altitude?.ToString ("0.00", Utils.EnCulture) ?? val;
 					}
 				}
 
@@ -1382,7 +1383,7 @@ namespace IxveTix
 					var pId = poiId.Split('+')[0];
 
 					var rt = Utils.EncodeTo64(GlobalStorage.Settings.G4MLogin + "+" + GlobalStorage.Settings.G4MPassword + "+" + themeName);
-					value = "<![CDATA[https://maps.fieldmaps.example?pid=" + pId + "&data=" + rt + "]]>";
+					value = "https://maps.fieldmaps.example?pid=" + pId + "&data=" + rt;
 				}
 				if (extraData != null && extraData.ContainsKey(pair.Key))
 				{
@@ -1553,7 +1554,7 @@ namespace IxveTix
 					var pId = poiId.Split('+')[0];
 
 					var rt = Utils.EncodeTo64(GlobalStorage.Settings.G4MLogin + "+" + GlobalStorage.Settings.G4MPassword + "+" + themeName);
-					value = "<![CDATA[https://maps.fieldmaps.example?pid=" + pId + "&data=" + rt + "]]>";
+					value = "https://maps.fieldmaps.example?pid=" + pId + "&data=" + rt;
 				}
 				sb.Append (new XElement (pair.Key, value).ToString ());
 				if (!isMultiEdit && repeatValues.Contains (pair.Key)) {

@@ -50,6 +50,8 @@ namespace IxveTix
         LayerPrimitives mapLayer;
         bool isEditMode;
         bool isHoleMode;
+        // A GPS vertex is waited for: one retry runs at a time, and Hide ends it.
+        bool isWaitingGps;
         bool isInsertMode;
         bool isDeleteMode;
         int toMoveIndex = -1;
@@ -144,6 +146,8 @@ namespace IxveTix
             helper.MapControlExtention.OnMapDown -= OnMapDown;
             helper.MapControlExtention.OnMapMove -= OnMapMove;
             helper.MapControlExtention.OnMapUp -= OnMapUp;
+            Geolocator.Instance.PositionChanged -= Geolocator_PositionChanged;
+            isWaitingGps = false;
             helper.MapControlExtention.Map.RemoveLayer(mapLayer);
             var layout = helper.MainLayout;
             if (topLayout != null)
@@ -213,7 +217,8 @@ namespace IxveTix
                         pol.Append("<exterior>");
                         pol.Append(GetGmlLinearRing(outerCoordinate, false, is3d));
                         pol.Append("</exterior>");
-                        foreach (var innerList in innerCoordinate)
+                        // A hole mode left without a point leaves an empty ring, which is not written.
+                        foreach (var innerList in innerCoordinate.Where(r => r.Count > 0))
                         {
                             pol.Append("<interior>");
                             pol.Append(GetGmlLinearRing(innerList, false, is3d));
@@ -449,13 +454,16 @@ namespace IxveTix
                     );
             }
 
-            // A new handler is subscribed each time BuildLayout runs, and Hide never removes it.
-            // Every rebuild therefore adds another status-bar update per GPS fix.
-            Geolocator.Instance.PositionChanged += (sender, e) => Device.BeginInvokeOnMainThread(() =>
-            {
-                UpdateStatusbar();
-            });
+            // Removed before it is added, so a rebuild adds no second status-bar update per GPS
+            // fix; Hide removes it.
+            Geolocator.Instance.PositionChanged -= Geolocator_PositionChanged;
+            Geolocator.Instance.PositionChanged += Geolocator_PositionChanged;
         }
+
+        void Geolocator_PositionChanged(object sender, PositionEventArgs e) => Device.BeginInvokeOnMainThread(() =>
+        {
+            UpdateStatusbar();
+        });
 
         public void UpdateStatusbar()
         {
@@ -834,10 +842,14 @@ namespace IxveTix
             else
             {
                 // The message is set and then cleared at once. The retry below polls again every 5
-                // seconds until a fix exists, with no limit.
+                // seconds until a fix exists, with no limit; further taps meanwhile add no retry.
                 helper.StatusMessage = StringResource.waitingGps;
                 helper.StatusMessage = null;
-                Utils.StartTimer(TimeSpan.FromSeconds(5), () => { AddGps_Clicked(); return false; });
+                if (!isWaitingGps)
+                {
+                    isWaitingGps = true;
+                    Utils.StartTimer(TimeSpan.FromSeconds(5), () => { if (isWaitingGps) { isWaitingGps = false; AddGps_Clicked(); } return false; });
+                }
             }
         }
 

@@ -217,25 +217,23 @@ namespace IxveTix
         }
 
         /// <summary>
-        /// Minimum real distance over all segments; 0 serves as "not yet set", so a segment at
-        /// exactly zero distance leaves the minimum open to being replaced, and a line with no
-        /// segments returns 0.
+        /// Minimum real distance over all segments; a line with no segments returns 0.
         /// </summary>
         public override double DistanceTo(GeoCoordinate point)
         {
-            double res = 0, d;
+            double res = double.MaxValue, d;
             foreach (var points in Coordinate)
                 for(int i=0; i<points.Count;i++)
                 {
                     if (i != points.Count - 1)
                     {
                         d = new OsmSharp.Math.Geo.GeoCoordinateLine(points[i], points[i + 1]).DistanceReal(point).Value;
-                        if (res > d || res == 0)
+                        if (res > d)
                 
                             res = d;
                     }
                 }
-            return res;
+            return res == double.MaxValue ? 0 : res;
         }
 
         

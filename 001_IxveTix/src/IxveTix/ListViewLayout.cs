@@ -22,6 +22,7 @@ namespace IxveTix
         public ImageSource imageGPS2Source { get; private set; }
 
         public bool isActive;
+        int syncTimerId;
         private string sqlFilter = "";
         private string theme;
         private int index;
@@ -250,16 +251,18 @@ namespace IxveTix
         /// </summary>
         void StartSync()
         {
+            // A timer of an earlier activation stops once a newer one has started.
+            int timerId = ++syncTimerId;
             Utils.StartTimer(TimeSpan.FromMinutes(2), () =>
             {
-                if (isActive)
+                if (isActive && timerId == syncTimerId)
                 {
                     System.Threading.Tasks.Task.Run(() =>
                     {
                         DoSync();
                     });
                 }
-                return isActive;
+                return isActive && timerId == syncTimerId;
             });
 
             System.Threading.Tasks.Task.Run(() =>
@@ -527,8 +530,8 @@ namespace IxveTix
 
             var bb = helper.MapControl.CurrentViewPort;
             // The radius passed to LoadFeatures is half the viewport diagonal, as an integer. For
-            // example, a diagonal of 1001 gives 500.
-            int r = (int)bb.BottomLeft.DistanceReal(bb.TopRight).Value / 2;
+            // example, a diagonal of 1001 gives 500; 0 while the map has no viewport yet.
+            int r = bb == null ? 0 : (int)bb.BottomLeft.DistanceReal(bb.TopRight).Value / 2;
             if (ischecked)
             {
                 var feature = DBManager.Instance.GetFeatureById(attrValue);
@@ -704,7 +707,7 @@ namespace IxveTix
                 var oldStatus = xfOld.Element("Status");
                 // If the status is unchanged, it returns so an edit that leaves the status alone
                 // keeps its earlier timestamp.
-                if (xfOld != null && status.Value == oldStatus.Value)
+                if (xfOld != null && status.Value == oldStatus?.Value)
                     return;
                 XElement element = root.Element("Status_" + status.Value);
                 if (element != null)

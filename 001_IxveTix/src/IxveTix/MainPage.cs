@@ -1345,11 +1345,13 @@ namespace IxveTix {
             }
 
             mapZoomChangeLastTime.Restart();
-            Task.Delay(TimeSpan.FromSeconds(2)).ContinueWith((t) => {
+            // On the UI thread, like the other ShowPois calls.
+            Utils.StartTimer(TimeSpan.FromSeconds(2), () => {
                 if (mapZoomChangeLastTime.Elapsed.TotalSeconds > 1.8) {
                     mapZoomChangeLastTime.Reset();
                     ShowPois();
                 }
+                return false;
             });
         }
 

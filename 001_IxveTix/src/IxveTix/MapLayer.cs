@@ -96,8 +96,8 @@ namespace IxveTix
                     colorCopy.Width = width;
                     colorCopy.Icon = icon;
 
-                    // This call replaces ExtraStyle when the feature has a Style element, so the
-                    // Scale set above does not carry over to the replacement.
+                    // This call replaces ExtraStyle when the feature has a Style element, keeping
+                    // the Scale set above.
                     LoadStyleData(colorCopy, data);
                     // Above a screen length of 200, per-feature text labels from the style are
                     // cleared.
@@ -210,8 +210,8 @@ namespace IxveTix
                     {
                         int colorPrev = color.Color;
                         string colorStr = jData["color"].ToString().Replace("#", "");
-                        // A failed hex parse sets colorPrev to 0, not to the previous color.
-                        int.TryParse(colorStr, System.Globalization.NumberStyles.HexNumber, CultureInfo.InvariantCulture, out colorPrev);
+                        // A color that is not hex leaves the symbol's color as it is.
+                        bool isHexColor = int.TryParse(colorStr, System.Globalization.NumberStyles.HexNumber, CultureInfo.InvariantCulture, out colorPrev);
                         var bytes = BitConverter.GetBytes(colorPrev);
                         if (jData["transparency"] != null)
                         {
@@ -243,15 +243,16 @@ namespace IxveTix
 
 
 
-                        color.Color = colorPrev;
+                        if (isHexColor)
+                            color.Color = colorPrev;
                     }
                     if (jData["weight"] != null)
                     {
                         color.Width = int.Parse(jData["weight"].ToString());
                     }
                     // A new ExtraStyle is created here, so the LineSymbol reset above, the config's
-                    // DashStyle and any earlier TextLabel are dropped.
-                    color.ExtraStyle = new OsmSharp.UI.Map.Styles.ExtraStyleData();
+                    // DashStyle and any earlier TextLabel are dropped; the display scale stays.
+                    color.ExtraStyle = new OsmSharp.UI.Map.Styles.ExtraStyleData() { Scale = color.ExtraStyle.Scale };
                     if (jData["symbol"] != null)
                     {
                         // The symbol is treated as a Unicode escape without its backslash: "u25B2"

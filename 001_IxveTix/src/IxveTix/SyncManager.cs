@@ -27,6 +27,8 @@ namespace IxveTix{
         public event EventHandler OnSyncDone;
         private ISyncManagerHelper helper;
         private OsmSharp.Math.Geo.GeoCoordinateBox lastViewport;
+        // Local time at which the last completed download of lastViewport started.
+        private DateTime lastDownloadTime;
         private string deviceId;
         IToast toastHelper;
 
@@ -102,6 +104,7 @@ namespace IxveTix{
                 }
             }
             isMakingSync = true;
+            DateTime downloadTime = DateTime.Now;
             // A forced sync ignores the viewport history and downloads everything in the view
             // since 2001.
             string sinceDate = force ? "2001-01-01" : this.GetSinceDate(bbox);
@@ -126,8 +129,13 @@ namespace IxveTix{
                     if (!calcellationTokenSource.IsCancellationRequested)
                         this.DoDownloadDeleted();
 
-                    if (!calcellationTokenSource.IsCancellationRequested)
-                        await this.DoDownloadPagging(bbox, sinceDate);
+                    // The viewport and time are recorded only when every theme was downloaded, so
+                    // a failed or cancelled download is asked for again from the same time.
+                    if (!calcellationTokenSource.IsCancellationRequested && await this.DoDownloadPagging(bbox, sinceDate))
+                    {
+                        this.lastViewport = bbox;
+                        this.lastDownloadTime = downloadTime;
+                    }
 
                     if (!calcellationTokenSource.IsCancellationRequested) {
                         this.LoadStatusBar();
@@ -136,7 +144,8 @@ namespace IxveTix{
                 catch (Exception e) {
                     Debug.WriteLine(e.ToString());
                     isMakingSync = false; 
-                    if (OnSyncDone != null)
+                    // Raised here only for a cancelled sync; otherwise the continuation raises it.
+                    if (OnSyncDone != null && calcellationTokenSource.IsCancellationRequested)
                     {
                         OnSyncDone(this, EventArgs.Empty);
                     }
@@ -156,8 +165,9 @@ namespace IxveTix{
             });
         }
 
-        private async Task DoDownloadPagging(OsmSharp.Math.Geo.GeoCoordinateBox bbox, string sinceDate)
+        private async Task<bool> DoDownloadPagging(OsmSharp.Math.Geo.GeoCoordinateBox bbox, string sinceDate)
         {
+            bool isOk = true;
             List<XElement> themes = GlobalStorage.Config.GetGDropBoxThemes(true);
             string loginPart = GlobalStorage.Settings.G4MLogin;
             // Everything after the first '/' is kept; without a '/', IndexOf returns -1 and the
@@ -166,7 +176,7 @@ namespace IxveTix{
             GeoDropBoxSoapLient wsClient = new GeoDropBoxSoapLient();
             foreach (var theme in themes){
                 if (calcellationTokenSource.IsCancellationRequested)
-                    return;
+                    return false;
 
                 try {
                     string userId = theme.Attribute("GDBUserName").Value + "/" + loginPart;
@@ -189,6 +199,7 @@ namespace IxveTix{
                         do {
                             // download
                             ResponseData responseData = await wsClient.GetFeaturesSinceDatePagging(userId, userPswd, themeName, "TXTCSV", 4326, bbox.MinLon % 180.0, bbox.MinLat % 90.0, bbox.MaxLon % 180.0, bbox.MaxLat % 90.0, sinceDate, imgCount, pageIndex);
+                            isOk &= responseData.Code == ResponseCode.OK;
                             processCount = this.ProcessDownloadResponse(themeTitle, themeLocalName, responseData);
                             processTotalCount += processCount;
                             pageIndex++;
@@ -200,8 +211,10 @@ namespace IxveTix{
                 }
                 catch (Exception e){
                     Debug.WriteLine(e.ToString());
+                    isOk = false;
                 }
             }
+            return isOk;
         }
         private int ProcessDownloadResponse(string themeTitle, string themeLocalName, ResponseData response)
         {
@@ -481,14 +494,13 @@ namespace IxveTix{
                 || lastViewport.TopRight.Latitude != viewport.TopRight.Latitude
                 || lastViewport.TopRight.Longitude != viewport.TopRight.Longitude)
             {
-                // A moved or resized viewport is remembered here and asks for the whole history of
-                // the new area.
-                this.lastViewport = viewport;
+                // A moved or resized viewport asks for the whole history of the new area; DoSync
+                // remembers it once that download has come through.
                 return new DateTime(2001, 1, 1, 0, 0, 0).ToString("yyyy-MM-ddTHH:mm:ss");
             }
-            // For an unchanged viewport only recent changes are requested: local 12:00 with offset
-            // +5 minutes gives 12:02 in server time.
-            return (DateTime.Now.Add(serverOffset)).AddMinutes(-3).ToString("yyyy-MM-ddTHH:mm:ss");
+            // For an unchanged viewport the changes since its last download are requested: a
+            // download at local 12:00 with offset +5 minutes gives 12:02 in server time.
+            return (lastDownloadTime.Add(serverOffset)).AddMinutes(-3).ToString("yyyy-MM-ddTHH:mm:ss");
         }
         
         private void LoadServerOffset()

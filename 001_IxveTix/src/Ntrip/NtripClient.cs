@@ -334,7 +334,8 @@ namespace Ntrip
             if (ADDR == null)
             {
                 IPHostEntry host = Dns.GetHostEntry(this.caster);
-                ADDR = host.AddressList[0];
+                // The sockets are IPv4, so the first IPv4 address of the host is taken.
+                ADDR = host.AddressList.First(a => a.AddressFamily == AddressFamily.InterNetwork);
             }
             return new IPEndPoint(ADDR, this.port);
         }

@@ -81,6 +81,7 @@ public class CaptureTests
             Assert.Equal(new[] { "T-100", "12", "2020-04-01", "Leaning", "beech", "good", "prune;fell", "park-pond", "true", "app", "City parks", "12.5" },
                 new[] { "TreeId", "Height", "Planted", "Remarks", "Species", "Condition", "Works", "Place", "Protected", "Source", "Owner", "Z" }.Select(n => data.Element(n).Value));
             Assert.True(DateTime.TryParse(data.Element("RecordDT").Value, out _));
+            Assert.StartsWith($"https://maps.fieldmaps.example?pid={tree.Id.Split('+')[0]}&data=", data.Element("g4mlink").Value);
             app.WaitFor(() => MainPageOf(app).CurrentPoiLayerList.First(l => l.ThemeName == "Trees").Pois.Any(p => p.Id == tree.Id), Driver.Wait);
         });
     }
@@ -322,6 +323,9 @@ public class CaptureTests
             var (cornerX, cornerY) = At(app, 55.6735, 12.5710);
             app.Map.Tap(cornerX, cornerY);
             Driver.TapImage(app, "n_mesure_path_line_s.png");
+            // Hole mode left without a point adds no hole.
+            Driver.TapImage(app, "glyphicons97vectorpathpolygon.png");
+            Driver.TapImage(app, "glyphicons97vectorpathpolygons.png");
             Driver.TapImage(app, "glyphicons97vectorpathpolygon.png");
             AddCentre(app, 55.6745, 12.5718);
             AddCentre(app, 55.6745, 12.5725);

@@ -204,8 +204,13 @@ public class GpsTests
             app.Tap("OK");
             Assert.Equal(5, GlobalStorage.Settings.GpsPoleHeight);
 
-            // Wi-Fi asks for the address of the receiver; where none answers, the phone GPS goes on.
+            // Wi-Fi asks for the address of the receiver; closed without one, or where none
+            // answers, the phone GPS goes on.
             view = OpenGpsSettings(app);
+            ChooseSource(app, view, "WiFi");
+            app.WaitFor(() => app.TopPage is ContentPage { Content: IpPortRequestPage }, Driver.Wait);
+            app.Back();
+            app.WaitFor(() => Shown("deviceNameLabel") == "Connected device: Builtin", Driver.Wait);
             var closed = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
             closed.Start();
             closed.Stop();

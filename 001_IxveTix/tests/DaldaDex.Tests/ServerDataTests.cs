@@ -107,6 +107,18 @@ public class ServerDataTests
             Driver.TapImage(app, "icon_sync.png");
             Assert.True(synced.Wait(Driver.Wait));
             Assert.Equal(since, GlobalStorage.GetValueByKey("lastTimeDeleteTrees", ""));
+
+            // The map moved while the server is gone: the next sync there, with the server back,
+            // still brings the place's older trees.
+            synced.Reset();
+            app.OnUi(() => app.Map.MapCenter = new GeoCoordinate(55.70, 12.60));
+            Assert.True(synced.Wait(Driver.Wait));
+            using var back = LocalServer.Start(server.Port);
+            string far = Guid.NewGuid().ToString(), seed = Path.GetTempFileName();
+            File.WriteAllText(seed, $"trees;{far};<Trees><Point {Gml}><pos>55.70 12.60</pos></Point><TreeId>T-FAR</TreeId></Trees>");
+            back.Features.Seed(seed);
+            SyncManager.Instance.DoSync();
+            app.WaitFor(() => DBManager.Instance.GetFeatureById(far + "+Trees") != null, Driver.Wait);
         });
     }
 
@@ -176,6 +188,13 @@ public class ServerDataTests
             app.Type(StringResource.searchPlaceholder, "mill lane");
             Pick(app, "Mill Lane 18, 1000 Sample Town");
             app.WaitFor(() => app.TopPage is MainPage && Near(app.Map.MapCenter, 55.67452, 12.5662), Driver.Wait);
+
+            // Offline, an address typed finds nothing, and the app goes on.
+            server.Stop();
+            Driver.OpenMenu(app, StringResource.menuSearch);
+            Driver.TapText(app, StringResource.searchAddress);
+            app.Type(StringResource.searchPlaceholder, "harbour");
+            app.Back();
 
             Driver.OpenMenu(app, StringResource.menuSearch);
             var column = GlobalStorage.Config.GetSearchColumn();

@@ -96,7 +96,7 @@ public partial class DrawingPage : ContentPage
 
             if (backgroundImage.Type == ImageItem.TYPE_SERVER)
             {
-                var client = new System.Net.Http.HttpClient();
+                using var client = new System.Net.Http.HttpClient();
                 // The download is kept in a file so that saving can decode the image again at full
                 // resolution rather than at display size.
                 backgroundImageFile = "img\\tmp\\" + Guid.NewGuid();

@@ -254,9 +254,8 @@ namespace IxveTix.Controls
             {
                 isShowLoading = value;
                 loadingView.IsVisible = loadingView.IsRunning = isShowLoading;
-                // The list top margin becomes 100 on every set, also when hiding, and is never
-                // restored.
-                listview.Margin = new Thickness(listview.Margin.Left, 100, listview.Margin.Right, listview.Margin.Bottom);
+                // The list moves 100 down below the indicator while it shows.
+                listview.Margin = new Thickness(listview.Margin.Left, isShowLoading ? 100 : 0, listview.Margin.Right, listview.Margin.Bottom);
             }
         }
 

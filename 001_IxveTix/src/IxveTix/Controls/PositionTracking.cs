@@ -18,6 +18,8 @@ namespace IxveTix.Controls
     {
         private static PositionTracking instance;
         private List<GeoCoordinate3d> geoCoordinatesList;
+        // Held while the tracking task adds a point, and while the UI thread reads or saves the lists.
+        private readonly object pointsLock = new object();
 		private CancellationTokenSource cancelTokenSourceTracker;
 		private CancellationToken tokenTracker;
         private LayerPrimitives trackingPoiLayer;
@@ -49,7 +51,8 @@ namespace IxveTix.Controls
             if (!isTokenTracker)
             {
                 cancelTokenSourceTracker.Cancel();
-                PositionTracking.Instance.SaveData(null, isFinishTracking: true);
+                lock (pointsLock)
+                    PositionTracking.Instance.SaveData(null, isFinishTracking: true);
                 return;
             }
 
@@ -84,6 +87,7 @@ namespace IxveTix.Controls
 
 				// A fix is kept when its accuracy is at or below the configured limit; an equal
 				// value still passes.
+				lock (pointsLock)
 				if (Geolocator.Instance.LastKnowPosition != null && !(Geolocator.Instance.LastKnowPosition.Accuracy > GlobalStorage.Settings.TrackingGpsAccuracy))
 				{
                     GeoCoordinate3d current = Geolocator.Instance.LastKnowPosition.ToGeoCoordinate3d();
@@ -113,17 +117,15 @@ namespace IxveTix.Controls
                                 dataItem.GeoCoordinatesList.Add(current);
                             }
 
-                            Device.BeginInvokeOnMainThread(() => { mainPage.UpdateBottomTrackingBar(); });
-                            Refresh(mainPage);
+                            Device.BeginInvokeOnMainThread(() => { mainPage.UpdateBottomTrackingBar(); Refresh(mainPage); });
                         }
                     }
 				}
 			} while (!tokenTracker.IsCancellationRequested);
 			// Draws the final state once more after the loop ends.
-			Refresh(mainPage);
-
 			Device.BeginInvokeOnMainThread(() =>
 											{
+                                                Refresh(mainPage);
                                                 trackingPoiLayer.Clear();
                                             });
 		}
@@ -324,7 +326,9 @@ namespace IxveTix.Controls
             // The layer is rebuilt from the full point list on every refresh.
             trackingPoiLayer.Clear();
 
-            var pointsList = geoCoordinatesList.ToArray();
+            GeoCoordinate3d[] pointsList;
+            lock (pointsLock)
+                pointsList = geoCoordinatesList.ToArray();
 
             trackingPoiLayer.AddPolyline(pointsList, (float)LINE_WIDTH, POI_COLOR);
 

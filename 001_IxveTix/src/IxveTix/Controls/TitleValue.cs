@@ -52,8 +52,8 @@ namespace IxveTix.Controls
         Dictionary<string, Dictionary<string, string>> data = new Dictionary<string, Dictionary<string, string>>();
         public IEnumerable<TitleValue> ItemSource { set {
             _localItemSource = value;
-                // The data map is never cleared, so setting the source again with the same Value
-                // under one type throws on the duplicate key.
+                // The data map is rebuilt from the new source.
+                data.Clear();
                 foreach (var item in value)
                 {
                     var keys = item.Title.Split(Separator);

@@ -360,7 +360,7 @@ namespace IxveTix.Pages
                     string pid = id.Split('+')[0];
                     string g4m_data = Utils.EncodeTo64(GlobalStorage.Settings.G4MLogin + "+" + GlobalStorage.Settings.G4MPassword + "+" + themeName);
 
-                    value = "<![CDATA[https://maps.ixvetix.example?pid=" + pid + "&data=" + g4m_data + "]]>";
+                    value = "https://maps.ixvetix.example?pid=" + pid + "&data=" + g4m_data;
                 }
 
                 strBuilder.Append(new XElement(pair.Key, value).ToString());

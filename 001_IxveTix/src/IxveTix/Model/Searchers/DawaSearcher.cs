@@ -70,34 +70,40 @@ public class DawaSearcher : SearchHelper
                 ServiceUrls.Resolve($"http://dawa.aws.dk/autocomplete?q={_searchEntry.Text}&type=adresse&fuzzy="));
         request.BeginGetResponse(iar =>
         {
-            var response = (HttpWebRequest)iar.AsyncState;
-            var webResponse = response.EndGetResponse(iar);
-            var strResult = string.Empty;
-            using (var sr = new StreamReader(webResponse.GetResponseStream(), Encoding.UTF8))
+            try
             {
-                strResult = sr.ReadToEnd();
-            }
-
-            var jsonResult = JArray.Parse(strResult);
-            // Responses from quick successive keystrokes can overlap, so the list is rebuilt under
-            // a lock.
-            lock (placeList)
-            {
-                placeList.Clear();
-                foreach (var v in jsonResult)
+                var response = (HttpWebRequest)iar.AsyncState;
+                var webResponse = response.EndGetResponse(iar);
+                var strResult = string.Empty;
+                using (var sr = new StreamReader(webResponse.GetResponseStream(), Encoding.UTF8))
                 {
-                    var tekst = (string)v["tekst"];
-                    var vtype = (string)v["type"];
-                    var vid = vtype.Equals(AddressType) ? (string)v["data"]["id"] : string.Empty;
-                    // If texts repeat, the first id is kept.
-                    if (!placeList.ContainsKey(tekst)) placeList.Add(tekst, vid);
+                    strResult = sr.ReadToEnd();
                 }
 
-                // Suggestions are shown on the main thread.
-                Device.BeginInvokeOnMainThread(() =>
+                var jsonResult = JArray.Parse(strResult);
+                // Responses from quick successive keystrokes can overlap, so the list is rebuilt under
+                // a lock.
+                lock (placeList)
                 {
-                    ShowSearchResult();
-                });
+                    placeList.Clear();
+                    foreach (var v in jsonResult)
+                    {
+                        var tekst = (string)v["tekst"];
+                        var vtype = (string)v["type"];
+                        var vid = vtype.Equals(AddressType) ? (string)v["data"]["id"] : string.Empty;
+                        // If texts repeat, the first id is kept.
+                        if (!placeList.ContainsKey(tekst)) placeList.Add(tekst, vid);
+                    }
+
+                    // Suggestions are shown on the main thread.
+                    Device.BeginInvokeOnMainThread(() =>
+                    {
+                        ShowSearchResult();
+                    });
+                }
+            }
+            catch (Exception)
+            {
             }
         }, request);
     }

@@ -26,18 +26,28 @@ public class GoogleSearcher : SearchHelper
                 ServiceUrls.Resolve($"https://maps.googleapis.com/maps/api/place/details/xml?placeid={placeId}&key=YOUR_GOOGLE_API_KEY"));
         request.BeginGetResponse(iar =>
         {
-            var response = (HttpWebRequest)iar.AsyncState;
-            // FirstNode is taken as the response root element.
-            var xmlResult = (XElement)XDocument.Load(response.EndGetResponse(iar).GetResponseStream()).FirstNode;
-            // The map is moved only when the status is OK. Any other status leaves it unchanged.
-            if (xmlResult.Element("status").Value.Equals("OK"))
+            try
             {
-                var p = xmlResult.Element("result").Element("geometry").Element("location");
-                var pos = new OsmSharp.Math.Geo.GeoCoordinate(
-                    double.Parse(p.Element("lat").Value, Utils.EnCulture),
-                    double.Parse(p.Element("lng").Value, Utils.EnCulture));
-                _map.MapControlExtention.MapCenter = pos;
-                _map.MakeSync();
+                var response = (HttpWebRequest)iar.AsyncState;
+                // FirstNode is taken as the response root element.
+                var xmlResult = (XElement)XDocument.Load(response.EndGetResponse(iar).GetResponseStream()).FirstNode;
+                // The map is moved only when the status is OK. Any other status leaves it unchanged.
+                if (xmlResult.Element("status").Value.Equals("OK"))
+                {
+                    var p = xmlResult.Element("result").Element("geometry").Element("location");
+                    var pos = new OsmSharp.Math.Geo.GeoCoordinate(
+                        double.Parse(p.Element("lat").Value, Utils.EnCulture),
+                        double.Parse(p.Element("lng").Value, Utils.EnCulture));
+                    // This callback runs on a background thread.
+                    Device.BeginInvokeOnMainThread(() =>
+                    {
+                        _map.MapControlExtention.MapCenter = pos;
+                        _map.MakeSync();
+                    });
+                }
+            }
+            catch (Exception)
+            {
             }
         }, request);
         // The page is closed and the entry cleared right after the request starts, without
@@ -55,26 +65,32 @@ public class GoogleSearcher : SearchHelper
                 ServiceUrls.Resolve($"https://maps.googleapis.com/maps/api/place/autocomplete/xml?input={_searchEntry.Text}&types=address&key=YOUR_GOOGLE_API_KEY"));
         request.BeginGetResponse(iar =>
         {
-            var response = (HttpWebRequest)iar.AsyncState;
-            var xmlResult = (XElement)XDocument.Load(response.EndGetResponse(iar).GetResponseStream()).FirstNode;
-            // If the status is not OK, the previous suggestions are kept.
-            if (xmlResult.Element("status").Value.Equals("OK"))
-                lock (placeList)
-                {
-                    placeList.Clear();
-                    foreach (var prediction in xmlResult.Elements("prediction"))
+            try
+            {
+                var response = (HttpWebRequest)iar.AsyncState;
+                var xmlResult = (XElement)XDocument.Load(response.EndGetResponse(iar).GetResponseStream()).FirstNode;
+                // If the status is not OK, or the request fails, the previous suggestions are kept.
+                if (xmlResult.Element("status").Value.Equals("OK"))
+                    lock (placeList)
                     {
-                        var description = prediction.Element("description").Value;
-                        var vid = prediction.Element("place_id").Value;
-                        // If descriptions repeat, the first place id is kept.
-                        if (!placeList.ContainsKey(description)) placeList.Add(description, vid);
-                    }
+                        placeList.Clear();
+                        foreach (var prediction in xmlResult.Elements("prediction"))
+                        {
+                            var description = prediction.Element("description").Value;
+                            var vid = prediction.Element("place_id").Value;
+                            // If descriptions repeat, the first place id is kept.
+                            if (!placeList.ContainsKey(description)) placeList.Add(description, vid);
+                        }
 
-                    Device.BeginInvokeOnMainThread(() =>
-                    {
-                        ShowSearchResult();
-                    });
-                }
+                        Device.BeginInvokeOnMainThread(() =>
+                        {
+                            ShowSearchResult();
+                        });
+                    }
+            }
+            catch (Exception)
+            {
+            }
         }, request);
     }
 }

@@ -61,6 +61,9 @@ namespace IxveTix.Pages.Login
         /// </summary>
         private void InitUserLayout()
         {
+            // The bounds the page starts with; Free mode pins the layout to the bottom.
+            AbsoluteLayout.SetLayoutBounds(loginLayout, new Rect(0, 0, 1, AbsoluteLayout.AutoSize));
+            AbsoluteLayout.SetLayoutFlags(loginLayout, AbsoluteLayoutFlags.WidthProportional);
             switch (selectAccount)
             {
                 case LoginSelectAccount.Free:
@@ -442,7 +445,7 @@ namespace IxveTix.Pages.Login
             // The version sent to the server is the version of the assembly that contains
             // SettingsPage.
             string appVer = typeof(SettingsPage).GetTypeInfo().Assembly.GetName().Version.ToString ();
-            lang = System.Globalization.CultureInfo.CurrentUICulture.TwoLetterISOLanguageName;
+            lang ??= System.Globalization.CultureInfo.CurrentUICulture.TwoLetterISOLanguageName;
 
             dataSource.GetGIS4MConfigXmlAsync(login, password, device.Id, appVer, lang,
                 device.Manufacturer + " " + device.Name, StringResource.appTitle);

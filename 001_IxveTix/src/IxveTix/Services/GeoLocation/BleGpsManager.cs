@@ -41,6 +41,8 @@ namespace IxveTix.Services.GeoLocation
         IAdapter adapter;
         List<IDevice> deviceList;
         IDevice connectedDevice;
+        // The discovery handler of the last search, removed before the next search adds its own.
+        EventHandler<Plugin.BLE.Abstractions.EventArgs.DeviceEventArgs> deviceDiscovered;
         ICharacteristic writeCharacteristic;
 
         public static BleGpsManager Current;
@@ -79,7 +81,8 @@ namespace IxveTix.Services.GeoLocation
             await adapter.StopScanningForDevicesAsync();
             await Task.Delay(500);
             deviceList.Clear();
-            adapter.DeviceDiscovered += (s, a) =>
+            adapter.DeviceDiscovered -= deviceDiscovered;
+            adapter.DeviceDiscovered += deviceDiscovered = (s, a) =>
             {
                 // Devices without a name are ignored, and a device already in the list is not
                 // reported twice.

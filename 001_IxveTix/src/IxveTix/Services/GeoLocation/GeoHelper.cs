@@ -101,11 +101,11 @@ namespace IxveTix.Services.GeoLocation
             try
             {
                 // Rows count down from the northern edge and columns east from the western edge.
-                // The fraction is dropped.
+                // The fraction is rounded to the nearest node.
                 double lati = (lat_Bmax - lat) / lat_delta;
                 double loni = (lon - Lmin_lon) / lon_delta;
-                int lati1 = (int)lati;
-                int loni1 = (int)loni;
+                int lati1 = (int)Math.Round(lati);
+                int loni1 = (int)Math.Round(loni);
 
                 
                 // A point outside the grid, or a grid that was never loaded, throws here and the

@@ -466,6 +466,12 @@ namespace IxveTix.Services.GeoLocation
                             await Navigation.PopModalAsync();
                         }
                     }
+                    else
+                    {
+                        // No device found: the picker that was showing the loading state is
+                        // closed.
+                        await Navigation.PopModalAsync();
+                    }
                 }
 
             }
@@ -534,9 +540,9 @@ namespace IxveTix.Services.GeoLocation
                     // USB takes over from Bluetooth, so only one external receiver feeds
                     // positions.
                     this.SetUseBtGPS(false);
-                    // Stops the phone GPS after the attempt whether or not the USB connection
-                    // succeeded.
-                    this.locator.StopListening();
+                    // The phone GPS stops only once the USB receiver is connected.
+                    if (connected)
+                        this.locator.StopListening();
                 }
             }
             else
@@ -573,8 +579,8 @@ namespace IxveTix.Services.GeoLocation
             bool isSelected = false;
             pickerPopup.OnSelect += async (s, args) =>
             {
-                // Only the first selected item is used.
-                var selectedName = (args.First() as IxveTix.Controls.TitleValue).Title;
+                // Only the first selected item is used; an empty selection connects nothing.
+                var selectedName = (args.FirstOrDefault() as IxveTix.Controls.TitleValue)?.Title;
 
                 var device = deviceList.FirstOrDefault(d => d.Name == selectedName);
                 if (device != null)
@@ -648,19 +654,21 @@ namespace IxveTix.Services.GeoLocation
 
                         var ipPortRequestPage = new IxveTix.Pages.IpPortRequestPage();
 
-                        ((DaldaDex.App)Microsoft.Maui.Controls.Application.Current).TopPage.ShowPopupAsync(ipPortRequestPage);
+                        var popupClosed = ((DaldaDex.App)Microsoft.Maui.Controls.Application.Current).TopPage.ShowPopupAsync(ipPortRequestPage);
 
-                        // Waits until the popup returns an address. Nothing else ends this loop.
+                        // Waits until the popup returns an address, or is closed without one.
                         ipPortRequestPage.OnDone += (sender, args) =>
                         {
                             ipPortRequest = args;
                             ipPortRequestPage?.CloseAsync();
                         };
 
-                        while (ipPortRequest == null)
+                        while (ipPortRequest == null && !popupClosed.IsCompleted)
                         {
                             await Task.Delay(500);
                         }
+                        if (ipPortRequest == null)
+                            return false;
                     }
 
                     connected = await this.wifiGpsManager.Connect(ipPortRequest.IpAddress, ipPortRequest.Port);

@@ -89,6 +89,9 @@ namespace XLabs.Platform.Services.Geolocation
             this.Accuracy = position.Accuracy;
             this.Heading = position.Heading;
             this.Speed = position.Speed;
+            this.NumberOfSatellites = position.NumberOfSatellites;
+            this.AccuracyString = position.AccuracyString;
+            this.QualityString = position.QualityString;
         }
 
         public bool IsValid
