@@ -453,9 +453,9 @@ namespace IxveTix
       Device.BeginInvokeOnMainThread(() =>
       {
         // Example: 50 of 200 tiles gives 25, so the bar shows 0.25 and the label "25.00%".
-        double proc = ((100.0 / tilesCount) * tilesDownload);
-        progressBar.Progress = (proc) / 100.0;
-        percentLabel.Text = proc.ToString("0.00") + "%";
+        double percent = ((100.0 / tilesCount) * tilesDownload);
+        progressBar.Progress = (percent) / 100.0;
+        percentLabel.Text = percent.ToString("0.00") + "%";
       });
     }
 

@@ -132,10 +132,10 @@ namespace IxveTix.Controls
                 if (themeDefaultDictionary.ContainsKey(nameTheme))
                 {
                     // area of default color
-                    var dic = BitConverter.GetBytes(themeDefaultDictionary[nameTheme].Color);
+                    var colorBytes = BitConverter.GetBytes(themeDefaultDictionary[nameTheme].Color);
                     // Byte 0 is skipped and bytes 1 to 3 are used as red, green and blue; on a
                     // little-endian device 0x00AABBCC gives red 0xBB, green 0xAA, blue 0x00.
-                    var colorDefault = Color.FromRgb(dic[1], dic[2], dic[3]);
+                    var colorDefault = Color.FromRgb(colorBytes[1], colorBytes[2], colorBytes[3]);
                     var item = new StackLayout();
                     item.Orientation = StackOrientation.Horizontal;
                     item.Children.Add(new BoxView()
@@ -173,8 +173,8 @@ namespace IxveTix.Controls
                             // Dashes become equals signs for display, e.g. "Clay-1" shows as
                             // "Clay=1".
                             nameColor = value.Replace("-", "=");
-                            var dic = BitConverter.GetBytes(kp.Value.Color);
-                            var color = Color.FromRgb(dic[1], dic[2], dic[3]);
+                            var colorBytes = BitConverter.GetBytes(kp.Value.Color);
+                            var color = Color.FromRgb(colorBytes[1], colorBytes[2], colorBytes[3]);
                             var item = new StackLayout();
 
                             item.Orientation = StackOrientation.Horizontal;
@@ -212,8 +212,8 @@ namespace IxveTix.Controls
                         // "--1=" is replaced before "-1=" because the latter is its suffix;
                         // "A--1=5" shows as "A<5", "A-1=5" as "A>5", "A-0=5" as "A=5".
                         nameColor = kp.Key.Replace("--1=", "<").Replace("-1=", ">").Replace("-0=", "=");
-                        var dic = BitConverter.GetBytes(kp.Value.Color);
-                        var color = Color.FromRgb(dic[1], dic[2], dic[3]);
+                        var colorBytes = BitConverter.GetBytes(kp.Value.Color);
+                        var color = Color.FromRgb(colorBytes[1], colorBytes[2], colorBytes[3]);
                         var item = new StackLayout();
 
                         item.Orientation = StackOrientation.Horizontal;

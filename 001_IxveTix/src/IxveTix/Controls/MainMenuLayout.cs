@@ -67,9 +67,9 @@ public class MainMenuLayout : ScrollView
             int index = menuInfoList.FindIndex(m => m.Id == menuId);
             if (index >= 0)
             {
-                StackLayout l = menuStack.Children[index + 1] as StackLayout;
+                StackLayout row = menuStack.Children[index + 1] as StackLayout;
 
-                (l.Children[2] as View).IsVisible = isActive;
+                (row.Children[2] as View).IsVisible = isActive;
             }
         }
         catch

@@ -17,9 +17,9 @@ namespace IxveTix.Controls
         public event EventHandler<Poi> OnPreSelect;
         PointF2D screenPoint;
         /// <summary>
-        /// Holds the drag offset between gestures; the local x and y in Show are separate.
+        /// Holds the drag offset between gestures.
         /// </summary>
-        double x, y;
+        double offsetX, offsetY;
         Dictionary<string, int> themeIndexes;
 
         public PoiSelectorPopupView(List<Poi> poiList, Microsoft.Maui.Controls.Compatibility.RelativeLayout parent,
@@ -52,7 +52,7 @@ namespace IxveTix.Controls
 
             for (int i = 0; i < poiList.Count; i++)
             {
-                MyLabel lbl1 = new MyLabel
+                MyLabel poiLabel = new MyLabel
                 {
                     Tag = i,
                     FontSize = 15,
@@ -64,13 +64,13 @@ namespace IxveTix.Controls
                     VerticalOptions = LayoutOptions.Center,
                 };
 
-                lbl1.GestureRecognizers.Add(new TapGestureRecognizer
+                poiLabel.GestureRecognizers.Add(new TapGestureRecognizer
                 {
                     Command = new Command(OnItemSelect),
-                    CommandParameter = lbl1
+                    CommandParameter = poiLabel
                 });
 
-                ImageWithTag image1 = new ImageWithTag()
+                ImageWithTag openImage = new ImageWithTag()
                 {
                     HeightRequest = 22,
                     WidthRequest = 22,
@@ -79,10 +79,10 @@ namespace IxveTix.Controls
                     BackgroundColor = Colors.White,
                     HorizontalOptions = LayoutOptions.EndAndExpand
                 };
-                image1.GestureRecognizers.Add(new TapGestureRecognizer
+                openImage.GestureRecognizers.Add(new TapGestureRecognizer
                 {
                     Command = new Command(OnImageButtonClicked),
-                    CommandParameter = image1
+                    CommandParameter = openImage
                 });
 
                 StackLayout stackLayout = new StackLayout()
@@ -95,13 +95,13 @@ namespace IxveTix.Controls
                 };
 
 
-                stackLayout.Children.Add(lbl1);
-                stackLayout.Children.Add(image1);
+                stackLayout.Children.Add(poiLabel);
+                stackLayout.Children.Add(openImage);
 
                 this.Children.Add(stackLayout);
             }
 
-            MyLabel lbl2 = new MyLabel
+            MyLabel cancelLabel = new MyLabel
             {
                 Tag = -1,
                 FontSize = 15,
@@ -113,13 +113,13 @@ namespace IxveTix.Controls
                 Margin = new Thickness(5, 0, 0, 0)
             };
 
-            lbl2.GestureRecognizers.Add(new TapGestureRecognizer
+            cancelLabel.GestureRecognizers.Add(new TapGestureRecognizer
             {
                 Command = new Command(OnItemSelect),
-                CommandParameter = lbl2
+                CommandParameter = cancelLabel
             });
 
-            ImageWithTag image2 = new ImageWithTag()
+            ImageWithTag backImage = new ImageWithTag()
             {
                 Source = "glyphicons217circlearrowleft.png",
                 BackgroundColor = Colors.White,
@@ -128,12 +128,12 @@ namespace IxveTix.Controls
                 WidthRequest = 22,
                 VerticalOptions = LayoutOptions.Center
             };
-            image2.GestureRecognizers.Add(new TapGestureRecognizer
+            backImage.GestureRecognizers.Add(new TapGestureRecognizer
             {
                 Command = new Command(() => { Hide(); })
             });
 
-            StackLayout stackLayout2 = new StackLayout
+            StackLayout cancelRow = new StackLayout
             {
                 Spacing = 0,
                 Orientation = StackOrientation.Horizontal,
@@ -142,10 +142,10 @@ namespace IxveTix.Controls
                 WidthRequest = 200
             };
 
-            stackLayout2.Children.Add(image2);
-            stackLayout2.Children.Add(lbl2);
+            cancelRow.Children.Add(backImage);
+            cancelRow.Children.Add(cancelLabel);
 
-            this.Children.Add(stackLayout2);
+            this.Children.Add(cancelRow);
 
 
             // Android supplies the screen point in pixels, so it is divided by density to get
@@ -230,13 +230,13 @@ namespace IxveTix.Controls
                     case GestureStatus.Running:
                         // TotalX and TotalY are relative to the gesture start, so they are added
                         // to the offset saved when the last drag completed.
-                        this.TranslationX = x + e.TotalX;
-                        this.TranslationY = y + e.TotalY;
+                        this.TranslationX = offsetX + e.TotalX;
+                        this.TranslationY = offsetY + e.TotalY;
                         break;
 
                     case GestureStatus.Completed:
-                        x = this.TranslationX;
-                        y = this.TranslationY;
+                        offsetX = this.TranslationX;
+                        offsetY = this.TranslationY;
                         break;
                 }
             });
