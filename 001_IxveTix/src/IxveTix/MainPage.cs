@@ -273,13 +273,13 @@ namespace IxveTix {
 
             Poi closest = null;
             double tolleranceInMetersCurrent = tolleranceKoeff;
-            foreach (string t in themeList) {
+            foreach (string theme in themeList) {
                 closest = null;
                 foreach (Poi p in inList) {
                     closest = null;
                     tolleranceInMetersCurrent = tolleranceKoeff;
 
-                    if (p.Theme != t) {
+                    if (p.Theme != theme) {
                         continue;
                     }
 
@@ -308,7 +308,7 @@ namespace IxveTix {
 
                 for (int i = inList.Count; i > 0; i--) {
                     Poi p = inList[i - 1];
-                    if (p.Theme == t) {
+                    if (p.Theme == theme) {
                         inList.Remove(p);
                     }
                 }
@@ -924,9 +924,9 @@ namespace IxveTix {
                 }),
                 null,
                 Constraint.RelativeToParent((p) => {
-                    double l = Utils.GetControlSize(this.menuLayout).Height;
-                    if (p.Height - this.bottomMenu.HeightRequest > l) {
-                        return l;
+                    double menuHeight = Utils.GetControlSize(this.menuLayout).Height;
+                    if (p.Height - this.bottomMenu.HeightRequest > menuHeight) {
+                        return menuHeight;
                     }
                     return p.Height - this.bottomMenu.HeightRequest;
                 })
@@ -1018,35 +1018,35 @@ namespace IxveTix {
                 this.menuLayout.IsVisible = false;
                 this.menuLayout.State.IsGetInfo = false;
                 switch (menuId) {
-                    case 1:
+                    case MainMenuLayout.MENU_SETTINGS:
                         Navigation.PushAsync(new SettingsPage());
                         break;
-                    case 2:
+                    case MainMenuLayout.MENU_MEASURE:
                         DrawLinePolygonPage drawLinePolygonPage = new DrawLinePolygonPage(this);
                         drawLinePolygonPage.Show(true);
                         break;
-                    case 3:
+                    case MainMenuLayout.MENU_CACHE:
                         Navigation.PushAsync(new OfflineDataManagerPage(this.MapControlExtention.CurrentScreen, this));
                         break;
-                    case 4:
+                    case MainMenuLayout.MENU_SEARCH:
                         Navigation.PushAsync(new SearchPage(this));
                         break;
-                    case 5:
+                    case MainMenuLayout.MENU_HElP:
                         string helpUrl = GlobalStorage.Config.GetRoot().Attribute("Helpurl").Value;
                         helpUrl = helpUrl.Replace("<![CDATA[", "").Replace("]]>", "");
                         DependencyService.Get<IURILauncher>().OpenUrl(helpUrl);
                         break;
-                    case 7:
+                    case MainMenuLayout.MENU_CLICKFORINFO:
                         this.menuLayout.State.IsGetInfo = true;
                         break;
-                    case 9:
+                    case MainMenuLayout.MENU_TRACKLOCATION:
                         TrackLocation();
                         break;
-                    case 10:
+                    case MainMenuLayout.MENU_COLORLEGEND:
                         this.colorLegend.IsVisible = !this.colorLegend.IsVisible;
                         this.menuLayout.State.IsColorLegendOn = this.colorLegend.IsVisible;
                         break;
-                    case 11:
+                    case MainMenuLayout.MENU_ALARM:
                         if (this.menuLayout.State.IsAlarmOn) {
                             this.gpsMessageError.IsVisible = false;
                             if (alarmPoiLayer != null) {
@@ -1058,20 +1058,20 @@ namespace IxveTix {
                         AlarmNearPoiTask(!this.menuLayout.State.IsAlarmOn);
                         this.menuLayout.State.IsAlarmOn = !this.menuLayout.State.IsAlarmOn;
                         break;
-                    case 12:
+                    case MainMenuLayout.MENU_TRACKING:
                         ToggleTrackingMode(null, null);
                         break;
-                    case 13:
+                    case MainMenuLayout.MENU_MULTIEDIT:
                         this.multiSelectView.IsVisible = !this.multiSelectView.IsVisible;
                         this.menuLayout.State.IsMultiEdit = !this.menuLayout.State.IsMultiEdit;
                         break;
-                    case 14:
+                    case MainMenuLayout.MENU_CONTACTUS:
                         this.ShowPopupAsync(new ContactUsPage());
                         break;
-                    case 15:
+                    case MainMenuLayout.MENU_ABOUT:
                         Navigation.PushAsync(new OnboardingPage());
                         break;
-                    case 16:
+                    case MainMenuLayout.MENU_GPS_SETTINGS:
                         IxveTix.Pages.GpsSettingsView.Show(this.Content as RelativeLayout);
                         MainLayout.RaiseChild(menuLayout);
                         break;
@@ -1084,15 +1084,15 @@ namespace IxveTix {
         /// false cancels the running alarm loop; true starts a new loop with a fresh token. Cancel
         /// assumes a previous start created cancelTokenSource.
         /// </summary>
-        void AlarmNearPoiTask(bool isToken) {
-            if (!isToken) {
+        void AlarmNearPoiTask(bool start) {
+            if (!start) {
                 cancelTokenSource.Cancel();
                 return;
             }
             cancelTokenSource = new CancellationTokenSource();
             var token = cancelTokenSource.Token;
 
-            var t = Task.Run(() => { AlarmNearPoi(token); }, token);
+            Task.Run(() => { AlarmNearPoi(token); }, token);
         }
 
         /// <summary>
@@ -1226,9 +1226,9 @@ namespace IxveTix {
                 if (isMoveToGps) {
                     this.mapControl.MapCenter = gpsCoord;
                     // Moving to GPS clamps zoom to 13..20.
-                    float z = this.mapControl.MapZoom < 13 ? 13 : this.mapControl.MapZoom;
-                    z = z > 20 ? 20 : z;
-                    this.mapControl.MapZoom = z;
+                    float zoom = this.mapControl.MapZoom < 13 ? 13 : this.mapControl.MapZoom;
+                    zoom = zoom > 20 ? 20 : zoom;
+                    this.mapControl.MapZoom = zoom;
                     Device.BeginInvokeOnMainThread(() => {
                         ShowPois();
                     });
