@@ -208,11 +208,11 @@ namespace IxveTix
                     var jData = Newtonsoft.Json.Linq.JObject.Parse(styleData.Value);
                     if (jData["color"] != null)
                     {
-                        int colorPrev = color.Color;
+                        int newColor = color.Color;
                         string colorStr = jData["color"].ToString().Replace("#", "");
                         // A color that is not hex leaves the symbol's color as it is.
-                        bool isHexColor = int.TryParse(colorStr, System.Globalization.NumberStyles.HexNumber, CultureInfo.InvariantCulture, out colorPrev);
-                        var bytes = BitConverter.GetBytes(colorPrev);
+                        bool isHexColor = int.TryParse(colorStr, System.Globalization.NumberStyles.HexNumber, CultureInfo.InvariantCulture, out newColor);
+                        var bytes = BitConverter.GetBytes(newColor);
                         if (jData["transparency"] != null)
                         {
                             double transparency = 1;
@@ -226,7 +226,7 @@ namespace IxveTix
                             bytesTransparency[2] = bytes[1];
                             bytesTransparency[3] = bytes[0];
 
-                            colorPrev = BitConverter.ToInt32(bytesTransparency, 0);
+                            newColor = BitConverter.ToInt32(bytesTransparency, 0);
                         }
                         else
                         {
@@ -238,13 +238,13 @@ namespace IxveTix
                             rgba[2] = bytes[1];
                             rgba[3] = bytes[0];
 
-                            colorPrev = BitConverter.ToInt32(rgba, 0);
+                            newColor = BitConverter.ToInt32(rgba, 0);
                         }
 
 
 
                         if (isHexColor)
-                            color.Color = colorPrev;
+                            color.Color = newColor;
                     }
                     if (jData["weight"] != null)
                     {

@@ -79,8 +79,8 @@ namespace IxveTix
                     // The colour int is split into its four bytes. On a little-endian device,
                     // 0x00336699 gives bytes 99, 66, 33, 00, so bytes 1 to 3 give R=0x66, G=0x33,
                     // B=0x00 and byte 0 is dropped.
-                    byte[] sb = BitConverter.GetBytes(cthemedefault[name].Color);
-                    var color = Color.FromRgb(sb[1], sb[2], sb[3]);
+                    byte[] colorBytes = BitConverter.GetBytes(cthemedefault[name].Color);
+                    var color = Color.FromRgb(colorBytes[1], colorBytes[2], colorBytes[3]);
                     featurePicker.Children.Add(new BoxView() { Color = color, CornerRadius = 1, WidthRequest = 12, HeightRequest = 12, VerticalOptions = LayoutOptions.Center });
                 }
 
@@ -97,10 +97,10 @@ namespace IxveTix
                 rb.CheckedNoEvent = visible;
                 bgMapRadioList.Add(rb);
 
-                var cache = new MyButton { Text = "Refresh", HeightRequest = 30, FontSize = 14, Padding = new Thickness(10, 0), TextColor = UIConst.ActiveColor, BackgroundColor = Colors.Transparent, HorizontalOptions = LayoutOptions.EndAndExpand, VerticalOptions = LayoutOptions.Center };
+                var refreshButton = new MyButton { Text = "Refresh", HeightRequest = 30, FontSize = 14, Padding = new Thickness(10, 0), TextColor = UIConst.ActiveColor, BackgroundColor = Colors.Transparent, HorizontalOptions = LayoutOptions.EndAndExpand, VerticalOptions = LayoutOptions.Center };
                 // Each button captures its own mapTheme, so it clears the cache folder named by
                 // that theme's Lyrs attribute.
-                cache.Clicked += (o, args) =>
+                refreshButton.Clicked += (o, args) =>
                 {
                     try
                     {
@@ -123,7 +123,7 @@ namespace IxveTix
                 mapPicker.Spacing = 15;
                 mapPicker.Children.Add(rb);
                 mapPicker.Children.Add(new MyLabel() { FontSize = 16, Text = title, TextColor = Colors.Black, VerticalOptions = LayoutOptions.Center });
-                mapPicker.Children.Add(cache);
+                mapPicker.Children.Add(refreshButton);
 
                 mapPickersStack.Children.Add(mapPicker);
             }
@@ -134,8 +134,8 @@ namespace IxveTix
             btnCancel.GestureRecognizers.Add(new TapGestureRecognizer { Command = new Command((o) => OkButton_Clicked(o)) });
 
             var barContainer = new StackLayout() { Orientation = StackOrientation.Horizontal, HorizontalOptions = LayoutOptions.FillAndExpand, BackgroundColor = UIConst.BlackColor, HeightRequest = 50 };
-            var lbl = new MyLabel { Text = StringResource.mapTitle, FontSize = 24, TextColor = Colors.White, HorizontalOptions = LayoutOptions.CenterAndExpand, VerticalOptions = LayoutOptions.Center };
-            barContainer.Children.Add(lbl);
+            var titleLabel = new MyLabel { Text = StringResource.mapTitle, FontSize = 24, TextColor = Colors.White, HorizontalOptions = LayoutOptions.CenterAndExpand, VerticalOptions = LayoutOptions.Center };
+            barContainer.Children.Add(titleLabel);
             barContainer.Children.Add(btnCancel);
 
             showLabelsCB = new CheckboxButton() { Checked = GlobalStorage.Settings.ShowPoiLabels };
@@ -182,10 +182,10 @@ namespace IxveTix
                 {
                     if (isChecked)
                     {
-                        foreach (var rb in gdbRadioList)
+                        foreach (var other in gdbRadioList)
                         {
-                            if (o != rb)
-                                rb.CheckedNoEvent = false;
+                            if (o != other)
+                                other.CheckedNoEvent = false;
                         }
                     }
                 };
@@ -196,10 +196,10 @@ namespace IxveTix
                 {
                     if (isChecked)
                     {
-                        foreach (var rb in bgMapRadioList)
+                        foreach (var other in bgMapRadioList)
                         {
-                            if (o != rb)
-                                rb.CheckedNoEvent = false;
+                            if (o != other)
+                                other.CheckedNoEvent = false;
                         }
                     }
                 };

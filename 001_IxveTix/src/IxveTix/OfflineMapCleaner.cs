@@ -86,16 +86,16 @@ namespace IxveTix
 
 
         /// <summary>
-        /// Recursively collects every file under d, parents first; the directories themselves are
+        /// Recursively collects every file under directory, parents first; the directories themselves are
         /// never deleted.
         /// </summary>
-        private static System.Collections.Generic.List<System.IO.FileInfo> ListDirFiles(System.IO.DirectoryInfo d)
+        private static System.Collections.Generic.List<System.IO.FileInfo> ListDirFiles(System.IO.DirectoryInfo directory)
         {
             System.Collections.Generic.List<System.IO.FileInfo> res = new System.Collections.Generic.List<System.IO.FileInfo>();
 
-            res.AddRange(d.GetFiles());
+            res.AddRange(directory.GetFiles());
 
-            foreach (var dir in d.GetDirectories())
+            foreach (var dir in directory.GetDirectories())
             {
                 res.AddRange(ListDirFiles(dir));
             }

@@ -40,10 +40,10 @@ namespace IxveTix
         private CustomListPicker imgSizePicker;
         private CustomListPicker langPicker;
         private List<RadioButton> positionRadioList;
-        private Image okButton;
+        private Image settingsIcon;
         private ActivityIndicator indicator;
         private List<IntValueData> dataLangPicker;
-        private List<IntValueData> dataPicker;
+        private List<IntValueData> imageSizeItems;
         private Entry alarmAddMinute;
         private CustomImgSwitch alarmSoundVolume;
         private AppSettings settings;
@@ -75,7 +75,7 @@ namespace IxveTix
                 HorizontalOptions = LayoutOptions.End,
                 Margin = new Thickness(0, 0, 10, 0),
             };
-            okButton = new Image
+            settingsIcon = new Image
             {
                 Source = "n_settings.png",
                 HeightRequest = 24,
@@ -97,7 +97,7 @@ namespace IxveTix
                 HorizontalOptions = LayoutOptions.Fill,
                 BackgroundColor = UIConst.BlackColor,
                 Padding = new Thickness(0, 10, 0, 10),
-                Children = { okButton, titleLabel, closeButton },
+                Children = { settingsIcon, titleLabel, closeButton },
             };
 
             // The close icon asks whether to save rather than closing directly. See
@@ -107,7 +107,7 @@ namespace IxveTix
                 Command = new Command(CancelButton_Clicked)
             });
 
-            dataPicker =
+            imageSizeItems =
             [
                 new IntValueData()
                 {
@@ -137,10 +137,10 @@ namespace IxveTix
             ];
             // Where yields nothing if the stored Imagesize matches no Index (0-4). The picker then
             // starts with no selection, and SaveSettings would throw on First().
-            var selectedItem = dataPicker.Where(i => i.Index == settings.Imagesize);
+            var selectedItem = imageSizeItems.Where(i => i.Index == settings.Imagesize);
 
             imgSizePicker = new CustomListPicker();
-            imgSizePicker.ItemSourse = dataPicker;
+            imgSizePicker.ItemSourse = imageSizeItems;
             imgSizePicker.SelectedItems = selectedItem;
 
             positionRadioList = [];
@@ -205,7 +205,7 @@ namespace IxveTix
             };
             cleraMapCacheButton.Clicked += ClearMapCache_Clicked;
 
-            var okButton2 = new MyButton
+            var saveButton = new MyButton
             {
                 Text = StringResource.verifySave,
                 WidthRequest = 150,
@@ -214,7 +214,7 @@ namespace IxveTix
                 HorizontalOptions = LayoutOptions.Center,
                 Margin = new Thickness(20, 20, 0, 0)
             };
-            okButton2.Clicked += OkButton_Clicked;
+            saveButton.Clicked += OkButton_Clicked;
 
             licenseLabel = new MyEntry()
             {
@@ -229,7 +229,7 @@ namespace IxveTix
             // license cannot be edited here.
             licenseLabel.Effects.Add(new BorderedEffect());
 
-            List<IntValueData> dataRadioPicker =
+            List<IntValueData> alarmTimeItems =
                 [
                     new IntValueData()
                     { 
@@ -285,10 +285,10 @@ namespace IxveTix
                         Title ="100min"
                     },
                     ];
-            var selectedAlarmItem = dataRadioPicker.Where(i => i.Index == settings.AlarmChangeTime);
+            var selectedAlarmItem = alarmTimeItems.Where(i => i.Index == settings.AlarmChangeTime);
 
             alarmtimePicker = new CustomListPicker();
-            alarmtimePicker.ItemSourse = dataRadioPicker;
+            alarmtimePicker.ItemSourse = alarmTimeItems;
             alarmtimePicker.SelectedItems = selectedAlarmItem;
             alarmtimePicker.HorizontalOptions = LayoutOptions.Start;
             alarmtimePicker.WidthRequest = 150;
@@ -519,7 +519,7 @@ namespace IxveTix
                         },
                         scalingLabel,
                         scalingSlider,
-                        okButton2,
+                        saveButton,
                         new StackLayout
                         {
                             Orientation = StackOrientation.Vertical,
@@ -824,12 +824,12 @@ namespace IxveTix
             settings.Imagesize = imgsize;
 
             // languages
-            var langid = langPicker.SelectedItems.ToList().First() as IntValueData;
-            settings.Language = langid.Index;
+            var langItem = langPicker.SelectedItems.ToList().First() as IntValueData;
+            settings.Language = langItem.Index;
             // The alarm picker's Index is the number of minutes itself (10 to 100), so it is
             // stored unchanged.
-            var alarmmintue = alarmtimePicker.SelectedItems.ToList().First() as IntValueData;
-            settings.AlarmChangeTime = alarmmintue.Index;
+            var alarmTimeItem = alarmtimePicker.SelectedItems.ToList().First() as IntValueData;
+            settings.AlarmChangeTime = alarmTimeItem.Index;
             settings.AlarmSoundVolume = (alarmSoundVolume.IsChecked ? AlarmSoundVolume.On : AlarmSoundVolume.Off);
             // The status bar flag is always saved as true, whatever statusbarSwitch shows.
             settings.ShowStatusbar = true;
@@ -884,9 +884,9 @@ namespace IxveTix
         {
             base.OnAppearing();
 
-            foreach (RadioButton o in positionRadioList)
+            foreach (RadioButton radio in positionRadioList)
             {
-                o.CheckedChanged += (sender, isChecked) =>
+                radio.CheckedChanged += (sender, isChecked) =>
                 {
                     // Only a check, not an uncheck, clears the others. CheckedNoEvent is used so
                     // the siblings do not fire their own handlers and recurse.

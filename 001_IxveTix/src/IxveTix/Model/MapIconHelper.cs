@@ -77,8 +77,8 @@ namespace IxveTix.Model
                     var picUrlMap = _pictureMap[i];
                     // GetIcon, GetIconV2 and GetIconStream must build this file name the same way
                     // to find the cached file.
-                    var url = "piccache/" + picUrlMap.Url.GetStableHashCode().ToString();
-                    var fstream = _fileManager.OpenFile(url);
+                    var fileName = "piccache/" + picUrlMap.Url.GetStableHashCode().ToString();
+                    var fstream = _fileManager.OpenFile(fileName);
                     // A file that already has content counts as cached and is not downloaded
                     // again; with no file to store it in, the picture is skipped.
                     if (fstream != null && fstream.Length == 0)
@@ -145,12 +145,12 @@ namespace IxveTix.Model
                 {
                     return picRes.IconData;
                 }
-                var url = "piccache/" + picRes.Url.GetStableHashCode().ToString();
-                if (!_fileManager.IsFileExists(url))
+                var fileName = "piccache/" + picRes.Url.GetStableHashCode().ToString();
+                if (!_fileManager.IsFileExists(fileName))
                 {
                     return null;
                 }
-                var fstream = _fileManager.OpenFile(url);
+                var fstream = _fileManager.OpenFile(fileName);
                 var buffer = new byte[fstream.Length];
                 fstream.Read(buffer, 0, buffer.Length);
                 fstream.Dispose();
@@ -182,12 +182,12 @@ namespace IxveTix.Model
                     {
                         return picRes.IconData;
                     }
-                    var url = "piccache/" + picRes.Url.GetStableHashCode().ToString();
-                    if (!_fileManager.IsFileExists(url))
+                    var fileName = "piccache/" + picRes.Url.GetStableHashCode().ToString();
+                    if (!_fileManager.IsFileExists(fileName))
                     {
                         return null;
                     }
-                    var fstream = _fileManager.OpenFile(url);
+                    var fstream = _fileManager.OpenFile(fileName);
                     var buffer = new byte[fstream.Length];
                     fstream.Read(buffer, 0, buffer.Length);
                     fstream.Dispose();
@@ -207,12 +207,12 @@ namespace IxveTix.Model
         public Stream GetIconStream(string name)
         {
             var picRes = _pictureMap.Where(p => p.Name == name).FirstOrDefault();
-            var url = "piccache/" + picRes.Url.GetStableHashCode().ToString();
-            if (!_fileManager.IsFileExists(url))
+            var fileName = "piccache/" + picRes.Url.GetStableHashCode().ToString();
+            if (!_fileManager.IsFileExists(fileName))
             {
                 return null;
             }
-            var stream = _fileManager.OpenFile(url);
+            var stream = _fileManager.OpenFile(fileName);
             if (stream == null)
             {
                 return null;
