@@ -106,7 +106,7 @@ namespace IxveTix.Controls
             {
                 // Set the index before building myValueItem, because any index other than -1
                 // clears myValueItem and the entry text.
-                SelectedIndex = -1;
+                SelectedIndex = MyValueIndex;
                 myValueItem = new DCCustomPickerItem()
                 {
                     Title = myValueEntry.Text,
@@ -123,7 +123,7 @@ namespace IxveTix.Controls
         private void MyValueEntryFocused(object sender, FocusEventArgs e)
         {
             // Focusing the entry deselects all buttons without clearing what has been typed.
-            SelectedIndex = -1;
+            SelectedIndex = MyValueIndex;
         }
 
         private void AttachImageButton(DCCustomPickerItem item, Button button, AbsoluteLayout layout)
@@ -159,7 +159,7 @@ namespace IxveTix.Controls
 
                 // Choosing a button discards any free-text value so only one source of selection
                 // exists.
-                if (selectedIndex != -1)
+                if (selectedIndex != MyValueIndex)
                 {
                     myValueItem = null;
                     myValueEntry.Text = string.Empty;

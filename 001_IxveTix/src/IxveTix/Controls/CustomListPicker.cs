@@ -31,7 +31,7 @@ namespace IxveTix.Controls
 
         public CustomListPicker()
         {
-            var mdImage = new Image
+            var dropdownImage = new Image
             {
                 WidthRequest = 14,
                 HeightRequest = 14,
@@ -61,7 +61,7 @@ namespace IxveTix.Controls
             Orientation = StackOrientation.Horizontal;
             Children.Add(iconImage);
             Children.Add(lablePicker);
-            Children.Add(mdImage);
+            Children.Add(dropdownImage);
 
             BackgroundColor = Colors.White;
             Margin = new Thickness(20, 0, 20, 0);

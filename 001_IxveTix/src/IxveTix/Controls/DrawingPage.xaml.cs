@@ -131,11 +131,8 @@ public partial class DrawingPage : ContentPage
                     // 1.67, so the factor is 5.71 and the drawing area is 350x175.
                     double scaleFactor = Math.Max(image.Width / maxWidth, image.Height / maxHeigth);
 
-                    double drawAriaWidth = image.Width / scaleFactor;
-                    double drawAriaHeight = image.Height / scaleFactor;
-
-                    DrawAriaWidth = drawAriaWidth;
-                    DrawAriaHeight = drawAriaHeight;
+                    DrawAriaWidth = image.Width / scaleFactor;
+                    DrawAriaHeight = image.Height / scaleFactor;
 
                     drawable.BackgroundImage = image;
                     // This is display units per image pixel, the inverse of scaleFactor. Strokes

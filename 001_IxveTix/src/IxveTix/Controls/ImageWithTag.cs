@@ -10,7 +10,7 @@ class ImageWithTag : Image
 
     public object Tag
     {
-        get { return (object)GetValue(TagProperty); }
+        get { return GetValue(TagProperty); }
         set { SetValue(TagProperty, value); }
     }
 

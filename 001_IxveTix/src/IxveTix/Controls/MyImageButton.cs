@@ -7,37 +7,37 @@ namespace IxveTix.Controls;
 /// </summary>
 public class MyImageButton : AbsoluteLayout
 {
-    private Image image1;
-    private Image image2;
+    private Image normalImage;
+    private Image pressedImage;
 
     public event Action<View> OnClick;
 
     public bool IsToggleMode { get; set; }
 
-    public MyImageButton(string img1, string img2)
+    public MyImageButton(string normalSource, string pressedSource)
     {
-        image1 = new Image()
+        normalImage = new Image()
         {
             Aspect = Aspect.AspectFit,
-            Source = img1,
+            Source = normalSource,
         };
 
-        AbsoluteLayout.SetLayoutBounds(image1, new Rect(0, 0, 1, 1));
-        AbsoluteLayout.SetLayoutFlags(image1, AbsoluteLayoutFlags.All);
+        AbsoluteLayout.SetLayoutBounds(normalImage, new Rect(0, 0, 1, 1));
+        AbsoluteLayout.SetLayoutFlags(normalImage, AbsoluteLayoutFlags.All);
 
-        Children.Add(image1);
+        Children.Add(normalImage);
 
-        image2 = new Image()
+        pressedImage = new Image()
         {
             Aspect = Aspect.AspectFit,
             IsVisible = false,
-            Source = img2,
+            Source = pressedSource,
         };
 
-        AbsoluteLayout.SetLayoutBounds(image2, new Rect(0, 0, 1, 1));
-        AbsoluteLayout.SetLayoutFlags(image2, AbsoluteLayoutFlags.All);
+        AbsoluteLayout.SetLayoutBounds(pressedImage, new Rect(0, 0, 1, 1));
+        AbsoluteLayout.SetLayoutFlags(pressedImage, AbsoluteLayoutFlags.All);
 
-        Children.Add(image2);
+        Children.Add(pressedImage);
         GestureRecognizers.Add(new TapGestureRecognizer()
         {
             Command = new Command(OnTap)
@@ -50,15 +50,15 @@ public class MyImageButton : AbsoluteLayout
     /// </summary>
     private async void OnTap()
     {        
-        bool wasPressed = IsToggleMode && image2.IsVisible;
-        image1.IsVisible = wasPressed;
-        image2.IsVisible = !wasPressed;
+        bool wasPressed = IsToggleMode && pressedImage.IsVisible;
+        normalImage.IsVisible = wasPressed;
+        pressedImage.IsVisible = !wasPressed;
 
         if (!IsToggleMode)
         {
             await Task.Delay(100);
-            image1.IsVisible = true;
-            image2.IsVisible = false;
+            normalImage.IsVisible = true;
+            pressedImage.IsVisible = false;
         }
 
         // OnClick fires after the flash delay, not at the moment of the tap.

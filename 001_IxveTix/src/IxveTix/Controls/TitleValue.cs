@@ -119,8 +119,8 @@ namespace IxveTix.Controls
             // Changing the type resets the subtype to the first entry of the new type and makes it
             // the selected value.
             string value = (e.First() as TitleValue).Value;
-            var first = data[value];
-            stypePicker.ItemSourse = first.Select(kv => new TitleValue() { Value = kv.Key, Title = kv.Value, PictureName = GetIconByValue(kv.Key) }); ;
+            var subtypes = data[value];
+            stypePicker.ItemSourse = subtypes.Select(kv => new TitleValue() { Value = kv.Key, Title = kv.Value, PictureName = GetIconByValue(kv.Key) }); ;
             stypePicker.SelectedItems = new List<TitleValue>() { stypePicker.ItemSourse.First() as TitleValue };
             selectedValue = (stypePicker.ItemSourse.First() as TitleValue).Value;
         }

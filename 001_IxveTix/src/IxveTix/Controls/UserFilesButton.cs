@@ -27,17 +27,17 @@ namespace IxveTix.Controls
         /// </summary>
         private async void GetSavePopUp()
         {
-            var custom = new CustomListPickerPage();
-            custom.ItemSourse = buttons.Select(b => new CustomPickerDataItem() { Title = b });
-            custom.SelectedItems = new List<CustomPickerDataItem>(){custom.ItemSourse.First()};
-            custom.OnSelect +=(s, arg) => {
+            var pickerPage = new CustomListPickerPage();
+            pickerPage.ItemSourse = buttons.Select(b => new CustomPickerDataItem() { Title = b });
+            pickerPage.SelectedItems = new List<CustomPickerDataItem>(){pickerPage.ItemSourse.First()};
+            pickerPage.OnSelect +=(s, arg) => {
                 // Slot number is the first digit run in the title, so "memory 2" yields index 1;
                 // titles without digits make int.Parse throw.
-                var n = int.Parse(System.Text.RegularExpressions.Regex.Match(arg.First().Title, @"\d+").Value);
-                OnButtonClicked?.Invoke(this, n-1);
+                var slotNumber = int.Parse(System.Text.RegularExpressions.Regex.Match(arg.First().Title, @"\d+").Value);
+                OnButtonClicked?.Invoke(this, slotNumber-1);
             };
-            custom.OnClose += (s, arg) => { };
-            await App.Navigation.PushModalAsync(custom, false);
+            pickerPage.OnClose += (s, arg) => { };
+            await App.Navigation.PushModalAsync(pickerPage, false);
         }
     }
 
