@@ -30,7 +30,7 @@ namespace IxveTix
 		private IFileSaveLoad fileManager;
 		private Page parentPage;
 
-		FullImagePage fImage;
+		FullImagePage fullImagePage;
 
 		private int selectedIndex;
 
@@ -241,16 +241,16 @@ namespace IxveTix
 					try
 					{
 						//check local cach
-						var tKey = item.Url.GetStableHashCode().ToString() + "_" + maxSize.ToString();
-						var tStream = fileManager.OpenFile("thumb/" + tKey);
+						var thumbKey = item.Url.GetStableHashCode().ToString() + "_" + maxSize.ToString();
+						var thumbStream = fileManager.OpenFile("thumb/" + thumbKey);
 
-						if (tStream != null && tStream.Length != 0)
+						if (thumbStream != null && thumbStream.Length != 0)
 						{
 							MainThread.BeginInvokeOnMainThread(() => {
 								img.Source = ImageSource.FromStream(() => {
 									var ms = new MemoryStream();
-									tStream.CopyTo(ms);
-									tStream.Close();
+									thumbStream.CopyTo(ms);
+									thumbStream.Close();
 
 									ms.Position = 0;
 									return ms;
@@ -266,15 +266,15 @@ namespace IxveTix
 							//create small image
 							var resizeImg = Microsoft.Maui.Graphics.Platform.PlatformImage.FromStream(imageStream, ImageFormat.Jpeg).Downsize(maxSize);
 							imageStream.Dispose();
-							resizeImg.Save(tStream, ImageFormat.Jpeg, 0.7f);
-							tStream.Flush();
-							tStream.Seek(0, SeekOrigin.Begin);
+							resizeImg.Save(thumbStream, ImageFormat.Jpeg, 0.7f);
+							thumbStream.Flush();
+							thumbStream.Seek(0, SeekOrigin.Begin);
 
 							MainThread.BeginInvokeOnMainThread(() => {
 								img.Source = ImageSource.FromStream(() => {
 									var ms = new MemoryStream();
-									tStream.CopyTo(ms);
-									tStream.Close();
+									thumbStream.CopyTo(ms);
+									thumbStream.Close();
 
 									ms.Position = 0;
 									return ms;
@@ -316,10 +316,10 @@ namespace IxveTix
 		private void OnImageClick(object obj)
 		{
 			this.selectedIndex = (int)obj;
-			fImage = new FullImagePage(imageItems[(int)obj], (int)obj, this.IsReadonly, this);
-			fImage.OnDelete += OnDeleteClick;
+			fullImagePage = new FullImagePage(imageItems[(int)obj], (int)obj, this.IsReadonly, this);
+			fullImagePage.OnDelete += OnDeleteClick;
 
-            this.Navigation.PushAsync(fImage);
+            this.Navigation.PushAsync(fullImagePage);
 		}
 
 		private void OnDeleteClick(object sender, int e)
@@ -339,16 +339,16 @@ namespace IxveTix
 				fileManager.DeleteImageCache(imageItems[e]);
 			}
 
-			fImage.OnDelete -= OnDeleteClick;
+			fullImagePage.OnDelete -= OnDeleteClick;
 		}
 
 		private void OnDrawClick(int index)
 		{
 			var item = imageItems[index];
 
-			IxveTix.Controls.DrawingPage dp = new IxveTix.Controls.DrawingPage();
-			dp.BackgroundImage = item;
-			dp.SaveClicked += (s, resultStream) =>
+			IxveTix.Controls.DrawingPage drawingPage = new IxveTix.Controls.DrawingPage();
+			drawingPage.BackgroundImage = item;
+			drawingPage.SaveClicked += (s, resultStream) =>
 			{
 				//save image
 				var newFileName = "img\\" + this.PoiId + "\\" + Guid.NewGuid().ToString();
@@ -364,7 +364,7 @@ namespace IxveTix
 				MainThread.InvokeOnMainThreadAsync(() => BuildImageLayout());
 			};
 
-			App.Navigation.PushModalAsync(dp, false);
+			App.Navigation.PushModalAsync(drawingPage, false);
 		}
 
 		public async void AddImage(Page page, bool isRetake)
@@ -559,9 +559,9 @@ namespace IxveTix
 			if (stream.Length != 0)
 			{
 				//deserilaze
-				var xmli = new XmlSerializer(typeof(List<ImageItem>));
+				var serializer = new XmlSerializer(typeof(List<ImageItem>));
 
-				this.imageItems = (List<ImageItem>)xmli.Deserialize(stream);
+				this.imageItems = (List<ImageItem>)serializer.Deserialize(stream);
 				loaded = true;
 			}
 

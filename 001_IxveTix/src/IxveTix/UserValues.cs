@@ -65,19 +65,19 @@ public class UserValues
         if (nodebytheme == null)
         {
             // Theme and name become element names, so they must be valid XML names.
-            var mytheme = new XElement(theme);
-            var attr = new XElement(name);
-            attr.Add(new XAttribute(AttrValue, value));
-            mytheme.Add(attr);
-            document.Root.Add(mytheme);
+            var themeElement = new XElement(theme);
+            var nameElement = new XElement(name);
+            nameElement.Add(new XAttribute(AttrValue, value));
+            themeElement.Add(nameElement);
+            document.Root.Add(themeElement);
         }
         else
         {
             if (nodebytheme.Element(name) == null)
             {
-                var attr = new XElement(name);
-                attr.Add(new XAttribute(AttrValue, value));
-                nodebytheme.Add(attr);
+                var nameElement = new XElement(name);
+                nameElement.Add(new XAttribute(AttrValue, value));
+                nodebytheme.Add(nameElement);
             }
             else
             {

@@ -29,8 +29,8 @@ public class UserOwnPickerValues
         // A missing or unreadable file is ignored, and the dictionary keeps its current contents.
         try
         {
-            var str = DependencyService.Get<IFileSaveLoad>().LoadText(FileName);
-            if (!string.IsNullOrEmpty(str)) data = JsonConvert.DeserializeObject<Dictionary<string, List<DCCustomPickerItem>>>(str);
+            var json = DependencyService.Get<IFileSaveLoad>().LoadText(FileName);
+            if (!string.IsNullOrEmpty(json)) data = JsonConvert.DeserializeObject<Dictionary<string, List<DCCustomPickerItem>>>(json);
         }
         catch (Exception)
         {
@@ -41,9 +41,9 @@ public class UserOwnPickerValues
     {
         // The whole dictionary is written on every save, and the old file is deleted before the
         // new text is written.
-        var temp = JsonConvert.SerializeObject(data);
+        var json = JsonConvert.SerializeObject(data);
         DependencyService.Get<IFileSaveLoad>().DeleteFile(FileName);
-        DependencyService.Get<IFileSaveLoad>().SaveText(FileName, temp);
+        DependencyService.Get<IFileSaveLoad>().SaveText(FileName, json);
     }
 
     /// <summary>
