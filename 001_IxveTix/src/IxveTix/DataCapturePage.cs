@@ -241,7 +241,7 @@ namespace IxveTix
 				} // new
 			} )});
 
-			var buttonsLayout = new StackLayout 
+			header = new StackLayout 
 			{
 				Orientation = StackOrientation.Horizontal,
 				HorizontalOptions = LayoutOptions.Fill,
@@ -252,8 +252,6 @@ namespace IxveTix
 					cancelButton, themeLabel, okButton
 				}
 			};
-
-			header = buttonsLayout;
 
 			okButton.Clicked+=OkButton_Clicked;
 			
@@ -710,7 +708,7 @@ namespace IxveTix
 			entry.TextColor = Colors.Black;
 			entry.BackgroundColor = Colors.White;
 			entry.IsEnabled = false;
-			entry.HeightRequest = 50;
+			entry.HeightRequest = FieldHeight;
 			entry.Text = attrValue; 
 
 			var buttonNow = new MyButton ();
@@ -742,7 +740,7 @@ namespace IxveTix
 			entry.TextColor = Colors.Black;
 			entry.BackgroundColor = Colors.White;
 			entry.IsEnabled = false;
-			entry.HeightRequest = 50;
+			entry.HeightRequest = FieldHeight;
 			entry.Text = attrValue; 
 
 			var buttonNow = new MyButton ();
@@ -774,7 +772,7 @@ namespace IxveTix
 			entry.Effects.Add (new BorderedEffect());
 			entry.TextColor = Colors.Black;
 			entry.BackgroundColor = Colors.White;
-			entry.HeightRequest = 50;
+			entry.HeightRequest = FieldHeight;
 			entry.Margin = new Thickness(20, 0, 20, 15);
 			entry.IsEnabled = false;
 			entry.Text = DateTime.Now.ToString ("yyyy-MM-ddTHH:mm:ss");
@@ -866,7 +864,7 @@ namespace IxveTix
 			headLabel.TextColor = Colors.Black;
 			headLabel.Margin = new Thickness(20, 0, 20, 0);
 			cpl.HeadLabel = headLabel;
-			cpl.HeightRequest = 50;
+			cpl.HeightRequest = FieldHeight;
 			cpl.Margin = new Thickness(20, 0, 20, 15);
 
 		}
@@ -896,7 +894,7 @@ namespace IxveTix
 				textBox = new IxveTix.Controls.MyEntry (); 
 				textBox.IsEnabled = false;
 				textBox.Text = attrValue;
-				textBox.HeightRequest = 50;
+				textBox.HeightRequest = FieldHeight;
 				textBox.Margin = new Thickness (20, 0, 20, 15);
 				textBox.TextColor = Colors.Black;
 				layout = new Microsoft.Maui.Controls.Compatibility.RelativeLayout ();
@@ -934,7 +932,7 @@ namespace IxveTix
 		public static void GetHiddenField(string attrValue, out MyEntry textBox)
 		{
 			textBox = new IxveTix.Controls.MyEntry (); 
-			textBox.HeightRequest = 50;
+			textBox.HeightRequest = FieldHeight;
 			textBox.IsVisible = false;
 
 			textBox.Text = attrValue; 
@@ -959,7 +957,7 @@ namespace IxveTix
 			textBox.TextColor = Colors.Black;
 			textBox.BackgroundColor = Colors.White;
 
-			textBox.HeightRequest = 50;
+			textBox.HeightRequest = FieldHeight;
 
 			var maxLength = -1;
 
@@ -988,7 +986,7 @@ namespace IxveTix
 
 			if (attr.Attribute ("Varitype").Value.Trim () == "xs:dateTime") { // Date
 				var datePicker = new CustomDatePicker ();
-				datePicker.HeightRequest = 50;
+				datePicker.HeightRequest = FieldHeight;
 				datePicker.Margin = new Thickness (20, 0, 20, 15);
 				datePicker.Format = "yyyy-MM-dd";
 				datePicker.TextColor = Colors.Black;
@@ -1037,11 +1035,11 @@ namespace IxveTix
 
 		async void OnThemeSelected(object sender, IEnumerable<object> theme)
 		{
-			var themeN = (theme.First() as DCCustomPickerItem).Value;
+			var selectedThemeName = (theme.First() as DCCustomPickerItem).Value;
 			await DrawLinePolygonHelper.Page.Navigation.PopAsync();
-			var ll = new DataCapturePage(selectTheme: themeN);
-			ll.DrawLinePolygonHelper = DrawLinePolygonHelper;
-			await DrawLinePolygonHelper.Navigation.PushAsync (ll);
+			var newPage = new DataCapturePage(selectTheme: selectedThemeName);
+			newPage.DrawLinePolygonHelper = DrawLinePolygonHelper;
+			await DrawLinePolygonHelper.Navigation.PushAsync (newPage);
 		}
 
 		async void GetAttrBtn_OnButtonClicked (object sender, int index)
@@ -1100,9 +1098,9 @@ namespace IxveTix
 				var action = await DisplayActionSheet (DaldaDex.Localization.StringResource.themeSelect, DaldaDex.Localization.StringResource.cancel, null, buttons);
 				if (action != null && !action.Equals (DaldaDex.Localization.StringResource.cancel)) { // Save pressed
 					await DrawLinePolygonHelper.Page.Navigation.PopAsync();
-					var ll = new DataCapturePage (selectTheme: nameTitleDict [action]);
-					ll.DrawLinePolygonHelper = DrawLinePolygonHelper;
-					await DrawLinePolygonHelper.Navigation.PushAsync (ll);
+					var newPage = new DataCapturePage (selectTheme: nameTitleDict [action]);
+					newPage.DrawLinePolygonHelper = DrawLinePolygonHelper;
+					await DrawLinePolygonHelper.Navigation.PushAsync (newPage);
 				}
 			} // new
 		}
@@ -1176,7 +1174,7 @@ namespace IxveTix
 
 			if (dcImage!=null) {
 				foreach (var i in dcImage.ImageItems) {
-					if (i.Type == 1) {
+					if (i.Type == ImageItem.TYPE_SERVER) {
 						sb.Append (i.Url);
 						sb.Append (";");
 					}
@@ -1186,9 +1184,9 @@ namespace IxveTix
 
 			var pId = poiId.Split('+')[0];
 
-			var rt = Utils.EncodeTo64(GlobalStorage.Settings.G4MLogin + "+" + GlobalStorage.Settings.G4MPassword + "+" + themeName);
+			var linkData = Utils.EncodeTo64(GlobalStorage.Settings.G4MLogin + "+" + GlobalStorage.Settings.G4MPassword + "+" + themeName);
 
-			var link = "https://maps.fieldmaps.example?pid=" + pId + "&data=" + rt;
+			var link = "https://maps.fieldmaps.example?pid=" + pId + "&data=" + linkData;
 
 			sb.Append ("<a href=\"");
 			sb.Append (link);
@@ -1382,8 +1380,8 @@ namespace IxveTix
 				{
 					var pId = poiId.Split('+')[0];
 
-					var rt = Utils.EncodeTo64(GlobalStorage.Settings.G4MLogin + "+" + GlobalStorage.Settings.G4MPassword + "+" + themeName);
-					value = "https://maps.fieldmaps.example?pid=" + pId + "&data=" + rt;
+					var linkData = Utils.EncodeTo64(GlobalStorage.Settings.G4MLogin + "+" + GlobalStorage.Settings.G4MPassword + "+" + themeName);
+					value = "https://maps.fieldmaps.example?pid=" + pId + "&data=" + linkData;
 				}
 				if (extraData != null && extraData.ContainsKey(pair.Key))
 				{
@@ -1417,7 +1415,7 @@ namespace IxveTix
 			var dcAttributes = GlobalStorage.Config.GetDataCaptureAttributes(themeName);
 
 			var dcAttr = dcAttributes.Elements();
-			var cp = new Dictionary<String,View>();
+			var calculatedViews = new Dictionary<String,View>();
 
 			foreach (var pair in parameters)
 			{
@@ -1477,7 +1475,7 @@ namespace IxveTix
 						else
 						{
 							codeList+=calcValue+";";
-							cp.Add(calcValue.ToLower(), pair.Value);
+							calculatedViews.Add(calcValue.ToLower(), pair.Value);
 						}
 					}
 
@@ -1497,8 +1495,8 @@ namespace IxveTix
 						foreach (var el in doc.Root.Elements()) {
 							var key = el.Attribute("key")?.Value?.ToLower();
 
-							if (cp.ContainsKey(key)) {
-							var parametr = cp[key];
+							if (calculatedViews.ContainsKey(key)) {
+							var parametr = calculatedViews[key];
 								if (parametr is Editor) {
 								((Editor)parametr).Text = el.Value;
 
@@ -1523,23 +1521,23 @@ namespace IxveTix
 			}
 			data = (XElement)XElement.Parse (poi.Data).FirstNode;
 
-			var poi1 = new Feature();
-			poi1.GeoType = poiGeoType;
-			poi1.Theme = themeName;
-			poi1.Updated = 3;
-			poi1.Id = poiId;
+			var feature = new Feature();
+			feature.GeoType = poiGeoType;
+			feature.Theme = themeName;
+			feature.Updated = 3;
+			feature.Id = poiId;
 
-			poi1.Position = poi.Position;
+			feature.Position = poi.Position;
 
-			poi1.LatMax = poi.LatMax;
-			poi1.LatMin = poi.LatMin;
-			poi1.LonMax = poi.LonMax;
-			poi1.LonMin = poi.LonMin;
+			feature.LatMax = poi.LatMax;
+			feature.LatMin = poi.LatMin;
+			feature.LonMax = poi.LonMax;
+			feature.LonMin = poi.LonMin;
 
 			// Save data
 			var sb = new StringBuilder ();
 			sb.Append("<gml:featureMember xmlns:gml=\"http://www.opengis.net/gml\"><" + themeName + ">");
-			sb.Append (poi1.Position);
+			sb.Append (feature.Position);
 			foreach (KeyValuePair<string,View> pair in parameters) {
 				var value = GetValueOfControl (pair,isMultiEdit);
 				if (isMultiEdit && string.IsNullOrEmpty(value)) {
@@ -1553,8 +1551,8 @@ namespace IxveTix
 				{
 					var pId = poiId.Split('+')[0];
 
-					var rt = Utils.EncodeTo64(GlobalStorage.Settings.G4MLogin + "+" + GlobalStorage.Settings.G4MPassword + "+" + themeName);
-					value = "https://maps.fieldmaps.example?pid=" + pId + "&data=" + rt;
+					var linkData = Utils.EncodeTo64(GlobalStorage.Settings.G4MLogin + "+" + GlobalStorage.Settings.G4MPassword + "+" + themeName);
+					value = "https://maps.fieldmaps.example?pid=" + pId + "&data=" + linkData;
 				}
 				sb.Append (new XElement (pair.Key, value).ToString ());
 				if (!isMultiEdit && repeatValues.Contains (pair.Key)) {
@@ -1566,9 +1564,9 @@ namespace IxveTix
 			}
 			sb.Append ("</" + themeName + ">");
 			sb.Append ("</gml:featureMember>");
-			poi1.Data = sb.ToString ();
+			feature.Data = sb.ToString ();
 
-			return poi1;
+			return feature;
 		}
 
 		string GetAttrDefaultValue(string name)
@@ -1668,27 +1666,27 @@ namespace IxveTix
 				dlpPage.Theme = themeName;
 				dlpPage.OnClose += (o, isOkClicked)=>
 				{
-					DataCapturePage p;
+					DataCapturePage nextPage;
 					if (isOkClicked)
 					{
-						p = new DataCapturePage(this, dlpPage.Position);
+						nextPage = new DataCapturePage(this, dlpPage.Position);
 					}
 					else
 					{
-						p = new DataCapturePage(this);
+						nextPage = new DataCapturePage(this);
 					}
-					p.DrawLinePolygonHelper = DrawLinePolygonHelper;
+					nextPage.DrawLinePolygonHelper = DrawLinePolygonHelper;
 
-					p.OnPoiChanged += OnPoiChanged;
-					DrawLinePolygonHelper.Navigation.PushAsync(p);
+					nextPage.OnPoiChanged += OnPoiChanged;
+					DrawLinePolygonHelper.Navigation.PushAsync(nextPage);
 				};
 
 				// type of dlpPage
-				if (poiGeoType == 1)
+				if (poiGeoType == (int)GeometryType.Point)
 				{
 					dlpPage.Mode = DrawLinePolygonMode.Point;
 				}
-				else if (poiGeoType == 2)
+				else if (poiGeoType == (int)GeometryType.Line)
 				{
 					dlpPage.Mode = DrawLinePolygonMode.Line;
 				}
@@ -1700,13 +1698,13 @@ namespace IxveTix
 				if (!isNewPoi) {
 					currentPosition = poi.Position;
 				} else if (!isTrackingMode) {
-					if (poiGeoType == 1)
+					if (poiGeoType == (int)GeometryType.Point)
 					{
 						var position = new GeoCoordinate3d(DrawLinePolygonHelper.MapControlExtention.MapCenter);
-						var locr = Geolocator.Instance.LastKnowPosition;
-						if (isForceGps && locr != null)
+						var lastPosition = Geolocator.Instance.LastKnowPosition;
+						if (isForceGps && lastPosition != null)
 						{
-							position = new GeoCoordinate3d(locr.Latitude, locr.Longitude, locr.Altitude);
+							position = new GeoCoordinate3d(lastPosition.Latitude, lastPosition.Longitude, lastPosition.Altitude);
 						}
 						currentPosition = DrawLinePolygonPage.GetStringFromCoordinate(position);
 					}

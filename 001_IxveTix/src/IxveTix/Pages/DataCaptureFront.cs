@@ -168,8 +168,8 @@ namespace IxveTix.Pages
                     // если заполняем высоту, то из данных геолокации
                     if (name.ToLower() == "gpsz" && IxveTix.Services.GeoLocation.Geolocator.Instance.LastKnowPosition != null)
                     {
-                        var v = IxveTix.Services.GeoLocation.Geolocator.Instance.LastKnowPosition.Altitude;
-                        attrValue = v?.ToString("0.00", Utils.EnCulture);
+                        var altitude = IxveTix.Services.GeoLocation.Geolocator.Instance.LastKnowPosition.Altitude;
+                        attrValue = altitude?.ToString("0.00", Utils.EnCulture);
                     }
                 }
 
@@ -203,11 +203,11 @@ namespace IxveTix.Pages
                 }
                 else if (type.Equals("readonly"))
                 {
-                    DataCapturePage.BuildReadonlyField(title, attrValue, out MyEntry label, out Microsoft.Maui.Controls.Compatibility.RelativeLayout layout, out MyLabel titleLabel);
+                    DataCapturePage.BuildReadonlyField(title, attrValue, out MyEntry valueEntry, out Microsoft.Maui.Controls.Compatibility.RelativeLayout layout, out MyLabel titleLabel);
                     layout.IsVisible = false;
                     dcBottomLayout.Children.Add(layout);
 
-                    formWithValues.Add(name, label);
+                    formWithValues.Add(name, valueEntry);
                 }
                 else if (type.Equals("dropdown") || type.Equals("dropdownmulti"))
                 {
@@ -336,7 +336,7 @@ namespace IxveTix.Pages
             }
 
             Feature feature = new Feature();
-            feature.GeoType = 1;
+            feature.GeoType = (int)GeometryType.Point;
             feature.Theme = themeName;
             feature.Updated = 3;
             feature.Id = id;
@@ -373,7 +373,7 @@ namespace IxveTix.Pages
                 if (pair.Value is ButtonGroupPicker)
                 {
                     var picker = pair.Value as ButtonGroupPicker;
-                    if (picker.SelectedIndex == -1)
+                    if (picker.SelectedIndex == ButtonGroupPicker.MyValueIndex)
                     {
                         GlobalStorage.UserOwnPickerValues.AddValue(themeName, pair.Key, picker.SelectedItem);
 
@@ -532,7 +532,7 @@ namespace IxveTix.Pages
 
             Feature feature = new Feature()
             {
-                GeoType = 2,
+                GeoType = (int)GeometryType.Line,
                 Theme = _pathRegThemeLine,
                 Updated = 3,
                 Id = id,
