@@ -122,10 +122,10 @@ namespace IxveTix
                     Poi shape;
                     switch (feature.GeoType)
                     {
-                        case 1:
+                        case (int)GeometryType.Point:
                             shape = new Point(geometry);
                             break;
-                        case 2:
+                        case (int)GeometryType.Line:
                             shape = new Line(geometry);
                             break;
                         default:

@@ -75,7 +75,7 @@ namespace IxveTix
 
         public override int GetGeoType()
         {
-            return 2;
+            return (int)GeometryType.Line;
         }
 
         public override GeoCoordinateBox GetEnvelope()

@@ -51,7 +51,7 @@ namespace IxveTix
 
         public override int GetGeoType()
         {
-            return 1;
+            return (int)GeometryType.Point;
         }
 
         public override GeoCoordinateBox GetEnvelope()

@@ -29,7 +29,7 @@ namespace IxveTix
             Coordinate.OuterCoordinate = new List<GeoCoordinate3d>();
             Coordinate.InnerCoordinate = new List<List<GeoCoordinate3d>>();
 
-            bool is2_5 = false;
+            bool isGml3 = false;
             string[] poslist;
 
             bool is3d = coords.Attribute("srsDimension")?.Value == "3";
@@ -37,12 +37,12 @@ namespace IxveTix
             // outerBoundaryIs/coordinates is read, split on commas and spaces.
             if (coords.Element(gmlNS + "exterior") != null)
             {
-                is2_5 = true;
+                isGml3 = true;
                 poslist = coords.Element(gmlNS + "exterior").Element(gmlNS + "LinearRing").Element(gmlNS + "posList").Value.Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
             }
             else
             {
-                is2_5 = false;
+                isGml3 = false;
                 poslist = coords.Element(gmlNS + "outerBoundaryIs").Element(gmlNS + "LinearRing").Element(gmlNS + "coordinates").Value.Split(new char[] { ',', ' ' }, StringSplitOptions.RemoveEmptyEntries);
             }
 
@@ -70,7 +70,7 @@ namespace IxveTix
             IEnumerable<XElement> interiors = null;
 
             // Holes are read in the same GML form as the outer ring.
-            if (is2_5)
+            if (isGml3)
                 interiors = coords.Elements(gmlNS + "interior");
             else
                 interiors = coords.Elements(gmlNS + "innerBoundaryIs");
@@ -78,7 +78,7 @@ namespace IxveTix
             foreach (XElement interior in interiors)
             {
                 List<GeoCoordinate3d> coord = new List<GeoCoordinate3d>();
-                if (is2_5)
+                if (isGml3)
                     poslist = interior.Element(gmlNS + "LinearRing").Element(gmlNS + "posList").Value.Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
                 else
                     poslist = interior.Element(gmlNS + "LinearRing").Element(gmlNS + "coordinates").Value.Split(new char[] { ',', ' ' }, StringSplitOptions.RemoveEmptyEntries);
@@ -125,7 +125,7 @@ namespace IxveTix
 
         public override int GetGeoType()
         {
-            return 3;
+            return (int)GeometryType.Polygon;
         }
 
         public override GeoCoordinateBox GetEnvelope()

@@ -13,8 +13,6 @@ public class ImageResourceExtension : IMarkupExtension
         // With no Source set, no image is provided.
         if (Source == null) return null;
 
-        var imageSource = ImageSource.FromResource(Source);
-
-        return imageSource;
+        return ImageSource.FromResource(Source);
     }
 }
