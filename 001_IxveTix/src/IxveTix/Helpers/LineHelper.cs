@@ -100,7 +100,7 @@ public class LineHelper
     {
         #region line translations
 
-        var cs = new List<myLine>();
+        var segments = new List<myLine>();
         // Each "(...)" part is handled separately, and the parts are joined again with "),(".
         var multilines = wktLine.Replace("MULTILINESTRING(", "").Replace("),(", "|").Split('|');
         var wktRetLine = "MULTILINESTRING(";
@@ -109,44 +109,44 @@ public class LineHelper
         {
             var sline = multilines[ee];
 
-            var cor1 = sline.TrimStart('(').TrimEnd(')').Split(',');
-            cs.Clear();
+            var points = sline.TrimStart('(').TrimEnd(')').Split(',');
+            segments.Clear();
             // n coordinates give n - 1 segments.
-            for (var i = 1; i < cor1.Length; i++)
+            for (var i = 1; i < points.Length; i++)
             {
-                var aa = cor1[i - 1].TrimStart('(').TrimEnd(')').Split(' ');
-                var az = cor1[i].TrimStart('(').TrimEnd(')').Split(' ');
+                var startXY = points[i - 1].TrimStart('(').TrimEnd(')').Split(' ');
+                var endXY = points[i].TrimStart('(').TrimEnd(')').Split(' ');
 
-                var a = new myPoint(double.Parse(aa[0], cultureUS), double.Parse(aa[1], cultureUS));
-                var b = new myPoint(double.Parse(az[0], cultureUS), double.Parse(az[1], cultureUS));
+                var a = new myPoint(double.Parse(startXY[0], cultureUS), double.Parse(startXY[1], cultureUS));
+                var b = new myPoint(double.Parse(endXY[0], cultureUS), double.Parse(endXY[1], cultureUS));
 
-                cs.Add(new myLine(a, b));
+                segments.Add(new myLine(a, b));
             }
 
-            for (var i = 0; i < cs.Count; i++)
+            for (var i = 0; i < segments.Count; i++)
             {
-                var l = cs[i];
+                var l = segments[i];
                 l.shift(movecm);
 
                 // From the second segment on, the previous segment's end and this segment's start
                 // are both moved to the point where the two shifted lines cross.
                 if (i > 0)
                 {
-                    var l2 = cs[i - 1];
+                    var previous = segments[i - 1];
                     //forlæng eller afkort
-                    var isec = intersectLines(l2, l);
+                    var isec = intersectLines(previous, l);
                     if (isec != null)
                     {
-                        l2.b.X = l.a.X = isec.X;
-                        l2.b.Y = l.a.Y = isec.Y;
+                        previous.b.X = l.a.X = isec.X;
+                        previous.b.Y = l.a.Y = isec.Y;
                     }
                 }
             }
 
             wktRetLine = wktRetLine + "(";
-            for (var i = 0; i < cs.Count; i++)
+            for (var i = 0; i < segments.Count; i++)
             {
-                var l = cs[i];
+                var l = segments[i];
                 // The first segment adds its start point. After that each segment adds only its
                 // end point, so n segments give n + 1 points.
                 if (i == 0) wktRetLine = wktRetLine + l.a.X.ToString(cultureUS) + " " + l.a.Y.ToString(cultureUS) + ",";
@@ -203,13 +203,11 @@ public class LineHelper
         var mline = line.Select(c => WebMercator.LatLonToMeters(c.Latitude, c.Longitude))
             .ToList();
 
-        // Named as they stand: beforeLast is the final point in the list, and last is the one
-        // before it.
-        var beforeLast = mline[mline.Count - 1];
-        var last = mline[mline.Count - 2];
+        var last = mline[mline.Count - 1];
+        var beforeLast = mline[mline.Count - 2];
 
-        var firstAngle = Atan2(beforeLast, meters) * 180 / Math.PI;
-        var secAngle = Atan2(last, beforeLast) * 180 / Math.PI;
+        var firstAngle = Atan2(last, meters) * 180 / Math.PI;
+        var secAngle = Atan2(beforeLast, last) * 180 / Math.PI;
 
         // The directions of the last segment and of the new one, in degrees. A difference above
         // 180 is folded, so 350 counts as 10; going straight on gives about 0, turning back about
