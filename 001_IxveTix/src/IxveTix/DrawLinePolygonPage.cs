@@ -77,8 +77,8 @@ namespace IxveTix
             innerCoordinate = new List<List<GeoCoordinate3d>>();
 
             IDisplay display = DependencyService.Get<IDevice>(DependencyFetchTarget.GlobalInstance).Display;
-            // The hit box half-size is 12/200 of the longer screen side. For example, a 1920-pixel
-            // side gives delta = 115.2 pixels.
+            // The hit box half-size is 12/200 of the longer screen side, in whole pixels. For
+            // example, a 1920-pixel side gives delta = 115 pixels.
             delta = (12 * Math.Max(display.Height, display.Width)) / 200;
         }
 
@@ -110,9 +110,9 @@ namespace IxveTix
             {
                 // The box for closing a line is smaller than the edit hit box: delta/5 on iOS and
                 // delta/2 elsewhere.
-                double delta1 = Microsoft.Maui.Devices.DeviceInfo.Platform == Microsoft.Maui.Devices.DevicePlatform.iOS ? delta / 5.0 : delta / 2.0;
-                PointF2D from = new PointF2D(pointScreenX - delta1, pointScreenY + delta1);
-                PointF2D to = new PointF2D(pointScreenX + delta1, pointScreenY - delta1);
+                double closeDelta = Microsoft.Maui.Devices.DeviceInfo.Platform == Microsoft.Maui.Devices.DevicePlatform.iOS ? delta / 5.0 : delta / 2.0;
+                PointF2D from = new PointF2D(pointScreenX - closeDelta, pointScreenY + closeDelta);
+                PointF2D to = new PointF2D(pointScreenX + closeDelta, pointScreenY - closeDelta);
                 GeoCoordinateBox box = new GeoCoordinateBox(helper.MapControlExtention.ScreenPointToGeo(from), helper.MapControlExtention.ScreenPointToGeo(to));
                 // Tapping near the first vertex closes the line into a polygon. The tap that was
                 // just added on top of the start point is removed first, so the ring does not hold
@@ -426,13 +426,11 @@ namespace IxveTix
             bottomStatusHorizontal.Children.Add(bottomStatusBar);
             bottomStatusHorizontal.Children.Add(innerHorizontal);
 
-            var bottomLayout = bottomStatusHorizontal;
-
             bottomScrollLayout = new ScrollView
             {
                 HeightRequest = 80,
                 BackgroundColor = Colors.Black,
-                Content = bottomLayout,
+                Content = bottomStatusHorizontal,
                 Orientation = ScrollOrientation.Horizontal
             };
             layout.Children.Add(topLayout,
@@ -720,18 +718,18 @@ namespace IxveTix
                     }
                 }
 
-                double aria1 = GetPolygonAria(outerCoordinate);
-                if (aria1 != 0)
+                double area = GetPolygonAria(outerCoordinate);
+                if (area != 0)
                 {
                     // Areas of 0.01 km² and above show in km². Smaller areas show in whole m², for
                     // example 0.0042 km² shows as "4200m2".
-                    if (aria1 >= 0.01)
+                    if (area >= 0.01)
                     {
-                        titleLabel.Text += "  " + aria1.ToString("0.00") + "km2";
+                        titleLabel.Text += "  " + area.ToString("0.00") + "km2";
                     }
                     else
                     {
-                        titleLabel.Text += "  " + (aria1 * 1000000).ToString("0") + "m2";
+                        titleLabel.Text += "  " + (area * 1000000).ToString("0") + "m2";
                     }
                 }
             }
@@ -1234,7 +1232,7 @@ namespace IxveTix
 
         public static double Rad(double deg)
         {
-            return deg * Math.PI / (double)180;
+            return deg * Math.PI / 180;
         }
 
         private static double GetPolygonAria(List<GeoCoordinate3d> list)
@@ -1304,9 +1302,9 @@ namespace IxveTix
 
                 // Snapping uses a fixed 24-pixel half-box, independent of screen size. The first
                 // line vertex found inside the box wins, which is not necessarily the nearest one.
-                double delta11 = 24.0;
-                PointF2D from = new PointF2D(e.PointScreen[0] - delta11, e.PointScreen[1] + delta11);
-                PointF2D to = new PointF2D(e.PointScreen[0] + delta11, e.PointScreen[1] - delta11);
+                double snapDelta = 24.0;
+                PointF2D from = new PointF2D(e.PointScreen[0] - snapDelta, e.PointScreen[1] + snapDelta);
+                PointF2D to = new PointF2D(e.PointScreen[0] + snapDelta, e.PointScreen[1] - snapDelta);
                 GeoCoordinateBox box = new GeoCoordinateBox(helper.MapControlExtention.ScreenPointToGeo(from),
                     helper.MapControlExtention.ScreenPointToGeo(to));
                 foreach (var coordinate in layerAllCorrdinates)

@@ -330,7 +330,7 @@ namespace IxveTix.Controls
             lock (pointsLock)
                 pointsList = geoCoordinatesList.ToArray();
 
-            trackingPoiLayer.AddPolyline(pointsList, (float)LINE_WIDTH, POI_COLOR);
+            trackingPoiLayer.AddPolyline(pointsList, LINE_WIDTH, POI_COLOR);
 
             foreach (var p in pointsList)
             {
