@@ -61,10 +61,10 @@ namespace IxveTix
                 {
                     xs = xe.First().Value;
                 }
-                var xy = XDocument.Parse(y.Data).Descendants(sortField);
-                if (xy.Count() > 0)
+                var ye = XDocument.Parse(y.Data).Descendants(sortField);
+                if (ye.Count() > 0)
                 {
-                    ys = xy.First().Value;
+                    ys = ye.First().Value;
                 }
                 return xs.CompareTo(ys);
             }
@@ -224,13 +224,13 @@ namespace IxveTix
         private IDrawLinePolygonHelper drawHelper;
         MapLayer mapLayer;
 
-        Microsoft.Maui.Controls.Compatibility.RelativeLayout rl;
+        Microsoft.Maui.Controls.Compatibility.RelativeLayout mainLayout;
 
         public ListViewLayout(IListViewLayoutHelper helper, IDrawLinePolygonHelper drawHelper, Microsoft.Maui.Controls.Compatibility.RelativeLayout mainLayout)
         {
             this.helper = helper;
             this.drawHelper = drawHelper;
-            this.rl = mainLayout;
+            this.mainLayout = mainLayout;
             isActive = false;
             listViewItems = new ObservableCollection<ListViewItem>();
             checkedPois = new List<Feature>();
@@ -297,16 +297,16 @@ namespace IxveTix
                 try {
                     // checkedPois is filled even for records that get no row, so hidden records
                     // can stay highlighted on the map.
-                    bool ch = checkedFeatures.Contains(f.Id);
-                    XElement x2 = XElement.Parse(f.Data);
-                    data = (XElement)x2.FirstNode;
+                    bool isChecked = checkedFeatures.Contains(f.Id);
+                    XElement featureMember = XElement.Parse(f.Data);
+                    data = (XElement)featureMember.FirstNode;
                     // Records whose text is empty before the first space get no row, but index
                     // only advances for added rows, so Index stays a dense row position.
                     if (!string.IsNullOrEmpty(data.Value.ToString().Split(' ')[0]))
                     {
-                        listViewItems.Add(new ListViewItem(data, attrTemplate, atributes, index++, f.Id, ch, OnListItemSizeRefresh));
+                        listViewItems.Add(new ListViewItem(data, attrTemplate, atributes, index++, f.Id, isChecked, OnListItemSizeRefresh));
                     }
-                    if (ch)
+                    if (isChecked)
                         checkedPois.Add(f);
                 }
                 catch { }
@@ -483,7 +483,7 @@ namespace IxveTix
             listView.HasUnevenRows = true;
             // The list is pinned top left. Its width is 40% of the parent with a 260 minimum, and
             // its height is the parent height minus 90.
-            this.rl.Children.Add(this.listView,
+            this.mainLayout.Children.Add(this.listView,
                                 Constraint.Constant(0), Constraint.Constant(0),
                                 Constraint.RelativeToParent((p) => Math.Max(p.Width * 0.4, 260)),
                                 Constraint.RelativeToParent((p) => p.Height - 90));
@@ -518,14 +518,14 @@ namespace IxveTix
         void CheckBox_CheckedChanged(object sender, bool ischecked)
         {
             CheckBoxWithTag cb = (CheckBoxWithTag)sender;
-            string attrValue = cb.Tag.ToString();
-            if (string.IsNullOrEmpty(attrValue))
+            string featureId = cb.Tag.ToString();
+            if (string.IsNullOrEmpty(featureId))
                 return;
 
             // Only the first ticked Id is kept until Refresh uses it and clears it.
             if (DeviceInfo.Platform == DevicePlatform.iOS && currentId.Equals(""))
             {
-                currentId = attrValue;
+                currentId = featureId;
             }
 
             var bb = helper.MapControl.CurrentViewPort;
@@ -534,7 +534,7 @@ namespace IxveTix
             int r = bb == null ? 0 : (int)bb.BottomLeft.DistanceReal(bb.TopRight).Value / 2;
             if (ischecked)
             {
-                var feature = DBManager.Instance.GetFeatureById(attrValue);
+                var feature = DBManager.Instance.GetFeatureById(featureId);
                 checkedPois.Add(feature);
                 checkedFeatures.Add(feature.Id);
             }
@@ -544,7 +544,7 @@ namespace IxveTix
                 // the list it changed.
                 foreach (var f in checkedPois)
                 {
-                    if (f.Id.Equals(attrValue))
+                    if (f.Id.Equals(featureId))
                     {
                         checkedPois.Remove(f);
                         checkedFeatures.Remove(f.Id);
@@ -573,15 +573,15 @@ namespace IxveTix
         }
         void OnImageEditClick(View v)
         {
-            var attrValue = v.GetValue(ImageWithTag.TagProperty).ToString();
-            helper.ShowDataCapture(null, attrValue);
+            var featureId = v.GetValue(ImageWithTag.TagProperty).ToString();
+            helper.ShowDataCapture(null, featureId);
         }
         void OnImageGPSClick(View v)
         {
             try
             {
-                var attrValue = v.GetValue(ImageWithTag.TagProperty).ToString();
-                Feature f = DBManager.Instance.GetFeatureById(attrValue);
+                var featureId = v.GetValue(ImageWithTag.TagProperty).ToString();
+                Feature f = DBManager.Instance.GetFeatureById(featureId);
                 // The map is centred on the middle of the feature's bounding box. Lookup or parse
                 // errors are ignored.
                 var y = (f.LatMax + f.LatMin) / 2d;
