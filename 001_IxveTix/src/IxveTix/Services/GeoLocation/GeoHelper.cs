@@ -53,14 +53,14 @@ namespace IxveTix.Services.GeoLocation
                 datum = BitConverter.ToInt16(bytes, 52);
                 cstm = BitConverter.ToInt16(bytes, 56);
                 mode = BitConverter.ToInt16(bytes, 60);
-                int N17 = 16; // шаблон короткого участка
+                int blockSize = 16; // шаблон короткого участка
                 // Adding 1.1 turns the span into a node count and absorbs rounding error; span 5
                 // with step 0.5 gives 11.1, so 11 nodes.
                 int sz_lines = (int)((lat_Bmax - lat_Bmin) / lat_delta + 1.1);
                 int sz_rows = (int)((Lmax_lon - Lmin_lon) / lon_delta + 1.1);
                 // Each stored line is padded to a multiple of 16 values; 37 nodes are read as 48
                 // values.
-                int N21 = (sz_rows + N17 - 1) / N17 * N17;
+                int valuesPerLine = (sz_rows + blockSize - 1) / blockSize * blockSize;
                 values = new float[sz_lines, sz_rows];
                 int index = 64;
                 int lati = 0;
@@ -68,16 +68,16 @@ namespace IxveTix.Services.GeoLocation
                 for (int i = 0; i < sz_lines; i++)
                 {
                     loni = 0;
-                    for (int j = 0; j < N21; j++)
+                    for (int j = 0; j < valuesPerLine; j++)
                     {
-                        float V = BitConverter.ToSingle(bytes, index);
+                        float value = BitConverter.ToSingle(bytes, index);
                         index += 4;
                         // Only values of 100 or less are kept, and the column advances only for
                         // them. More than sz_rows such values in one line throws, and Init returns
                         // false.
-                        if (!(V > 100))
+                        if (!(value > 100))
                         {
-                            values[lati, loni] = V;
+                            values[lati, loni] = value;
                             loni++;
                         }
                     }
@@ -104,13 +104,13 @@ namespace IxveTix.Services.GeoLocation
                 // The fraction is rounded to the nearest node.
                 double lati = (lat_Bmax - lat) / lat_delta;
                 double loni = (lon - Lmin_lon) / lon_delta;
-                int lati1 = (int)Math.Round(lati);
-                int loni1 = (int)Math.Round(loni);
+                int row = (int)Math.Round(lati);
+                int column = (int)Math.Round(loni);
 
                 
                 // A point outside the grid, or a grid that was never loaded, throws here and the
                 // height is returned unchanged.
-                float dvr = values[lati1, loni1];
+                float dvr = values[row, column];
                 return dValue - dvr;
             }
             catch

@@ -22,11 +22,11 @@ namespace DaldaDex.Services.GeoLocation.Helpers
             try
             {
                 // The page is created only to parse the GML into an envelope.
-                DrawLinePolygonPage pc = new DrawLinePolygonPage(null);
-                pc.Mode = gmlMode;
-                pc.Position = gml;
-                GeoCoordinate gc = pc.Envelope.Center;
-                return await GetAltitude(gc.Latitude, gc.Longitude);
+                DrawLinePolygonPage page = new DrawLinePolygonPage(null);
+                page.Mode = gmlMode;
+                page.Position = gml;
+                GeoCoordinate center = page.Envelope.Center;
+                return await GetAltitude(center.Latitude, center.Longitude);
             }
             catch (Exception)
             {
@@ -46,8 +46,7 @@ namespace DaldaDex.Services.GeoLocation.Helpers
                 var request = new HttpClient();
                 var response = await request.GetStringAsync(ServiceUrls.Resolve(link));
                 var jobj = JObject.Parse(response);
-                double altitude = (double)jobj["HentKoterRespons"]["data"][0]["kote"];
-                return altitude;
+                return (double)jobj["HentKoterRespons"]["data"][0]["kote"];
             }
             catch (Exception)
             {
@@ -60,8 +59,7 @@ namespace DaldaDex.Services.GeoLocation.Helpers
                 var request = new HttpClient();
                 var response = await request.GetStringAsync(ServiceUrls.Resolve(link));
                 var jobj = JObject.Parse(response);
-                double altitude = (double)jobj["results"][0]["elevation"];
-                return altitude;
+                return (double)jobj["results"][0]["elevation"];
             }
             catch (Exception)
             {

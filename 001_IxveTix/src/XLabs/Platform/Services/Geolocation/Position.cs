@@ -170,9 +170,7 @@ namespace XLabs.Platform.Services.Geolocation
         {
 
             global::NmeaParser.Nmea.Gst data = NmeaMessage.Parse(nmea) as global::NmeaParser.Nmea.Gst;
-            double position_error = (data.SigmaLatitudeError + data.SigmaLongitudeError) / 2;
-
-            return position_error;
+            return (data.SigmaLatitudeError + data.SigmaLongitudeError) / 2;
         }
 
     }
