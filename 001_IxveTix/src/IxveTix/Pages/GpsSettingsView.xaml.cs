@@ -121,12 +121,12 @@ namespace IxveTix.Pages
         {
             try
             {
-                var folder = System.IO.Path.Combine(DependencyService.Get<IFileSaveLoad>().GetExternalFolder(), "g4m", "gps-log.txt");
-                if (File.Exists(folder))
+                var logPath = System.IO.Path.Combine(DependencyService.Get<IFileSaveLoad>().GetExternalFolder(), "g4m", "gps-log.txt");
+                if (File.Exists(logPath))
                 {
-                    var logText = File.ReadAllText(folder);
+                    var logText = File.ReadAllText(logPath);
                     await ApiManager.SendCrashReport(new SaveCrash { AppVersion = "1.0", Date = DateTime.Now, Platfrom = "g4m", ErrorText = logText });
-                    File.Delete(folder);
+                    File.Delete(logPath);
                     await Application.Current.MainPage.DisplayAlert(StringResource.appTitle, "Log sent", "OK");
                 }
             }
@@ -303,13 +303,13 @@ namespace IxveTix.Pages
                 // Altitude shown is corrected by the difference between the pole height being
                 // edited and the saved one, so typing a new height previews its effect. E.g.
                 // altitude 100.00 with saved 2.0 and typed 1.5 shows 100.50.
-                double poleHeight = pos.Altitude ?? 0;
-                poleHeight -= _currentPoleHeight - GlobalStorage.Settings.GpsPoleHeight;
+                double altitude = pos.Altitude ?? 0;
+                altitude -= _currentPoleHeight - GlobalStorage.Settings.GpsPoleHeight;
 
                 satelitesLabel.Text = $"Number of satellites: {pos.NumberOfSatellites}";
                 accuracyLabel.Text = $"Accuracy: " + acc;
                 fixmodeLabel.Text = $"Fixmode: " + pos.QualityString;
-                positionLabel.Text = $"Lat:{pos.Latitude.ToString("0.00000")}   Lon:{pos.Longitude.ToString("0.00000")}   Alt:{poleHeight.ToString("0.00")}";
+                positionLabel.Text = $"Lat:{pos.Latitude.ToString("0.00000")}   Lon:{pos.Longitude.ToString("0.00000")}   Alt:{altitude.ToString("0.00")}";
             });
         }
 
@@ -339,7 +339,7 @@ namespace IxveTix.Pages
                 if (index == 0)
                     deviceNameLabel.Text = "Connected device: Builtin";
                 else
-                    deviceNameLabel.Text = "Connected device: " + GlobalStorage.GetValueByKey<string>("latestConnectBtDevice", string.Empty);
+                    deviceNameLabel.Text = "Connected device: " + GlobalStorage.GetValueByKey<string>(Geolocator.LatestConnectExternalDevice, string.Empty);
             });
         }
 

@@ -47,15 +47,15 @@ public partial class IpPortRequestPage : Popup
 
     private void OkButton_Clicked(object sender, EventArgs e)
     {
-        var p = 0;
-        // Non-numeric or empty port text leaves p at 0, and 0 is saved and reported.
-        int.TryParse(port.Text, out p);
+        var portNumber = 0;
+        // Non-numeric or empty port text leaves portNumber at 0, and 0 is saved and reported.
+        int.TryParse(port.Text, out portNumber);
         // Fields are joined as typed, without range checks, so "300" or empty parts pass through.
         var ip = $"{ipAddress1.Text}.{ipAddress2.Text}.{ipAddress3.Text}.{ipAddress4.Text}";
-        GlobalStorage.Settings.WifiGpsIpAddress = ip + ":" + p.ToString();
+        GlobalStorage.Settings.WifiGpsIpAddress = ip + ":" + portNumber.ToString();
         GlobalStorage.SaveSettings();
 
-        OnDone?.Invoke(this, new IpPortRequest { IpAddress=ip, Port=p});
+        OnDone?.Invoke(this, new IpPortRequest { IpAddress=ip, Port=portNumber});
     }
 }
 

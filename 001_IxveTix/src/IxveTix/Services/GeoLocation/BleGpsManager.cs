@@ -82,17 +82,17 @@ namespace IxveTix.Services.GeoLocation
             await Task.Delay(500);
             deviceList.Clear();
             adapter.DeviceDiscovered -= deviceDiscovered;
-            adapter.DeviceDiscovered += deviceDiscovered = (s, a) =>
+            adapter.DeviceDiscovered += deviceDiscovered = (s, args) =>
             {
                 // Devices without a name are ignored, and a device already in the list is not
                 // reported twice.
-                if (a.Device.Name != null)
+                if (args.Device.Name != null)
                 {
-                    Log("DeviceDiscovered: " + a.Device.Name);
-                    if (!deviceList.Contains(a.Device))
+                    Log("DeviceDiscovered: " + args.Device.Name);
+                    if (!deviceList.Contains(args.Device))
                     {
-                        deviceList.Add(a.Device);
-                        OnDeviceFound(new GpsDevice() { Id = a.Device.Id.ToString(), Name = a.Device.Name });
+                        deviceList.Add(args.Device);
+                        OnDeviceFound(new GpsDevice() { Id = args.Device.Id.ToString(), Name = args.Device.Name });
                     }
                 }
             };
@@ -258,20 +258,20 @@ namespace IxveTix.Services.GeoLocation
         async Task<bool> ProcessEmlid()
         {
             byte[] frameData = null;
-            var f0index = GetFrameStartIndex(_emlidDataBuffer);
-            if (f0index >= 0)
+            var frameStart = GetFrameStartIndex(_emlidDataBuffer);
+            if (frameStart >= 0)
             {
-                var f1Index = GetFrameStartIndex(_emlidDataBuffer, f0index + 1);
-                if (f1Index > 0)
+                var frameEnd = GetFrameStartIndex(_emlidDataBuffer, frameStart + 1);
+                if (frameEnd > 0)
                 {
-                    frameData = _emlidDataBuffer.Skip(f0index + 1).Take(f1Index - f0index - 1).ToArray();
-                    if (_emlidDataBuffer.Count < f1Index)
+                    frameData = _emlidDataBuffer.Skip(frameStart + 1).Take(frameEnd - frameStart - 1).ToArray();
+                    if (_emlidDataBuffer.Count < frameEnd)
                     {
                         _emlidDataBuffer.Clear();
                     }
                     else
                     {
-                        _emlidDataBuffer = _emlidDataBuffer.Skip(f1Index).ToList();
+                        _emlidDataBuffer = _emlidDataBuffer.Skip(frameEnd).ToList();
                     }
                 }
             }

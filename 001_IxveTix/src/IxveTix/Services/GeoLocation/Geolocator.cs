@@ -404,10 +404,9 @@ namespace IxveTix.Services.GeoLocation
                         if (autoConnectDevice)
                         {
                             autoConnectDevice = false;
-                            // Reads the same key as LatestConnectExternalDevice. If the saved name
-                            // is not in the list, or the connection fails, the picker is shown
-                            // instead.
-                            string latestBtDeviceName = GlobalStorage.GetValueByKey("latestConnectBtDevice", string.Empty);
+                            // If the saved name is not in the list, or the connection fails, the
+                            // picker is shown instead.
+                            string latestBtDeviceName = GlobalStorage.GetValueByKey(Geolocator.LatestConnectExternalDevice, string.Empty);
                             var selectedDevice = deviceList.FirstOrDefault(d => d.Name == latestBtDeviceName);
                             useBtGPS = await this.btGpsManager.ConnectToDevice(selectedDevice);
                         }
@@ -641,9 +640,9 @@ namespace IxveTix.Services.GeoLocation
                             // A Wi-Fi receiver is stored under the same key as a Bluetooth device
                             // name, in the form "host&port". A value without '&' or with a port
                             // that is not a number is ignored, and the user is asked instead.
-                            string latest = GlobalStorage.GetValueByKey("latestConnectBtDevice",string.Empty);
-                            var s = latest.Split('&');
-                            ipPortRequest = new IxveTix.Pages.IpPortRequest { IpAddress = s[0], Port = int.Parse(s[1]) };
+                            string latest = GlobalStorage.GetValueByKey(Geolocator.LatestConnectExternalDevice,string.Empty);
+                            var parts = latest.Split('&');
+                            ipPortRequest = new IxveTix.Pages.IpPortRequest { IpAddress = parts[0], Port = int.Parse(parts[1]) };
                         }
                         catch { }
                     }
