@@ -329,15 +329,15 @@ namespace Ntrip
 
         private IPEndPoint GetIPEndPoint()
         {
-            IPAddress ADDR;
-            IPAddress.TryParse(this.caster, out ADDR);
-            if (ADDR == null)
+            IPAddress address;
+            IPAddress.TryParse(this.caster, out address);
+            if (address == null)
             {
                 IPHostEntry host = Dns.GetHostEntry(this.caster);
                 // The sockets are IPv4, so the first IPv4 address of the host is taken.
-                ADDR = host.AddressList.First(a => a.AddressFamily == AddressFamily.InterNetwork);
+                address = host.AddressList.First(a => a.AddressFamily == AddressFamily.InterNetwork);
             }
-            return new IPEndPoint(ADDR, this.port);
+            return new IPEndPoint(address, this.port);
         }
 
         private string GetMountPointString()
@@ -352,8 +352,7 @@ namespace Ntrip
 
             if (this.host || this.V2)
             {
-                string strHost = "Host: " + this.caster + ":" + this.port + "\r\n";
-                str += strHost;
+                str += "Host: " + this.caster + ":" + this.port + "\r\n";
             }
             if (V2)
             {
