@@ -46,14 +46,14 @@ namespace IxveTix
         /// </summary>
         private void MakeFixes()
         {
-            bool needLogin = false;
+            bool fixApplied = false;
             XElement mapThemes = ((XElement)document.FirstNode).Element("MapThemes");
             // Every theme needs Type and Selected attributes here; ThemeUsage may be absent and
             // then counts as not "display".
             IEnumerable<XElement> selected = mapThemes.Elements().Where(t => t.Attribute("Type").Value == "GDropBox" && t.Attribute("Selected").Value == "1" && t.Attribute("ThemeUsage")?.Value == "display");
             if(selected.Any())
             {
-                needLogin = true;
+                fixApplied = true;
                 foreach (XElement mapTheme in selected)
                 {
                     mapTheme.Attribute("Selected").Value = "0";
@@ -68,7 +68,7 @@ namespace IxveTix
 
             // The global is set only when a fix was applied; otherwise it keeps whatever it held
             // before.
-            if(needLogin)
+            if(fixApplied)
             {
                 GlobalStorage.Config = this;
             }
@@ -378,12 +378,12 @@ namespace IxveTix
         public XElement GetDataCaptureAttributes(string themeName)
         {
             XElement dataCaptureElements = ((XElement)document.FirstNode).Element("DataCapture");
-            IEnumerable<XElement> tool = dataCaptureElements.Elements();
-            foreach (XElement toolParsed in tool)
+            IEnumerable<XElement> dataCaptureEntries = dataCaptureElements.Elements();
+            foreach (XElement dataCaptureEntry in dataCaptureEntries)
             {
-                if (toolParsed.Attribute("Theme").Value.Equals(themeName))
+                if (dataCaptureEntry.Attribute("Theme").Value.Equals(themeName))
                 {
-                    return toolParsed;
+                    return dataCaptureEntry;
                 }
             }
             return null;
@@ -776,14 +776,14 @@ namespace IxveTix
         /// </summary>
         public CSymbol GetColor(XElement poi, string themeName)
         {
-            XElement elements = (XElement)poi.FirstNode;
+            XElement poiData = (XElement)poi.FirstNode;
             if (cThemeAttrMap != null && cThemeAttrMap.ContainsKey(themeName))
             {
                 foreach (string symbolAttributeName in cThemeAttrMap[themeName])
                 {
-                    if (elements.Element(symbolAttributeName) != null)
+                    if (poiData.Element(symbolAttributeName) != null)
                     {
-                        string valueOfSymbolAttribute = elements.Element(symbolAttributeName).Value;
+                        string valueOfSymbolAttribute = poiData.Element(symbolAttributeName).Value;
                         string keyCAttrSymbolMap = themeName + "-" + symbolAttributeName + "-" + valueOfSymbolAttribute;
                         if (cAttrSymbolMap.ContainsKey(keyCAttrSymbolMap))
                         {
@@ -806,13 +806,13 @@ namespace IxveTix
                                 attrCalc = attrCalc.Substring(0, attrCalc.Length - 1);
                                 #endregion
 
-                                if (elements.Element(attrCalc) != null)
+                                if (poiData.Element(attrCalc) != null)
                                 {
                                     int parsedValue = 0;
-                                    Int32.TryParse(elements.Element(attrCalc).Value, out parsedValue);
+                                    Int32.TryParse(poiData.Element(attrCalc).Value, out parsedValue);
                                     DateTime dataInPoi = DateTime.MinValue;
                                     DateTime.TryParse(valueOfSymbolAttribute, out dataInPoi);
-                                    DateTime halfOfPoi = dataInPoi.Date;
+                                    DateTime poiDate = dataInPoi.Date;
                                     // The offset field holds the number of days. For example, with
                                     // Days=3 a date exactly three days before today selects "0",
                                     // an earlier date selects "-1", and a later one selects "1".
@@ -820,11 +820,11 @@ namespace IxveTix
                                     DateTime currentDate = DateTime.Today.AddDays(-parsedValue);
                                     string pairKey = symbolAttributeName + "-";
 
-                                    if (halfOfPoi == currentDate)
+                                    if (poiDate == currentDate)
                                     {
                                         pairKey += "0";
                                     }
-                                    else if (halfOfPoi < currentDate)
+                                    else if (poiDate < currentDate)
                                     {
                                         pairKey += "-1";
                                     }
