@@ -11,7 +11,7 @@ namespace IxveTix
 
         public static void MakePostRequest(string url, string body)
         {
-            HttpWebRequest request = (HttpWebRequest)WebRequest.CreateHttp(url);
+            HttpWebRequest request = WebRequest.CreateHttp(url);
             request.ContentType = "application/x-www-form-urlencoded";
             request.Method = "POST";
 

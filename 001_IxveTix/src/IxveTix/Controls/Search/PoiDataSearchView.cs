@@ -149,8 +149,8 @@ namespace IxveTix.Controls.Search
                     // bounding-box centre.
                     if (Feature.GeoType == (int)GeometryType.Line)
                     {
-                        var l = new Line(XElement.Parse(Feature.Position));
-                        return l.Coordinate.Last().FirstOrDefault();
+                        var line = new Line(XElement.Parse(Feature.Position));
+                        return line.Coordinate.Last().FirstOrDefault();
                     }
                     // For LatMin 10 and LatMax 12 the latitude is 11.
                     return new GeoCoordinate(

@@ -30,8 +30,8 @@ public class DawaSearcher : SearchHelper
             {
                 // The request was passed as the async state, so it is recovered here to end the
                 // call.
-                var response = (HttpWebRequest)iar.AsyncState;
-                var webResponse = response.EndGetResponse(iar);
+                var webRequest = (HttpWebRequest)iar.AsyncState;
+                var webResponse = webRequest.EndGetResponse(iar);
                 var strResult = string.Empty;
                 using (var sr = new StreamReader(webResponse.GetResponseStream(), Encoding.UTF8))
                 {
@@ -40,9 +40,9 @@ public class DawaSearcher : SearchHelper
 
                 // The coordinate pair is read as [x, y]. Index 1 is passed first as the latitude.
                 var adressepunkt = JToken.Parse(strResult)["adgangsadresse"]["adgangspunkt"]["koordinater"];
-                var str = adressepunkt.Select(c => (string)c).ToArray();
-                var pos = new OsmSharp.Math.Geo.GeoCoordinate(double.Parse(str[1], Utils.EnCulture),
-                    double.Parse(str[0], Utils.EnCulture));
+                var coordinates = adressepunkt.Select(c => (string)c).ToArray();
+                var pos = new OsmSharp.Math.Geo.GeoCoordinate(double.Parse(coordinates[1], Utils.EnCulture),
+                    double.Parse(coordinates[0], Utils.EnCulture));
 
 
                 // The map and navigation are changed on the main thread because this callback runs
@@ -72,8 +72,8 @@ public class DawaSearcher : SearchHelper
         {
             try
             {
-                var response = (HttpWebRequest)iar.AsyncState;
-                var webResponse = response.EndGetResponse(iar);
+                var webRequest = (HttpWebRequest)iar.AsyncState;
+                var webResponse = webRequest.EndGetResponse(iar);
                 var strResult = string.Empty;
                 using (var sr = new StreamReader(webResponse.GetResponseStream(), Encoding.UTF8))
                 {

@@ -28,16 +28,16 @@ public class GoogleSearcher : SearchHelper
         {
             try
             {
-                var response = (HttpWebRequest)iar.AsyncState;
+                var webRequest = (HttpWebRequest)iar.AsyncState;
                 // FirstNode is taken as the response root element.
-                var xmlResult = (XElement)XDocument.Load(response.EndGetResponse(iar).GetResponseStream()).FirstNode;
+                var xmlResult = (XElement)XDocument.Load(webRequest.EndGetResponse(iar).GetResponseStream()).FirstNode;
                 // The map is moved only when the status is OK. Any other status leaves it unchanged.
                 if (xmlResult.Element("status").Value.Equals("OK"))
                 {
-                    var p = xmlResult.Element("result").Element("geometry").Element("location");
+                    var location = xmlResult.Element("result").Element("geometry").Element("location");
                     var pos = new OsmSharp.Math.Geo.GeoCoordinate(
-                        double.Parse(p.Element("lat").Value, Utils.EnCulture),
-                        double.Parse(p.Element("lng").Value, Utils.EnCulture));
+                        double.Parse(location.Element("lat").Value, Utils.EnCulture),
+                        double.Parse(location.Element("lng").Value, Utils.EnCulture));
                     // This callback runs on a background thread.
                     Device.BeginInvokeOnMainThread(() =>
                     {
@@ -67,8 +67,8 @@ public class GoogleSearcher : SearchHelper
         {
             try
             {
-                var response = (HttpWebRequest)iar.AsyncState;
-                var xmlResult = (XElement)XDocument.Load(response.EndGetResponse(iar).GetResponseStream()).FirstNode;
+                var webRequest = (HttpWebRequest)iar.AsyncState;
+                var xmlResult = (XElement)XDocument.Load(webRequest.EndGetResponse(iar).GetResponseStream()).FirstNode;
                 // If the status is not OK, or the request fails, the previous suggestions are kept.
                 if (xmlResult.Element("status").Value.Equals("OK"))
                     lock (placeList)
