@@ -179,17 +179,17 @@ public partial class OfflineDataManagerPage : ContentPage
     void PickMapTheme_OnSelectClick(object sender, IEnumerable<object> message)
     {
         // Only the first selected item is used.
-        var message_ = pickMapTheme.SelectedItems.First() as DCCustomPickerItem;
-        selectedMapIndex = mapDataList.IndexOf(message_);
-        selectedMapValue = message_.Value;
+        var selectedMap = pickMapTheme.SelectedItems.First() as DCCustomPickerItem;
+        selectedMapIndex = mapDataList.IndexOf(selectedMap);
+        selectedMapValue = selectedMap.Value;
         PickerMapTheme_SelectedIndexChanged(null, EventArgs.Empty);
     }
 
     
     void PickerMapTheme_SelectedIndexChanged(object sender, EventArgs e)
     { 
-        string val = GlobalStorage.GetValueByKey(selectedMapValue, "-");
-        cacheDateLabel.Text = StringResource.cacheDateMade + " " + val;
+        string cacheDate = GlobalStorage.GetValueByKey(selectedMapValue, "-");
+        cacheDateLabel.Text = StringResource.cacheDateMade + " " + cacheDate;
 
         // The test mirrors the constructor filter, so excluded sources cannot start a download.
         if (selectedMapValue.Contains("here") || selectedMapValue.Contains("google"))

@@ -155,9 +155,9 @@ namespace IxveTix.Pages.Login
                         {
                             // Company logins are saved as "company/user". "acme/jo" fills company
                             // "acme" and user "jo". With "a/b/c", only "a" and "b" are used.
-                            string[] loginPsw = GlobalStorage.Settings.G4MLogin.Split('/');
-                            companyEntry.Text = loginPsw[0];
-                            userEntry.Text = loginPsw[1];
+                            string[] companyAndUser = GlobalStorage.Settings.G4MLogin.Split('/');
+                            companyEntry.Text = companyAndUser[0];
+                            userEntry.Text = companyAndUser[1];
                         }
                         pswdEntry.Text = GlobalStorage.Settings.G4MPassword;
                         break;
@@ -201,9 +201,9 @@ namespace IxveTix.Pages.Login
             if(isFreeAccountChecked)
             {
                 // The demo login uses the same "company/user" form as a saved company login.
-                string[] loginPsw = SettingsPage.DemoLogin.Split('/');
-                companyEntry.Text = loginPsw[0];
-                userEntry.Text = loginPsw[1];
+                string[] companyAndUser = SettingsPage.DemoLogin.Split('/');
+                companyEntry.Text = companyAndUser[0];
+                userEntry.Text = companyAndUser[1];
                 pswdEntry.Text = SettingsPage.DemoPassword;
             }
             else
@@ -223,9 +223,9 @@ namespace IxveTix.Pages.Login
             //поддержка длинного формата
             if (selectAccount == LoginSelectAccount.Company && !string.IsNullOrEmpty(userEntry.Text) && userEntry.Text.Contains("/"))
             {
-                string[] loginPsw = userEntry.Text.Split('/');
-                companyEntry.Text = loginPsw[0];
-                userEntry.Text = loginPsw[1];
+                string[] companyAndUser = userEntry.Text.Split('/');
+                companyEntry.Text = companyAndUser[0];
+                userEntry.Text = companyAndUser[1];
             }
         }
 
@@ -242,9 +242,9 @@ namespace IxveTix.Pages.Login
             //поддержка длинного формата
             if (selectAccount == LoginSelectAccount.Company && !string.IsNullOrEmpty(companyEntry.Text) && companyEntry.Text.Contains("/"))
             {
-                string[] loginPsw = companyEntry.Text.Split('/');
-                companyEntry.Text = loginPsw[0];
-                userEntry.Text = loginPsw[1];
+                string[] companyAndUser = companyEntry.Text.Split('/');
+                companyEntry.Text = companyAndUser[0];
+                userEntry.Text = companyAndUser[1];
             }
         }
 

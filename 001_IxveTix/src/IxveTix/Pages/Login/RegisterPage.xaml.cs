@@ -103,7 +103,7 @@ namespace IxveTix.Pages.Login
             var client = new IxveTixSoapClient();
             client.UserVerificationStep1Completed += (s, arg) =>
             {
-                if (arg.Code == 0)
+                if (arg.Code == ResponseCode.OK)
                 {
                     var xDoc = XDocument.Parse(arg.Result);
                     // Reads the first child of the root element. A response whose root has no
@@ -147,7 +147,7 @@ namespace IxveTix.Pages.Login
                 {
                     // Matches "ok" anywhere in the lower-cased result, not only as the whole
                     // result.
-                    if (arg.Code == 0 && arg.Result.ToLower().Contains("ok"))
+                    if (arg.Code == ResponseCode.OK && arg.Result.ToLower().Contains("ok"))
                     {
                         // Set before the settings are saved so the next timer tick returns false
                         // and stops polling. It is never reset, so the page verifies only once.
@@ -160,7 +160,7 @@ namespace IxveTix.Pages.Login
                         var lang = System.Globalization.CultureInfo.CurrentUICulture.TwoLetterISOLanguageName;
                         // The config is loaded with the stored login and password. What was typed
                         // on this page is used only for the settings above.
-                        LoginPage.LoadConfig(GlobalStorage.Settings.G4MLogin, GlobalStorage.Settings.G4MPassword, lang, (isSuccess, configNew) =>
+                        LoginPage.LoadConfig(GlobalStorage.Settings.G4MLogin, GlobalStorage.Settings.G4MPassword, lang, (loginResult, configNew) =>
                         {
                             Microsoft.Maui.Controls.Device.BeginInvokeOnMainThread(async () =>
                             {
