@@ -188,7 +188,7 @@ namespace IxveTix{
 
                     int maxScale = int.Parse(theme.Attribute("MaxScale").Value);
 
-                    int imgCount = 10000;
+                    int pageSize = 10000;
                     int pageIndex = 0;
                     int processTotalCount = 0;
                     int processCount;
@@ -198,7 +198,7 @@ namespace IxveTix{
                     {
                         do {
                             // download
-                            ResponseData responseData = await wsClient.GetFeaturesSinceDatePagging(userId, userPswd, themeName, "TXTCSV", 4326, bbox.MinLon % 180.0, bbox.MinLat % 90.0, bbox.MaxLon % 180.0, bbox.MaxLat % 90.0, sinceDate, imgCount, pageIndex);
+                            ResponseData responseData = await wsClient.GetFeaturesSinceDatePagging(userId, userPswd, themeName, "TXTCSV", 4326, bbox.MinLon % 180.0, bbox.MinLat % 90.0, bbox.MaxLon % 180.0, bbox.MaxLat % 90.0, sinceDate, pageSize, pageIndex);
                             isOk &= responseData.Code == ResponseCode.OK;
                             processCount = this.ProcessDownloadResponse(themeTitle, themeLocalName, responseData);
                             processTotalCount += processCount;
@@ -357,14 +357,14 @@ namespace IxveTix{
             stream.Dispose();
             // The total counts both kinds of change, and j runs across both loops, so progress
             // goes from 1 to changeCount.
-            int changeCount = lst.Count(img=>img.Update == 2 || img.Update == 3);
+            int changeCount = lst.Count(img=>img.Update == (int)SyncActions.DeleteOnServer || img.Update == (int)SyncActions.UpdateOnServer);
             int j = 0;
             // All Update 2 entries are sent first, walking from the last index down, with a null
             // buffer and their list index. Update 3 entries follow in ascending order.
             for (int i = lst.Count - 1; i >= 0; i--)
             {
                 loadEvent.Reset();
-                if (lst[i].Update == 2)
+                if (lst[i].Update == (int)SyncActions.DeleteOnServer)
                 {
                     j++;
                     helper.StatusImageUpload = String.Format("Uploading image {0}/{1} for {2}", j, changeCount, themename); 
@@ -375,7 +375,7 @@ namespace IxveTix{
 
             for (int i = 0; i < lst.Count; i++){
                 loadEvent.Reset();
-                if (lst[i].Update == 3){
+                if (lst[i].Update == (int)SyncActions.UpdateOnServer){
                     j++;
                     helper.StatusImageUpload = String.Format("Uploading image {0}/{1} for {2}", j, changeCount, themename); 
                     MemoryStream memStream = new MemoryStream();
