@@ -17,24 +17,24 @@ public partial class MapCSSParser : Parser
         IToken q = default(IToken);
         IToken r = default(IToken);
         IToken s = default(IToken);
-        IToken t = default(IToken);
-        IToken u = default(IToken);
+        IToken HEXCOLOR22 = default(IToken);
+        IToken OSM_TAG24 = default(IToken);
 
-        IToken v = default(IToken);
-        IToken w = default(IToken);
-        IToken x = default(IToken);
-        IToken y = default(IToken);
-        IToken z = default(IToken);
-        IToken aa = default(IToken);
-        IToken ab = default(IToken);
-        IToken ac = default(IToken);
-        IToken ad = default(IToken);
-        IToken ae = default(IToken);
-        IToken af = default(IToken);
-        IToken ag = default(IToken);
-        AstParserRuleReturnScope<object, IToken> ah = default(AstParserRuleReturnScope<object, IToken>);
-        AstParserRuleReturnScope<object, IToken> ai = default(AstParserRuleReturnScope<object, IToken>);
-        AstParserRuleReturnScope<object, IToken> aj = default(AstParserRuleReturnScope<object, IToken>);
+        IToken URL9 = default(IToken);
+        IToken RGB10 = default(IToken);
+        IToken char_literal11 = default(IToken);
+        IToken char_literal12 = default(IToken);
+        IToken char_literal13 = default(IToken);
+        IToken char_literal14 = default(IToken);
+        IToken RGBA15 = default(IToken);
+        IToken char_literal16 = default(IToken);
+        IToken char_literal17 = default(IToken);
+        IToken char_literal18 = default(IToken);
+        IToken char_literal19 = default(IToken);
+        IToken char_literal21 = default(IToken);
+        AstParserRuleReturnScope<object, IToken> num20 = default(AstParserRuleReturnScope<object, IToken>);
+        AstParserRuleReturnScope<object, IToken> quoted23 = default(AstParserRuleReturnScope<object, IToken>);
+        AstParserRuleReturnScope<object, IToken> cssident25 = default(AstParserRuleReturnScope<object, IToken>);
 
         RewriteRuleTokenStream stream_POSITIVE_INT = new RewriteRuleTokenStream(adaptor, "token POSITIVE_INT");
         RewriteRuleTokenStream stream_NEGATIVE_INT = new RewriteRuleTokenStream(adaptor, "token NEGATIVE_INT");
@@ -294,8 +294,8 @@ public partial class MapCSSParser : Parser
             case 9:
                 // MapCSS.g:76:7: URL
                 {
-                    v = (IToken)Match(input, URL, Follow._URL_in_single_value4330); if (state.failed) return retval;
-                    if (state.backtracking == 0) stream_URL.Add(v);
+                    URL9 = (IToken)Match(input, URL, Follow._URL_in_single_value4330); if (state.failed) return retval;
+                    if (state.backtracking == 0) stream_URL.Add(URL9);
 
                     if (state.backtracking == 0)
                     {
@@ -307,7 +307,7 @@ public partial class MapCSSParser : Parser
                         // The URL node gets its text from _extractUrl rather than from the raw
                         // token, so the node holds whatever that helper returns for the matched
                         // token.
-                        adaptor.AddChild(root_0, (object)adaptor.Create(VALUE_URL, _extractUrl(v)));
+                        adaptor.AddChild(root_0, (object)adaptor.Create(VALUE_URL, _extractUrl(URL9)));
 
                         retval.Tree = root_0;
                     }
@@ -316,32 +316,32 @@ public partial class MapCSSParser : Parser
             case 10:
                 // MapCSS.g:77:7: RGB '(' q= POSITIVE_INT ',' r= POSITIVE_INT ',' s= POSITIVE_INT ')'
                 {
-                    w = (IToken)Match(input, RGB, Follow._RGB_in_single_value4345); if (state.failed) return retval;
-                    if (state.backtracking == 0) stream_RGB.Add(w);
+                    RGB10 = (IToken)Match(input, RGB, Follow._RGB_in_single_value4345); if (state.failed) return retval;
+                    if (state.backtracking == 0) stream_RGB.Add(RGB10);
 
                     // In the rgb form, token type 117 is the '(' literal, 119 is ',' and 118 is
                     // ')', matching the rule in the grammar comment above. Every component must be
                     // a POSITIVE_INT, so a negative or fractional component fails here.
-                    x = (IToken)Match(input, 117, Follow._117_in_single_value4347); if (state.failed) return retval;
-                    if (state.backtracking == 0) stream_117.Add(x);
+                    char_literal11 = (IToken)Match(input, 117, Follow._117_in_single_value4347); if (state.failed) return retval;
+                    if (state.backtracking == 0) stream_117.Add(char_literal11);
 
                     q = (IToken)Match(input, POSITIVE_INT, Follow._POSITIVE_INT_in_single_value4351); if (state.failed) return retval;
                     if (state.backtracking == 0) stream_POSITIVE_INT.Add(q);
 
-                    y = (IToken)Match(input, 119, Follow._119_in_single_value4353); if (state.failed) return retval;
-                    if (state.backtracking == 0) stream_119.Add(y);
+                    char_literal12 = (IToken)Match(input, 119, Follow._119_in_single_value4353); if (state.failed) return retval;
+                    if (state.backtracking == 0) stream_119.Add(char_literal12);
 
                     r = (IToken)Match(input, POSITIVE_INT, Follow._POSITIVE_INT_in_single_value4357); if (state.failed) return retval;
                     if (state.backtracking == 0) stream_POSITIVE_INT.Add(r);
 
-                    z = (IToken)Match(input, 119, Follow._119_in_single_value4359); if (state.failed) return retval;
-                    if (state.backtracking == 0) stream_119.Add(z);
+                    char_literal13 = (IToken)Match(input, 119, Follow._119_in_single_value4359); if (state.failed) return retval;
+                    if (state.backtracking == 0) stream_119.Add(char_literal13);
 
                     s = (IToken)Match(input, POSITIVE_INT, Follow._POSITIVE_INT_in_single_value4363); if (state.failed) return retval;
                     if (state.backtracking == 0) stream_POSITIVE_INT.Add(s);
 
-                    aa = (IToken)Match(input, 118, Follow._118_in_single_value4365); if (state.failed) return retval;
-                    if (state.backtracking == 0) stream_118.Add(aa);
+                    char_literal14 = (IToken)Match(input, 118, Follow._118_in_single_value4365); if (state.failed) return retval;
+                    if (state.backtracking == 0) stream_118.Add(char_literal14);
 
                     if (state.backtracking == 0)
                     {
@@ -372,42 +372,42 @@ public partial class MapCSSParser : Parser
             case 11:
                 // MapCSS.g:80:7: RGBA '(' q= POSITIVE_INT ',' r= POSITIVE_INT ',' s= POSITIVE_INT ',' num ')'
                 {
-                    ab = (IToken)Match(input, RGBA, Follow._RGBA_in_single_value4408); if (state.failed) return retval;
-                    if (state.backtracking == 0) stream_RGBA.Add(ab);
+                    RGBA15 = (IToken)Match(input, RGBA, Follow._RGBA_in_single_value4408); if (state.failed) return retval;
+                    if (state.backtracking == 0) stream_RGBA.Add(RGBA15);
 
-                    ac = (IToken)Match(input, 117, Follow._117_in_single_value4410); if (state.failed) return retval;
-                    if (state.backtracking == 0) stream_117.Add(ac);
+                    char_literal16 = (IToken)Match(input, 117, Follow._117_in_single_value4410); if (state.failed) return retval;
+                    if (state.backtracking == 0) stream_117.Add(char_literal16);
 
                     q = (IToken)Match(input, POSITIVE_INT, Follow._POSITIVE_INT_in_single_value4414); if (state.failed) return retval;
                     if (state.backtracking == 0) stream_POSITIVE_INT.Add(q);
 
-                    ad = (IToken)Match(input, 119, Follow._119_in_single_value4416); if (state.failed) return retval;
-                    if (state.backtracking == 0) stream_119.Add(ad);
+                    char_literal17 = (IToken)Match(input, 119, Follow._119_in_single_value4416); if (state.failed) return retval;
+                    if (state.backtracking == 0) stream_119.Add(char_literal17);
 
                     r = (IToken)Match(input, POSITIVE_INT, Follow._POSITIVE_INT_in_single_value4420); if (state.failed) return retval;
                     if (state.backtracking == 0) stream_POSITIVE_INT.Add(r);
 
-                    ae = (IToken)Match(input, 119, Follow._119_in_single_value4422); if (state.failed) return retval;
-                    if (state.backtracking == 0) stream_119.Add(ae);
+                    char_literal18 = (IToken)Match(input, 119, Follow._119_in_single_value4422); if (state.failed) return retval;
+                    if (state.backtracking == 0) stream_119.Add(char_literal18);
 
                     s = (IToken)Match(input, POSITIVE_INT, Follow._POSITIVE_INT_in_single_value4426); if (state.failed) return retval;
                     if (state.backtracking == 0) stream_POSITIVE_INT.Add(s);
 
-                    af = (IToken)Match(input, 119, Follow._119_in_single_value4428); if (state.failed) return retval;
-                    if (state.backtracking == 0) stream_119.Add(af);
+                    char_literal19 = (IToken)Match(input, 119, Follow._119_in_single_value4428); if (state.failed) return retval;
+                    if (state.backtracking == 0) stream_119.Add(char_literal19);
 
                     // The alpha value is parsed by the num rule and is not limited to POSITIVE_INT
                     // as the colour components are, so it can take any form num accepts.
                     PushFollow(Follow._num_in_single_value4432);
-                    ah = num();
+                    num20 = num();
                     PopFollow();
 
                     // The failure check comes after PopFollow so that the follow stack stays
                     // balanced even when num fails during backtracking.
                     if (state.failed) return retval;
-                    if (state.backtracking == 0) stream_num.Add(ah.Tree);
-                    ag = (IToken)Match(input, 118, Follow._118_in_single_value4434); if (state.failed) return retval;
-                    if (state.backtracking == 0) stream_118.Add(ag);
+                    if (state.backtracking == 0) stream_num.Add(num20.Tree);
+                    char_literal21 = (IToken)Match(input, 118, Follow._118_in_single_value4434); if (state.failed) return retval;
+                    if (state.backtracking == 0) stream_118.Add(char_literal21);
 
                     if (state.backtracking == 0)
                     {
@@ -430,7 +430,7 @@ public partial class MapCSSParser : Parser
                             // subtree, not from a single token, so a num made of several tokens
                             // keeps its full text. If num produced no return scope, the node gets
                             // null text.
-                            adaptor.AddChild(root_1, (object)adaptor.Create(VALUE_FLOAT, (ah != null ? input.ToString(ah.Start, ah.Stop) : null)));
+                            adaptor.AddChild(root_1, (object)adaptor.Create(VALUE_FLOAT, (num20 != null ? input.ToString(num20.Start, num20.Stop) : null)));
 
                             adaptor.AddChild(root_0, root_1);
                         }
@@ -442,8 +442,8 @@ public partial class MapCSSParser : Parser
             case 12:
                 // MapCSS.g:83:7: HEXCOLOR
                 {
-                    t = (IToken)Match(input, HEXCOLOR, Follow._HEXCOLOR_in_single_value4469); if (state.failed) return retval;
-                    if (state.backtracking == 0) stream_HEXCOLOR.Add(t);
+                    HEXCOLOR22 = (IToken)Match(input, HEXCOLOR, Follow._HEXCOLOR_in_single_value4469); if (state.failed) return retval;
+                    if (state.backtracking == 0) stream_HEXCOLOR.Add(HEXCOLOR22);
 
                     if (state.backtracking == 0)
                     {
@@ -460,9 +460,9 @@ public partial class MapCSSParser : Parser
                             // The three components of a hex colour are derived from the one
                             // HEXCOLOR token, so the result has the same VALUE_RGB shape as an
                             // rgb(...) value and later stages can treat both alike.
-                            adaptor.AddChild(root_1, (object)adaptor.Create(VALUE_INT, _red(t)));
-                            adaptor.AddChild(root_1, (object)adaptor.Create(VALUE_INT, _green(t)));
-                            adaptor.AddChild(root_1, (object)adaptor.Create(VALUE_INT, _blue(t)));
+                            adaptor.AddChild(root_1, (object)adaptor.Create(VALUE_INT, _red(HEXCOLOR22)));
+                            adaptor.AddChild(root_1, (object)adaptor.Create(VALUE_INT, _green(HEXCOLOR22)));
+                            adaptor.AddChild(root_1, (object)adaptor.Create(VALUE_INT, _blue(HEXCOLOR22)));
 
                             adaptor.AddChild(root_0, root_1);
                         }
@@ -475,11 +475,11 @@ public partial class MapCSSParser : Parser
                 // MapCSS.g:90:7: quoted
                 {
                     PushFollow(Follow._quoted_in_single_value4494);
-                    ai = quoted();
+                    quoted23 = quoted();
                     PopFollow();
 
                     if (state.failed) return retval;
-                    if (state.backtracking == 0) stream_quoted.Add(ai.Tree);
+                    if (state.backtracking == 0) stream_quoted.Add(quoted23.Tree);
 
                     if (state.backtracking == 0)
                     {
@@ -491,7 +491,7 @@ public partial class MapCSSParser : Parser
                         // The quoted node takes the text covering everything the quoted rule
                         // consumed, quote characters included, because it reads the input span
                         // from the rule's start to its stop token.
-                        adaptor.AddChild(root_0, (object)adaptor.Create(VALUE_QUOTED, (ai != null ? input.ToString(ai.Start, ai.Stop) : null)));
+                        adaptor.AddChild(root_0, (object)adaptor.Create(VALUE_QUOTED, (quoted23 != null ? input.ToString(quoted23.Start, quoted23.Stop) : null)));
 
                         retval.Tree = root_0;
                     }
@@ -500,8 +500,8 @@ public partial class MapCSSParser : Parser
             case 14:
                 // MapCSS.g:92:7: OSM_TAG
                 {
-                    u = (IToken)Match(input, OSM_TAG, Follow._OSM_TAG_in_single_value4526); if (state.failed) return retval;
-                    if (state.backtracking == 0) stream_OSM_TAG.Add(u);
+                    OSM_TAG24 = (IToken)Match(input, OSM_TAG, Follow._OSM_TAG_in_single_value4526); if (state.failed) return retval;
+                    if (state.backtracking == 0) stream_OSM_TAG.Add(OSM_TAG24);
 
                     if (state.backtracking == 0)
                     {
@@ -510,7 +510,7 @@ public partial class MapCSSParser : Parser
 
                         root_0 = (object)adaptor.Nil();
 
-                        adaptor.AddChild(root_0, (object)adaptor.Create(VALUE_KEYWORD, u));
+                        adaptor.AddChild(root_0, (object)adaptor.Create(VALUE_KEYWORD, OSM_TAG24));
 
                         retval.Tree = root_0;
                     }
@@ -525,11 +525,11 @@ public partial class MapCSSParser : Parser
                     root_0 = (object)adaptor.Nil();
 
                     PushFollow(Follow._cssident_in_single_value4556);
-                    aj = cssident();
+                    cssident25 = cssident();
                     PopFollow();
 
                     if (state.failed) return retval;
-                    if (state.backtracking == 0) adaptor.AddChild(root_0, aj.Tree);
+                    if (state.backtracking == 0) adaptor.AddChild(root_0, cssident25.Tree);
 
                 }
                 break;
@@ -570,7 +570,7 @@ public partial class MapCSSParser : Parser
         retval.Start = input.LT(1);
         object root_0 = default(object);
 
-        AstParserRuleReturnScope<object, IToken> c = default(AstParserRuleReturnScope<object, IToken>);
+        AstParserRuleReturnScope<object, IToken> logicalExpression1 = default(AstParserRuleReturnScope<object, IToken>);
         try
         {
             // MapCSS.g:110:6: logicalExpression
@@ -578,13 +578,13 @@ public partial class MapCSSParser : Parser
                 root_0 = (object)adaptor.Nil();
 
                 PushFollow(Follow._logicalExpression_in_expr4577);
-                c = logicalExpression();
+                logicalExpression1 = logicalExpression();
                 PopFollow();
 
                 // A failed logicalExpression during backtracking returns at once, with Stop and
                 // Tree both unset.
                 if (state.failed) return retval;
-                if (state.backtracking == 0) adaptor.AddChild(root_0, c.Tree);
+                if (state.backtracking == 0) adaptor.AddChild(root_0, logicalExpression1.Tree);
 
             }
             retval.Stop = input.LT(-1);
