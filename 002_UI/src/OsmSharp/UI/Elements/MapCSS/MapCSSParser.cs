@@ -20,6 +20,14 @@ public partial class MapCSSParser : Parser
         IToken HEXCOLOR22 = default(IToken);
         IToken OSM_TAG24 = default(IToken);
 
+        IToken POSITIVE_INT1 = default(IToken);
+        IToken NEGATIVE_INT2 = default(IToken);
+        IToken POSITIVE_FLOAT3 = default(IToken);
+        IToken NEGATIVE_FLOAT4 = default(IToken);
+        IToken INCREMENT5 = default(IToken);
+        IToken POINTS6 = default(IToken);
+        IToken PIXELS7 = default(IToken);
+        IToken PERCENTAGE8 = default(IToken);
         IToken URL9 = default(IToken);
         IToken RGB10 = default(IToken);
         IToken char_literal11 = default(IToken);
@@ -131,11 +139,11 @@ public partial class MapCSSParser : Parser
                     // Each Match returns early as soon as the failed flag is set. This only
                     // happens while backtracking, and then no tree is built, so the caller must
                     // check the flag before using retval.
-                    q = (IToken)Match(input, POSITIVE_INT, Follow._POSITIVE_INT_in_single_value4163); if (state.failed) return retval;
+                    POSITIVE_INT1 = (IToken)Match(input, POSITIVE_INT, Follow._POSITIVE_INT_in_single_value4163); if (state.failed) return retval;
                     // Tokens are added to the rewrite streams only when not backtracking.
                     // Speculative passes therefore leave no tokens behind that a later real parse
                     // could pick up twice.
-                    if (state.backtracking == 0) stream_POSITIVE_INT.Add(q);
+                    if (state.backtracking == 0) stream_POSITIVE_INT.Add(POSITIVE_INT1);
 
                     if (state.backtracking == 0)
                     {
@@ -152,7 +160,7 @@ public partial class MapCSSParser : Parser
                         // Plain and negative integers both become VALUE_INT, and both float forms
                         // become VALUE_FLOAT. Callers cannot tell the sign from the node type,
                         // only from the token text.
-                        adaptor.AddChild(root_0, (object)adaptor.Create(VALUE_INT, q));
+                        adaptor.AddChild(root_0, (object)adaptor.Create(VALUE_INT, POSITIVE_INT1));
 
                         retval.Tree = root_0;
                     }
@@ -161,8 +169,8 @@ public partial class MapCSSParser : Parser
             case 2:
                 // MapCSS.g:69:7: NEGATIVE_INT
                 {
-                    q = (IToken)Match(input, NEGATIVE_INT, Follow._NEGATIVE_INT_in_single_value4186); if (state.failed) return retval;
-                    if (state.backtracking == 0) stream_NEGATIVE_INT.Add(q);
+                    NEGATIVE_INT2 = (IToken)Match(input, NEGATIVE_INT, Follow._NEGATIVE_INT_in_single_value4186); if (state.failed) return retval;
+                    if (state.backtracking == 0) stream_NEGATIVE_INT.Add(NEGATIVE_INT2);
 
                     if (state.backtracking == 0)
                     {
@@ -171,7 +179,7 @@ public partial class MapCSSParser : Parser
 
                         root_0 = (object)adaptor.Nil();
 
-                        adaptor.AddChild(root_0, (object)adaptor.Create(VALUE_INT, q));
+                        adaptor.AddChild(root_0, (object)adaptor.Create(VALUE_INT, NEGATIVE_INT2));
 
                         retval.Tree = root_0;
                     }
@@ -180,8 +188,8 @@ public partial class MapCSSParser : Parser
             case 3:
                 // MapCSS.g:70:7: POSITIVE_FLOAT
                 {
-                    q = (IToken)Match(input, POSITIVE_FLOAT, Follow._POSITIVE_FLOAT_in_single_value4209); if (state.failed) return retval;
-                    if (state.backtracking == 0) stream_POSITIVE_FLOAT.Add(q);
+                    POSITIVE_FLOAT3 = (IToken)Match(input, POSITIVE_FLOAT, Follow._POSITIVE_FLOAT_in_single_value4209); if (state.failed) return retval;
+                    if (state.backtracking == 0) stream_POSITIVE_FLOAT.Add(POSITIVE_FLOAT3);
 
                     if (state.backtracking == 0)
                     {
@@ -190,7 +198,7 @@ public partial class MapCSSParser : Parser
 
                         root_0 = (object)adaptor.Nil();
 
-                        adaptor.AddChild(root_0, (object)adaptor.Create(VALUE_FLOAT, q));
+                        adaptor.AddChild(root_0, (object)adaptor.Create(VALUE_FLOAT, POSITIVE_FLOAT3));
 
                         retval.Tree = root_0;
                     }
@@ -199,8 +207,8 @@ public partial class MapCSSParser : Parser
             case 4:
                 // MapCSS.g:71:7: NEGATIVE_FLOAT
                 {
-                    q = (IToken)Match(input, NEGATIVE_FLOAT, Follow._NEGATIVE_FLOAT_in_single_value4230); if (state.failed) return retval;
-                    if (state.backtracking == 0) stream_NEGATIVE_FLOAT.Add(q);
+                    NEGATIVE_FLOAT4 = (IToken)Match(input, NEGATIVE_FLOAT, Follow._NEGATIVE_FLOAT_in_single_value4230); if (state.failed) return retval;
+                    if (state.backtracking == 0) stream_NEGATIVE_FLOAT.Add(NEGATIVE_FLOAT4);
 
                     if (state.backtracking == 0)
                     {
@@ -209,7 +217,7 @@ public partial class MapCSSParser : Parser
 
                         root_0 = (object)adaptor.Nil();
 
-                        adaptor.AddChild(root_0, (object)adaptor.Create(VALUE_FLOAT, q));
+                        adaptor.AddChild(root_0, (object)adaptor.Create(VALUE_FLOAT, NEGATIVE_FLOAT4));
 
                         retval.Tree = root_0;
                     }
@@ -218,8 +226,8 @@ public partial class MapCSSParser : Parser
             case 5:
                 // MapCSS.g:72:7: INCREMENT
                 {
-                    q = (IToken)Match(input, INCREMENT, Follow._INCREMENT_in_single_value4252); if (state.failed) return retval;
-                    if (state.backtracking == 0) stream_INCREMENT.Add(q);
+                    INCREMENT5 = (IToken)Match(input, INCREMENT, Follow._INCREMENT_in_single_value4252); if (state.failed) return retval;
+                    if (state.backtracking == 0) stream_INCREMENT.Add(INCREMENT5);
 
                     if (state.backtracking == 0)
                     {
@@ -228,7 +236,7 @@ public partial class MapCSSParser : Parser
 
                         root_0 = (object)adaptor.Nil();
 
-                        adaptor.AddChild(root_0, (object)adaptor.Create(VALUE_INCREMENT, q));
+                        adaptor.AddChild(root_0, (object)adaptor.Create(VALUE_INCREMENT, INCREMENT5));
 
                         retval.Tree = root_0;
                     }
@@ -237,8 +245,8 @@ public partial class MapCSSParser : Parser
             case 6:
                 // MapCSS.g:73:7: POINTS
                 {
-                    q = (IToken)Match(input, POINTS, Follow._POINTS_in_single_value4278); if (state.failed) return retval;
-                    if (state.backtracking == 0) stream_POINTS.Add(q);
+                    POINTS6 = (IToken)Match(input, POINTS, Follow._POINTS_in_single_value4278); if (state.failed) return retval;
+                    if (state.backtracking == 0) stream_POINTS.Add(POINTS6);
 
                     if (state.backtracking == 0)
                     {
@@ -247,7 +255,7 @@ public partial class MapCSSParser : Parser
 
                         root_0 = (object)adaptor.Nil();
 
-                        adaptor.AddChild(root_0, (object)adaptor.Create(VALUE_POINTS, q));
+                        adaptor.AddChild(root_0, (object)adaptor.Create(VALUE_POINTS, POINTS6));
 
                         retval.Tree = root_0;
                     }
@@ -256,8 +264,8 @@ public partial class MapCSSParser : Parser
             case 7:
                 // MapCSS.g:74:7: PIXELS
                 {
-                    q = (IToken)Match(input, PIXELS, Follow._PIXELS_in_single_value4295); if (state.failed) return retval;
-                    if (state.backtracking == 0) stream_PIXELS.Add(q);
+                    PIXELS7 = (IToken)Match(input, PIXELS, Follow._PIXELS_in_single_value4295); if (state.failed) return retval;
+                    if (state.backtracking == 0) stream_PIXELS.Add(PIXELS7);
 
                     if (state.backtracking == 0)
                     {
@@ -266,7 +274,7 @@ public partial class MapCSSParser : Parser
 
                         root_0 = (object)adaptor.Nil();
 
-                        adaptor.AddChild(root_0, (object)adaptor.Create(VALUE_PIXELS, q));
+                        adaptor.AddChild(root_0, (object)adaptor.Create(VALUE_PIXELS, PIXELS7));
 
                         retval.Tree = root_0;
                     }
@@ -275,8 +283,8 @@ public partial class MapCSSParser : Parser
             case 8:
                 // MapCSS.g:75:7: PERCENTAGE
                 {
-                    q = (IToken)Match(input, PERCENTAGE, Follow._PERCENTAGE_in_single_value4315); if (state.failed) return retval;
-                    if (state.backtracking == 0) stream_PERCENTAGE.Add(q);
+                    PERCENTAGE8 = (IToken)Match(input, PERCENTAGE, Follow._PERCENTAGE_in_single_value4315); if (state.failed) return retval;
+                    if (state.backtracking == 0) stream_PERCENTAGE.Add(PERCENTAGE8);
 
                     if (state.backtracking == 0)
                     {
@@ -285,7 +293,7 @@ public partial class MapCSSParser : Parser
 
                         root_0 = (object)adaptor.Nil();
 
-                        adaptor.AddChild(root_0, (object)adaptor.Create(VALUE_PERCENTAGE, q));
+                        adaptor.AddChild(root_0, (object)adaptor.Create(VALUE_PERCENTAGE, PERCENTAGE8));
 
                         retval.Tree = root_0;
                     }
