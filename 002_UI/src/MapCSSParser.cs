@@ -56,7 +56,7 @@ public partial class MapCSSParser : Parser
             	    // If no form fits, the NoViableAltException is rethrown after the debug hook.
             	    // It is caught by the RecognitionException handler below, which turns it into
             	    // an error node.
-            	    alt6 = dfa6.Predict((IIntStream)input);
+            	    alt6 = dfa6.Predict(input);
             	} catch (NoViableAltException nvae) {
             	    DebugRecognitionException(nvae);
             		throw;
