@@ -128,7 +128,7 @@ public static class Utils
     /// <summary>
     /// Inflates zlib data (RFC 1950: deflate with its 2-byte header and checksum).
     /// </summary>
-    public static void DecompressData2(byte[] input, out byte[] output)
+    public static void DecompressData(byte[] input, out byte[] output)
     {
         using var zlib = new ZLibStream(new MemoryStream(input), CompressionMode.Decompress);
         using var memory = new MemoryStream();

@@ -309,7 +309,7 @@ namespace IxveTix.Services.GeoLocation
                     frameData = ClearEscape(frameData);
                     if (frameData.Length != 0)
                     {
-                        Utils.DecompressData2(frameData, out var rawData);
+                        Utils.DecompressData(frameData, out var rawData);
 
                         var strData = Encoding.UTF8.GetString(rawData);
                         var jData = JObject.Parse(strData);
