@@ -1217,7 +1217,7 @@ namespace IxveTix
 				{
 					if (poi != null)
 					{
-						poi.Updated = 2;
+						poi.Updated = (int)SyncActions.DeleteOnServer;
 						DBManager.Instance.InsertOrUpdateFeature(poi);
 					}
 
@@ -1336,7 +1336,7 @@ namespace IxveTix
 			var poi = new Feature();
 			poi.GeoType = poiGeoType;
 			poi.Theme = themeName;
-			poi.Updated = 3;
+			poi.Updated = (int)SyncActions.UpdateOnServer;
 			poi.Id = poiId;
 
 			// Position
@@ -1524,7 +1524,7 @@ namespace IxveTix
 			var feature = new Feature();
 			feature.GeoType = poiGeoType;
 			feature.Theme = themeName;
-			feature.Updated = 3;
+			feature.Updated = (int)SyncActions.UpdateOnServer;
 			feature.Id = poiId;
 
 			feature.Position = poi.Position;

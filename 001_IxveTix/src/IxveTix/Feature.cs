@@ -117,7 +117,7 @@ namespace IxveTix
                     feature.GeoType = GetGeoTypeFromString(geometry.Name.LocalName);
                     feature.Position = geometry.ToString(SaveOptions.DisableFormatting);
                     feature.Data = "<gml:featureMember xmlns:gml=\"http://www.opengis.net/gml\">" + element.ToString(SaveOptions.DisableFormatting) + "</gml:featureMember>";
-                    feature.Updated = 1;
+                    feature.Updated = (int)SyncActions.NoChange;
 
                     Poi shape;
                     switch (feature.GeoType)

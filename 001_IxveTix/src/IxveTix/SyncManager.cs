@@ -305,7 +305,7 @@ namespace IxveTix{
                     // A feature is marked Updated = 1 only when both the feature and all its
                     // images were accepted.
                     if (isUploadOk){
-                        feature.Updated = 1;
+                        feature.Updated = (int)SyncActions.NoChange;
                         DBManager.Instance.InsertOrUpdateFeature(feature);
                     }
 

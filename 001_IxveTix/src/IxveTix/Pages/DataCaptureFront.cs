@@ -338,7 +338,7 @@ namespace IxveTix.Pages
             Feature feature = new Feature();
             feature.GeoType = (int)GeometryType.Point;
             feature.Theme = themeName;
-            feature.Updated = 3;
+            feature.Updated = (int)SyncActions.UpdateOnServer;
             feature.Id = id;
             feature.Position = DrawLinePolygonPage.GetStringFromCoordinate(position.Latitude, position.Longitude, position.Altitude);
             feature.LatMax = position.Latitude;
@@ -534,7 +534,7 @@ namespace IxveTix.Pages
             {
                 GeoType = (int)GeometryType.Line,
                 Theme = _pathRegThemeLine,
-                Updated = 3,
+                Updated = (int)SyncActions.UpdateOnServer,
                 Id = id,
                 Position = DrawLinePolygonPage.GetGmlLinearRing(points, true),
                 LatMax = box.MaxLat,
