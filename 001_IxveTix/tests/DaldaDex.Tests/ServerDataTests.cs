@@ -201,9 +201,10 @@ public class ServerDataTests
             Driver.TapText(app, string.Format(StringResource.searchInData, column.Item1, column.Item2));
             app.Type(StringResource.searchInDataPlaceholder, "t-002");
             Pick(app, "TreeId=T-002");
-            // Centred on the tree, which is drawn a second time, highlighted.
-            app.WaitFor(() => app.TopPage is MainPage && Near(app.Map.MapCenter, 55.67588, 12.56902)
-                && app.Map.Map.Layers.OfType<LayerPrimitives>().SelectMany(l => l.Primitives).Count(p => Near(p.Coordinates[0], 55.67588, 12.56902)) == 2, Driver.Wait);
+            // Centred on the tree, which is then drawn a second time, highlighted. Apart: the map's
+            // first move to the GPS fix, 2 s after the main page shows, may come in between.
+            app.WaitFor(() => app.TopPage is MainPage && Near(app.Map.MapCenter, 55.67588, 12.56902), Driver.Wait);
+            app.WaitFor(() => app.Map.Map.Layers.OfType<LayerPrimitives>().SelectMany(l => l.Primitives).Count(p => Near(p.Coordinates[0], 55.67588, 12.56902)) == 2, Driver.Wait);
         });
     }
 
